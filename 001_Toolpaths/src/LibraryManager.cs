@@ -1,0 +1,10 @@
+using Grasshopper;
+using Grasshopper.Kernel;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Rhino;
+using System.Collections.Concurrent;
+using System.Windows.Forms;
+using Toolpaths.Core;
+using Toolpaths.Cnc.Components;
+using Toolpaths.Cnc.Components.Cutting;

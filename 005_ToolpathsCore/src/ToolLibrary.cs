@@ -1,0 +1,22 @@
+using System.Linq;
+using System.Collections.Generic;
+
+namespace Toolpaths.Core;
+
+/// <summary>
+/// A container for a collection of ToolData and HolderData objects,
+/// representing an entire cutter library configuration.
+/// </summary>
+public class ToolLibrary
+{
+    public IReadOnlyDictionary<int, ToolData> Tools { get; }
+    public IReadOnlyList<HolderData> Holders { get; }
+
+    public ToolLibrary(List<ToolData> tools, List<HolderData> holders = null)
+    {
+        // ToDictionary throws on two tools with the same Number; a null list gives an empty
+        // library.
+        Tools = tools?.ToDictionary(t => t.Number) ?? new Dictionary<int, ToolData>();
+        Holders = holders ?? new List<HolderData>();
+    }
+}
