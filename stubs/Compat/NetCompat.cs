@@ -1,7 +1,7 @@
 // Compatibility shim, not part of the product: the .NET 8 members that the licence library (004)
 // calls and that net48 under Mono lacks. Each one does the real work with what Mono has or with
 // BouncyCastle.Cryptography, so 004's own lines stay as written.
-// Mono has no ECDsa implementation: ECDsa.Create() gives none there, so a signed key is refused.
+// Mono has no ECDsa implementation: ECDsa.Create() throws there, so a signed key is refused.
 using System.Net.Http;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
@@ -68,12 +68,11 @@ namespace System.Security.Cryptography
         Rfc3279DerSequence,
     }
 
-    /// <summary>The ECDsa members added after net48. Mono's ECDsa.Create() returns no instance.</summary>
+    /// <summary>The ECDsa members added after net48.</summary>
     public static class ECDsaCompat
     {
         public static void ImportSubjectPublicKeyInfo(this ECDsa ecdsa, ReadOnlySpan<byte> source, out int bytesRead)
         {
-            if (ecdsa == null) throw new PlatformNotSupportedException("This runtime has no ECDsa implementation.");
             var key = (ECPublicKeyParameters)PublicKeyFactory.CreateKey(source.ToArray());
             var q = key.Q.Normalize();
             int size = (key.Parameters.Curve.FieldSize + 7) / 8;
