@@ -52,7 +52,7 @@ namespace Toolpaths.Components
             // only verified.
             if (doClear)
             {
-                if (LicenseIO.TryClear(licPath, ref err))
+                if (LicenseIO.TryClear(licPath, out err))
                 {
                     LicenseService.Instance.Clear();
                     msg = "License cleared. Restart may be required.";
@@ -71,7 +71,7 @@ namespace Toolpaths.Components
                     msg = "No key provided.";
                     RhinoApp.WriteLine("[toolpaths] " + msg);
                 }
-                else if (LicenseIO.TrySaveKey(licPath, key, ref err))
+                else if (LicenseIO.TrySaveKey(licPath, key, out err))
                 {
                     // Activate from file with version masking
                     int declaredMajor = AssemblyVersionHelper.GetDeclaredMajor(asm);

@@ -339,8 +339,8 @@ namespace Toolpaths.Components
             // Only 1 selects Legacy. Any other value, including negatives or 2, falls back to
             // Advanced.
             return backendValue == 1
-                ? CurveSortBackend.Legacy
-                : CurveSortBackend.Advanced;
+                ? CurveSortBackend.LegacyNearest2Opt
+                : CurveSortBackend.AdvancedTsp;
         }
 
         private List<SortInputItem> ReadSortItems(IEnumerable<object> rawItems)

@@ -7,7 +7,7 @@ using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Toolpaths.Core;
 using Toolpaths.Core.Goo;
-using Toolpaths.Core.Goo.Params;
+using Toolpaths.Core.Parameters;
 using Toolpaths.Properties;
 using Rhino.Geometry.Intersect;
 

@@ -78,7 +78,7 @@ namespace ToolpathsLicensing
             };
             _localRadio = new RadioButton { Text = "License key — local or trial" };
             _cloudRadio = new RadioButton(_localRadio) { Text = "Rhino account — Cloud Zoo" };
-            if (initialMode == LicenseActivationMode.Cloud) _cloudRadio.Checked = true;
+            if (initialMode == LicenseActivationMode.CloudZoo) _cloudRadio.Checked = true;
             else _localRadio.Checked = true;
 
             _keyBox = new TextBox();
@@ -204,8 +204,8 @@ namespace ToolpathsLicensing
                 // license was already active and Cloud was the starting mode.
                 Close(new LicensingDialogSelection
                 {
-                    Mode = LicenseActivationMode.Cloud,
-                    ActivationCompleted = _cloudAlreadyActive && _initialMode == LicenseActivationMode.Cloud
+                    Mode = LicenseActivationMode.CloudZoo,
+                    ActivationCompleted = _cloudAlreadyActive && _initialMode == LicenseActivationMode.CloudZoo
                 });
                 return;
             }
@@ -216,9 +216,9 @@ namespace ToolpathsLicensing
             // Already licensed locally in Local mode with nothing typed: close as complete without
             // any new activation.
             if (string.IsNullOrWhiteSpace(key) && _localAlreadyActive &&
-                _initialMode == LicenseActivationMode.Local)
+                _initialMode == LicenseActivationMode.LocalKey)
             {
-                Close(new LicensingDialogSelection { Mode = LicenseActivationMode.Local, ActivationCompleted = true });
+                Close(new LicensingDialogSelection { Mode = LicenseActivationMode.LocalKey, ActivationCompleted = true });
                 return;
             }
             if (string.IsNullOrWhiteSpace(key) && !_hasInstalledLocalKeys)
@@ -257,7 +257,7 @@ namespace ToolpathsLicensing
                 _keyBox.Focus();
                 return;
             }
-            Close(new LicensingDialogSelection { Mode = LicenseActivationMode.Local, ActivationCompleted = true });
+            Close(new LicensingDialogSelection { Mode = LicenseActivationMode.LocalKey, ActivationCompleted = true });
         }
 
         private void UpdateModeState()
@@ -279,20 +279,20 @@ namespace ToolpathsLicensing
                 // not already the active mode; and "Done" only when local is already active in
                 // Local mode with an empty box.
                 _primaryButton.Text = (hasTypedKey || !_localAlreadyActive ||
-                    _initialMode != LicenseActivationMode.Local) && (hasTypedKey || !_hasInstalledLocalKeys)
+                    _initialMode != LicenseActivationMode.LocalKey) && (hasTypedKey || !_hasInstalledLocalKeys)
                     ? "Activate license"
-                    : hasTypedKey || !_localAlreadyActive || _initialMode != LicenseActivationMode.Local ? "Use installed license" : "Done";
+                    : hasTypedKey || !_localAlreadyActive || _initialMode != LicenseActivationMode.LocalKey ? "Use installed license" : "Done";
                 // With an empty box the button stays enabled only if there is an installed key to
                 // use or local is already active; otherwise pressing it would have nothing to
                 // activate.
                 _primaryButton.Enabled = !controlsDisabled && (hasTypedKey || _hasInstalledLocalKeys ||
-                    (_localAlreadyActive && _initialMode == LicenseActivationMode.Local));
+                    (_localAlreadyActive && _initialMode == LicenseActivationMode.LocalKey));
             }
             else
             {
                 // "Done" is shown only when the cloud license is already active and Cloud was the
                 // starting mode, which matches the ActivationCompleted value sent on close.
-                _primaryButton.Text = _cloudAlreadyActive && _initialMode == LicenseActivationMode.Cloud
+                _primaryButton.Text = _cloudAlreadyActive && _initialMode == LicenseActivationMode.CloudZoo
                     ? "Done" : "Continue with Rhino";
                 _primaryButton.Enabled = !controlsDisabled;
             }

@@ -20,17 +20,17 @@ namespace ToolpathsLicensing
     private const string BroadcastCallbackName = "toolpaths.cloudlicense.broadcast";
     private const string RequestCallbackName = "toolpaths.cloudlicense.request";
     private static readonly char[] EditionSeparators = new[] { '|', ',', ';', '+', ' ' };
-    private static readonly FeatureFlags SupportedCloudFeatures = FeatureFlags.FDM | FeatureFlags.CNC | FeatureFlags.Private | FeatureFlags.Extra2;
+    private static readonly FeatureFlags SupportedCloudFeatures = FeatureFlags.Fdm | FeatureFlags.Cnc | FeatureFlags.Private | FeatureFlags.Extra2;
     private static readonly Dictionary<string, FeatureFlags> EditionMap = new Dictionary<string, FeatureFlags>(StringComparer.OrdinalIgnoreCase)
     {
-      { "FDM", FeatureFlags.FDM },
-      { "CNC", FeatureFlags.CNC },
+      { "FDM", FeatureFlags.Fdm },
+      { "CNC", FeatureFlags.Cnc },
       { "PRIVATE", FeatureFlags.Private },
       { "EXTRA2", FeatureFlags.Extra2 },
       { "ALL", SupportedCloudFeatures },
       { "FULL", SupportedCloudFeatures },
       { "COMMERCIAL", SupportedCloudFeatures },
-      { "FDM+CNC", FeatureFlags.FDM | FeatureFlags.CNC }
+      { "FDM+CNC", FeatureFlags.Fdm | FeatureFlags.Cnc }
     };
 
     private readonly string _licensePath;
@@ -72,7 +72,7 @@ namespace ToolpathsLicensing
         {
           // With Cloud Zoo turned off, every supported feature is granted with no expiry and no
           // prompt is shown.
-          FeatureFlags devFlags = FeatureFlags.FDM | FeatureFlags.CNC | FeatureFlags.Private | FeatureFlags.Extra2;
+          FeatureFlags devFlags = FeatureFlags.Fdm | FeatureFlags.Cnc | FeatureFlags.Private | FeatureFlags.Extra2;
           LicenseService.Instance.ApplyCloudLease(devFlags, null);
           Log("Cloud Zoo disabled for this session. Applied developer entitlements.");
           PersistSnapshot("dev-entitlements");
@@ -81,7 +81,7 @@ namespace ToolpathsLicensing
         }
 
         LicenseActivationMode savedMode = LicenseActivationPreferenceStore.GetSavedMode();
-        if (savedMode == LicenseActivationMode.NotConfigured)
+        if (savedMode == LicenseActivationMode.Unknown)
         {
           // On first run with no saved mode, keys already on disk are tried before asking the
           // user. The dialog opens only if there are no keys or they fail, and a failure message
@@ -220,12 +220,12 @@ namespace ToolpathsLicensing
     internal bool ShowLicensingDialog(bool forcePrompt, string source, string statusMessage = null, bool statusIsError = false)
     {
       LicenseActivationMode savedMode = LicenseActivationPreferenceStore.GetSavedMode();
-      if (!forcePrompt && savedMode != LicenseActivationMode.NotConfigured) return false;
+      if (!forcePrompt && savedMode != LicenseActivationMode.Unknown) return false;
 
       // A first-time prompt preselects a local licence. Otherwise the dialog starts on the saved
       // mode.
-      LicenseActivationMode initialMode = savedMode == LicenseActivationMode.NotConfigured
-        ? LicenseActivationMode.LocalLicense
+      LicenseActivationMode initialMode = savedMode == LicenseActivationMode.Unknown
+        ? LicenseActivationMode.LocalKey
         : savedMode;
       LicensingDialogSelection selection = PromptForMode(initialMode, source, statusMessage, statusIsError);
       if (selection == null) return false;
@@ -273,7 +273,7 @@ namespace ToolpathsLicensing
     private LocalActivationAttempt CompleteLocalActivation(LocalLicenseActivationResult result)
     {
       string preferenceResult;
-      if (!LicenseActivationPreferenceStore.TrySave(LicenseActivationMode.LocalLicense, out preferenceResult))
+      if (!LicenseActivationPreferenceStore.TrySave(LicenseActivationMode.LocalKey, out preferenceResult))
       {
         // The key is already active in LicenseService even though success is reported as false.
         // Only the preference failed to persist.
@@ -293,7 +293,7 @@ namespace ToolpathsLicensing
     {
       switch (mode)
       {
-        case LicenseActivationMode.LocalLicense:
+        case LicenseActivationMode.LocalKey:
           ApplyLocalLicense(reason);
           break;
         case LicenseActivationMode.CloudZoo:

@@ -27,7 +27,7 @@ namespace Toolpaths.Extensions.Components
 
                 // Checked after verification so the flag reflects the licence file just read for
                 // this assembly's declared major version.
-                if (!LicenseService.Instance.IsFeatureEnabled(FeatureFlags.ExtensionsPrivate))
+                if (!LicenseService.Instance.IsFeatureEnabled(FeatureFlags.Private))
                 {
                     RhinoApp.WriteLine("[Toolpaths.Extensions] Private feature not licensed: " + status + ". Aborting.");
                     ToolpathsDebugLog.Write("Extensions private feature not licensed after verification. Aborting load.");
