@@ -42,9 +42,9 @@ namespace Toolpaths.Core
         private static readonly Dictionary<string, Stopwatch> Stopwatches = new Dictionary<string, Stopwatch>();
         private static readonly object _lock = new object();
 
-        public static void Log(string message, bool isMultiLine = false)
+        public static void Log(string message, bool isMultiLine = false, bool isError = false)
         {
-            LogUnlimited(message, isMultiLine);
+            LogUnlimited(isError ? "[error] " + message : message, isMultiLine);
         }
 
         public static void LogUnlimited(string message, bool isMultiLine = false)
@@ -124,9 +124,10 @@ namespace Toolpaths.Core
         /// The count is per keyword, not per flag. It rises only when the message was stored, and
         /// it rises by one even when it was stored under several flags.
         /// </summary>
-        public static void LogLimited(string keyword, string message, int limit, bool isMultiLine = false)
+        public static void LogLimited(string keyword, string message, int limit = 2000, bool isMultiLine = false, bool includeBacktrace = false)
         {
             if (!IsEnabled) return;
+            if (includeBacktrace) message += Environment.NewLine + new StackTrace(1, false);
 
             lock (_lock)
             {

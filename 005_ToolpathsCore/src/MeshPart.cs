@@ -1,7 +1,6 @@
 using Rhino;
 using Rhino.Geometry;
 using System.Collections.Generic;
-using Toolpaths.Core.Analysis;
 
 namespace Toolpaths.Core
 {

@@ -41,6 +41,11 @@ namespace Toolpaths.Core.Clipper
         public PathsD RawPaths { get; }
     }
 
+    public enum ClipperScalePolicy
+    {
+        AdaptiveByTolerance
+    }
+
     /// <summary>
     /// Configurable options used when executing Clipper boolean evaluations (intersection, union, difference, xor).
     /// </summary>
@@ -55,6 +60,14 @@ namespace Toolpaths.Core.Clipper
             FillRule = fillRule;
             EnsureClosedClockwise = ensureClosedClockwise;
         }
+
+        /// <summary>
+        /// AdaptiveByTolerance takes one decimal place more than the model tolerance has.
+        /// </summary>
+        public ClipperBooleanOptions(ClipperScalePolicy scalePolicy, Clipper2Lib.FillRule fillRule)
+            : this((int)Math.Ceiling(-Math.Log10(Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001)) + 1, fillRule, true) { }
+
+        public ClipperBooleanOptions(int topologyScale) : this(topologyScale, Clipper2Lib.FillRule.NonZero, true) { }
 
         public int Precision { get; }
         public Clipper2Lib.FillRule FillRule { get; }

@@ -25,7 +25,7 @@ namespace Toolpaths.Core.Clipper
             }
 
             // Clipper may leave either list null, so both are checked before use.
-            var simplified = ClipperOps.Simplify(curves, epsilon, preserveCollinear: true);
+            var simplified = ClipperOps.Simplify(curves, epsilon);
             var results = new List<Curve>();
 
             if (simplified.Closed != null)

@@ -187,7 +187,7 @@ public class ToolpathData
             {
                 segmentLength = fallbackSegmentLength > 1e-6
                     ? fallbackSegmentLength
-                    : (this.Type == ToolpathType.Fdm ? 0.1 : 0.3);
+                    : (this.Type == ToolpathType.FDM ? 0.1 : 0.3);
             }
 
             // The chosen length is used only for this build; a later call with a different

@@ -10,6 +10,7 @@ namespace Toolpaths.Core.Infill
         Gyroid,
         GyroidConnected,
         Spiral,
+        Spiral_Obsolete,
     }
 
     /// <summary>

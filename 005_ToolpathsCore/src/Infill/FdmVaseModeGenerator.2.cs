@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Numerics;
-using Toolpaths.Core.Entities.Slicer;
 
 namespace Toolpaths.Core.Infill
 {

@@ -175,13 +175,11 @@ namespace Toolpaths.Core.Infill
                 {
                     var sorted = CurveSorter.SortCurves(
                         sortable,
-                        snapToNearest: false,
-                        clusterCount: sortable.Count,
-                        ditherStrength: 0.7,
+                        allow_flip_curves: false,
+                        num_nn_starts: sortable.Count,
+                        optimization_time_seconds: 0.3,
                         component: null,
-                        backend: CurveSortBackend.AdvancedTsp,
-                        twoOptIterations: 4,
-                        enableFragilityChecks: false);
+                        backend: CurveSortBackend.AdvancedTsp);
 
                     // The sorter's order is used only when it returns one entry per input.
                     // OriginalIndex then indexes into sortable, not outputPaths.

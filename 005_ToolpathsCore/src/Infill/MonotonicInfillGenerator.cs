@@ -780,13 +780,11 @@ namespace Toolpaths.Core.Infill
                     int tspStarts = Math.Min(MaxTspStarts, sortableCurves.Count);
                     var sortedSegments = CurveSorter.SortCurves(
                         sortableCurves,
-                        useRandomStart: false,
-                        numStarts: tspStarts,
-                        timeLimitSeconds: TspTimeLimitSeconds,
+                        allow_flip_curves: false,
+                        num_nn_starts: tspStarts,
+                        optimization_time_seconds: TspTimeLimitSeconds,
                         component: null,
-                        backendOverride: CurveSortBackend.AdvancedTsp,
-                        parallelDegree: 4,
-                        emitDebugMessages: false);
+                        backend: CurveSortBackend.AdvancedTsp);
                     // The sorted order is used only when the sorter returned every curve.
                     // Otherwise the unsorted list is kept.
                     if (sortedSegments.Length == sortableCurves.Count)

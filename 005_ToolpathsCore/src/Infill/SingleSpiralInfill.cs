@@ -2127,12 +2127,12 @@ namespace Toolpaths.Core.Infill
                 if (nearestCorner >= 0 &&
                     vertices[nearestCorner].DistanceTo(requestedProjection) <= maximumSnapDistance)
                 {
-                    double cornerAngle = ComputeInteriorCornerAngle(vertices, nearestCorner, tolerance);
-                    if (cornerAngle > tolerance && cornerAngle <= 2.0943951023931953 &&
+                    double suppliedCornerAngle = ComputeInteriorCornerAngle(vertices, nearestCorner, tolerance);
+                    if (suppliedCornerAngle > tolerance && suppliedCornerAngle <= 2.0943951023931953 &&
                         TryComputeInwardBisector(vertices, nearestCorner, tolerance, out Vector3d supplied))
                     {
                         return new SeamDefinition(vertices[nearestCorner],
-                            SeamMode.StraightCorner, "supplied-corner", supplied, cornerAngle);
+                            SeamMode.StraightCorner, "supplied-corner", supplied, suppliedCornerAngle);
                     }
                 }
 

@@ -769,21 +769,21 @@ namespace Toolpaths.Core.Slicing
                     : null;
 
             return FdmVaseModeResult.CreateSuccess(
-                toolpaths: null,
-                raw: null,
-                railA: centerLineOut != null ? new Curve[] { centerLineOut } : null,
-                railB: centerLineOut != null ? new Curve[] { centerLineOut } : null,
-                spine: null,
+                meshes: null,
+                intersectionSlabMeshes: null,
+                curves: centerLineOut != null ? new Curve[] { centerLineOut } : null,
+                rawIntersectionCurves: centerLineOut != null ? new Curve[] { centerLineOut } : null,
+                unjoinedCurves: null,
                 startContours: startContours,
                 endContours: endContours,
-                samplingMs: 0,
-                buildMs: 0,
-                railPointCount: cleanPoints.Count - 1,
-                railSegmentCount: 1,
-                railPointTolerance: 0.0,
-                centerLine: primaryRemappedPoints,
-                centerLines: finalCenterLines,
-                stopwatchTicks: ticks,
+                intersectionTimeMs: 0,
+                joiningTimeMs: 0,
+                segmentCount: cleanPoints.Count - 1,
+                curveCount: 1,
+                fittedRadius: 0.0,
+                thetaWalkPoints: primaryRemappedPoints,
+                thetaWalkPointChains: finalCenterLines,
+                thetaWalkTimeTicks: ticks,
                 warnings: warnings);
         }
 

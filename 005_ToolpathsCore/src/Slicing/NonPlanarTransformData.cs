@@ -164,7 +164,7 @@ public class NonPlanarTransformData
         for (var i = 0; i < polyline.Count; i++)
         {
             var point = polyline[i];
-            var transformed = inverse ? MapInverse(point, out var flags) : MapForward(point, out flags);
+            var transformed = inverse ? MapInverse(point, out MapWarningFlags flags) : MapForward(point, out flags);
 
             var warningText = FormatWarning(flags);
             if (!string.IsNullOrWhiteSpace(warningText) && seenWarnings.Add(warningText))
