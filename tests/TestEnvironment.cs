@@ -13,6 +13,12 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        // Grasshopper loads plug-ins from their .gha files; the runtime's probing looks for .dll only.
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+        {
+            string gha = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, new System.Reflection.AssemblyName(e.Name).Name + ".gha");
+            return File.Exists(gha) ? System.Reflection.Assembly.LoadFrom(gha) : null;
+        };
     }
 
     public static string TempDir()
