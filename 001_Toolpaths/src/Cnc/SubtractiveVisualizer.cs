@@ -691,8 +691,8 @@ namespace Toolpaths.Cnc
                     foreach (var update in chunkUpdate.Value)
                     {
                         Point2i tileKey = update.Key;
-                        TileState state = update.Value.TileState;
-                        int newIndex = update.Value.NewDisplayStateIndex;
+                        TileState state = update.Value.initialState;
+                        int newIndex = update.Value.snapshotIndex;
 
                         if (chunk.TileVertexOffsetMap.TryGetValue(tileKey, out int offset))
                         {

@@ -110,16 +110,24 @@ namespace Toolpaths.Cnc.Components
             DA.GetData(1, ref machineInput);
             DA.GetData(2, ref processInput);
 
+            // CNC Defaults' settings and Create Library's tool library stand in for machine and
+            // process data: the library and the settings' rapid speed and start/end G-code make
+            // the machine, the settings' safe Z, entry and extension values the process.
+            var settings = (processInput as SettingsGoo)?.Value as CncSettingsData;
+            var library = (machineInput as Goo.ToolLibraryGoo)?.Value;
+
             // Without machine input, a default machine is used; its bounds decide whether the
             // bounds check runs at all.
-            CncMachineData machine = ExtractMachine(machineInput) ?? new CncMachineData(12000.0);
+            CncMachineData machine = ExtractMachine(machineInput) ?? new CncMachineData(settings?.RapidSpeed ?? 12000.0, null, library, settings?.StartGcode, settings?.EndGcode);
             // Fallback process defaults are used when the input is missing or is not process data.
             CncProcessData process = ExtractProcess(processInput) ?? new CncProcessData(
                 6000.0,
-                20.0,
-                6000.0,
-                "Plunge",
-                "None");
+                settings?.SafeZHeight ?? 20.0,
+                settings?.EntryFeedrate ?? 6000.0,
+                settings?.EntryStrategy ?? "Plunge",
+                settings?.ExitStrategy ?? "None",
+                extendAtStart: settings?.ExtendAtStart ?? 0,
+                extendAtEnd: settings?.ExtendAtEnd ?? 0);
 
             IGH_GeometricGoo stockInput;
             GeometryBase stock = ReadStock(DA, out stockInput);

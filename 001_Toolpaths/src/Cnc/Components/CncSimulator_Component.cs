@@ -15,15 +15,12 @@ using Toolpaths.Cnc.Parameters;
 using Toolpaths.Cnc.Properties;
 using Toolpaths.Cnc.Visualizers;
 using Toolpaths.Core.Goo;
-using Toolpaths.Core.Licensing;
-using Toolpaths.Core.Utilities;
+using Toolpaths.Core.Parameters;
 using GH_Material = Grasshopper.Kernel.Types.GH_Material;
 
 using System.Threading.Tasks;
 using Toolpaths.Cnc.Components.Base;
 using Toolpaths.Core;
-using Toolpaths.Core.IO;
-using Toolpaths.Core.Visualizers;
 
 namespace Toolpaths.Cnc.Components
 {
@@ -324,9 +321,9 @@ namespace Toolpaths.Cnc.Components
                 return;
             }
 
-            DA.GetData("Reset", ref reset);
+            DA.GetData("Reset Cache", ref reset);
             DA.GetData("Time", ref time);
-            DA.GetData("Play", ref play);
+            DA.GetData("Play Simulation", ref play);
             DA.GetData("Playback Speed", ref playbackSpeed);
             DA.GetData("Show Stock", ref showStock);
             DA.GetData("Show Toolpath", ref showToolpathOption);
@@ -758,6 +755,17 @@ namespace Toolpaths.Cnc.Components
 
         #endregion
 
+        #region Inputs
+
+        /// <inheritdoc/>
+        protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
+        {
+            // The inputs before FirstMutableInputParamIndex are fixed; the rest come from the menu.
+            foreach (var param in AllParameters.Take(FirstMutableInputParamIndex)) pManager.AddParameter(param);
+        }
+
+        #endregion
+
         #region Outputs
 
         /// <inheritdoc/>
@@ -782,7 +790,7 @@ namespace Toolpaths.Cnc.Components
         protected override IGH_Param[] AllParameters => new IGH_Param[]
         {
             // 0: Simulation Data
-            new CncSimulationDataParam
+            new CncSimulationDataParameter
             {
                 // SolveInstance reads inputs by these Name strings. Renaming one changes which
                 // input is read.
@@ -817,7 +825,7 @@ namespace Toolpaths.Cnc.Components
                 Optional = true
             },
             // 4: Colors
-            new ColorSettingsParam
+            new ColorSettingsParameter
             {
                 Name = "Colors",
                 NickName = "Colors",

@@ -15,7 +15,7 @@ namespace Toolpaths.Cnc.Components
 {
 	/// <summary>
 	/// Grasshopper component that packs a curve and whichever optional inputs are currently shown
-	/// into a ToolpathData of type Other.
+	/// into a ToolpathData of type Cnc.
 	/// </summary>
 	public class CncToolpath_Component : VariableParameterComponent
 	{
@@ -140,11 +140,11 @@ namespace Toolpaths.Cnc.Components
 
 			// 6) Construct & set
 			var data = new ToolpathData(
-				curve: curve,
+				path: curve,
 				parameters: parametersData,
-				toolpathType: ToolpathType.Other,
-				speed: 0.0,
-				isContoured: false
+				type: ToolpathType.Cnc,
+				segmentLength: 0.0,
+				applyBedMesh: false
 			);
 			// Speed 0 and isContoured false are fixed here; this component takes neither as input.
 			DA.SetData(0, new ToolpathGoo(data));

@@ -44,7 +44,8 @@ namespace Toolpaths.Cnc.Components
             {
                 GlobalDebugger.Clear();
             }
-            DA.SetDataList("Messages", GlobalDebugger.Messages);
+            // Every flag's messages, "General" holding all of them while no filter is set.
+            DA.SetDataList("Messages", GlobalDebugger.MessagesByFlag.Keys.ToList().SelectMany(GlobalDebugger.GetMessagesSnapshot));
         }
     }
 }

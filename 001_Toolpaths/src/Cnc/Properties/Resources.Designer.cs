@@ -109,5 +109,33 @@ namespace Toolpaths.Cnc.Properties {
                 return ((global::System.Drawing.Bitmap)(obj));
             }
         }
+
+        internal static global::System.Drawing.Bitmap CNC_DeconstructToolpath_icon {
+            get {
+                object obj = ResourceManager.GetObject("CNC_DeconstructToolpath_icon", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static global::System.Drawing.Bitmap CNC_Parameter_command {
+            get {
+                object obj = ResourceManager.GetObject("CNC_Parameter_command", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static global::System.Drawing.Bitmap CNC_Parameter_operation {
+            get {
+                object obj = ResourceManager.GetObject("CNC_Parameter_operation", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static global::System.Drawing.Bitmap CNC_Parameter_toolpath {
+            get {
+                object obj = ResourceManager.GetObject("CNC_Parameter_toolpath", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
     }
 }
