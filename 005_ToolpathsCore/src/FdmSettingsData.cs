@@ -293,6 +293,33 @@ namespace Toolpaths.Core
             GlobalDebugger.Log($"[FdmSettings] Constructed: Nozzle={this.NozzleDiameter:F4}, MinH={this.MinLayerHeightMm:F4}, MaxH={this.MaxLayerHeightMm:F4}, AspectLim={this.DegenerateAspectRatioLimit:F2}, WidthClampNozzleFactor={this.WidthClampNozzleFactor:F2}", false);
         }
 
+        /// <summary>
+        /// Flat form built by the FDM Defaults component (argument names as its inputs); the values
+        /// go to the Machine and Process parts. The legacy pairs (allowFlipCurves/sortCurves,
+        /// retractDistance..unretractSpeed), layerHeightAdjustment and specificSpeedActive are
+        /// superseded by allowFlip/sort and the *Mm/*Speed values.
+        /// </summary>
+        public FdmSettingsData(double kRapidSpeed, double kSpeed, double initZHeight, double temp, double bedTemp,
+            double safeZHeight, double kZAxisSpeed, double filamentDiameter, double nozzleDiameter, int eMode,
+            string zHopMode, string zHopKeyword, double heightfieldResolution, double layerHeightAdjustment,
+            bool allowFlipCurves, bool sortCurves, double extrusionRatio, double extrusionLengthFactor,
+            bool specificSpeedActive, double retractDistance, double unretractExtra, double retractSpeed,
+            double unretractSpeed, List<string> startGCode, List<string> endGCode, bool allowFlip, bool sort,
+            EPosMode ePos, double retractDistanceMm, double unretractExtraMm, double retractionSpeed,
+            double unretractionSpeed, double zHopMin, double zHopMax, bool homeBeforePrint)
+            : this(
+                new FdmMachineData(kRapidSpeed, kZAxisSpeed, new[] { new FdmExtruderData(0, nozzleDiameter, filamentDiameter) },
+                    null, false, ePos, startGCode, endGCode, null, homeBeforePrint),
+                new FdmProcessData(feedrate: kSpeed, safeClearance: initZHeight, extruderTemperature: temp,
+                    bedTemperature: bedTemp, zHop: safeZHeight, minZHopHeight: zHopMin, maxZHopHeight: zHopMax,
+                    mode: eMode, entryStrategy: zHopMode, exitStrategy: zHopKeyword,
+                    heightfieldResolution: heightfieldResolution, degenerateHeightFactor: extrusionRatio,
+                    degenerateTaperNozzleMultiples: extrusionLengthFactor, allowFlipCurves: allowFlip, sortCurves: sort,
+                    retractionAmount: retractDistanceMm, retractionExtraRestartAmount: unretractExtraMm,
+                    retractionSpeed: retractionSpeed, unretractionSpeed: unretractionSpeed))
+        {
+        }
+
         public override bool Equals(object obj) => Equals(obj as FdmSettingsData);
 
         public bool Equals(FdmSettingsData other)

@@ -27,7 +27,7 @@ namespace Toolpaths.Fdm.Components
 
                 // The decision rests on the licence service state after verification, not on the
                 // returned flag, which is only logged.
-                if (!LicenseService.Instance.IsLicensed(Edition.FDM))
+                if (!LicenseService.Instance.IsLicensed(Edition.Fdm))
                 {
                     RhinoApp.WriteLine("[Toolpaths.FDM] Not licensed: " + status + ". Aborting.");
                     ToolpathsDebugLog.Write("FDM not licensed after verification. Aborting load.");

@@ -297,7 +297,7 @@ namespace Toolpaths.Fdm.Components
                 DefaultNearestNeighborStarts,
                 optimizationTime,
                 this,
-                CurveSortBackend.QualityFirst,
+                CurveSortBackend.AdvancedTsp,
                 DefaultCandidateCount,
                 false);
 
@@ -406,7 +406,7 @@ namespace Toolpaths.Fdm.Components
             // settings.
             if (connectorMode == 0)
             {
-                connector.Parameters["E Mode"] = 4;
+                connector.Parameters["EMode"] = 4;
             }
 
             return connector;

@@ -27,7 +27,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
         var param_r2 = new Param_Number { Name = "Min Length", NickName = "Min", Description = "Minimum segment length to keep (mm).", Optional = true, Access = GH_ParamAccess.item }; 
         param_r2.SetPersistentData(DefaultMinLength);
         var mode = new Param_Integer { Name = "Infill Type", NickName = "Mode", Description = "Select the infill pattern variant.", Optional = true, Access = GH_ParamAccess.item };
-        mode.SetPersistentData((int)FdmInfillMode.Single);
+        mode.SetPersistentData((int)FdmInfillMode.Monotonic);
         var anchor = new Param_Point { Name = "Start Point", NickName = "SP", Description = "Optional start point to align the infill pattern.", Optional = true, Access = GH_ParamAccess.tree };
 
         _allParameters = new IGH_Param[]
@@ -116,7 +116,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
         // A negative minimum length is clamped to zero, so it filters nothing.
         minLength = Math.Max(0.0, minLength);
 
-        int modeSelection = (int)FdmInfillMode.Single;
+        int modeSelection = (int)FdmInfillMode.Monotonic;
         IGH_Goo gooMode = null;
         if (DA.GetData(4, ref gooMode) && gooMode != null)
         {
@@ -127,7 +127,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
         FdmInfillMode infillMode =
             Enum.IsDefined(typeof(FdmInfillMode), modeSelection)
                 ? (FdmInfillMode)modeSelection
-                : FdmInfillMode.Single;
+                : FdmInfillMode.Monotonic;
 
         // Read Optional Start Point
         GH_Structure<GH_Point> anchorTree = new GH_Structure<GH_Point>();

@@ -128,7 +128,7 @@ public class FdmLayerHeightGenerator_Component : AutoValueListInput
             {
                 // The field is sampled at 100 points along the curve; the mode value chooses slope
                 // or curvature.
-                field = FdmLayerHeightField.FromCurve(curve, minH, maxH, mode, 100);
+                field = FdmLayerHeightField.FromCurve(curve, minH, maxH, mode, samples: 100);
             }
             catch (Exception ex)
             {
@@ -153,7 +153,7 @@ public class FdmLayerHeightGenerator_Component : AutoValueListInput
             try
             {
                 // The Brep field uses the same 100-sample count as the curve modes.
-                field = FdmLayerHeightField.FromBrep(brep, minH, maxH, 100);
+                field = FdmLayerHeightField.FromBrep(brep, minH, maxH, samples: 100);
             }
             catch (Exception ex)
             {

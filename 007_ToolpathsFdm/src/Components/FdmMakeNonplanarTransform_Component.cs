@@ -177,7 +177,7 @@ namespace Toolpaths.Fdm.Components
 
                 // Mapping runs on points rather than on the curve, because a non-uniform inverse
                 // mapping cannot be applied to control points.
-                var transformed = transformData.MapPolyline(polyline, emitWarnings: true, out var transformWarnings);
+                var transformed = transformData.MapPolyline(polyline, inverse: true, out var transformWarnings);
                 warnings.AddRange(transformWarnings);
 
                 // Fewer than 2 points cannot form a PolylineCurve, so such results are rejected
@@ -204,7 +204,7 @@ namespace Toolpaths.Fdm.Components
                     return false;
                 }
 
-                var transformed = transformData.MapPolyline(polyline, emitWarnings: true, out var transformWarnings);
+                var transformed = transformData.MapPolyline(polyline, inverse: true, out var transformWarnings);
                 warnings.AddRange(transformWarnings);
 
                 if (!transformed.IsValid || transformed.Count < 2)

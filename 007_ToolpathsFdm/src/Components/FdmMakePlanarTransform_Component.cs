@@ -321,7 +321,7 @@ namespace Toolpaths.Fdm.Components
                     Parallel.For(0, vertexCount, i =>
                     {
                         MapWarningFlags flags = default;
-                        mappedPoints[i] = data.MapForward(sourcePoints[i], ref flags);
+                        mappedPoints[i] = data.MapForward(sourcePoints[i], out flags);
                         AccumulateWarningCounts(flags, ref xyClampedCount, ref collapsedBandCount, ref aboveClampCount, ref monotonicAdjustedCount);
                     });
 
@@ -351,7 +351,7 @@ namespace Toolpaths.Fdm.Components
                     for (var i = 0; i < vertexCount; i++)
                     {
                         var sourcePoint = sourcePoints[i];
-                        var targetPoint = data.MapForward(sourcePoint, ref flags);
+                        var targetPoint = data.MapForward(sourcePoint, out flags);
                         AccumulateWarningCounts(flags, ref xyClampedCount, ref collapsedBandCount, ref aboveClampCount, ref monotonicAdjustedCount);
 
                         meshCopy.Vertices.SetVertex(i, targetPoint);
@@ -659,22 +659,22 @@ namespace Toolpaths.Fdm.Components
             ref int aboveClampCount,
             ref int monotonicAdjustedCount)
         {
-            if ((flags & MapWarningFlags.XyClamped) != 0)
+            if ((flags & MapWarningFlags.XYClamped) != 0)
             {
                 System.Threading.Interlocked.Increment(ref xyClampedCount);
             }
 
-            if ((flags & MapWarningFlags.CollapsedBandDetected) != 0)
+            if ((flags & MapWarningFlags.CollapsedBand) != 0)
             {
                 System.Threading.Interlocked.Increment(ref collapsedBandCount);
             }
 
-            if ((flags & MapWarningFlags.AboveTopClampApplied) != 0)
+            if ((flags & MapWarningFlags.AboveClamp) != 0)
             {
                 System.Threading.Interlocked.Increment(ref aboveClampCount);
             }
 
-            if ((flags & MapWarningFlags.MonotonicCorrectionApplied) != 0)
+            if ((flags & MapWarningFlags.MonotonicAdjusted) != 0)
             {
                 System.Threading.Interlocked.Increment(ref monotonicAdjustedCount);
             }
@@ -962,7 +962,7 @@ namespace Toolpaths.Fdm.Components
                 var p = (Point3d)mesh.Vertices[idx];
                 // Map the point to the "base" (sliceable) layer using forward mapping
                 // This gives us the coordinate where the layer should be determined.
-                var mappedP = data.MapForward(p, ref flags);
+                var mappedP = data.MapForward(p, out flags);
 
                 // Find the Z on the target (top) layer at this mapped XY
                 var targetZ = data.TargetUpper.InterpolateZ(mappedP.X, mappedP.Y, data.InterpolationMode);
@@ -1019,7 +1019,7 @@ namespace Toolpaths.Fdm.Components
                 var targetZ = data.TargetLayers[i].InterpolateZ(centerX, centerY, interpolationMode);
                 var centerPoint = new Point3d(centerX, centerY, baseZ);
 
-                var mappedForward = data.MapForward(centerPoint, ref flags);
+                var mappedForward = data.MapForward(centerPoint, out flags);
                 var forwardError = mappedForward.Z - targetZ;
 
                 GlobalDebugger.LogLimited(

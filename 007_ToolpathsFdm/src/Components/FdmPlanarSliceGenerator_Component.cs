@@ -5,8 +5,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Rhino.Geometry;
 using Toolpaths.Core;
-using Toolpaths.Core.Constants;
-using Toolpaths.Core.CleanGeometry;
 using Toolpaths.Core.Infill;
 using Toolpaths.Core.Slicing;
 

@@ -2,7 +2,6 @@ using System;
 using System.Buffers;
 using System.Linq;
 using System.Collections.Concurrent;
-using System.Collections.Immutable;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
@@ -17,7 +16,6 @@ using Toolpaths.Core;
 using Toolpaths.Core.Goo;
 using Toolpaths.Fdm.Core;
 using Toolpaths.Fdm.Goo;
-using Toolpaths.Fdm.Param;
 using Point = Grasshopper.Kernel.Types.GH_Point;
 
 namespace Toolpaths.Fdm.Components
@@ -45,7 +43,7 @@ namespace Toolpaths.Fdm.Components
         private List<(Point3d, Point3d, Point3d)> _tripleProbePts;
         private FdmProcessorWorkerKind _workKind = FdmProcessorWorkerKind.Auto;
 
-        public FdmProcessorWorker(FdmProcessor_Component parent, string id, CancellationToken cancellationToken)
+        public FdmProcessorWorker(FdmProcessor_Component parent, string id = null, CancellationToken cancellationToken = default)
             : base(parent, id, cancellationToken)
         {
         }
@@ -144,6 +142,10 @@ namespace Toolpaths.Fdm.Components
                 {
                     _machine = machine; _hasExplicitMachineInput = true;
                 }
+                else if (machineGoo is SettingsGoo sG && sG.Value is FdmSettingsData settings)
+                {
+                    _machine = settings.Machine; _hasExplicitMachineInput = true;
+                }
             }
 
             // The default machine counts as non-explicit. This is what keeps it out of the build
@@ -170,6 +172,10 @@ namespace Toolpaths.Fdm.Components
                          wrapper.Value is FdmProcessData process)
                 {
                     _process = process;
+                }
+                else if (processGoo is SettingsGoo sG && sG.Value is FdmSettingsData settings)
+                {
+                    _process = settings.Process;
                 }
             }
 

@@ -1332,6 +1332,9 @@ namespace Toolpaths.Fdm.Components
                 wrapper.Value is Toolpaths.Core.FdmMachineData machine)
                 return machine;
 
+            if (goo is Toolpaths.Core.Goo.SettingsGoo settingsGoo && settingsGoo.Value is Toolpaths.Core.FdmSettingsData settings)
+                return settings.Machine;
+
             return null;
         }
 
@@ -1343,6 +1346,9 @@ namespace Toolpaths.Fdm.Components
             if (goo is Grasshopper.Kernel.Types.GH_ObjectWrapper wrapper &&
                 wrapper.Value is Toolpaths.Core.FdmProcessData process)
                 return process;
+
+            if (goo is Toolpaths.Core.Goo.SettingsGoo settingsGoo && settingsGoo.Value is Toolpaths.Core.FdmSettingsData settings)
+                return settings.Process;
 
             return null;
         }

@@ -219,7 +219,7 @@ namespace Toolpaths.Fdm.Components
 
             // The curve is wrapped with ToolpathType.Curve. The 0 and false arguments are passed
             // as fixed values.
-            var path = new ToolpathGoo(new ToolpathData(geometry, parameters, ToolpathType.Curve, 0, false));
+            var path = new ToolpathGoo(new ToolpathData(geometry, parameters, ToolpathType.FDM, 0, false));
             DA.SetData(0, path);
         }
 

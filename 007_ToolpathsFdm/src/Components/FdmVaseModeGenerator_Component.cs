@@ -144,7 +144,7 @@ namespace Toolpaths.Fdm.Components
                 shiftEndInputs,
                 layerHeightField,
                 alternatingPattern,
-                absoluteTolerance);
+                modelTolerance: absoluteTolerance);
 
             if (!result.Success)
             {

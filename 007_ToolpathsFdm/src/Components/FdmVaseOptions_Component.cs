@@ -111,7 +111,7 @@ public class FdmVaseOptions_Component : AutoValueListInput
 
         var options = new FdmVaseOptions
         {
-            SamplingMode = samplingModeIndex == 1 ? FdmVaseSamplingMode.Length : FdmVaseSamplingMode.Angle,
+            SamplingMode = samplingModeIndex == 1 ? FdmVaseSamplingMode.LengthGlobal : FdmVaseSamplingMode.Angle,
             SamplingDistance = Math.Max(0.0, samplingDistance),
             Divisions = Math.Max(3, divisions),
             PitchMode = pitchModeIndex switch

@@ -21,7 +21,7 @@ namespace Toolpaths.Fdm.Components
             endType: EndType.Round,
             miterLimit: 2.0,
             arcTolerance: 0.07,
-            preserveCollinear: true);
+            ensureClosedClockwise: true);
 
         /// <summary>
         /// Initializes a new instance of the <see cref="FdmWallsGenerator_Component"/> class.
@@ -150,7 +150,7 @@ namespace Toolpaths.Fdm.Components
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Wall generation produced no geometry.");
             }
 
-            var outwards = Toolpaths.Core.Clipper.PolylineSimplifier.Simplify(walls);
+            var outwards = Toolpaths.Core.Clipper.PolylineSimplifier.Simplify(walls, 0.01, SimplificationMethod.Simplify);
 
             // Transform to original plane
             foreach (var curve in outwards)

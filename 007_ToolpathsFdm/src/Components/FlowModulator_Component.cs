@@ -88,7 +88,7 @@ namespace Toolpaths.Fdm.Components
         /// <summary>
         /// Applies the flow modulation to a single toolpath.
         /// </summary>
-        private Core.Goo.ToolpathGoo ApplyToToolpath(Core.Goo.ToolpathGoo tgoo, List<double> values, ModulatorUtils.VertexMappingStrategy vms, IList<double> maskValues, bool maskProvided)
+        private Toolpaths.Core.Goo.ToolpathGoo ApplyToToolpath(Toolpaths.Core.Goo.ToolpathGoo tgoo, List<double> values, ModulatorUtils.VertexMappingStrategy vms, IList<double> maskValues, bool maskProvided)
         {
             var td = tgoo.Value.Duplicate();
             var poly = td.PathGeometry as PolylineCurve;
@@ -102,7 +102,7 @@ namespace Toolpaths.Fdm.Components
             int segCount = ModulatorUtils.GetSegmentCount(poly);
 
             if (values == null || values.Count == 0)
-                return new Core.Goo.ToolpathGoo(td);
+                return new Toolpaths.Core.Goo.ToolpathGoo(td);
 
             double[] targetFlow;
             if (values.Count == 1)
@@ -127,7 +127,7 @@ namespace Toolpaths.Fdm.Components
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, message);
                         td.Errors.Add(message);
                     }
-                    return new Core.Goo.ToolpathGoo(td);
+                    return new Toolpaths.Core.Goo.ToolpathGoo(td);
                 }
             }
 
@@ -148,7 +148,7 @@ namespace Toolpaths.Fdm.Components
                     new[] { "flow.scale", "FlowScale", "Flow" },
                     "Flow",
                     defaultValue: 1.0,
-                    messages: baselineMessages);
+                    warnings: baselineMessages);
                 foreach (var message in baselineMessages)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, message);
@@ -159,13 +159,13 @@ namespace Toolpaths.Fdm.Components
             }
 
             ModulatorUtils.SetSegmentChannel(td, "flow.scale", targetFlow);
-            return new Core.Goo.ToolpathGoo(td);
+            return new Toolpaths.Core.Goo.ToolpathGoo(td);
         }
 
         /// <summary>
         /// Applies the flow modulation to every toolpath contained in an operation.
         /// </summary>
-        private Core.Goo.OperationGoo ApplyToOperation(Core.Goo.OperationGoo ogoo, List<double> values, ModulatorUtils.VertexMappingStrategy vms, IList<double> maskValues, bool maskProvided)
+        private Toolpaths.Core.Goo.OperationGoo ApplyToOperation(Toolpaths.Core.Goo.OperationGoo ogoo, List<double> values, ModulatorUtils.VertexMappingStrategy vms, IList<double> maskValues, bool maskProvided)
         {
             var op = ogoo.Value.Duplicate();
             for (int i = 0; i < op.Toolpaths.Count; i++)
@@ -174,7 +174,7 @@ namespace Toolpaths.Fdm.Components
                 var res = ApplyToToolpath(tgoo, values, vms, maskValues, maskProvided);
                 op.Toolpaths[i] = res;
             }
-            return new Core.Goo.OperationGoo(op);
+            return new Toolpaths.Core.Goo.OperationGoo(op);
         }
 
         /// <summary>

@@ -126,5 +126,14 @@ namespace Toolpaths.Fdm.Core
             // very large, value.
             return hVertical / Math.Max(1e-6, cosUpVsY);
         }
+
+        /// <summary>
+        /// Bead cross-section area of a stadium of total width <c>width</c> and height <c>height</c>:
+        /// (w-h)*h + pi*(h/2)^2, the profile ExtrusionProfile builds.
+        /// </summary>
+        public static double WidthToArea(double width, double height)
+        {
+            return (width - height) * height + Math.PI * 0.25 * height * height;
+        }
     }
 }

@@ -265,7 +265,7 @@ public static class FdmPreviewMeshBuilder {
 
             var mode = BuilderUtils.GetValue(
                 data.Parameters,
-                "E Mode",
+                "EMode",
                 settings.Mode);
             // A single item with a material mode sends the whole batch through the mesh path. Its
             // dry-run items are then handled there without meshes.
@@ -403,7 +403,7 @@ public static class FdmPreviewMeshBuilder {
         // of key casing.
         var defaults = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
         {
-            { "E Mode", settings.Mode },
+            { "EMode", settings.Mode },
             { "Extruder", settings.Machine.PrimaryExtruder.ExtruderNumber },
             { "Nozzle Diameter", settings.Machine.PrimaryExtruder.NozzleDiameter },
             { "Filament Diameter", settings.Machine.PrimaryExtruder.FilamentDiameter },
@@ -418,7 +418,7 @@ public static class FdmPreviewMeshBuilder {
         parameters["Nozzle Diameter"] = extruder.NozzleDiameter;
         parameters["Print Material Color"] = extruder.PrintMaterialColor;
 
-        var mode = BuilderUtils.GetValue(parameters, "E Mode", settings.Mode);
+        var mode = BuilderUtils.GetValue(parameters, "EMode", settings.Mode);
         var feedrate = Math.Max(1e-9, BuilderUtils.GetValue(parameters, "Feedrate", 100.0));
 
         // Resolve the cross-section size from the mode parameters.
@@ -1228,7 +1228,7 @@ public static class FdmPreviewMeshBuilder {
         {
             case (int)PlanType.Volume:
             {
-                var volume = Math.Max(0.0, BuilderUtils.GetValue(parameters, "Volume", 0.0));
+                var volume = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E cross-section", 0.0));
                 // sideArea is π/16 + 0.25 ≈ 0.446. Example: volume 0.1 gives width = sqrt(0.1 /
                 // 0.446) ≈ 0.473 and height ≈ 0.237.
                 var sideArea = Math.PI * 0.25 * 0.25 + 0.25;
@@ -1245,7 +1245,7 @@ public static class FdmPreviewMeshBuilder {
             }
             case (int)PlanType.Width:
             {
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Width", nozzleDiameter));
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E width", nozzleDiameter));
                 height = 0.5 * width;
                 break;
             }
@@ -1254,14 +1254,14 @@ public static class FdmPreviewMeshBuilder {
                 // Example: nozzle 0.4 gives height = max(0.1, 0.2) = 0.2, and the default E Ratio
                 // of 1.5 gives width 0.3.
                 height = Math.Max(0.1, 0.5 * nozzleDiameter);
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Ratio", 1.5)) * height;
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E ratio", 1.5)) * height;
                 break;
             }
             case (int)PlanType.Height:
             {
                 // E Height defaults to half the resolved width, not half the nozzle.
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Width", nozzleDiameter));
-                height = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Height", 0.5 * width));
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E width", nozzleDiameter));
+                height = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E height", 0.5 * width));
                 break;
             }
             default:
@@ -1624,13 +1624,13 @@ public static class FdmPreviewMeshBuilder {
         {
             extruders = new List<FdmExtruderData>
             {
-                new FdmExtruderData(0, machine: null)
+                new FdmExtruderData(0)
             };
         }
 
         var fallback = extruders.Count > 0
             ? extruders[0]
-            : new FdmExtruderData(0, machine: null);
+            : new FdmExtruderData(0);
 
         var requested = BuilderUtils.GetValue(
             parameters,

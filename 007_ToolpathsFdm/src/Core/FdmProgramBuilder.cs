@@ -53,6 +53,11 @@ namespace Toolpaths.Fdm.Core
 
         // Canonical parameter keys
         private const string ExtruderTemperatureKey = "temperature.extruder";
+        public FdmProgramBuilder(FdmMachineData machine, FdmProcessData process)
+            : this(new FdmSettingsData(machine, process))
+        {
+        }
+
         public FdmProgramBuilder(FdmSettingsData settings)
         {
             _settings = settings ?? new FdmSettingsData(
@@ -118,6 +123,20 @@ namespace Toolpaths.Fdm.Core
                 $"topZ(AEB pr/curr)=({topZ_from_aeb_pr:F3}/{topZ_from_aeb_cu:F3}) topZ(used)={topZ_used:F3} " +
                 $"centerZ={centerUsed.Z:F3} prevZ={prevZ:F3} h(measured)={measuredH:F3}",
                 1000);
+        }
+
+        /// <summary>
+        /// Loose toolpaths are built as one default operation, as the FDM Machine component did.
+        /// </summary>
+        public Program Build(List<ToolpathGoo> toolpaths, CancellationToken cancellationToken, IProgress<double> progress, double hfSnapshotTimeSeconds = -1.0)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var operation = new OperationData();
+            operation.Toolpaths.AddRange(toolpaths ?? new List<ToolpathGoo>());
+            var program = Build(new List<OperationGoo> { new OperationGoo(operation) }, hfSnapshotTimeSeconds);
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(1.0);
+            return program;
         }
 
         public Program Build(List<OperationGoo> operations, double hfSnapshotTimeSeconds = -1.0)
@@ -249,7 +268,7 @@ namespace Toolpaths.Fdm.Core
 
             if (tempUsed && _settings.ExtruderTemperature > 0)
             {
-                program.AddCommand(new SetTemperatureCommand(_settings.ExtruderTemperature, "", waitForTemp: true));
+                program.AddCommand(new SetTemperatureCommand(_settings.ExtruderTemperature, "", waitForTarget: true));
                 program.AddCommand(new PauseCommand(10.0, "Pause for extruder to heat up"));
             }
 
@@ -281,7 +300,7 @@ namespace Toolpaths.Fdm.Core
                 program.AddCommand(new OperationStartCommand(opName));
 
                 var toolpaths = (operation.Toolpaths ?? new List<ToolpathGoo>()).ToList();
-                toolpaths = toolpaths.ApplyToolpathExtensions(operation.OverrideParameters, _settings.ExtendAtStart, _settings.ExtendAtEnd);
+                toolpaths = ToolpathExtensionUtils.ApplyToolpathExtensions(toolpaths, operation.OverrideParameters, _settings.ExtendAtStart, _settings.ExtendAtEnd);
 
                 if (!toolpaths.Any())
                 {
@@ -295,7 +314,7 @@ namespace Toolpaths.Fdm.Core
                     var curves = toolpaths.Select(tp => tp.Value?.PathGeometry).Where(c => c != null).ToList();
                     if (curves.Count == toolpaths.Count)
                     {
-                        var sortedSegments = CurveSorter.SortCurves(curves, _settings.AllowFlipCurves);
+                        var sortedSegments = CurveSorter.SortCurves(curves, _settings.AllowFlipCurves, 4, 0.5, null);
                         if (sortedSegments != null)
                         {
                             var sortedToolpaths = new List<ToolpathGoo>();
@@ -404,7 +423,7 @@ namespace Toolpaths.Fdm.Core
                             safeZLocation = new Point3d(
                                 startPt.X,
                                 startPt.Y,
-                                startPt.Z + _settings.SafeZHeight
+                                startPt.Z + _settings.SafeClearance
                             );
                             // First move from origin to safe Z location (no extrusion)
                             program.AddCommand(new RapidMoveCommand(
@@ -433,7 +452,7 @@ namespace Toolpaths.Fdm.Core
                         var lastTemp = program.Commands.Count > 0 ? program.Commands[program.Commands.Count - 1] as SetTemperatureCommand : null;
                         if (lastTemp == null || Math.Abs(lastTemp.Temperature - tempVal) >= 1e-6)
                         {
-                            program.AddCommand(new SetTemperatureCommand(tempVal, "Extruder Temp Modulator", waitForTemp: true));
+                            program.AddCommand(new SetTemperatureCommand(tempVal, "Extruder Temp Modulator", waitForTarget: true));
                         }
                     }
 
@@ -476,7 +495,7 @@ namespace Toolpaths.Fdm.Core
                         program.AddCommand(new RapidMoveCommand(lastToolpathEnd, entryPos, 0.0, _settings.RapidSpeed, 0, "Travel to first point"));
                     }
 
-                    program.Commands.AddRange(entryStrategy.GenerateCommands(startPos, startTangent, mergedParams));
+                    program.Commands.AddRange(entryStrategy.GenerateCommands(startPos, startTangent, mergedParams, 0));
 
                     var smoothedData = BuildToolpathData(curveForSafeZ, mergedParams, mode, toolpathData);
 
@@ -554,7 +573,7 @@ namespace Toolpaths.Fdm.Core
                     {
                         if (perPathExtTemp > 0.0)
                         {
-                            program.AddCommand(new SetTemperatureCommand(perPathExtTemp, "Per-Toolpath Extruder Temp", waitForTemp: true));
+                            program.AddCommand(new SetTemperatureCommand(perPathExtTemp, "Per-Toolpath Extruder Temp", waitForTarget: true));
                         }
                     }
 
@@ -563,7 +582,7 @@ namespace Toolpaths.Fdm.Core
                     {
                         if (perPathBedTemp > 0.0)
                         {
-                            program.AddCommand(new SetBedTemperatureCommand(perPathBedTemp, "Per-Toolpath Bed Temp", waitForTemp: true));
+                            program.AddCommand(new SetBedTemperatureCommand(perPathBedTemp, "Per-Toolpath Bed Temp", waitForTarget: true));
                         }
                     }
 
@@ -586,7 +605,7 @@ namespace Toolpaths.Fdm.Core
                         pendingSpeed = tpUnretractSpeed;
                     }
 
-                    var exitPoints = exitStrategy.GenerateCommands(endPos, endTangent, mergedParams);
+                    var exitPoints = exitStrategy.GenerateCommands(endPos, endTangent, mergedParams, 0);
                     program.Commands.AddRange(exitPoints);
 
                     lastToolpathEnd = exitStrategy.GetDeparturePoint(endPos, endTangent, mergedParams);
@@ -628,7 +647,7 @@ namespace Toolpaths.Fdm.Core
                 var finalSafeZ = new Point3d(
                     lastToolpathEnd.X,
                     lastToolpathEnd.Y,
-                    lastToolpathEnd.Z + _settings.SafeZHeight
+                    lastToolpathEnd.Z + _settings.SafeClearance
                 );
                 program.AddCommand(new RapidMoveCommand(
                     lastToolpathEnd,
@@ -642,11 +661,11 @@ namespace Toolpaths.Fdm.Core
             program.AddCommand(new OperationStartCommand("Final Teardown"));
             if (hasTemp)
             {
-                program.AddCommand(new SetTemperatureCommand(0.0, "", waitForTemp: false));
+                program.AddCommand(new SetTemperatureCommand(0.0, "", waitForTarget: false));
             }
             if (hasBedTemp)
             {
-                program.AddCommand(new SetBedTemperatureCommand(0.0, "", waitForTemp: false));
+                program.AddCommand(new SetBedTemperatureCommand(0.0, "", waitForTarget: false));
             }
             program.AddCommand(new OperationEndCommand("Final Teardown"));
 
@@ -1569,7 +1588,7 @@ namespace Toolpaths.Fdm.Core
                 double wUse = 0.5 * (w_k + w_k1);
                 if (wUse > 0.0)
                 {
-                    _heightfield.StampSegment(c0, c1, wUse / 2.0, z0f, z1f, guardTouching: false);
+                    _heightfield.StampSegment(c0, c1, wUse / 2.0, z0f, z1f, rectangularOnly: false);
                     // The "steps" or "distance" reason text is for logging only and does not
                     // change behaviour.
                     GlobalDebugger.LogLimited("STAMP", $"[HF] StampSegment @S={currentS:F3} reason={(queue.Count >= dn ? "steps" : "distance")} queueAfter={queue.Count - 1}", 4000);
@@ -1604,7 +1623,7 @@ namespace Toolpaths.Fdm.Core
                 double wUse = 0.5 * (w_k + w_k1);
                 if (wUse > 0.0)
                 {
-                    _heightfield.StampSegment(c0, c1, wUse / 2.0, z0f, z1f, guardTouching: false);
+                    _heightfield.StampSegment(c0, c1, wUse / 2.0, z0f, z1f, rectangularOnly: false);
                 }
             }
 

@@ -10,10 +10,10 @@ namespace Toolpaths.Fdm.Goo
     /// </summary>
     public sealed class FdmVaseOptions
     {
-        public FdmVaseSamplingMode SamplingMode { get; set; } = FdmVaseSamplingMode.DistanceBased;
+        public FdmVaseSamplingMode SamplingMode { get; set; } = FdmVaseSamplingMode.LengthGlobal;
         public double SamplingDistance { get; set; } = 1.0;
         public int Divisions { get; set; } = 24;
-        public FdmVasePitchMode PitchMode { get; set; } = FdmVasePitchMode.ConstantZStaggered;
+        public FdmVasePitchMode PitchMode { get; set; } = FdmVasePitchMode.ConstantPerLayer;
         public int StaggerCycle { get; set; } = 1;
         /// <summary>
         /// Kept as untyped goo so more than one kind of geometry can serve as the axis; it is

@@ -193,5 +193,89 @@ namespace Toolpaths.Fdm.Properties {
                 return ((System.Drawing.Bitmap)(obj));
             }
         }
+        
+        internal static System.Drawing.Bitmap FDM_Extruder_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Extruder_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_Modulator_layertime {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Modulator_layertime", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_Parameter_command {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Parameter_command", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_Parameter_extruder {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Parameter_extruder", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_Parameter_toolpath {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Parameter_toolpath", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_PlanarOptions_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_PlanarOptions_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_Processor_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_Processor_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_RobotOutput_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_RobotOutput_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_VaseModeOptions_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_VaseModeOptions_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_makeNonplanar {
+            get {
+                object obj = ResourceManager.GetObject("FDM_makeNonplanar", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_makePlanar {
+            get {
+                object obj = ResourceManager.GetObject("FDM_makePlanar", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        internal static System.Drawing.Bitmap FDM_merge_icon {
+            get {
+                object obj = ResourceManager.GetObject("FDM_merge_icon", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
     }
 }

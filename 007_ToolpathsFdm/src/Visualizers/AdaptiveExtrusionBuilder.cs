@@ -92,7 +92,7 @@ namespace Toolpaths.Fdm.Visualizers
                     meshParts.Add(new MeshPart
                     {
                         Mesh = startCap,
-                        Kind = MeshPartKind.StartCap,
+                        Kind = MeshPartKind.CapStart,
                         StartRing = startRing.WorldRing != null ? new List<Point3d>(startRing.WorldRing) : null,
                         StartFrame = startRing.Frame,
                         OriginalRingIndex = startRing.RingIndex,
@@ -333,7 +333,7 @@ namespace Toolpaths.Fdm.Visualizers
                     meshParts.Add(new MeshPart 
                     { 
                         Mesh = endCap, 
-                        Kind = MeshPartKind.EndCap,
+                        Kind = MeshPartKind.CapEnd,
                         StartRing = lastRing.WorldRing != null ? new List<Point3d>(lastRing.WorldRing) : null,
                         StartFrame = lastRing.Frame,
                         OriginalRingIndex = lastRing.RingIndex,

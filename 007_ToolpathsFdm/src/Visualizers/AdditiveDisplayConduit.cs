@@ -139,6 +139,54 @@ namespace Toolpaths.Fdm.Visualizers
         }
 
         /// <summary>
+        /// Replaces the dry-run lines with the completed buffer followed by the active one.
+        /// </summary>
+        public void SetDryRunLineBuffers(System.Collections.Generic.IEnumerable<Line> completed, System.Collections.Generic.IEnumerable<Line> active)
+        {
+            SetDryRunLines(completed);
+            if (active != null) DryRunLines.AddRange(active);
+        }
+
+        /// <summary>
+        /// Replaces the rapid lines with the completed buffer followed by the active one.
+        /// </summary>
+        public void SetRapidLineBuffers(System.Collections.Generic.IEnumerable<Line> completed, System.Collections.Generic.IEnumerable<Line> active)
+        {
+            SetRapidLines(completed);
+            if (active != null) RapidLines.AddRange(active);
+        }
+
+        /// <summary>
+        /// Adds a completed chunk mesh; a colour gives it its own material, null keeps the
+        /// extrusion material.
+        /// </summary>
+        public void AddChunk(Mesh mesh, Color? color)
+        {
+            ChunksToDraw.Add(mesh);
+            SetMeshColor(mesh, color);
+        }
+
+        /// <summary>
+        /// Adds a per-frame mesh, coloured as in AddChunk.
+        /// </summary>
+        public void AddActiveMesh(Mesh mesh, Color? color)
+        {
+            ActiveMeshesToDraw.Add(mesh);
+            SetMeshColor(mesh, color);
+        }
+
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Mesh, DisplayMaterial> _meshMaterials = new();
+
+        private void SetMeshColor(Mesh mesh, Color? color)
+        {
+            if (mesh == null) return;
+            _meshMaterials.Remove(mesh);
+            if (color.HasValue) _meshMaterials.Add(mesh, new DisplayMaterial(color.Value));
+        }
+
+        private DisplayMaterial MaterialFor(Mesh mesh) => _meshMaterials.TryGetValue(mesh, out var material) ? material : this._material;
+
+        /// <summary>
         /// Draws all extrusions and the tool head as shaded meshes, logging frames that
         /// take longer than 5 ms.
         /// </summary>
@@ -160,7 +208,7 @@ namespace Toolpaths.Fdm.Visualizers
                 // Null entries in the list are skipped and not counted.
                 if (mesh != null)
                 {
-                    args.Display.DrawMeshShaded(mesh, this._material);
+                    args.Display.DrawMeshShaded(mesh, MaterialFor(mesh));
                     drawn++;
                 }
             }
@@ -173,7 +221,7 @@ namespace Toolpaths.Fdm.Visualizers
                 var mesh = activeMeshes[i];
                 if (mesh != null)
                 {
-                    args.Display.DrawMeshShaded(mesh, this._material);
+                    args.Display.DrawMeshShaded(mesh, MaterialFor(mesh));
                     drawn++;
                 }
             }

@@ -91,7 +91,7 @@ namespace Toolpaths.Fdm.Visualizers
             public double StartTime { get; set; }          // Accumulated start time
             public double EndTime { get; set; }            // Accumulated end time
             public int Index { get; set; }                 // Unique index for debugging/interaction
-            public MeshPartKind Kind { get; set; } = MeshPartKind.ExtrusionSegment;
+            public MeshPartKind Kind { get; set; } = MeshPartKind.Segment;
             public bool IsRapid { get; set; } = false; // Track if this is a rapid/rendered move
             public int SegmentIndexA { get; set; } = -1;
             public int SegmentIndexB { get; set; } = -1;
@@ -273,7 +273,7 @@ namespace Toolpaths.Fdm.Visualizers
                                         Index = segmentIndex++,
                                         SegmentIndexA = i,
                                         SegmentIndexB = i,
-                                        Kind = MeshPartKind.ExtrusionSegment
+                                        Kind = MeshPartKind.Segment
                                     };
 
                                     AddTimedExtrusion(fallbackTex, segmentStartTimes, segmentEndTimes);
@@ -292,9 +292,9 @@ namespace Toolpaths.Fdm.Visualizers
                         else
                         {
                             // Valid HQ Parts Path
-                            int sCount = fullParts.Count(p => p.Kind == MeshPartKind.ExtrusionSegment);
-                            int cCount = fullParts.Count(p => p.Kind == MeshPartKind.ExtrusionCorner);
-                            int capCount = fullParts.Count(p => p.Kind == MeshPartKind.StartCap || p.Kind == MeshPartKind.EndCap);
+                            int sCount = fullParts.Count(p => p.Kind == MeshPartKind.Segment);
+                            int cCount = fullParts.Count(p => p.Kind == MeshPartKind.Corner);
+                            int capCount = fullParts.Count(p => p.Kind == MeshPartKind.CapStart || p.Kind == MeshPartKind.CapEnd);
                             GlobalDebugger.Log($"[vis-perf] AEB parts: segments={sCount}, corners={cCount}, caps={capCount}");
                             
                             // Pre-calculate segment durations for corner sizing
@@ -306,7 +306,7 @@ namespace Toolpaths.Fdm.Visualizers
                                 // Calculate accurate duration for this part based on its geometry/identity
                                 double partDur = 0.0;
 
-                                if (part.Kind == MeshPartKind.ExtrusionSegment)
+                                if (part.Kind == MeshPartKind.Segment)
                                 {
                                     if (part.Path != null && part.Path.IsValid)
                                     {
@@ -322,11 +322,11 @@ namespace Toolpaths.Fdm.Visualizers
                                         partDur = (fr > 0) ? len / fr : 0.0;
                                     }
                                 }
-                                else if (part.Kind == MeshPartKind.ExtrusionCorner)
+                                else if (part.Kind == MeshPartKind.Corner)
                                 {
                                     partDur = cornerDurEval(part.SegmentIndexA, part.SegmentIndexB);
                                 }
-                                else if (part.Kind == MeshPartKind.StartCap || part.Kind == MeshPartKind.EndCap)
+                                else if (part.Kind == MeshPartKind.CapStart || part.Kind == MeshPartKind.CapEnd)
                                 {
                                     partDur = 0.0;
                                 }
@@ -368,8 +368,8 @@ namespace Toolpaths.Fdm.Visualizers
 
                                 AddTimedExtrusion(tex, segmentStartTimes, segmentEndTimes);
                                 TotalTime += partDur;
-                                if (part.Kind == MeshPartKind.ExtrusionSegment) statSegments++;
-                                else if (part.Kind == MeshPartKind.ExtrusionCorner) statCorners++;
+                                if (part.Kind == MeshPartKind.Segment) statSegments++;
+                                else if (part.Kind == MeshPartKind.Corner) statCorners++;
                                 else statCaps++;
                             }
 
@@ -487,6 +487,37 @@ namespace Toolpaths.Fdm.Visualizers
             }
         }
 
+
+        /// <summary>
+        /// Worker form of SetProgram: checks for cancellation around the precomputation and reports
+        /// its progress. UVs are computed when baking, so computeUVs, uvScale and colorSettings
+        /// change nothing here.
+        /// </summary>
+        public void SetProgram(Program program, FdmSettingsData settings, int stadiumSegments, bool computeUVs, CancellationToken cancellationToken,
+            double uvScale, ColorSettings colorSettings, Action<string, double> reportProgress)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            reportProgress?.Invoke("Building meshes", 0.0);
+            SetProgram(program, settings, stadiumSegments);
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
+        /// <summary>
+        /// Union of the chunk meshes' boxes; Empty before SetProgram.
+        /// </summary>
+        public BoundingBox StaticBoundingBox
+        {
+            get
+            {
+                var box = BoundingBox.Empty;
+                foreach (var chunk in _chunks)
+                {
+                    if (chunk?.CombinedMesh != null)
+                        box.Union(chunk.CombinedMesh.GetBoundingBox(true));
+                }
+                return box;
+            }
+        }
 
         /// <summary>
         /// The order matters: path and ring caches are filled before the entry is added, and the
@@ -1589,7 +1620,7 @@ namespace Toolpaths.Fdm.Visualizers
                 Index = segmentIndex++,
                 SegmentIndexA = -1,
                 SegmentIndexB = -1,
-                Kind = MeshPartKind.ExtrusionSegment,
+                Kind = MeshPartKind.Segment,
                 IsRapid = true
             };
             AddTimedExtrusion(tex, segmentStartTimes, segmentEndTimes);
@@ -1854,7 +1885,7 @@ namespace Toolpaths.Fdm.Visualizers
                     // Only ExtrusionSegment entries with positive duration are interpolated.
                     // Corners and caps fall into the else branch, and a zero-duration entry cannot
                     // be active here anyway.
-                    if (futureExtrusion.Kind == MeshPartKind.ExtrusionSegment && futureExtrusion.Path != null && futureExtrusion.EndTime > futureExtrusion.StartTime)
+                    if (futureExtrusion.Kind == MeshPartKind.Segment && futureExtrusion.Path != null && futureExtrusion.EndTime > futureExtrusion.StartTime)
                     {
                         double duration = futureExtrusion.EndTime - futureExtrusion.StartTime;
                         double progress = duration > 0 ? (time - futureExtrusion.StartTime) / duration : 1.0;
