@@ -6,6 +6,7 @@ using Xunit;
 namespace Toolpaths.Tests;
 
 /// <summary>The licence library: every refusal path, the licence file and the stores beside it.</summary>
+[Collection("Licence")]
 public class LicensingTests
 {
     private static string B64Url(string s) =>

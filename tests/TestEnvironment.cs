@@ -13,11 +13,12 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
-        // Grasshopper loads plug-ins from their .gha files; the runtime's probing looks for .dll only.
+        // Grasshopper and Rhino load plug-ins from their .gha and .rhp files; the runtime's probing looks for .dll only.
         AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
         {
-            string gha = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, new System.Reflection.AssemblyName(e.Name).Name + ".gha");
-            return File.Exists(gha) ? System.Reflection.Assembly.LoadFrom(gha) : null;
+            string name = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, new System.Reflection.AssemblyName(e.Name).Name);
+            string file = new[] { name + ".gha", name + ".rhp" }.FirstOrDefault(File.Exists);
+            return file == null ? null : System.Reflection.Assembly.LoadFrom(file);
         };
     }
 

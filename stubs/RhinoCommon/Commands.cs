@@ -50,7 +50,8 @@ namespace Rhino.PlugIns
     public abstract class PlugIn
     {
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
-        public Guid Id => GetType().GUID;
+        /// <summary>Rhino reads a plug-in's id from its assembly's Guid attribute.</summary>
+        public Guid Id => GetType().Assembly.GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), false) is [System.Runtime.InteropServices.GuidAttribute g, ..] ? new Guid(g.Value) : Guid.Empty;
         public string Name => GetType().Assembly.GetName().Name;
         public string Version => GetType().Assembly.GetName().Version.ToString();
         public System.Reflection.Assembly Assembly => GetType().Assembly;

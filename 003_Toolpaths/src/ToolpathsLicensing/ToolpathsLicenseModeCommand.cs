@@ -416,7 +416,7 @@ namespace ToolpathsLicensing
         }
     }
 
-    public class ToolpathsLicenseModeCommand : Command
+    public class ToolpathsLicenseModeCommand : Rhino.Commands.Command
     {
         public ToolpathsLicenseModeCommand() { Instance = this; }
         public static ToolpathsLicenseModeCommand Instance { get; private set; }
