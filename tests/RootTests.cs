@@ -38,15 +38,12 @@ public class RootTests
         input.AddSource(source);
     }
 
-    /// <summary>Runs what the component's context-menu item runs: its toggle, given the template named
-    /// <paramref name="name"/>. (A menu is a ToolStripDropDown control: Mono's WinForms makes none without an X display.)</summary>
-    private static void Toggle(GH_Component component, string method, string? name = null)
+    /// <summary>Clicks the component's context-menu item, as a user does in Grasshopper.</summary>
+    private static void Click(GH_Component component, string text)
     {
-        const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        var type = component.GetType();
-        object[] args = name == null ? [] : [type.GetFields(all).Select(f => f.GetValue(component)).OfType<System.Collections.IEnumerable>()
-            .SelectMany(e => e.Cast<object>()).First(o => o.GetType().GetProperty("Name")?.GetValue(o) as string == name)];
-        type.GetMethod(method, all)!.Invoke(component, args);
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        component.AppendAdditionalMenuItems(menu);
+        menu.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
     }
 
     private static ToolpathGoo Toolpath(params double[] xs) =>
@@ -87,7 +84,7 @@ public class RootTests
     public void Colors_reads_the_inputs_toggled_on_from_its_menu()
     {
         var component = new Colors_Component();
-        foreach (var name in new[] { "CNC Stock", "FDM Travel", "CNC Tool Flute", "CNC Tool Flute" }) Toggle(component, "ToggleInput", name);
+        foreach (var name in new[] { "CNC Stock", "FDM Travel", "CNC Tool Flute", "CNC Tool Flute" }) Click(component, name);
         Assert.Equal(new[] { "CNC Stock", "FDM Travel" }, component.Params.Input.Select(p => p.Name));
 
         Solve(component, Color.Red, Color.Lime);
@@ -114,7 +111,7 @@ public class RootTests
             _ => new LineCurve(new Point3d(0, -5, 0), new Point3d(0, 5, 0)),
         };
         var component = new GradientMask_Component();
-        if (invert) Toggle(component, "AddRemoveParameter", "Invert");
+        if (invert) Click(component, "Invert");
         Solve(component, Toolpath(0, 1, 2, 3), mode, baseGeometry, 10.0, invert ? true : null);
 
         var expected = new[] { 0.0, 0.1, 0.2 }.Select(v => invert ? 1 - v : v);
@@ -144,7 +141,7 @@ public class RootTests
     public void InterpolatedVectorField_limits_the_slope_on_a_voxel_grid()
     {
         var component = new InterpolatedVectorFieldModulator_Component();
-        Toggle(component, "ToggleParameter", "MaxZGradient");
+        Click(component, "MaxZGradient");
         Wire(component.Params.Input[6], 0.05);
         Solve(component, Toolpath(-20, -10, 0, 10, 20), new[] { Point3d.Origin }, new[] { new Vector3d(0, 0, 2) }, new[] { 10.0 }, 1.0);
         var z = Points(component).Select(p => p.Z).ToArray();
@@ -165,7 +162,7 @@ public class RootTests
         var boxes = new[] { new BoundingBox(2, -1, -1, 5, 1, 1), new BoundingBox(4, -1, -1, 8, 1, 1) };
         var regions = boxes.Select(b => mesh ? (GeometryBase)Mesh.CreateFromBox(b, 1, 1, 1) : Brep.CreateFromBox(b)).ToList();
         var component = new MaskFromRegion_Component();
-        if (combination != null) Toggle(component, "ToggleCombinationModeParameter");
+        if (combination != null) Click(component, "Expose Combination Mode");
         Solve(component, Toolpath(0.5, 1.5, 2.5, 3.5, 4.5, 5.5, 6.5, 7.5, 8.5, 9.5), regions, null, null, combination);
         Assert.Equal(expected, string.Join(",", Out(component)));
     }
@@ -248,7 +245,7 @@ public class RootTests
     public void SortCurves_orders_and_flips_for_the_least_travel(int backend)
     {
         var component = new SortCurves_Component();
-        Toggle(component, "ToggleParameter", "Backend");
+        Click(component, "Backend");
         var items = new object[]
         {
             new LineCurve(new Point3d(4, 0, 0), new Point3d(5, 0, 0)),
