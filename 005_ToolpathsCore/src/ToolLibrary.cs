@@ -14,9 +14,9 @@ public class ToolLibrary
 
     public ToolLibrary(List<ToolData> tools, List<HolderData> holders = null)
     {
-        // ToDictionary throws on two tools with the same Number; a null list gives an empty
+        // A later tool with the same Number overwrites an earlier one; a null list gives an empty
         // library.
-        Tools = tools?.ToDictionary(t => t.Number) ?? new Dictionary<int, ToolData>();
+        Tools = tools?.GroupBy(t => t.Number).ToDictionary(g => g.Key, g => g.Last()) ?? new Dictionary<int, ToolData>();
         Holders = holders ?? new List<HolderData>();
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Rhino's RhinoCommon (not the product): Surface as a patch evaluator (plane, NURBS,
 // revolution, loft, extrusion) and Brep held as its closed triangle mesh plus the surfaces of its
-// faces. Operations the project only meets in side branches answer as Rhino does on failure
-// (null), which the calling code handles: Brep.CreateBooleanUnion, Brep.CreatePatch.
+// faces. Brep.CreatePatch fits a plane plus inverse-distance residuals (see there).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -115,7 +114,9 @@ namespace Rhino.Geometry
         }
         public Brep ToBrep() => Brep.CreateFromSurface(this);
         public NurbsSurface ToNurbsSurface() => NurbsSurface.FromSurface(this, 24, 24);
-        public Surface Extend(IsoStatus edge, double extensionLength, bool extendSmooth) => new ExtendedSurface(this, edge, extensionLength);
+        // A NURBS surface extends to a NURBS surface, as in Rhino (callers cast the result).
+        public Surface Extend(IsoStatus edge, double extensionLength, bool extendSmooth) => this is NurbsSurface
+            ? NurbsSurface.FromSurface(new ExtendedSurface(this, edge, extensionLength), 24, 24) : new ExtendedSurface(this, edge, extensionLength);
         public NurbsSurface Rebuild(int uDegree, int vDegree, int uPointCount, int vPointCount) => NurbsSurface.FromSurface(this, uPointCount - 1, vPointCount - 1);
         public static Surface CreateExtrusion(Curve profile, Vector3d direction) => new Extrusion(profile, direction, false);
     }
@@ -387,7 +388,8 @@ namespace Rhino.Geometry
             var c0 = cylinder.CircleAt(cylinder.Height1);
             var ext = new Extrusion(new ArcCurve(c0), cylinder.Axis * cylinder.TotalHeight, false);
             var b = new Brep(); b.AddSurface(ext, 64, 1);
-            if (capBottom && capTop) b.AddCaps(new ArcCurve(c0), cylinder.Axis * cylinder.TotalHeight);
+            // The caps take the side's 64 divisions, so the solid closes.
+            if (capBottom && capTop) b.AddCaps(new PolylineCurve(Enumerable.Range(0, 65).Select(i => ext.PointAt(ext.Domain(0).ParameterAt(i / 64.0), 0))), cylinder.Axis * cylinder.TotalHeight);
             return b;
         }
         public static Brep CreateFromSphere(Sphere sphere) { var b = new Brep(); b.AddSurface(new RevSurface(sphere), 48, 24); return b; }
@@ -413,9 +415,49 @@ namespace Rhino.Geometry
         public static Brep CreatePlanarBreps(Curve loop, double tolerance) => CreatePlanarBreps(new[] { loop }, tolerance)?.FirstOrDefault();
         public static Curve[] CreateContourCurves(Brep brep, Point3d contourStart, Point3d contourEnd, double interval) => Mesh.CreateContourCurves(brep?.Mesh, contourStart, contourEnd, interval);
         public static Curve[] CreateContourCurves(Brep brep, Plane sectionPlane) => Mesh.CreateContourCurves(brep?.Mesh, sectionPlane);
-        /// <summary>Boolean union is not computed by this stand-in: answers null as Rhino does when it fails.</summary>
-        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => null;
-        /// <summary>Patch fitting is not computed by this stand-in: answers null as Rhino does when it fails.</summary>
-        public static Brep CreatePatch(IEnumerable<GeometryBase> geometry, int uSpans, int vSpans, double tolerance) => null;
+        /// <summary>Union of solids held as closed meshes: the triangles of each that lie inside or against
+        /// another are dropped and the rest joined (exact where solids meet face to face, as stacked
+        /// cutter parts do); null when no solid is given, as Rhino on failure.</summary>
+        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance)
+        {
+            var solids = breps?.Where(b => b != null && b.IsSolid).ToList();
+            if (solids == null || solids.Count == 0) return null;
+            var union = new Brep(); double nudge = Math.Max(tolerance, 1e-6);
+            foreach (var s in solids)
+                foreach (var (a, b, c, _) in s.Mesh.Triangles())
+                {
+                    var P = s.Mesh.Vertices.P; var n = Vector3d.CrossProduct(P[b] - P[a], P[c] - P[a]); n.Unitize();
+                    if (solids.Any(o => o != s && o.Mesh.IsPointInside((P[a] + P[b] + P[c]) / 3 + n * nudge, 0, true))) continue;
+                    int i = union.Mesh.Vertices.Count; union.Mesh.Vertices.AddVertices(new[] { P[a], P[b], P[c] }); union.Mesh.Faces.AddFace(i, i + 1, i + 2);
+                }
+            union.Mesh.Vertices.CombineIdentical(true, true);
+            return new[] { union };
+        }
+        /// <summary>Patch through curves and points: the least-squares plane of their samples plus the
+        /// inverse-distance-weighted residuals, on a uSpans x vSpans grid over their XY extent (planar input
+        /// comes out exact); null for fewer than three points or a vertical plane, as Rhino on failure.</summary>
+        public static Brep CreatePatch(IEnumerable<GeometryBase> geometry, int uSpans, int vSpans, double tolerance)
+        {
+            var pts = new List<Point3d>();
+            foreach (var g in geometry ?? Enumerable.Empty<GeometryBase>())
+                if (g is Point p) pts.Add(p.Location);
+                else if (g is Curve c) pts.AddRange(c.DivideByCount(64, true).Select(c.PointAt));
+            if (pts.Count < 3 || Plane.FitPlaneToPoints(pts, out var pl) == PlaneFitResult.Failure || Math.Abs(pl.ZAxis.Z) < 1e-9) return null;
+            double Flat(double x, double y) => pl.Origin.Z - ((x - pl.Origin.X) * pl.ZAxis.X + (y - pl.Origin.Y) * pl.ZAxis.Y) / pl.ZAxis.Z;
+            var bb = new BoundingBox(pts); int nu = Math.Max(1, uSpans), nv = Math.Max(1, vSpans); var cv = new Point3d[nu + 1, nv + 1];
+            for (int i = 0; i <= nu; i++)
+                for (int j = 0; j <= nv; j++)
+                {
+                    double x = bb.Min.X + (bb.Max.X - bb.Min.X) * i / nu, y = bb.Min.Y + (bb.Max.Y - bb.Min.Y) * j / nv, w = 0, r = 0;
+                    foreach (var q in pts)
+                    {
+                        double d2 = (q.X - x) * (q.X - x) + (q.Y - y) * (q.Y - y), res = q.Z - Flat(q.X, q.Y);
+                        if (d2 < 1e-18) { w = 1; r = res; break; }
+                        w += 1 / d2; r += res / d2;
+                    }
+                    cv[i, j] = new Point3d(x, y, Flat(x, y) + r / w);
+                }
+            return CreateFromSurface(new NurbsSurface(cv, 1, 1));
+        }
     }
 }

@@ -86,10 +86,11 @@ namespace Rhino.Geometry
         {
             if (_st != null) return;
             var s = SampleNative().Distinct().ToArray();
-            _st = s.Select(FromNative).ToArray();
-            _sp = s.Select(EvalNative).ToArray();
-            _sl = new double[_sp.Length];
-            for (int i = 1; i < _sp.Length; i++) _sl[i] = _sl[i - 1] + _sp[i - 1].DistanceTo(_sp[i]);
+            var sp = s.Select(EvalNative).ToArray();
+            var sl = new double[sp.Length];
+            for (int i = 1; i < sp.Length; i++) sl[i] = sl[i - 1] + sp[i - 1].DistanceTo(sp[i]);
+            // _st is set last: readers on other threads (Parallel.For over one curve) test it alone.
+            _sp = sp; _sl = sl; _st = s.Select(FromNative).ToArray();
         }
         internal Point3d[] SamplePoints { get { EnsureSamples(); return _sp; } }
         internal double[] SampleParams { get { EnsureSamples(); return _st; } }
@@ -179,7 +180,8 @@ namespace Rhino.Geometry
             double seg = _sl[hi] - _sl[lo];
             double f = seg <= 0 ? 0 : (segmentLength - _sl[lo]) / seg;
             t = _st[lo] + (_st[hi] - _st[lo]) * f;
-            if (!SamplesExact) t = RefineLengthParameter(t, segmentLength, _st[lo], _st[hi]);
+            // The ends are exact: refining them on the true length would stop short of the end.
+            if (!SamplesExact && segmentLength > 0 && segmentLength < L) t = RefineLengthParameter(t, segmentLength, _st[lo], _st[hi]);
             return true;
         }
         private double RefineLengthParameter(double t, double target, double a, double b)

@@ -941,6 +941,9 @@ namespace Toolpaths.Cnc
 
         private void ProcessRapidMoveIntoSimulationData(RapidMoveCommand rapidCmd, double snapshotDistance, double arcApproximation, double toolDiameter, int toolNumber, int holderIndex, List<Line> lineList)
         {
+            // The initial safe move has no known start (as in the G-code compiler): it only places
+            // the tool, and its unbounded length would otherwise swallow the whole timeline.
+            if (!rapidCmd.StartPoint.IsValid) return;
             _snapshotStartTimes.Add(TotalTime);
             var moveSegments = new List<Line>();
             // A positive Z hop becomes three moves: up, across at the raised height, and down to

@@ -133,7 +133,7 @@ namespace Toolpaths.Core
                     var topPlane = new Plane(new Point3d(0, 0, currentHeight + segment.Height), Vector3d.ZAxis);
                     Circle top = new Circle(topPlane, segment.UpperDiameter / 2.0);
                     Brep cone = Brep.CreateFromLoft(new List<Curve> { bottom.ToNurbsCurve(), top.ToNurbsCurve() }, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0];
-                    cone.CapPlanarHoles(0.001);
+                    cone = cone.CapPlanarHoles(0.001) ?? cone;
                     parts.Add(cone);
                 }
 

@@ -58,7 +58,7 @@ namespace Toolpaths.Core
                 }
             }
 
-            // A table line with T0, or two lines with the same number, make ToDictionary throw.
+            // A table line with T0, or two lines with the same number: the later one is kept.
             return new ToolLibrary(tools);
         }
     }

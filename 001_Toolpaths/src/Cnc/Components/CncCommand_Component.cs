@@ -55,11 +55,13 @@ namespace Toolpaths.Cnc.Components
             var commands = new List<ICommand>();
 
             object? tmp = null;
+            // Inputs arrive as goo (GH_Number, GH_String, ...): the checks below read its plain value.
+            object? Plain(object? goo) => (goo as Grasshopper.Kernel.Types.IGH_Goo)?.ScriptVariable() ?? goo;
 
             // Comment
             if (Params.Input.Any(p => p.Name == "Comment") && DA.GetData("Comment", ref tmp))
             {
-                if (tmp is string comment && !string.IsNullOrWhiteSpace(comment))
+                if (Plain(tmp) is string comment && !string.IsNullOrWhiteSpace(comment))
                 {
                     commands.Add(new CommentCommand(comment));
                 }
@@ -67,7 +69,7 @@ namespace Toolpaths.Cnc.Components
 
             // Spindle On
             tmp = null;
-            if (Params.Input.Any(p => p.Name == "Spindle RPM") && DA.GetData("Spindle RPM", ref tmp) && tmp is double rpm)
+            if (Params.Input.Any(p => p.Name == "Spindle RPM") && DA.GetData("Spindle RPM", ref tmp) && Plain(tmp) is double rpm)
             {
                 // Zero or negative RPM emits nothing, not a spindle stop; only the Off input stops
                 // the spindle.
@@ -81,14 +83,14 @@ namespace Toolpaths.Cnc.Components
             // Spindle Off
             tmp = null;
             // With both RPM and Off set, the bundle turns the spindle on and then straight off.
-            if (Params.Input.Any(p => p.Name == "Spindle Off") && DA.GetData("Spindle Off", ref tmp) && tmp is bool off && off)
+            if (Params.Input.Any(p => p.Name == "Spindle Off") && DA.GetData("Spindle Off", ref tmp) && Plain(tmp) is bool off && off)
             {
                 commands.Add(new SetSpindleCommand(false, 0, "Spindle Off"));
             }
 
             // Pause
             tmp = null;
-            if (Params.Input.Any(p => p.Name == "Pause Seconds") && DA.GetData("Pause Seconds", ref tmp) && tmp is double sec)
+            if (Params.Input.Any(p => p.Name == "Pause Seconds") && DA.GetData("Pause Seconds", ref tmp) && Plain(tmp) is double sec)
             {
                 // Zero or negative durations are dropped, so no zero-length G4 is ever produced
                 // here.
@@ -99,7 +101,7 @@ namespace Toolpaths.Cnc.Components
             tmp = null;
             if (Params.Input.Any(p => p.Name == "Custom G-code") && DA.GetData("Custom G-code", ref tmp))
             {
-                if (tmp is string code && !string.IsNullOrWhiteSpace(code))
+                if (Plain(tmp) is string code && !string.IsNullOrWhiteSpace(code))
                 {
                     commands.Add(new CustomCodeCommand(code, "CNC"));
                 }

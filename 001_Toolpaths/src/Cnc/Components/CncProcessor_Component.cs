@@ -100,6 +100,17 @@ namespace Toolpaths.Cnc.Components
                     // non-toolpath items raise a warning.
                     if (toolpath != null && toolpath.Value != null)
                         toolpaths.Add(toolpath);
+                    else if (item is OperationGoo operation && operation.Value != null)
+                    {
+                        // An operation's toolpaths go in with its overrides (tool number, spindle
+                        // speed, ...) merged over their own parameters.
+                        foreach (var member in operation.Value.Toolpaths.Where(t => t?.Value != null))
+                        {
+                            var merged = member.Value.Duplicate();
+                            merged.Parameters = BuilderUtils.MergeParameters(merged.Parameters, operation.Value.OverrideParameters);
+                            toolpaths.Add(new ToolpathGoo(merged));
+                        }
+                    }
                     else if (item != null)
                         warnings.Add("Ignored non-toolpath input of type " + item.TypeName + ".");
                 }

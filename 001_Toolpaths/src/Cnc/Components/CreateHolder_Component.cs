@@ -101,7 +101,7 @@ namespace Toolpaths.Cnc.Components
                     )[0];
                     // The loft is open at both ends, so its planar circular ends are capped to
                     // close it.
-                    loft.CapPlanarHoles(0.001);
+                    loft = loft.CapPlanarHoles(0.001) ?? loft;
                     geometry.Add(loft);
                 }
                  // Advanced after each segment so the next one starts on top of this one.

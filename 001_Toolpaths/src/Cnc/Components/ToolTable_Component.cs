@@ -114,6 +114,9 @@ namespace Toolpaths.Cnc.Components
                 }
             }
 
+            // The holders the file defines (Fusion360 only) make the holder geometry output.
+            foreach (var holder in library.Holders) holderBreps.AddRange(holder.HolderBreps.Select(b => new Grasshopper.Kernel.Types.GH_Brep(b)));
+
             DA.SetData(0, new ToolLibraryGoo(library));
             DA.SetDataList(1, messages);
             DA.SetDataList(2, cutterBreps);
