@@ -306,7 +306,8 @@ namespace Toolpaths.Core
             bool specificSpeedActive, double retractDistance, double unretractExtra, double retractSpeed,
             double unretractSpeed, List<string> startGCode, List<string> endGCode, bool allowFlip, bool sort,
             EPosMode ePos, double retractDistanceMm, double unretractExtraMm, double retractionSpeed,
-            double unretractionSpeed, double zHopMin, double zHopMax, bool homeBeforePrint)
+            double unretractionSpeed, double zHopMin, double zHopMax, bool homeBeforePrint,
+            double minLayerHeightMm = 0.0, double maxLayerHeightMm = 0.0, double meshingResolutionMm = 1.0)
             : this(
                 new FdmMachineData(kRapidSpeed, kZAxisSpeed, new[] { new FdmExtruderData(0, nozzleDiameter, filamentDiameter) },
                     null, false, ePos, startGCode, endGCode, null, homeBeforePrint),
@@ -316,7 +317,8 @@ namespace Toolpaths.Core
                     heightfieldResolution: heightfieldResolution, degenerateHeightFactor: extrusionRatio,
                     degenerateTaperNozzleMultiples: extrusionLengthFactor, allowFlipCurves: allowFlip, sortCurves: sort,
                     retractionAmount: retractDistanceMm, retractionExtraRestartAmount: unretractExtraMm,
-                    retractionSpeed: retractionSpeed, unretractionSpeed: unretractionSpeed))
+                    retractionSpeed: retractionSpeed, unretractionSpeed: unretractionSpeed,
+                    minLayerHeightMm: minLayerHeightMm, maxLayerHeightMm: maxLayerHeightMm, meshingResolutionMm: meshingResolutionMm))
         {
         }
 

@@ -59,6 +59,8 @@ namespace Toolpaths.Fdm.Components
             // that input.
             if (Params.Input.Any(p => p.Name == "Extruder Temperature") && DA.GetData("Extruder Temperature", ref temperature))
             {
+                // GetData into an object gives the goo itself; its plain value is what is tested below.
+                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
                 // Zero or negative values emit nothing, so 0 cannot be used to switch a heater off
                 // from here.
                 if (temperature is double temp && temp > 0)
@@ -72,6 +74,7 @@ namespace Toolpaths.Fdm.Components
             temperature = null;
             if (Params.Input.Any(p => p.Name == "Bed Temperature") && DA.GetData("Bed Temperature", ref temperature))
             {
+                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
                 if (temperature is double bedTemp && bedTemp > 0)
                 {
                     commands.Add(new Toolpaths.Core.SetBedTemperatureCommand(bedTemp, "Bed Temp", true));
@@ -82,6 +85,7 @@ namespace Toolpaths.Fdm.Components
             temperature = null;
             if (Params.Input.Any(p => p.Name == "Pause Seconds") && DA.GetData("Pause Seconds", ref temperature))
             {
+                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
                 if (temperature is double pauseSeconds && pauseSeconds > 0)
                 {
                     commands.Add(new Toolpaths.Core.PauseCommand(pauseSeconds, "Pause"));
@@ -92,6 +96,7 @@ namespace Toolpaths.Fdm.Components
             temperature = null;
             if (Params.Input.Any(p => p.Name == "Comment") && DA.GetData("Comment", ref temperature))
             {
+                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
                 if (temperature is string comment && !string.IsNullOrWhiteSpace(comment))
                 {
                     commands.Add(new Toolpaths.Core.CommentCommand(comment, ""));
@@ -102,6 +107,7 @@ namespace Toolpaths.Fdm.Components
             temperature = null;
             if (Params.Input.Any(p => p.Name == "Custom G-code") && DA.GetData("Custom G-code", ref temperature))
             {
+                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
                 if (temperature is string gcode && !string.IsNullOrWhiteSpace(gcode))
                 {
                     commands.Add(new Toolpaths.Core.CustomCodeCommand(gcode, "FDM", ""));

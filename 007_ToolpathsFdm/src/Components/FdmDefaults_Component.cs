@@ -184,7 +184,10 @@ namespace Toolpaths.Fdm.Components
                 unretractionSpeed: unretractionSpeed,
                 zHopMin: zHopMin,
                 zHopMax: zHopMax,
-                homeBeforePrint: homeBeforePrint);
+                homeBeforePrint: homeBeforePrint,
+                minLayerHeightMm: hmin,
+                maxLayerHeightMm: hmax,
+                meshingResolutionMm: meshingResolution);
 
             // Set after construction because the constructor call takes no meshing resolution.
             fdmDefaults.MeshingResolutionMm = meshingResolution;

@@ -247,6 +247,13 @@ public class FdmOperation_Component : GH_Component, IGH_VariableParameterCompone
             parameters["Name"] = nameVal;
         }
 
+        // The builder reads the speed as "Feedrate", the key the FDM Toolpath component stores it under.
+        if (parameters.TryGetValue("Speed", out object speedVal))
+        {
+            parameters["Feedrate"] = speedVal;
+            parameters.Remove("Speed");
+        }
+
         // Collect individual command parameters
         List<CommandGoo> preCommandGoos = new List<CommandGoo>();
         List<CommandGoo> postCommandGoos = new List<CommandGoo>();

@@ -121,6 +121,15 @@ namespace Toolpaths.Fdm.Components
                 foreach (var i in iterator)
                 {
                     if (i is ToolpathGoo tg) _toolpaths.Add(tg);
+                    // An operation's toolpaths go in with its overrides merged over their own
+                    // parameters, as the builder merges them.
+                    else if (i is OperationGoo og && og.Value?.Toolpaths != null)
+                        _toolpaths.AddRange(og.Value.Toolpaths.Where(t => t?.Value != null).Select(t =>
+                        {
+                            var merged = t.Value.Duplicate();
+                            merged.Parameters = BuilderUtils.MergeParameters(merged.Parameters, og.Value.OverrideParameters);
+                            return new ToolpathGoo(merged);
+                        }));
                 }
             }
             sw.Stop(); toolpathsMs = sw.ElapsedMilliseconds;
@@ -176,6 +185,9 @@ namespace Toolpaths.Fdm.Components
                 else if (processGoo is SettingsGoo sG && sG.Value is FdmSettingsData settings)
                 {
                     _process = settings.Process;
+                    // FDM Defaults' settings hold the machine part too (start/end G-code, filament,
+                    // E mode); it stands in for a missing Machine input.
+                    if (!_hasExplicitMachineInput) { _machine = settings.Machine; _hasExplicitMachineInput = true; }
                 }
             }
 

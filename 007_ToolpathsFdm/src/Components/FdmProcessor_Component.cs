@@ -104,6 +104,7 @@ namespace Toolpaths.Fdm.Components
             // generation is started, or the result being published would become stale.
             if (_setData == 1)
             {
+                _publishing = true;
                 Toolpaths.Core.GlobalDebugger.LogUnlimited(
                     "[simulator-preview] Processor publishing worker result. " +
                     $"CurrentProcessorMode={CurrentProcessorMode} " +
@@ -198,6 +199,19 @@ namespace Toolpaths.Fdm.Components
                     $"Component={hash} WasProcessing={IsProcessing} Mode={parsedProcessorMode} WorkKind={workKind} Generation={_processorGenerationId}");
                 base.SolveInstance(DA);
             }
+        }
+
+        /// <summary>
+        /// Only the publishing solve may reset the workers: a worker that finishes while the solve
+        /// that started it is still running has already set _setData, and the base reset would
+        /// drop its result before it is written.
+        /// </summary>
+        private bool _publishing;
+
+        protected override void AfterSolveInstance()
+        {
+            if (_publishing) base.AfterSolveInstance();
+            _publishing = false;
         }
 
         private ProcessorInputSnapshot CaptureProcessorInputSnapshot(Grasshopper.Kernel.IGH_DataAccess da, int processorMode)

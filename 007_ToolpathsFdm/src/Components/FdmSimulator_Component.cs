@@ -178,8 +178,9 @@ namespace Toolpaths.Fdm.Components
                 var setProgramElapsed = Stopwatch.GetTimestamp() - setProgramSw;
                 PerfProfiler.Accumulate("Visualizer.SetProgram", setProgramElapsed);
 
-                var toolpathCount = _simData.Program.Commands.OfType<Toolpaths.Core.ToolpathCommand>().Count();
-                var segmentCount = _simData.Program.Commands.OfType<Toolpaths.Core.ToolpathCommand>().Sum(c => c.Parameters.ContainsKey("SegmentLengths") ? ((double[])c.Parameters["SegmentLengths"]).Length : 0);
+                // A preview payload (Preview/Hybrid processor) carries no program: nothing to count.
+                var toolpathCount = _simData.Program?.Commands.OfType<Toolpaths.Core.ToolpathCommand>().Count() ?? 0;
+                var segmentCount = _simData.Program?.Commands.OfType<Toolpaths.Core.ToolpathCommand>().Sum(c => c.Parameters.ContainsKey("SegmentLengths") ? ((double[])c.Parameters["SegmentLengths"]).Length : 0) ?? 0;
                 PerfProfiler.Dump($"FDM Visualizer Precomputation - toolpaths={toolpathCount}, segments={segmentCount}");
             }
 

@@ -266,6 +266,11 @@ namespace Toolpaths.Fdm.Core
             // Add initial setup (no initial retraction — the final retract fully offsets the last unretract)
             program.AddCommand(new OperationStartCommand("Initial Setup"));
 
+            if (tempUsed && _settings.BedTemperature > 0)
+            {
+                program.AddCommand(new SetBedTemperatureCommand(_settings.BedTemperature, "", waitForTarget: true));
+            }
+
             if (tempUsed && _settings.ExtruderTemperature > 0)
             {
                 program.AddCommand(new SetTemperatureCommand(_settings.ExtruderTemperature, "", waitForTarget: true));
@@ -1360,6 +1365,7 @@ namespace Toolpaths.Fdm.Core
                 LayerHeights = samples.Select(s => s.LayerHeight).ToArray(),
                 ExtrusionAreas = samples.Select(s => s.ExtrusionArea).ToArray(),
                 IsCirculars = samples.Select(s => s.IsCircular).ToArray(),
+                IsForcedCirculars = samples.Select(s => s.IsForcedCircular).ToArray(),
                 Unconstraineds = samples.Select(s => s.Unconstrained).ToArray()
             };
 
