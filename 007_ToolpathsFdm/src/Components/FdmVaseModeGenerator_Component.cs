@@ -174,8 +174,8 @@ namespace Toolpaths.Fdm.Components
             }
 
             DA.SetData(0, result.Spiral);
-            DA.SetDataList(1, result.StartContours);
-            DA.SetDataList(2, result.EndContours);
+            DA.SetDataList(1, result.StartContours.SelectMany(layer => layer));
+            DA.SetDataList(2, result.EndContours.SelectMany(layer => layer));
         }
 
         protected override Bitmap Icon => Properties.Resources.FDM_GeneratorVaseMode_icon;
