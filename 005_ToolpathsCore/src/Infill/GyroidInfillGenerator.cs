@@ -177,7 +177,7 @@ namespace Toolpaths.Core.Infill
                         sortable,
                         allow_flip_curves: false,
                         num_nn_starts: sortable.Count,
-                        optimization_time_seconds: 0.3,
+                        optimization_time_seconds: 0.7,
                         component: null,
                         backend: CurveSortBackend.AdvancedTsp);
 

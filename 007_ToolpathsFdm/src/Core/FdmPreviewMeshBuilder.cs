@@ -403,7 +403,7 @@ public static class FdmPreviewMeshBuilder {
         // of key casing.
         var defaults = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
         {
-            { "EMode", settings.Mode },
+            { "E Mode", settings.Mode },
             { "Extruder", settings.Machine.PrimaryExtruder.ExtruderNumber },
             { "Nozzle Diameter", settings.Machine.PrimaryExtruder.NozzleDiameter },
             { "Filament Diameter", settings.Machine.PrimaryExtruder.FilamentDiameter },
@@ -1245,7 +1245,7 @@ public static class FdmPreviewMeshBuilder {
             }
             case (int)PlanType.Width:
             {
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E width", nozzleDiameter));
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Width", nozzleDiameter));
                 height = 0.5 * width;
                 break;
             }
@@ -1254,14 +1254,14 @@ public static class FdmPreviewMeshBuilder {
                 // Example: nozzle 0.4 gives height = max(0.1, 0.2) = 0.2, and the default E Ratio
                 // of 1.5 gives width 0.3.
                 height = Math.Max(0.1, 0.5 * nozzleDiameter);
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E ratio", 1.5)) * height;
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Ratio", 1.5)) * height;
                 break;
             }
             case (int)PlanType.Height:
             {
                 // E Height defaults to half the resolved width, not half the nozzle.
-                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E width", nozzleDiameter));
-                height = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E height", 0.5 * width));
+                width = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Width", nozzleDiameter));
+                height = Math.Max(0.0, BuilderUtils.GetValue(parameters, "E Height", 0.5 * width));
                 break;
             }
             default:
