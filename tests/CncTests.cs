@@ -6,7 +6,6 @@ using Rhino.Geometry;
 using Toolpaths.Cnc.Components;
 using Toolpaths.Cnc.Goo;
 using Toolpaths.Core;
-using Toolpaths.Core.Goo;
 using Toolpaths.Core.Parameters;
 using Xunit;
 using static Toolpaths.Tests.RootTests;
@@ -25,13 +24,6 @@ public class CncTests
         component.Params.RegisterInputParam(param);
         param.AddVolatileData(new GH_Path(0), 0, value);
         return component;
-    }
-
-    private static void Set(GH_Component component, string name, object value)
-    {
-        var input = component.Params.Input.Single(p => p.Name == name);
-        input.ClearData();
-        input.AddVolatileData(new GH_Path(0), 0, value);
     }
 
     private static IGH_Goo Single(GH_Component component, int output = 0) => Assert.Single(component.Params.Output[output].VolatileData.AllData(true));
@@ -361,7 +353,7 @@ public class CncTests
         var dir = TestEnvironment.TempDir();
         var doc = new GH_Document { FilePath = Path.Combine(dir, "cnc.gh") };
         var maps = new CncRenderMaps_Component();
-        Set(maps, "Simulation Data", Simulation(Mesh.CreateFromBox(new BoundingBox(0, 0, -10, 50, 40, 0), 1, 1, 1)));
+        Set(maps, "Simulation Data", Simulation(Mesh.CreateFromBox(new Box(new BoundingBox(0, 0, -10, 50, 40, 0)), 1, 1, 1)));
         Set(maps, "Point Spacing", 0.5);
         Set(maps, "Export", true);
         doc.AddObject(maps, false);

@@ -1,5 +1,4 @@
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Toolpaths.Core.Infill;
@@ -70,13 +69,13 @@ public class FdmGeneratorsTests
     [Fact]
     public void Walls_of_a_square_are_nested_offsets_one_line_width_apart()
     {
-        var c = Solve(new FdmWallsGenerator_Component(), new[] { CoreTests.Square(0, 0, 20, 3) }, 0.5, 3, null, 0.1);
+        var c = Solve(new FdmWallsGenerator_Component(), new[] { Square(0, 0, 20, 3) }, 0.5, 3, null, 0.1);
 
         var sides = Out(c).Cast<Curve>().Select(w => { Assert.True(w.IsClosed); Assert.Equal(3, w.PointAtStart.Z, 6); return w.GetLength() / 4; }).OrderByDescending(x => x);
         Assert.Equal(new[] { 19.5, 18.5, 17.5 }, sides.Select(x => Math.Round(x, 3)));
         // The infill region begins at the inner edge of the innermost wall, plus the gap.
         Assert.Equal(16.8, ((Curve)Assert.Single(Out(c, 1))).GetLength() / 4, 3);
-        var explicitValues = Solve(new FdmWallsGenerator_Component(), new[] { CoreTests.Square(0, 0, 20) }, 0.5, 3, new[] { 1.0, 2.0 });
+        var explicitValues = Solve(new FdmWallsGenerator_Component(), new[] { Square(0, 0, 20) }, 0.5, 3, new[] { 1.0, 2.0 });
         Assert.Equal(new[] { 18.0, 16.0 }, Out(explicitValues).Cast<Curve>().Select(w => Math.Round(w.GetLength() / 4, 3)).OrderByDescending(x => x));
     }
 
@@ -98,7 +97,7 @@ public class FdmGeneratorsTests
         int item = list.ListItems.FindIndex(i => i.Expression == ((int)mode).ToString());
         if (item >= 0) list.SelectItem(item);
         else c.Params.Input[4].RemoveAllSources();
-        Solve(c, CoreTests.Square(0, 0, 20, 3), new Vector3d(1, 1, 0), 0.5, 0.0, item >= 0 ? null : (int)mode);
+        Solve(c, Square(0, 0, 20, 3), new Vector3d(1, 1, 0), 0.5, 0.0, item >= 0 ? null : (int)mode);
 
         var paths = Out(c).Cast<Curve>().ToList();
         Assert.Equal(onePath, paths.Count == 1);
@@ -127,23 +126,17 @@ public class FdmGeneratorsTests
         Assert.Equal(h1, field.Evaluate(t1), 2);
     }
 
-    /// <summary>Adds the optional inputs by name, as the component's menu toggles do.</summary>
-    private static T WithInputs<T>(T c, params string[] names) where T : Toolpaths.Core.Components.Base.AutoValueListInput
-    {
-        const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-        var templates = (IGH_Param[])typeof(T).GetProperty("AllParameters", all)!.GetValue(c);
-        foreach (var name in names)
-            typeof(T).BaseType!.GetMethod("AddRemoveParameter", all)!.Invoke(c, new object[] { templates.Single(p => p.Name == name) });
-        return c;
-    }
-
     [Fact]
     public void Options_components_read_their_inputs_by_name_and_floor_them()
     {
-        var planar = (FdmPlanarSliceOptions)Out(Solve(WithInputs(new FdmPlanarSliceOptions_Component(), "Min Layer Height Clamp", "Max Segment Length"), 0.0, 0.05))[0];
+        var planarOptions = new FdmPlanarSliceOptions_Component();
+        Menu(planarOptions, "Min Layer Height Clamp", "Max Segment Length");
+        var planar = (FdmPlanarSliceOptions)Out(Solve(planarOptions, 0.0, 0.05))[0];
         Assert.Equal((1e-6, 0.05, 0.001), (planar.MaxSegmentLength, planar.MinLayerHeightClamp, planar.JoinTolerance));
 
-        var vase = (FdmVaseOptions)Out(Solve(WithInputs(new FdmVaseOptions_Component(), "Divisions", "Start Point", "Base Thickness"), 2, new Point3d(1, 2, 0), new[] { 0.4, 0.6 }))[0];
+        var vaseOptions = new FdmVaseOptions_Component();
+        Menu(vaseOptions, "Divisions", "Start Point", "Base Thickness");
+        var vase = (FdmVaseOptions)Out(Solve(vaseOptions, 2, new Point3d(1, 2, 0), new[] { 0.4, 0.6 }))[0];
         Assert.Equal(3, vase.Divisions);
         Assert.Equal(new Point3d(1, 2, 0), vase.StartPoint);
         Assert.Equal(new[] { 0.4, 0.6 }, vase.BaseThicknesses);

@@ -1,6 +1,5 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Toolpaths.Core;
@@ -15,15 +14,8 @@ namespace Toolpaths.Tests;
 /// <summary>The FDM modulators and utilities solved through the Grasshopper stand-in.</summary>
 public class FdmModulatorsTests
 {
-    private static ToolpathData Square(double size, double z = 0, double feedrate = 40) =>
-        new(CoreTests.Square(0, 0, size, z), new Dictionary<string, object> { ["Feedrate"] = feedrate, ["Flow"] = 0.5 }, ToolpathType.FDM);
-
-    private static void Wire(IGH_Param input, params double[] values)
-    {
-        var source = new Param_Number();
-        source.AddVolatileDataList(new GH_Path(0), values);
-        input.AddSource(source);
-    }
+    private static ToolpathData SquarePath(double size, double z = 0) =>
+        new(Square(0, 0, size, z), new Dictionary<string, object> { ["Feedrate"] = 40.0, ["Flow"] = 0.5 }, ToolpathType.FDM);
 
     [Theory]
     [InlineData("speed", "Feedrate", 40.0)]            // a masked-out segment keeps the toolpath's Feedrate
@@ -37,15 +29,15 @@ public class FdmModulatorsTests
             "flow" => new FlowModulator_Component(),
             _ => new ExtruderTemperatureModulator_Component(),
         };
-        var one = Solve(Make(), new ToolpathGoo(Square(10)), new[] { 10.0, 20, 30, 40, 50 }, 1);
+        var one = Solve(Make(), new ToolpathGoo(SquarePath(10)), new[] { 10.0, 20, 30, 40, 50 }, 1);
         Assert.Equal(new[] { 10.0, 20, 30, 40 }, ((ToolpathData)Out(one)[0]).SegmentChannels[channel]);
 
         var masked = Make();
-        Wire(masked.Params.Input[3], 0, 1, 1, 1);
-        Solve(masked, new ToolpathGoo(Square(10)), new[] { 10.0, 20, 30, 40, 50 }, 1);
+        Wire(masked.Params.Input[3], new[] { 0.0, 1, 1, 1 });
+        Solve(masked, new ToolpathGoo(SquarePath(10)), new[] { 10.0, 20, 30, 40, 50 }, 1);
         Assert.Equal(new[] { maskedOut, 20, 30, 40 }, ((ToolpathData)Out(masked)[0]).SegmentChannels[channel]);
 
-        var operation = new OperationGoo(new OperationData(new List<ToolpathGoo> { new(Square(10)), new(Square(5, 0.2)) }, new Dictionary<string, object>()));
+        var operation = new OperationGoo(new OperationData(new List<ToolpathGoo> { new(SquarePath(10)), new(SquarePath(5, 0.2)) }, new Dictionary<string, object>()));
         var all = (OperationData)Out(Solve(Make(), operation, new[] { 7.0 }))[0];
         Assert.All(all.Toolpaths, t => Assert.Equal(new[] { 7.0, 7, 7, 7 }, t.Value.SegmentChannels[channel]));
         Assert.Empty(operation.Value.Toolpaths[0].Value.SegmentChannels); // the input is left as it was
@@ -54,18 +46,18 @@ public class FdmModulatorsTests
     [Fact]
     public void Subdivide_splits_segments_and_remaps_their_channels_on_toolpaths_and_operations()
     {
-        var data = Square(10);
+        var data = SquarePath(10);
         data.SegmentChannels["Feedrate"] = new[] { 10.0, 20, 30, 40 };
         var byLength = (ToolpathData)Out(Solve(new SubdivideModulator_Component(), new ToolpathGoo(data), 2.5, null, 1, true, true))[0];
 
         var polyline = ((PolylineCurve)byLength.PathGeometry).ToPolyline();
         Assert.Equal(16, polyline.SegmentCount);
         Assert.True(polyline.IsClosed);
-        Assert.All(polyline.GetSegments(), s => Assert.Equal(2.5, s.Length, 9));
+        Assert.All(polyline.Skip(1).Zip(polyline, (a, b) => a.DistanceTo(b)), d => Assert.Equal(2.5, d, 9));
         Assert.Equal(new[] { 10.0, 10, 10, 10, 20, 20, 20, 20, 30, 30, 30, 30, 40, 40, 40, 40 }, byLength.SegmentChannels["Feedrate"]);
         Assert.Equal("SegmentLength", byLength.Metadata["subdivide.mode"]);
 
-        var operation = new OperationGoo(new OperationData(new List<ToolpathGoo> { new(Square(10)), new(Square(4, 0.2)) }, new Dictionary<string, object>()));
+        var operation = new OperationGoo(new OperationData(new List<ToolpathGoo> { new(SquarePath(10)), new(SquarePath(4, 0.2)) }, new Dictionary<string, object>()));
         var byDivisions = (OperationData)Out(Solve(new SubdivideModulator_Component(), operation, null, 3))[0];
         Assert.All(byDivisions.Toolpaths, t => Assert.Equal(12, ((PolylineCurve)t.Value.PathGeometry).ToPolyline().SegmentCount));
         Assert.Equal(4.0 / 3, byDivisions.Toolpaths[1].Value.SegmentLength, 9);
@@ -75,7 +67,7 @@ public class FdmModulatorsTests
     public void MinimumLayerTime_slows_a_short_layer_to_the_given_time()
     {
         // 80 mm at 40 mm/s takes 2 s; the 20 mm layer above takes 0.5 s.
-        var c = Solve(new MinimumLayerTimeSpeedModulator_Component(), new[] { new ToolpathGoo(Square(20)), new ToolpathGoo(Square(5, 0.2)) }, 2.0, 2, null, 0.05, null, 0);
+        var c = Solve(new MinimumLayerTimeSpeedModulator_Component(), new[] { new ToolpathGoo(SquarePath(20)), new ToolpathGoo(SquarePath(5, 0.2)) }, 2.0, 2, null, 0.05, null, 0);
 
         Assert.Equal(new[] { 2.0, 0.5 }, Out(c, 2).Cast<double>().Select(t => Math.Round(t, 9)));
         Assert.Equal(new[] { 2.0, 2.0 }, Out(c, 3).Cast<double>().Select(t => Math.Round(t, 9)));
@@ -91,9 +83,7 @@ public class FdmModulatorsTests
         var rows = Enumerable.Range(0, 4).Select(j => "#*# \t" + string.Join(", ", Enumerable.Range(0, 4).Select(i => (0.01 * i + 0.02 * j).ToString("F6", System.Globalization.CultureInfo.InvariantCulture))));
         var text = new[] { "[bed_mesh]", "#*# [bed_mesh default]", "#*# version = 1", "#*# points =" }.Concat(rows)
             .Concat(new[] { "#*# x_count = 4", "#*# y_count = 4", "#*# algo = bicubic", "#*# min_x = 10.0", "#*# max_x = 100.0", "#*# min_y = 10.0", "#*# max_y = 100.0" });
-        string file = Path.Combine(TestEnvironment.TempDir(), "printer.cfg");
-        File.WriteAllLines(file, text);
-        return File.ReadAllText(file);
+        return string.Join("\n", text) + "\n";
     }
 
     private static double Bed(double x, double y) => (x - 10) / 3000 + 2 * (y - 10) / 3000;
@@ -136,7 +126,7 @@ public class FdmModulatorsTests
     /// <summary>A 40 x 40 block whose top rises from z 10 at x 0 to z 14 at x 40; without its top face when open.</summary>
     private static Mesh TiltedBlock(bool open)
     {
-        var m = Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 40, 40, 10), 1, 1, 1);
+        var m = Mesh.CreateFromBox(new Box(new BoundingBox(0, 0, 0, 40, 40, 10)), 1, 1, 1);
         for (int i = 0; i < m.Vertices.Count; i++)
         {
             var p = m.Vertices.Point3dAt(i);
@@ -147,7 +137,7 @@ public class FdmModulatorsTests
             var top = Enumerable.Range(0, m.Faces.Count).Single(f => new[] { m.Faces[f].A, m.Faces[f].B, m.Faces[f].C, m.Faces[f].D }.All(v => m.Vertices.Point3dAt(v).Z > 5));
             var kept = Enumerable.Range(0, m.Faces.Count).Where(f => f != top).Select(f => m.Faces[f]).ToList();
             m.Faces.Clear();
-            m.Faces.AddFaces(kept);
+            kept.ForEach(f => m.Faces.AddFace(f.A, f.B, f.C, f.D));
         }
         return m;
     }
@@ -188,7 +178,7 @@ public class FdmModulatorsTests
     {
         // A 10 mm square walked in 1 mm steps with 0.02 mm of sideways noise, and an open wavy line.
         var noise = new Random(3);
-        var square = CoreTests.Square(0, 0, 10);
+        var square = Square(0, 0, 10);
         var noisy = new PolylineCurve(Enumerable.Range(1, 39).Select(i => square.PointAt(square.Domain.ParameterAt(i / 40.0)) + new Vector3d(noise.NextDouble() * 0.04 - 0.02, noise.NextDouble() * 0.04 - 0.02, 0)).Prepend(Point3d.Origin).Append(Point3d.Origin));
         var open = new PolylineCurve(Enumerable.Range(0, 11).Select(i => new Point3d(i, i % 2 * 0.03, 0)));
 
@@ -206,7 +196,7 @@ public class FdmModulatorsTests
     [Fact]
     public void Deconstruct_lists_the_geometry_channels_vertex_arrays_and_messages()
     {
-        var data = Square(10);
+        var data = SquarePath(10);
         data.SegmentChannels["Feedrate"] = new[] { 10.0, 20, 30, 40 };
         data.Metadata["height"] = new[] { 0.1, 0.2, 0.3, 0.4, 0.5 };
         data.Metadata["normal"] = Enumerable.Repeat(Vector3d.ZAxis, 5).ToArray();
@@ -231,14 +221,14 @@ public class FdmModulatorsTests
     {
         var c = Solve(new ClearDebug_Component(), new Point3d(1, 2, 3));
         var display = new Rhino.Display.DisplayPipeline();
-        c.DrawViewportWires(new GH_PreviewArgs(null, display));
+        c.DrawViewportWires(new GH_PreviewArgs(display));
         Assert.Equal(1, display.DrawCount);
 
         // A null point (an item that holds nothing) leaves no dot from the solve before.
         c.Params.Input[0].ClearData();
         c.Params.Input[0].AddVolatileData(new GH_Path(0), 0, null);
         c.ComputeData();
-        c.DrawViewportWires(new GH_PreviewArgs(null, display));
+        c.DrawViewportWires(new GH_PreviewArgs(display));
         Assert.Equal(1, display.DrawCount);
     }
 
@@ -261,7 +251,7 @@ public class FdmModulatorsTests
         {
             "number" => new GH_Number(5),
             "arc" => new ToolpathGoo(new ToolpathData(new ArcCurve(new Circle(Plane.WorldXY, 5)))),
-            _ => new ToolpathGoo(Square(10)),
+            _ => new ToolpathGoo(SquarePath(10)),
         };
         GH_Component c = kind switch
         {
@@ -269,7 +259,7 @@ public class FdmModulatorsTests
             "flow" => Solve(new FlowModulator_Component(), goo, new[] { 1.0 }),
             "temperature" => Solve(new ExtruderTemperatureModulator_Component(), goo, new[] { 1.0 }),
             "subdivide" => Solve(new SubdivideModulator_Component(), goo, input == "number" ? 1.0 : 0.0),
-            "bedmesh" => Solve(new BedMeshModulator_Component(), goo, Mesh.CreateFromPlane(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1), 1, 1)),
+            "bedmesh" => Solve(new BedMeshModulator_Component(), goo, Mesh.CreateFromSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1)))),
             "layertime" => Solve(new MinimumLayerTimeSpeedModulator_Component(), new[] { goo }, input == "number" ? 1.0 : -1.0),
             _ => Solve(new FdmMakeNonplanarTransform_Component(), goo, "not transform data"),
         };

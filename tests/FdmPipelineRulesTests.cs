@@ -1,4 +1,3 @@
-using System.Globalization;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Toolpaths.Core;
@@ -78,7 +77,7 @@ public class FdmPipelineRulesTests
         // A square on a 0.2 mm layer: volume, width, ratio, static (width and height) or no extrusion.
         var parameters = new List<(string, object)> { ("EMode", mode), (key, value) };
         if (key2 != null) parameters.Add((key2, value2));
-        string gcode = new KlipperCompiler(Settings()).Compile(Build(Settings(), Path(Square(0, 0, 0.2), parameters.ToArray())), null, false);
+        string gcode = new KlipperCompiler(Settings()).Compile(Build(Settings(), Path(Square(0, 0, 20, 0.2), parameters.ToArray())), null, false);
 
         var moves = Extrusions(gcode);
         if (mode == 4)
@@ -95,7 +94,7 @@ public class FdmPipelineRulesTests
     public void Retraction_and_zhop_lift_the_nozzle_and_pull_back_the_filament_between_toolpaths()
     {
         (string, object)[] p = { ("E cross-section", 0.1), ("Retraction", 1.5), ("Retraction Extra Restart", 0.2), ("ZHop", 1.0), ("ZAxisSpeed", 5.0) };
-        string gcode = new KlipperCompiler(Settings(EPosMode.Relative)).Compile(Build(Settings(EPosMode.Relative), Path(Square(0, 0, 0.2), p), Path(Square(30, 0, 0.2), p)), null, false);
+        string gcode = new KlipperCompiler(Settings(EPosMode.Relative)).Compile(Build(Settings(EPosMode.Relative), Path(Square(0, 0, 20, 0.2), p), Path(Square(30, 0, 20, 0.2), p)), null, false);
 
         // Relative E: retract 1.5, lift by the hop at the Z speed, travel at the hop height, lower,
         // then push back 1.5 plus the extra 0.2 before the second square.
@@ -122,7 +121,7 @@ public class FdmPipelineRulesTests
 
         var toolpath = new FdmToolpath_Component();
         Menu(toolpath, "E cross-section", "Commands Pre");
-        Set(toolpath, "Curve", Square(0, 0, 0.2));
+        Set(toolpath, "Curve", Square(0, 0, 20, 0.2));
         Set(toolpath, "E cross-section", 0.1);
         Set(toolpath, "Commands Pre", bundle);
         toolpath.ComputeData();
@@ -153,7 +152,7 @@ public class FdmPipelineRulesTests
     public void RobotsOutput_gives_one_plane_per_move_with_the_extrusion_at_it()
     {
         var settings = Settings();
-        var program = Build(settings, Path(Square(0, 0, 0.2), ("E cross-section", 0.1), ("Retraction", 1.0)));
+        var program = Build(settings, Path(Square(0, 0, 20, 0.2), ("E cross-section", 0.1), ("Retraction", 1.0)));
         var robots = Solve(new FdmRobotsOutput_Component(), new FdmSimulationDataGoo(new FdmSimulationData(program, settings)), 0, 1);
 
         var planes = Out(robots).Cast<Plane>().ToList();
@@ -187,7 +186,7 @@ public class FdmPipelineRulesTests
             "Connect Toolpaths" => Solve(new FdmConnectToolpaths_Component()),
             "Robots Output" => Solve(new FdmRobotsOutput_Component(), "not simulation data"),
             // Upload switched on with no printer address: the file is saved, nothing is sent.
-            _ => Solve(new FdmGcodeOutput_Component(), new FdmSimulationDataGoo(new FdmSimulationData(Build(Settings(), Path(Square(0, 0, 0.2))), Settings())),
+            _ => Solve(new FdmGcodeOutput_Component(), new FdmSimulationDataGoo(new FdmSimulationData(Build(Settings(), Path(Square(0, 0, 20, 0.2))), Settings())),
                 TestEnvironment.TempDir(), false, true),
         };
         // Solved again, as Grasshopper does once the G-code Output has added its Machine Type input.

@@ -1,8 +1,6 @@
 using System.Globalization;
-using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Rhino.Geometry;
 using Toolpaths.Core;
@@ -24,38 +22,6 @@ public class FdmPipelineCollection { }
 [Collection("FDM pipeline")]
 public class FdmPipelineTests
 {
-    internal static PolylineCurve Square(double x, double y, double z, double size = 20) => new(new[]
-        { new Point3d(x, y, z), new Point3d(x + size, y, z), new Point3d(x + size, y + size, z), new Point3d(x, y + size, z), new Point3d(x, y, z) });
-
-    /// <summary>Clicks the named items of the component's context menu, as a user adds inputs.</summary>
-    internal static void Menu(GH_Component c, params string[] items)
-    {
-        foreach (var name in items)
-        {
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == name).PerformClick();
-        }
-    }
-
-    /// <summary>Gives the named input a value (a list when enumerable), as a wire would.</summary>
-    internal static void Set(GH_Component c, string input, object value)
-    {
-        var p = c.Params.Input.First(i => i.Name == input);
-        p.ClearData();
-        if (value is System.Collections.IEnumerable list && value is not string) p.AddVolatileDataList(new GH_Path(0), list);
-        else p.AddVolatileData(new GH_Path(0), 0, value);
-    }
-
-    /// <summary>Wires a source holding the value into the input (the processor reads its mode only from a wire).</summary>
-    private static IGH_Param Wire(IGH_Param input, object value)
-    {
-        var source = new Param_GenericObject();
-        source.AddVolatileData(new GH_Path(0), 0, value);
-        input.AddSource(source);
-        return source;
-    }
-
     /// <summary>Picks the named item in the value list a menu-added input got, as a user would.</summary>
     private static void Pick(GH_Component c, string input, string item)
     {
@@ -95,7 +61,7 @@ public class FdmPipelineTests
     {
         var toolpath = new FdmToolpath_Component();
         Menu(toolpath, "E cross-section");
-        Set(toolpath, "Curve", Square(x, 0, z));
+        Set(toolpath, "Curve", Square(x, 0, 20, z));
         Set(toolpath, "E cross-section", 0.1);
         doc.AddObject(toolpath, false);
         return toolpath;
@@ -116,7 +82,7 @@ public class FdmPipelineTests
 
         var toolpath = new FdmToolpath_Component();
         Menu(toolpath, "E width", "Speed");
-        Set(toolpath, "Curve", Square(0, 0, 0.2));
+        Set(toolpath, "Curve", Square(0, 0, 20, 0.2));
         Set(toolpath, "E width", 0.5);
         Set(toolpath, "Speed", 30.0);
         var defaults = new FdmDefaults_Component();
@@ -302,7 +268,7 @@ public class FdmPipelineTests
         dir = TestEnvironment.TempDir();
         var output = new FdmGcodeOutput_Component();
         settings ??= new FdmSettingsData(null, new FdmProcessData(extruderTemperature: 210));
-        var program = new FdmProgramBuilder(settings).Build(new List<ToolpathGoo> { FdmPipelineRulesTests.Path(Square(0, 0, 0.2), ("E cross-section", 0.1)) }, CancellationToken.None, null);
+        var program = new FdmProgramBuilder(settings).Build(new List<ToolpathGoo> { FdmPipelineRulesTests.Path(Square(0, 0, 20, 0.2), ("E cross-section", 0.1)) }, CancellationToken.None, null);
         output.Params.Input[0].AddVolatileData(new GH_Path(0), 0, new FdmSimulationDataGoo(new FdmSimulationData(program, settings)));
         Set(output, "Output Directory", dir);
         Set(output, "Save", true);
@@ -405,7 +371,7 @@ public class FdmPipelineTests
     {
         var operation = new FdmOperation_Component();
         Menu(operation, "Op-Name", "Speed", "Z Axis Speed");
-        Set(operation, "Toolpaths", new[] { FdmPipelineRulesTests.Path(Square(0, 0, 0.2), ("E cross-section", 0.1), ("Feedrate", 10.0)), FdmPipelineRulesTests.Path(Square(0, 0, 0.4), ("E cross-section", 0.1)) });
+        Set(operation, "Toolpaths", new[] { FdmPipelineRulesTests.Path(Square(0, 0, 20, 0.2), ("E cross-section", 0.1), ("Feedrate", 10.0)), FdmPipelineRulesTests.Path(Square(0, 0, 20, 0.4), ("E cross-section", 0.1)) });
         Set(operation, "Op-Name", "Walls");
         Set(operation, "Speed", 40.0);
         Set(operation, "Z Axis Speed", 5.0);

@@ -5,6 +5,10 @@ using Xunit;
 
 namespace Toolpaths.Tests;
 
+/// <summary>The licence service, the console and the UI queue are process-wide: the licence tests run alone.</summary>
+[CollectionDefinition("Licence", DisableParallelization = true)]
+public class LicenceCollection { }
+
 /// <summary>The licence library: every refusal path, the licence file and the stores beside it.</summary>
 [Collection("Licence")]
 public class LicensingTests

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Runtime;
@@ -15,7 +14,6 @@ public class RhinoLicensingTests
     private const string Broadcast = "toolpaths.cloudlicense.broadcast", Request = "toolpaths.cloudlicense.request";
     private static string LicencePath => LicenseIO.GetLicensePathForAssembly(typeof(ToolpathsLicensingPlugin).Assembly);
 
-    // Rhino loads plug-ins from their .rhp files; the runtime's probing looks for .dll only.
     /// <summary>Runs the action with Rhino's command line (the console) captured, then runs the queued UI work.</summary>
     private static string CommandLine(Action action)
     {

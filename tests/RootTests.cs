@@ -1,9 +1,7 @@
 using System.Drawing;
-using System.Reflection;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Toolpaths.Components;
 using Toolpaths.Core;
@@ -15,14 +13,18 @@ namespace Toolpaths.Tests;
 /// <summary>The root plug-in's components solved through the Grasshopper stand-in.</summary>
 public class RootTests
 {
-    /// <summary>Gives input i the value inputs[i] (a list when enumerable; null leaves it empty) and solves.</summary>
+    /// <summary>Gives the input the value (a list when enumerable), as a wire would.</summary>
+    private static void Give(IGH_Param input, object value)
+    {
+        if (value is System.Collections.IEnumerable list && value is not string) input.AddVolatileDataList(new GH_Path(0), list);
+        else input.AddVolatileData(new GH_Path(0), 0, value);
+    }
+
+    /// <summary>Gives input i the value inputs[i] (null leaves it empty) and solves.</summary>
     internal static T Solve<T>(T component, params object?[] inputs) where T : GH_Component
     {
         for (int i = 0; i < inputs.Length; i++)
-        {
-            if (inputs[i] is System.Collections.IEnumerable list && inputs[i] is not string) component.Params.Input[i].AddVolatileDataList(new GH_Path(0), list);
-            else if (inputs[i] != null) component.Params.Input[i].AddVolatileData(new GH_Path(0), 0, inputs[i]);
-        }
+            if (inputs[i] != null) Give(component.Params.Input[i], inputs[i]!);
         component.ComputeData();
         return component;
     }
@@ -30,21 +32,42 @@ public class RootTests
     internal static List<object> Out(GH_Component component, int index = 0) =>
         component.Params.Output[index].VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
 
-    /// <summary>Wires a source holding the values into the input, as a connected Mask would be.</summary>
-    private static void Wire(IGH_Param input, params double[] values)
+    /// <summary>Gives the named input a value in place of what it had.</summary>
+    internal static void Set(GH_Component component, string input, object value)
     {
-        var source = new Param_Number();
-        source.AddVolatileDataList(new GH_Path(0), values);
-        input.AddSource(source);
+        var p = component.Params.Input.First(i => i.Name == input);
+        p.ClearData();
+        Give(p, value);
     }
 
-    /// <summary>Clicks the component's context-menu item, as a user does in Grasshopper.</summary>
-    private static void Click(GH_Component component, string text)
+    /// <summary>Wires a source holding the value into the input, as a connected component would be.</summary>
+    internal static IGH_Param Wire(IGH_Param input, object value)
     {
-        var menu = new System.Windows.Forms.ContextMenuStrip();
-        component.AppendAdditionalMenuItems(menu);
-        menu.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
+        var source = new Param_GenericObject();
+        Give(source, value);
+        input.AddSource(source);
+        return source;
     }
+
+    private static readonly object WinForms = new();
+
+    /// <summary>Clicks the named items of the component's context menu, as a user does in Grasshopper.
+    /// One menu at a time: Mono's Windows Forms (libgdiplus text layout) is not thread-safe.</summary>
+    internal static void Menu(GH_Component component, params string[] items)
+    {
+        lock (WinForms)
+            foreach (var name in items)
+            {
+                using var menu = new System.Windows.Forms.ContextMenuStrip();
+                component.AppendMenuItems(menu);
+                menu.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().First(i => i.Text == name).PerformClick();
+            }
+    }
+
+    internal static PolylineCurve Square(double x, double y, double size, double z = 0) => new(new[]
+    {
+        new Point3d(x, y, z), new Point3d(x + size, y, z), new Point3d(x + size, y + size, z), new Point3d(x, y + size, z), new Point3d(x, y, z),
+    });
 
     private static ToolpathGoo Toolpath(params double[] xs) =>
         new(new ToolpathData(new PolylineCurve(xs.Select(x => new Point3d(x, 0, 0)))));
@@ -52,12 +75,25 @@ public class RootTests
     private static Point3d[] Points(GH_Component component) =>
         ((PolylineCurve)((ToolpathData)Assert.Single(Out(component))).PathGeometry).ToPolyline().ToArray();
 
-    [Fact]
-    public void CurveDivider_samples_a_line_at_the_segment_length()
+    [Theory]
+    [InlineData("line", 2.0, true, 6, 2.0)]
+    [InlineData("line", 3.0, false, 2, 10.0)] // straight segments are kept unless subdivided
+    [InlineData("square", 1.0, false, 5, 10.0)]
+    [InlineData("square", 2.5, true, 17, 2.5)]
+    [InlineData("arc", 3.0, false, 12, 2.8462967655)] // ceil(31.4 / 3) = 11 equal chords of 2 * 10 * sin(pi / 22)
+    public void CurveDivider_samples_at_the_segment_length(string kind, double length, bool subdivide, int count, double spacing)
     {
-        var component = Solve(new CurveDivider_Component(), new[] { new LineCurve(Point3d.Origin, new Point3d(10, 0, 0)) }, 2.0, true);
-        var polyline = ((PolylineCurve)Assert.Single(Out(component))).ToPolyline();
-        Assert.Equal(new[] { 0.0, 2, 4, 6, 8, 10 }, polyline.Select(p => Math.Round(p.X, 9)));
+        Curve curve = kind switch
+        {
+            "line" => new LineCurve(Point3d.Origin, new Point3d(10, 0, 0)),
+            "square" => Square(0, 0, 10),
+            _ => new ArcCurve(new Arc(Plane.WorldXY, 10, Math.PI)),
+        };
+        var polyline = ((PolylineCurve)Assert.Single(Out(Solve(new CurveDivider_Component(), new[] { curve }, length, subdivide)))).ToPolyline();
+        Assert.Equal(count, polyline.Count);
+        Assert.Equal(0, polyline[0].DistanceTo(curve.PointAtStart), 9);
+        Assert.Equal(0, polyline[count - 1].DistanceTo(curve.PointAtEnd), 9);
+        for (int i = 1; i < count; i++) Assert.Equal(spacing, polyline[i].DistanceTo(polyline[i - 1]), 6);
     }
 
     [Theory]
@@ -84,7 +120,7 @@ public class RootTests
     public void Colors_reads_the_inputs_toggled_on_from_its_menu()
     {
         var component = new Colors_Component();
-        foreach (var name in new[] { "CNC Stock", "FDM Travel", "CNC Tool Flute", "CNC Tool Flute" }) Click(component, name);
+        Menu(component, "CNC Stock", "FDM Travel", "CNC Tool Flute", "CNC Tool Flute");
         Assert.Equal(new[] { "CNC Stock", "FDM Travel" }, component.Params.Input.Select(p => p.Name));
 
         Solve(component, Color.Red, Color.Lime);
@@ -104,14 +140,14 @@ public class RootTests
     {
         object baseGeometry = baseKind switch
         {
-            "plane" => Plane.WorldYZ,
+            "plane" => new Plane(Point3d.Origin, Vector3d.XAxis),
             "line" => new Line(Point3d.Origin, new Point3d(5, 0, 0)),
             "point" => Point3d.Origin,
             "axis" => new Line(new Point3d(0, -1, 0), new Point3d(0, 1, 0)),
             _ => new LineCurve(new Point3d(0, -5, 0), new Point3d(0, 5, 0)),
         };
         var component = new GradientMask_Component();
-        if (invert) Click(component, "Invert");
+        if (invert) Menu(component, "Invert");
         Solve(component, Toolpath(0, 1, 2, 3), mode, baseGeometry, 10.0, invert ? true : null);
 
         var expected = new[] { 0.0, 0.1, 0.2 }.Select(v => invert ? 1 - v : v);
@@ -141,7 +177,7 @@ public class RootTests
     public void InterpolatedVectorField_limits_the_slope_on_a_voxel_grid()
     {
         var component = new InterpolatedVectorFieldModulator_Component();
-        Click(component, "MaxZGradient");
+        Menu(component, "MaxZGradient");
         Wire(component.Params.Input[6], 0.05);
         Solve(component, Toolpath(-20, -10, 0, 10, 20), new[] { Point3d.Origin }, new[] { new Vector3d(0, 0, 2) }, new[] { 10.0 }, 1.0);
         var z = Points(component).Select(p => p.Z).ToArray();
@@ -160,9 +196,9 @@ public class RootTests
     public void MaskFromRegion_marks_segments_inside_the_combined_regions(bool mesh, int? combination, string expected)
     {
         var boxes = new[] { new BoundingBox(2, -1, -1, 5, 1, 1), new BoundingBox(4, -1, -1, 8, 1, 1) };
-        var regions = boxes.Select(b => mesh ? (GeometryBase)Mesh.CreateFromBox(b, 1, 1, 1) : Brep.CreateFromBox(b)).ToList();
+        var regions = boxes.Select(b => mesh ? (GeometryBase)Mesh.CreateFromBox(new Box(b), 1, 1, 1) : Brep.CreateFromBox(b)).ToList();
         var component = new MaskFromRegion_Component();
-        if (combination != null) Click(component, "Expose Combination Mode");
+        if (combination != null) Menu(component, "Expose Combination Mode");
         Solve(component, Toolpath(0.5, 1.5, 2.5, 3.5, 4.5, 5.5, 6.5, 7.5, 8.5, 9.5), regions, null, null, combination);
         Assert.Equal(expected, string.Join(",", Out(component)));
     }
@@ -179,7 +215,7 @@ public class RootTests
     public void NormalDisplacement_pushes_to_the_left_of_travel_scaled_by_the_mask()
     {
         var component = new NormalDisplacementModulator_Component();
-        Wire(component.Params.Input[5], 1, 0.5);
+        Wire(component.Params.Input[5], new[] { 1, 0.5 });
         Solve(component, Toolpath(0, 1, 2), new[] { 2.0 });
         Assert.Equal(new[] { new Point3d(0, 2, 0), new Point3d(1, 1, 0), new Point3d(2, 1, 0) }, Points(component));
     }
@@ -245,7 +281,7 @@ public class RootTests
     public void SortCurves_orders_and_flips_for_the_least_travel(int backend)
     {
         var component = new SortCurves_Component();
-        Click(component, "Backend");
+        Menu(component, "Backend");
         var items = new object[]
         {
             new LineCurve(new Point3d(4, 0, 0), new Point3d(5, 0, 0)),
@@ -281,12 +317,12 @@ public class RootTests
             case "gradient-curve": component = Solve(new GradientMask_Component(), line, 0, Plane.WorldXY); break;
             case "gradient-untessellated": component = Solve(new GradientMask_Component(), new ToolpathGoo(new ToolpathData(line)), 0, Plane.WorldXY); break;
             case "gradient-base": component = Solve(new GradientMask_Component(), Toolpath(0, 1), 1, Plane.WorldXY); break;
-            case "region-open": component = Solve(new MaskFromRegion_Component(), Toolpath(0, 1), new[] { Mesh.CreateFromPlane(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1), 1, 1) }); break;
+            case "region-open": component = Solve(new MaskFromRegion_Component(), Toolpath(0, 1), new[] { Mesh.CreateFromSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1))) }); break;
             case "normal-untessellated": component = Solve(new NormalDisplacementModulator_Component(), new ToolpathGoo(new ToolpathData(line)), new[] { 1.0 }); break;
             case "vector-onetoone": component = Solve(new VectorDisplacementModulator_Component(), Toolpath(0, 1, 2), new[] { Vector3d.ZAxis }, 1); break;
             case "tangential-mask":
                 component = new TangentialDisplacementModulator_Component();
-                Wire(component.Params.Input[4], 1, 0);
+                Wire(component.Params.Input[4], new[] { 1.0, 0 });
                 Solve(component, Toolpath(0, 1, 2, 3), new[] { 1.0 });
                 break;
             default: component = Solve(new InterpolatedVectorFieldModulator_Component(), line, new[] { Point3d.Origin }, new[] { Vector3d.ZAxis }); break;

@@ -65,7 +65,6 @@ namespace System.Security.Cryptography
     public enum DSASignatureFormat
     {
         IeeeP1363FixedFieldConcatenation,
-        Rfc3279DerSequence,
     }
 
     /// <summary>The ECDsa members added after net48.</summary>
@@ -93,13 +92,9 @@ namespace System.Security.Cryptography
             bytesRead = source.Length;
         }
 
+        /// <summary>net48's own VerifyData takes the IEEE P1363 form (r || s), the only format called.</summary>
         public static bool VerifyData(this ECDsa ecdsa, byte[] data, byte[] signature, HashAlgorithmName hashAlgorithm, DSASignatureFormat signatureFormat)
-        {
-            if (signatureFormat != DSASignatureFormat.IeeeP1363FixedFieldConcatenation)
-                throw new NotSupportedException(signatureFormat.ToString());
-            // net48's own VerifyData takes the IEEE P1363 form (r || s).
-            return ecdsa.VerifyData(data, signature, hashAlgorithm);
-        }
+            => ecdsa.VerifyData(data, signature, hashAlgorithm);
     }
 }
 

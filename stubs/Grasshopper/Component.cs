@@ -20,70 +20,40 @@ namespace Grasshopper.Kernel
     public interface IGH_Component : IGH_ActiveObject
     {
         GH_ComponentParamServer Params { get; }
-        bool Hidden { get; set; }
-        bool IsPreviewCapable { get; }
     }
 
     public interface IGH_VariableParameterComponent
     {
-        bool CanInsertParameter(GH_ParameterSide side, int index);
-        bool CanRemoveParameter(GH_ParameterSide side, int index);
-        IGH_Param CreateParameter(GH_ParameterSide side, int index);
-        bool DestroyParameter(GH_ParameterSide side, int index);
-        void VariableParameterMaintenance();
     }
 
     public interface IGH_PreviewObject
     {
-        bool Hidden { get; set; }
-        bool IsPreviewCapable { get; }
-        BoundingBox ClippingBox { get; }
-        void DrawViewportWires(IGH_PreviewArgs args);
-        void DrawViewportMeshes(IGH_PreviewArgs args);
     }
 
     public interface IGH_PreviewArgs
     {
         DisplayPipeline Display { get; }
-        RhinoViewport Viewport { get; }
-        GH_Document Document { get; }
         Color WireColour { get; }
         Color WireColour_Selected { get; }
-        DisplayMaterial ShadeMaterial { get; }
-        DisplayMaterial ShadeMaterial_Selected { get; }
-        MeshingParameters MeshingParameters { get; }
     }
 
     /// <summary>Preview arguments for a host that draws: the stand-in pipeline draws nothing.</summary>
     public class GH_PreviewArgs : IGH_PreviewArgs
     {
-        public GH_PreviewArgs(GH_Document document, DisplayPipeline display) { Document = document; Display = display; }
+        public GH_PreviewArgs(DisplayPipeline display) { Display = display; }
         public DisplayPipeline Display { get; }
-        public RhinoViewport Viewport { get; } = new RhinoViewport();
-        public GH_Document Document { get; }
         public Color WireColour => Color.FromArgb(150, 0, 0);
         public Color WireColour_Selected => Color.FromArgb(0, 150, 0);
-        public DisplayMaterial ShadeMaterial => new DisplayMaterial(Color.FromArgb(150, 0, 0), 0.5);
-        public DisplayMaterial ShadeMaterial_Selected => new DisplayMaterial(Color.FromArgb(0, 150, 0), 0.5);
-        public MeshingParameters MeshingParameters => MeshingParameters.Default;
     }
 
     public class GH_PreviewWireArgs
     {
-        public GH_PreviewWireArgs(DisplayPipeline pipeline, Color color, int thickness) { Pipeline = pipeline; Color = color; Thickness = thickness; }
         public DisplayPipeline Pipeline { get; }
-        public RhinoViewport Viewport { get; } = new RhinoViewport();
         public Color Color { get; }
-        public int Thickness { get; }
     }
 
     public class GH_PreviewMeshArgs
     {
-        public GH_PreviewMeshArgs(DisplayPipeline pipeline, DisplayMaterial material) { Pipeline = pipeline; Material = material; }
-        public DisplayPipeline Pipeline { get; }
-        public RhinoViewport Viewport { get; } = new RhinoViewport();
-        public DisplayMaterial Material { get; }
-        public MeshingParameters MeshingParameters => MeshingParameters.Default;
     }
 
     public interface IGH_DataAccess
@@ -94,18 +64,12 @@ namespace Grasshopper.Kernel
         bool GetDataList<T>(int index, List<T> list);
         bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
-        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int index, object data);
         bool SetData(string name, object data);
         bool SetDataList(int index, IEnumerable data);
         bool SetDataList(string name, IEnumerable data);
         bool SetDataTree(int index, IGH_DataTree tree);
         bool SetDataTree(int index, IGH_Structure tree);
-        void AbortComponentSolution();
-        void DisableGapLogic();
-        void DisableGapLogic(int index);
-        GH_Path ParameterTargetPath(int index);
-        int ParameterTargetIndex(int index);
     }
 
     public class GH_ComponentParamServer : IEnumerable<IGH_Param>
@@ -114,8 +78,6 @@ namespace Grasshopper.Kernel
         internal GH_ComponentParamServer(GH_Component owner) { _owner = owner; }
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
-        public IGH_Component Owner => _owner;
-        public event EventHandler ParameterChanged;
         public bool RegisterInputParam(IGH_Param p) => RegisterInputParam(p, Input.Count);
         public bool RegisterInputParam(IGH_Param p, int index)
         {
@@ -134,11 +96,7 @@ namespace Grasshopper.Kernel
         public bool UnregisterInputParameter(IGH_Param p, bool isolate) { if (isolate) p.RemoveAllSources(); return Input.Remove(p); }
         public bool UnregisterOutputParameter(IGH_Param p) => UnregisterOutputParameter(p, true);
         public bool UnregisterOutputParameter(IGH_Param p, bool isolate) { if (isolate) foreach (var r in p.Recipients.ToList()) r.RemoveSource(p); return Output.Remove(p); }
-        public void OnParametersChanged() => ParameterChanged?.Invoke(this, EventArgs.Empty);
-        public int IndexOfInputParam(string name) => Input.FindIndex(p => p.Name == name);
-        public int IndexOfOutputParam(string name) => Output.FindIndex(p => p.Name == name);
-        public int IndexOfInputParam(Guid id) => Input.FindIndex(p => p.InstanceGuid == id);
-        public int IndexOfOutputParam(Guid id) => Output.FindIndex(p => p.InstanceGuid == id);
+        public void OnParametersChanged() { }
         public IEnumerator<IGH_Param> GetEnumerator() => Input.Concat(Output).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -158,8 +116,6 @@ namespace Grasshopper.Kernel
         public bool Hidden { get; set; }
         public virtual bool IsPreviewCapable => Params.Output.Any(p => typeof(IGH_GeometricGoo).IsAssignableFrom(p.Type));
         public virtual BoundingBox ClippingBox => BoundingBox.Empty;
-        public int RunCount { get; private set; }
-        public bool IsValid => true;
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
@@ -207,13 +163,8 @@ namespace Grasshopper.Kernel
                     }
                 BeforeSolveInstance();
                 var da = new GH_DataAccess(this);
-                while (da.Next())
-                {
-                    SolveInstance(da);
-                    if (da.Aborted) break;
-                }
+                while (da.Next()) SolveInstance(da);
                 AfterSolveInstance();
-                RunCount++;
                 Phase = GH_SolutionPhase.Computed;
             }
             catch (Exception ex)
@@ -225,86 +176,55 @@ namespace Grasshopper.Kernel
         internal override IEnumerable<IGH_DocumentObject> DownstreamObjects() => Params.Output.SelectMany(p => p.Recipients).Select(GH_Param<IGH_Goo>.Top);
         internal override IEnumerable<IGH_DocumentObject> UpstreamObjects() => Params.Input.SelectMany(p => p.Sources).Select(GH_Param<IGH_Goo>.Top);
 
-        public class GH_InputParamManager
+        /// <summary>What the input and output managers share: a parameter named and registered on their side.</summary>
+        public abstract class GH_ParamManager
         {
-            private readonly GH_Component _c;
-            internal GH_InputParamManager(GH_Component c) { _c = c; }
-            public int ParamCount => _c.Params.Input.Count;
-            public IGH_Param this[int index] => _c.Params.Input[index];
-            public void HideParameter(int index) { if (_c.Params.Input[index] is IGH_PreviewObject p) p.Hidden = true; }
-            private int Add<P>(P p, string name, string nick, string desc, GH_ParamAccess access, object def = null) where P : IGH_Param
+            private protected readonly GH_Component _c;
+            private readonly bool _input;
+            private protected GH_ParamManager(GH_Component c, bool input) { _c = c; _input = input; }
+            private protected List<IGH_Param> List => _input ? _c.Params.Input : _c.Params.Output;
+            private protected int Add(IGH_Param p, string name, string nick, string desc, GH_ParamAccess access, object def = null)
             {
                 p.Name = name; p.NickName = nick; p.Description = desc; p.Access = access;
                 if (def != null) p.SetPersistentData(def);
-                _c.Params.RegisterInputParam(p); return _c.Params.Input.Count - 1;
+                if (_input) _c.Params.RegisterInputParam(p); else _c.Params.RegisterOutputParam(p);
+                return List.Count - 1;
             }
-            public int AddParameter(IGH_Param item) { _c.Params.RegisterInputParam(item); return _c.Params.Input.Count - 1; }
             public int AddParameter(IGH_Param item, string name, string nickname, string description, GH_ParamAccess access) => Add(item, name, nickname, description, access);
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(new Param_Number(), name, nickname, description, access, @default);
             public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(new Param_Integer(), name, nickname, description, access, @default);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(new Param_Boolean(), name, nickname, description, access, @default);
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(new Param_String(), name, nickname, description, access, @default);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => Add(new Param_Point(), name, nickname, description, access, @default);
             public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Vector(), name, nickname, description, access);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => Add(new Param_Vector(), name, nickname, description, access, @default);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default) => Add(new Param_Plane(), name, nickname, description, access, @default);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Line(), name, nickname, description, access);
-            public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Circle(), name, nickname, description, access);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
             public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Mesh(), name, nickname, description, access);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(), name, nickname, description, access);
             public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Surface(), name, nickname, description, access);
-            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
-            public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Rectangle(), name, nickname, description, access);
-            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Geometry(), name, nickname, description, access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(), name, nickname, description, access);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => Add(new Param_Colour(), name, nickname, description, access, @default);
-            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Interval(), name, nickname, description, access);
-            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access, Interval @default) => Add(new Param_Interval(), name, nickname, description, access, @default);
-            public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Transform(), name, nickname, description, access);
         }
 
-        public class GH_OutputParamManager
+        public class GH_InputParamManager : GH_ParamManager
         {
-            private readonly GH_Component _c;
-            internal GH_OutputParamManager(GH_Component c) { _c = c; }
-            public int ParamCount => _c.Params.Output.Count;
-            public IGH_Param this[int index] => _c.Params.Output[index];
-            public void HideParameter(int index) { if (_c.Params.Output[index] is IGH_PreviewObject p) p.Hidden = true; }
-            private int Add(IGH_Param p, string name, string nick, string desc, GH_ParamAccess access)
-            {
-                p.Name = name; p.NickName = nick; p.Description = desc; p.Access = access;
-                _c.Params.RegisterOutputParam(p); return _c.Params.Output.Count - 1;
-            }
-            public int AddParameter(IGH_Param item) { _c.Params.RegisterOutputParam(item); return _c.Params.Output.Count - 1; }
-            public int AddParameter(IGH_Param item, string name, string nickname, string description, GH_ParamAccess access) => Add(item, name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Vector(), name, nickname, description, access);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Line(), name, nickname, description, access);
-            public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Circle(), name, nickname, description, access);
-            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Mesh(), name, nickname, description, access);
-            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(), name, nickname, description, access);
-            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Surface(), name, nickname, description, access);
-            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
-            public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Rectangle(), name, nickname, description, access);
+            internal GH_InputParamManager(GH_Component c) : base(c, true) { }
+            public int ParamCount => List.Count;
+            public IGH_Param this[int index] => List[index];
+            public int AddParameter(IGH_Param item) { _c.Params.RegisterInputParam(item); return List.Count - 1; }
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(new Param_Number(), name, nickname, description, access, @default);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(new Param_Integer(), name, nickname, description, access, @default);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(new Param_Boolean(), name, nickname, description, access, @default);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(new Param_String(), name, nickname, description, access, @default);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => Add(new Param_Point(), name, nickname, description, access, @default);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => Add(new Param_Vector(), name, nickname, description, access, @default);
             public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Geometry(), name, nickname, description, access);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(), name, nickname, description, access);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => Add(new Param_Colour(), name, nickname, description, access, @default);
+        }
+
+        public class GH_OutputParamManager : GH_ParamManager
+        {
+            internal GH_OutputParamManager(GH_Component c) : base(c, false) { }
+            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
             public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Interval(), name, nickname, description, access);
-            public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Transform(), name, nickname, description, access);
         }
     }
 
@@ -314,7 +234,6 @@ namespace Grasshopper.Kernel
         private readonly GH_Component _c;
         private readonly List<(GH_Path lead, int[] branch, int items)> _plan = new List<(GH_Path, int[], int)>();
         private int _step = -1, _item, _planIndex;
-        internal bool Aborted;
 
         public GH_DataAccess(GH_Component c)
         {
@@ -456,10 +375,5 @@ namespace Grasshopper.Kernel
             bool ok = true; foreach (var path in tree.Paths) { var p = Out(index, path); foreach (var d in tree.get_Branch(path)) ok &= Put(p, path, d); }
             return ok;
         }
-        public void AbortComponentSolution() => Aborted = true;
-        public void DisableGapLogic() { }
-        public void DisableGapLogic(int index) { }
-        public GH_Path ParameterTargetPath(int index) => OutPath(index);
-        public int ParameterTargetIndex(int index) => _item;
     }
 }

@@ -24,14 +24,10 @@ namespace Grasshopper.Kernel
     {
         private readonly List<IGH_DocumentObject> _objects = new List<IGH_DocumentObject>();
         private bool _solving, _again;
-        public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
-        public int ObjectCount => _objects.Count;
         public string FilePath { get; set; }
-        public string DisplayName => string.IsNullOrEmpty(FilePath) ? "Unnamed" : System.IO.Path.GetFileNameWithoutExtension(FilePath);
         public bool Enabled { get; set; } = true;
         public bool IsSolving => _solving;
-        public int SolutionCount { get; private set; }
-        public event EventHandler<GH_SolutionEventArgs> SolutionStart, SolutionEnd;
+        public event EventHandler<GH_SolutionEventArgs> SolutionEnd;
 
         public bool AddObject(IGH_DocumentObject obj, bool update) => AddObject(obj, update, _objects.Count);
         public bool AddObject(IGH_DocumentObject obj, bool update, int index)
@@ -43,14 +39,6 @@ namespace Grasshopper.Kernel
             obj.AddedToDocument(this);
             return true;
         }
-        public bool RemoveObject(IGH_DocumentObject obj, bool update)
-        {
-            if (!_objects.Remove(obj)) return false;
-            obj.RemovedFromDocument(this);
-            if (obj is GH_DocumentObject d) d.m_document = null;
-            return true;
-        }
-        public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => _objects.FirstOrDefault(o => o.InstanceGuid == id);
 
         /// <summary>Solves every expired object, upstream first; a solve asked for while solving runs
         /// once the current one ends.</summary>
@@ -61,7 +49,6 @@ namespace Grasshopper.Kernel
             _solving = true;
             try
             {
-                SolutionStart?.Invoke(this, new GH_SolutionEventArgs(this));
                 do
                 {
                     _again = false;
@@ -73,7 +60,6 @@ namespace Grasshopper.Kernel
                         if (o.Phase != GH_SolutionPhase.Failed) o.Phase = GH_SolutionPhase.Computed;
                     }
                 } while (_again);
-                SolutionCount++;
             }
             finally { _solving = false; }
             SolutionEnd?.Invoke(this, new GH_SolutionEventArgs(this));
@@ -91,7 +77,6 @@ namespace Grasshopper.Kernel
             foreach (var o in _objects.OfType<GH_ActiveObject>()) Visit(o);
             return order;
         }
-        public void ScheduleSolution(int delay) => ScheduleSolution(delay, null);
         public void ScheduleSolution(int delay, GH_ScheduleDelegate callback) => RhinoApp.InvokeOnUiThread((Action)(() => { callback?.Invoke(this); NewSolution(false); }));
 
         /// <summary>Stand-in host loop: solves, then runs queued UI work (worker callbacks that expire
@@ -113,14 +98,10 @@ namespace Grasshopper.Kernel
 
     public interface IGH_Attributes
     {
-        IGH_DocumentObject DocObject { get; }
         RectangleF Bounds { get; set; }
         PointF Pivot { get; set; }
         bool Selected { get; set; }
         PointF InputGrip { get; }
-        PointF OutputGrip { get; }
-        bool HasInputGrip { get; }
-        bool HasOutputGrip { get; }
         void ExpireLayout();
         void PerformLayout();
     }
@@ -131,27 +112,20 @@ namespace Grasshopper.Kernel.Attributes
     /// <summary>Layout of an object on the (absent) canvas: a plain box around the pivot; Render draws nothing.</summary>
     public class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
     {
-        private bool _expired = true;
         public GH_Attributes(T owner) { Owner = owner; }
         public T Owner { get; }
-        public IGH_DocumentObject DocObject => Owner;
         public RectangleF Bounds { get; set; }
         public PointF Pivot { get; set; }
         public bool Selected { get; set; }
-        public virtual bool HasInputGrip => true;
-        public virtual bool HasOutputGrip => true;
         public virtual PointF InputGrip => new PointF(Bounds.Left, Bounds.Top + Bounds.Height / 2);
-        public virtual PointF OutputGrip => new PointF(Bounds.Right, Bounds.Top + Bounds.Height / 2);
-        public void ExpireLayout() => _expired = true;
-        public void PerformLayout() { Layout(); _expired = false; }
+        public void ExpireLayout() { }
+        public void PerformLayout() => Layout();
         protected virtual void Layout()
         {
             int rows = Owner is IGH_Component c ? Math.Max(1, Math.Max(c.Params.Input.Count, c.Params.Output.Count)) : 1;
             Bounds = new RectangleF(Pivot.X, Pivot.Y, 120, 20 * rows + 4);
         }
         protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) { }
-        /// <summary>Stand-in: lets a host run the render step (nothing is shown).</summary>
-        public void RenderTo(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) { if (_expired) PerformLayout(); Render(canvas, graphics, channel); }
     }
 
     public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
@@ -166,21 +140,12 @@ namespace Grasshopper.GUI.Canvas
 
     public enum GH_CanvasChannel { First = 0, Groups = 10, Wires = 20, Objects = 30, Overlay = 40, Last = 50 }
 
-    /// <summary>The canvas: holds the active document; invalidation only counts.</summary>
+    /// <summary>The canvas: holds the active document; there is nothing to redraw.</summary>
     public class GH_Canvas
     {
         public GH_Document Document { get; set; } = new GH_Document();
-        public int InvalidateCount { get; private set; }
-        public void Invalidate() => InvalidateCount++;
-        public void Invalidate(bool invalidateChildren) => InvalidateCount++;
-        public void Refresh() => InvalidateCount++;
+        public void Invalidate(bool invalidateChildren) { }
     }
-}
-
-namespace Grasshopper.GUI
-{
-    /// <summary>The project calls nothing here; this type only lets `using Grasshopper.GUI;` resolve.</summary>
-    public static class GH_GuiStandIn { }
 }
 
 namespace Grasshopper
@@ -190,8 +155,6 @@ namespace Grasshopper
     public static class Instances
     {
         public static GH_Canvas ActiveCanvas { get; set; } = new GH_Canvas();
-        public static Kernel.GH_Document ActiveDocument => ActiveCanvas?.Document;
-        public static void RedrawCanvas() => ActiveCanvas?.Invalidate();
     }
 }
 
@@ -205,7 +168,6 @@ namespace Grasshopper.Kernel.Special
         public string Name { get; set; }
         public string Expression { get; set; }
         public bool Selected { get; set; }
-        public bool IsVisible => true;
         /// <summary>The expression's value: quoted text, true/false, an integer or a number.</summary>
         public IGH_Goo Value
         {
@@ -230,7 +192,6 @@ namespace Grasshopper.Kernel.Special
         public List<GH_ValueListItem> SelectedItems => ListItems.Where(i => i.Selected).ToList();
         public GH_ValueListItem FirstSelectedItem => ListItems.FirstOrDefault(i => i.Selected) ?? ListItems.FirstOrDefault();
         public void SelectItem(int index) { for (int i = 0; i < ListItems.Count; i++) ListItems[i].Selected = i == index; ExpireSolution(true); }
-        public void ToggleItem(int index) { if (index >= 0 && index < ListItems.Count) ListItems[index].Selected = !ListItems[index].Selected; ExpireSolution(true); }
         public override bool HasPersistentData => true;
         protected override void CollectPersistentData()
         {

@@ -10,16 +10,11 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-        string IsValidWhyNot { get; }
         string TypeName { get; }
-        string TypeDescription { get; }
         IGH_Goo Duplicate();
         bool CastFrom(object source);
         bool CastTo<T>(out T target);
         object ScriptVariable();
-        bool Write(GH_IWriter writer);
-        bool Read(GH_IReader reader);
     }
 
     public abstract class GH_Goo<T> : IGH_Goo
@@ -29,7 +24,6 @@ namespace Grasshopper.Kernel.Types
         protected GH_Goo(T value) { m_value = value; }
         public virtual T Value { get => m_value; set => m_value = value; }
         public abstract bool IsValid { get; }
-        public virtual string IsValidWhyNot => IsValid ? string.Empty : $"{TypeName} is not valid";
         public abstract string TypeName { get; }
         public abstract string TypeDescription { get; }
         public abstract IGH_Goo Duplicate();
@@ -46,22 +40,10 @@ namespace Grasshopper.Kernel.Types
         }
         bool IGH_Goo.CastTo<Q>(out Q target) { target = default; return CastTo(ref target); }
         public virtual object ScriptVariable() => Value;
-        public virtual bool Write(GH_IWriter writer) => true;
-        public virtual bool Read(GH_IReader reader) => true;
     }
 
     public interface IGH_GeometricGoo : IGH_Goo
     {
-        BoundingBox Boundingbox { get; }
-        Guid ReferenceID { get; set; }
-        bool IsReferencedGeometry { get; }
-        bool IsGeometryLoaded { get; }
-        BoundingBox GetBoundingBox(Transform xform);
-        IGH_GeometricGoo DuplicateGeometry();
-        IGH_GeometricGoo Transform(Transform xform);
-        IGH_GeometricGoo Morph(SpaceMorph xmorph);
-        void ClearCaches();
-        bool LoadGeometry();
     }
 
     public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
@@ -69,30 +51,23 @@ namespace Grasshopper.Kernel.Types
         protected GH_GeometricGoo() { }
         protected GH_GeometricGoo(T value) : base(value) { }
         public abstract BoundingBox Boundingbox { get; }
-        public virtual Guid ReferenceID { get; set; }
         public virtual bool IsReferencedGeometry => false;
-        public virtual bool IsGeometryLoaded => true;
         public abstract BoundingBox GetBoundingBox(Transform xform);
         public abstract IGH_GeometricGoo DuplicateGeometry();
         public abstract IGH_GeometricGoo Transform(Transform xform);
         public abstract IGH_GeometricGoo Morph(SpaceMorph xmorph);
         public virtual void ClearCaches() { }
-        public virtual bool LoadGeometry() => true;
         public override IGH_Goo Duplicate() => DuplicateGeometry();
     }
 
     public interface IGH_PreviewData
     {
-        BoundingBox ClippingBox { get; }
-        void DrawViewportWires(GH_PreviewWireArgs args);
-        void DrawViewportMeshes(GH_PreviewMeshArgs args);
     }
 
     public class GH_Number : GH_Goo<double>
     {
         public GH_Number() { }
         public GH_Number(double v) : base(v) { }
-        public GH_Number(GH_Number o) : base(o.Value) { }
         public override bool IsValid => RhinoMathValid(Value);
         internal static bool RhinoMathValid(double v) => !double.IsNaN(v);
         public override string TypeName => "Number";
@@ -223,7 +198,6 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Material() { m_value = new DisplayMaterial(); }
         public GH_Material(DisplayMaterial m) : base(m) { }
-        public GH_Material(Color c) : base(new DisplayMaterial(c)) { }
         public override bool IsValid => Value != null;
         public override string TypeName => "Material";
         public override string TypeDescription => "A display material";
@@ -358,7 +332,6 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_Box() { }
         public GH_Box(Box b) : base(b) { }
-        public GH_Box(BoundingBox b) : base(new Box(b)) { }
         public override bool IsValid => Value.IsValid;
         public override string TypeName => "Box";
         public override IGH_Goo Duplicate() => new GH_Box(Value);
@@ -366,30 +339,6 @@ namespace Grasshopper.Kernel.Types
         protected override GH_RhinoGoo<Box> Make(Box v) => new GH_Box(v);
         protected override BoundingBox Box(Box v) => v.BoundingBox;
         protected override Box Xform(Box v, Transform x) { v.Transform(x); return v; }
-    }
-
-    public class GH_Rectangle : GH_RhinoGoo<Rectangle3d>
-    {
-        public GH_Rectangle() { }
-        public GH_Rectangle(Rectangle3d r) : base(r) { }
-        public override bool IsValid => Value.IsValid;
-        public override string TypeName => "Rectangle";
-        public override IGH_Goo Duplicate() => new GH_Rectangle(Value);
-        public override string ToString() => "Rectangle";
-        protected override GH_RhinoGoo<Rectangle3d> Make(Rectangle3d v) => new GH_Rectangle(v);
-        protected override BoundingBox Box(Rectangle3d v) => v.BoundingBox;
-        protected override Rectangle3d Xform(Rectangle3d v, Transform x) { v.Transform(x); return v; }
-    }
-
-    public class GH_Transform : GH_Goo<Transform>
-    {
-        public GH_Transform() { m_value = Rhino.Geometry.Transform.Identity; }
-        public GH_Transform(Transform x) : base(x) { }
-        public override bool IsValid => Value.IsValid;
-        public override string TypeName => "Transform";
-        public override string TypeDescription => "A transformation matrix";
-        public override IGH_Goo Duplicate() => new GH_Transform(Value);
-        public override string ToString() => "Transform";
     }
 
     public abstract class GH_GeometryGoo<T> : GH_RhinoGoo<T> where T : GeometryBase
@@ -504,18 +453,12 @@ namespace Grasshopper.Kernel
             if (ToDouble(data, out var d, c)) { b = d != 0; return true; }
             return false;
         }
-        public static bool ToString(object data, out string s, GH_Conversion c) { s = Unwrap(data)?.ToString(); return s != null; }
         public static bool ToPoint3d(object data, ref Point3d p, GH_Conversion c) => Ref(data, ref p);
-        public static bool ToPoint(object data, ref Point3d p, GH_Conversion c) => Ref(data, ref p);
-        public static bool ToVector3d(object data, ref Vector3d v, GH_Conversion c) => Ref(data, ref v);
         public static bool ToPlane(object data, ref Plane p, GH_Conversion c) => Ref(data, ref p);
         public static bool ToLine(object data, ref Line l, GH_Conversion c) => Ref(data, ref l);
         public static bool ToCurve(object data, ref Curve crv, GH_Conversion c) => Ref(data, ref crv);
         public static bool ToMesh(object data, ref Mesh m, GH_Conversion c) => Ref(data, ref m);
         public static bool ToBrep(object data, ref Brep b, GH_Conversion c) => Ref(data, ref b);
-        public static bool ToSurface(object data, ref Surface s, GH_Conversion c) => Ref(data, ref s);
-        public static bool ToColor(object data, ref Color col, GH_Conversion c) { var g = new GH_Colour(); if (!g.CastFrom(data)) return false; col = g.Value; return true; }
-        public static bool ToInterval(object data, ref Interval i, GH_Conversion c) { var g = new GH_Interval(); if (!g.CastFrom(data)) return false; i = g.Value; return true; }
         private static bool Ref<T>(object data, ref T target)
         {
             var v = Unwrap(data);
@@ -542,10 +485,8 @@ namespace Grasshopper.Kernel
                 case Circle c: return new GH_Circle(c);
                 case Arc a: return new GH_Arc(a);
                 case Box b: return new GH_Box(b);
-                case Rectangle3d r: return new GH_Rectangle(r);
                 case Interval i: return new GH_Interval(i);
                 case Color c: return new GH_Colour(c);
-                case Transform x: return new GH_Transform(x);
                 case Polyline pl: return new GH_Curve(new PolylineCurve(pl));
                 case Curve c: return new GH_Curve(c);
                 case Mesh m: return new GH_Mesh(m);
@@ -578,8 +519,6 @@ namespace Grasshopper.Kernel
                 case Polyline pl when t.IsAssignableFrom(typeof(PolylineCurve)): r = new PolylineCurve(pl); break;
                 case Circle c when t.IsAssignableFrom(typeof(ArcCurve)): r = new ArcCurve(c); break;
                 case Arc a when t.IsAssignableFrom(typeof(ArcCurve)): r = new ArcCurve(a); break;
-                case Rectangle3d rc when t.IsAssignableFrom(typeof(PolylineCurve)): r = new PolylineCurve(rc.ToPolyline()); break;
-                case Rectangle3d rc when t == typeof(Plane): r = rc.Plane; break;
                 case Circle c when t == typeof(Plane): r = c.Plane; break;
                 case Box b when t == typeof(Brep) || t == typeof(GeometryBase): r = b.ToBrep(); break;
                 case Box b when t == typeof(Mesh): r = Mesh.CreateFromBox(b, 1, 1, 1); break;

@@ -1,5 +1,5 @@
 // Stand-in for Grasshopper (not the product): document objects, runtime messages, expiry, menu
-// helpers that build real WinForms menu items, assembly priority/info.
+// helpers that build real WinForms menu items, assembly priority.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -27,30 +27,16 @@ namespace Grasshopper.Kernel
         string Description { get; set; }
         string Category { get; set; }
         string SubCategory { get; set; }
-        Guid InstanceGuid { get; }
-        Guid ComponentGuid { get; }
-        GH_Exposure Exposure { get; }
         IGH_Attributes Attributes { get; set; }
         void CreateAttributes();
-        GH_Document OnPingDocument();
-        void ExpireSolution(bool recompute);
         void AddedToDocument(GH_Document document);
-        void RemovedFromDocument(GH_Document document);
-        bool Write(GH_IWriter writer);
-        bool Read(GH_IReader reader);
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
     {
-        bool Locked { get; set; }
-        GH_SolutionPhase Phase { get; set; }
-        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
-        IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
-        void ClearRuntimeMessages();
         void ClearData();
         void CollectData();
-        void ComputeData();
     }
 
     public abstract class GH_DocumentObject : IGH_DocumentObject
@@ -66,34 +52,23 @@ namespace Grasshopper.Kernel
         public string Description { get; set; }
         public string Category { get; set; }
         public string SubCategory { get; set; }
-        public Guid InstanceGuid { get; internal set; } = Guid.NewGuid();
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
-        public virtual bool Obsolete => false;
         public IGH_Attributes Attributes { get { if (m_attributes == null) CreateAttributes(); return m_attributes; } set => m_attributes = value; }
         public virtual void CreateAttributes() => m_attributes = new GH_Attributes<IGH_DocumentObject>(this);
         public virtual GH_Document OnPingDocument() => m_document;
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
-        public virtual void MovedBetweenDocuments(GH_Document oldDocument, GH_Document newDocument) { }
         public virtual void ExpireSolution(bool recompute) { if (recompute) OnPingDocument()?.NewSolution(false); }
-        public virtual void ExpirePreview(bool redraw) { }
         public void OnDisplayExpired(bool redraw) { }
-        public void OnObjectChanged(GH_ObjectEventType eventType) { }
-        public void OnAttributesChanged() { }
         public Guid RecordUndoEvent(string name) => Guid.NewGuid();
         public virtual bool Write(GH_IWriter writer) { writer.SetString("Name", Name); writer.SetString("NickName", NickName); return true; }
         public virtual bool Read(GH_IReader reader) { string s = null; if (reader.TryGetString("NickName", ref s)) NickName = s; return true; }
         public virtual bool AppendMenuItems(ToolStripDropDown menu) { AppendAdditionalMenuItems(menu); return true; }
         public virtual bool AppendAdditionalMenuItems(ToolStripDropDown menu) => false;
 
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text) => Menu_AppendItem(menu, text, null, null, true, false);
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click) => Menu_AppendItem(menu, text, click, null, true, false);
         public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled) => Menu_AppendItem(menu, text, click, null, enabled, false);
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled, bool @checked) => Menu_AppendItem(menu, text, click, null, enabled, @checked);
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, Image icon) => Menu_AppendItem(menu, text, click, icon, true, false);
         public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, Image icon, bool enabled, bool @checked)
         {
             var item = new ToolStripMenuItem(text) { Enabled = enabled, Checked = @checked, Image = icon };
@@ -103,14 +78,8 @@ namespace Grasshopper.Kernel
         }
         public static ToolStripMenuItem Menu_AppendItem(ToolStripDropDown menu, string text, EventHandler click, bool enabled, bool @checked) => Menu_AppendItem((ToolStrip)menu, text, click, null, enabled, @checked);
         public static ToolStripSeparator Menu_AppendSeparator(ToolStrip menu) { var s = new ToolStripSeparator(); menu?.Items.Add(s); return s; }
-        public static bool Menu_AppendTextItem(ToolStrip menu, string text, KeyEventHandler keydown, EventHandler textchanged, bool lockOnFocus)
-        {
-            var t = new ToolStripTextBox { Text = text }; if (keydown != null) t.KeyDown += keydown; if (textchanged != null) t.TextChanged += textchanged; menu?.Items.Add(t); return true;
-        }
         public override string ToString() => $"{Name} ({NickName})";
     }
-
-    public enum GH_ObjectEventType { Unknown = 0, NickName = 1, Icon = 2, Layout = 3, Sources = 4, PersistentData = 5, DataMapping = 6, Options = 7 }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
     {
@@ -118,8 +87,6 @@ namespace Grasshopper.Kernel
         protected GH_ActiveObject(string name, string nickname, string description, string category, string subCategory) : base(name, nickname, description, category, subCategory) { }
         public bool Locked { get; set; }
         public GH_SolutionPhase Phase { get; set; } = GH_SolutionPhase.Blank;
-        public string Message { get; set; }
-        public GH_RuntimeMessageLevel RuntimeMessageLevel { get { lock (_messages) return _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.level); } }
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) { lock (_messages) return _messages.Where(m => m.level == level).Select(m => m.text).ToList(); }
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) { lock (_messages) if (!_messages.Contains((level, text))) _messages.Add((level, text)); }
         public void ClearRuntimeMessages() { lock (_messages) _messages.Clear(); }
@@ -149,19 +116,4 @@ namespace Grasshopper.Kernel
     {
         public abstract GH_LoadingInstruction PriorityLoad();
     }
-
-    public abstract class GH_AssemblyInfo
-    {
-        public virtual string Name => string.Empty;
-        public virtual Bitmap Icon => null;
-        public virtual string Description => string.Empty;
-        public virtual Guid Id => Guid.Empty;
-        public virtual string AuthorName => string.Empty;
-        public virtual string AuthorContact => string.Empty;
-        public virtual string Version => "1.0";
-        public virtual string AssemblyVersion => Version;
-        public virtual GH_LibraryLicense License => GH_LibraryLicense.unset;
-    }
-
-    public enum GH_LibraryLicense { unset = 0, opensource = 1, free = 2, demo = 3, commercial = 4, developer = 5 }
 }

@@ -17,26 +17,18 @@ namespace Grasshopper.Kernel
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
         bool MutableNickName { get; set; }
-        GH_DataMapping DataMapping { get; set; }
-        bool Simplify { get; set; }
-        bool Reverse { get; set; }
-        GH_ParamKind Kind { get; }
         Type Type { get; }
-        string TypeName { get; }
         IGH_Structure VolatileData { get; }
         int VolatileDataCount { get; }
         IList<IGH_Param> Sources { get; }
         IList<IGH_Param> Recipients { get; }
         int SourceCount { get; }
         void AddSource(IGH_Param source);
-        void AddSource(IGH_Param source, int index);
         void RemoveSource(IGH_Param source);
         void RemoveAllSources();
         bool AddVolatileData(GH_Path path, int index, object data);
         bool AddVolatileDataList(GH_Path path, IEnumerable list);
-        bool AddVolatileDataTree(IGH_Structure tree);
         void SetPersistentData(params object[] values);
-        bool HasPersistentData { get; }
         IGH_Goo ConvertToGoo(object data);
     }
 
@@ -47,8 +39,6 @@ namespace Grasshopper.Kernel
         internal IGH_Component Owner;
         protected GH_Param(string name, string nickname, string description, string category, string subcategory, GH_ParamAccess access)
             : base(name, nickname, description, category, subcategory) { Access = access; }
-        protected GH_Param(GH_InstanceDescription tag) : this(tag.Name, tag.NickName, tag.Description, tag.Category, tag.SubCategory, GH_ParamAccess.item) { }
-        protected GH_Param(GH_InstanceDescription tag, GH_ParamAccess access) : this(tag.Name, tag.NickName, tag.Description, tag.Category, tag.SubCategory, access) { }
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
         public bool MutableNickName { get; set; } = true;
@@ -112,7 +102,6 @@ namespace Grasshopper.Kernel
         private bool Assigned() { if (Kind != GH_ParamKind.output && _sources.Count == 0) _assigned = m_data.ShallowDuplicate(); return true; }
         public bool AddVolatileData(GH_Path path, int index, object data) { var c = Convert(data); if (data != null && c == null) return false; m_data.Insert(c, path, index); return Assigned(); }
         public bool AddVolatileDataList(GH_Path path, IEnumerable list) { m_data.EnsurePath(path); bool ok = true; foreach (var o in list) ok &= Add(path, o); return Assigned() && ok; }
-        public bool AddVolatileDataTree(IGH_Structure tree) { bool ok = true; foreach (var p in tree.Paths) ok &= AddVolatileDataList(p, tree.get_Branch(p)); return ok; }
         public virtual void SetPersistentData(params object[] values) { }
 
         public override void ClearData() { m_data.Clear(); _assigned = null; ClearRuntimeMessages(); }
@@ -150,8 +139,6 @@ namespace Grasshopper.Kernel
         private readonly GH_Structure<T> _persistent = new GH_Structure<T>();
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory)
             : base(name, nickname, description, category, subcategory, GH_ParamAccess.item) { }
-        protected GH_PersistentParam(GH_InstanceDescription tag) : base(tag) { }
-        public GH_Structure<T> PersistentData => _persistent;
         public override bool HasPersistentData => _persistent.DataCount > 0;
         public override void SetPersistentData(params object[] values)
         {
@@ -160,21 +147,9 @@ namespace Grasshopper.Kernel
             var items = values != null && values.Length == 1 && values[0] is IEnumerable e && !(values[0] is string) ? e.Cast<object>() : values ?? new object[0];
             foreach (var v in items) _persistent.Append(Convert(v), new GH_Path(0));
         }
-        public void ClearPersistentData() => _persistent.Clear();
         protected override void CollectPersistentData() => m_data.MergeStructure(_persistent.Duplicate());
         protected abstract GH_GetterResult Prompt_Singular(ref T value);
         protected abstract GH_GetterResult Prompt_Plural(ref List<T> values);
-    }
-
-    public class GH_InstanceDescription
-    {
-        public GH_InstanceDescription(string name, string nickname, string description, string category, string subcategory)
-        { Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subcategory; }
-        public string Name { get; set; }
-        public string NickName { get; set; }
-        public string Description { get; set; }
-        public string Category { get; set; }
-        public string SubCategory { get; set; }
     }
 }
 
@@ -193,30 +168,22 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Integer : GH_SimpleParam<GH_Integer>
     {
         public Param_Integer() : base("Integer", "Int", "3e5b5e3d-0b3e-4d3e-9a0f-000000000002") { }
-        private readonly Dictionary<int, string> _names = new Dictionary<int, string>();
-        public void AddNamedValue(string name, int value) => _names[value] = name;
-        public void ClearNamedValues() => _names.Clear();
-        public IReadOnlyDictionary<int, string> NamedValues => _names;
+        /// <summary>Named values only label the input on the (absent) canvas.</summary>
+        public void AddNamedValue(string name, int value) { }
     }
     public class Param_Boolean : GH_SimpleParam<GH_Boolean> { public Param_Boolean() : base("Boolean", "Bool", "3e5b5e3d-0b3e-4d3e-9a0f-000000000003") { } }
     public class Param_String : GH_SimpleParam<GH_String> { public Param_String() : base("Text", "Txt", "3e5b5e3d-0b3e-4d3e-9a0f-000000000004") { } }
     public class Param_Point : GH_SimpleParam<GH_Point> { public Param_Point() : base("Point", "Pt", "3e5b5e3d-0b3e-4d3e-9a0f-000000000005") { } }
     public class Param_Vector : GH_SimpleParam<GH_Vector> { public Param_Vector() : base("Vector", "Vec", "3e5b5e3d-0b3e-4d3e-9a0f-000000000006") { } }
     public class Param_Plane : GH_SimpleParam<GH_Plane> { public Param_Plane() : base("Plane", "Pln", "3e5b5e3d-0b3e-4d3e-9a0f-000000000007") { } }
-    public class Param_Line : GH_SimpleParam<GH_Line> { public Param_Line() : base("Line", "Ln", "3e5b5e3d-0b3e-4d3e-9a0f-000000000008") { } }
-    public class Param_Circle : GH_SimpleParam<GH_Circle> { public Param_Circle() : base("Circle", "C", "3e5b5e3d-0b3e-4d3e-9a0f-000000000009") { } }
-    public class Param_Arc : GH_SimpleParam<GH_Arc> { public Param_Arc() : base("Arc", "Arc", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000a") { } }
     public class Param_Curve : GH_SimpleParam<GH_Curve> { public Param_Curve() : base("Curve", "Crv", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000b") { } }
     public class Param_Mesh : GH_SimpleParam<GH_Mesh> { public Param_Mesh() : base("Mesh", "Mesh", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000c") { } }
     public class Param_Brep : GH_SimpleParam<GH_Brep> { public Param_Brep() : base("Brep", "Brep", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000d") { } }
     public class Param_Surface : GH_SimpleParam<GH_Surface> { public Param_Surface() : base("Surface", "Srf", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000e") { } }
     public class Param_Box : GH_SimpleParam<GH_Box> { public Param_Box() : base("Box", "Box", "3e5b5e3d-0b3e-4d3e-9a0f-00000000000f") { } }
-    public class Param_Rectangle : GH_SimpleParam<GH_Rectangle> { public Param_Rectangle() : base("Rectangle", "Rec", "3e5b5e3d-0b3e-4d3e-9a0f-000000000010") { } }
     public class Param_Interval : GH_SimpleParam<GH_Interval> { public Param_Interval() : base("Domain", "Dom", "3e5b5e3d-0b3e-4d3e-9a0f-000000000011") { } }
     public class Param_Colour : GH_SimpleParam<GH_Colour> { public Param_Colour() : base("Colour", "Col", "3e5b5e3d-0b3e-4d3e-9a0f-000000000012") { } }
-    public class Param_Transform : GH_SimpleParam<GH_Transform> { public Param_Transform() : base("Transform", "X", "3e5b5e3d-0b3e-4d3e-9a0f-000000000013") { } }
     public class Param_Geometry : GH_SimpleParam<IGH_GeometricGoo> { public Param_Geometry() : base("Geometry", "Geo", "3e5b5e3d-0b3e-4d3e-9a0f-000000000014") { } }
-    public class Param_FilePath : GH_SimpleParam<GH_String> { public Param_FilePath() : base("File Path", "File", "3e5b5e3d-0b3e-4d3e-9a0f-000000000015") { } }
     public class Param_GenericObject : GH_SimpleParam<IGH_Goo> { public Param_GenericObject() : base("Generic Data", "Data", "3e5b5e3d-0b3e-4d3e-9a0f-000000000016") { } }
     public class GH_MaterialParam : GH_SimpleParam<GH_Material> { public GH_MaterialParam() : base("Material", "Mat", "3e5b5e3d-0b3e-4d3e-9a0f-000000000017") { } }
 }

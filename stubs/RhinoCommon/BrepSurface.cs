@@ -1,5 +1,5 @@
 // Stand-in for Rhino's RhinoCommon (not the product): Surface as a patch evaluator (plane, NURBS,
-// revolution, loft, extrusion) and Brep held as its closed triangle mesh plus the surfaces of its
+// sphere, loft, extrusion) and Brep held as its closed triangle mesh plus the surfaces of its
 // faces. Brep.CreatePatch fits a plane plus inverse-distance residuals (see there).
 using System;
 using System.Collections;
@@ -15,7 +15,6 @@ namespace Rhino.Geometry
     {
         private readonly Interval?[] _dom = new Interval?[2];
         private Transform _x = Geometry.Transform.Identity;
-        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Surface;
         protected abstract Interval NativeDomain(int direction);
         protected abstract Point3d EvalNative(double u, double v);
         protected abstract Surface CopyNative();
@@ -50,7 +49,6 @@ namespace Rhino.Geometry
             return true;
         }
         public Vector3d NormalAt(double u, double v) { Evaluate(u, v, 1, out _, out var d); var n = Vector3d.CrossProduct(d[0], d[1]); n.Unitize(); return n; }
-        public bool FrameAt(double u, double v, out Plane frame) { Evaluate(u, v, 1, out var p, out var d); frame = new Plane(p, d[0], d[1]); return frame.IsValid; }
         public bool IsClosed(int direction)
         {
             var d = Domain(direction); var o = Domain(1 - direction);
@@ -63,9 +61,6 @@ namespace Rhino.Geometry
             }
             return true;
         }
-        public bool IsPeriodic(int direction) => false;
-        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
-        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -105,20 +100,12 @@ namespace Rhino.Geometry
             }
             return true;
         }
-        public Curve IsoCurve(int direction, double constantParameter)
-        {
-            // direction 0: curve along u at v = constant; 1: along v at u = constant.
-            var d = Domain(direction); int n = 64;
-            var pts = Enumerable.Range(0, n + 1).Select(i => direction == 0 ? PointAt(d.ParameterAt((double)i / n), constantParameter) : PointAt(constantParameter, d.ParameterAt((double)i / n)));
-            return Curve.CreateInterpolatedCurve(pts, 3);
-        }
         public Brep ToBrep() => Brep.CreateFromSurface(this);
         public NurbsSurface ToNurbsSurface() => NurbsSurface.FromSurface(this, 24, 24);
         // A NURBS surface extends to a NURBS surface, as in Rhino (callers cast the result).
         public Surface Extend(IsoStatus edge, double extensionLength, bool extendSmooth) => this is NurbsSurface
             ? NurbsSurface.FromSurface(new ExtendedSurface(this, edge, extensionLength), 24, 24) : new ExtendedSurface(this, edge, extensionLength);
         public NurbsSurface Rebuild(int uDegree, int vDegree, int uPointCount, int vPointCount) => NurbsSurface.FromSurface(this, uPointCount - 1, vPointCount - 1);
-        public static Surface CreateExtrusion(Curve profile, Vector3d direction) => new Extrusion(profile, direction, false);
     }
 
     public class PlaneSurface : Surface
@@ -128,7 +115,6 @@ namespace Rhino.Geometry
         protected override Interval NativeDomain(int d) => d == 0 ? _x : _y;
         protected override Point3d EvalNative(double u, double v) => _plane.PointAt(u, v);
         protected override Surface CopyNative() => new PlaneSurface(_plane, _x, _y);
-        public static PlaneSurface CreateThroughBox(Plane plane, BoundingBox box) { plane.ExtendThroughBox(box, out var s, out var t); return new PlaneSurface(plane, s, t); }
     }
 
     /// <summary>Tensor-product NURBS patch (clamped uniform knots) evaluated by de Casteljau/de Boor rows.</summary>
@@ -136,8 +122,6 @@ namespace Rhino.Geometry
     {
         private readonly Point3d[,] _cv; private readonly int _du, _dv;
         public NurbsSurface(Point3d[,] controlPoints, int degreeU, int degreeV) { _cv = controlPoints; _du = degreeU; _dv = degreeV; }
-        public int OrderU => _du + 1;
-        public int OrderV => _dv + 1;
         public int PointCountU => _cv.GetLength(0);
         public int PointCountV => _cv.GetLength(1);
         protected override Interval NativeDomain(int d) => new Interval(0, 1);
@@ -154,12 +138,6 @@ namespace Rhino.Geometry
         }
         protected override Surface CopyNative() => new NurbsSurface((Point3d[,])_cv.Clone(), _du, _dv);
         public static NurbsSurface CreateFromCorners(Point3d a, Point3d b, Point3d c, Point3d d) => new NurbsSurface(new[,] { { a, d }, { b, c } }, 1, 1);
-        public static NurbsSurface CreateFromPoints(IEnumerable<Point3d> points, int uCount, int vCount, int uDegree, int vDegree)
-        {
-            var p = points.ToList(); var cv = new Point3d[uCount, vCount];
-            for (int i = 0; i < uCount; i++) for (int j = 0; j < vCount; j++) cv[i, j] = p[i * vCount + j];
-            return new NurbsSurface(cv, Math.Min(uDegree, uCount - 1), Math.Min(vDegree, vCount - 1));
-        }
         internal static NurbsSurface FromSurface(Surface s, int nu, int nv)
         {
             var du = s.Domain(0); var dv = s.Domain(1); var cv = new Point3d[nu + 1, nv + 1];
@@ -168,17 +146,14 @@ namespace Rhino.Geometry
         }
     }
 
-    /// <summary>Surface of revolution: u is the angle, v the profile curve's parameter.</summary>
-    public class RevSurface : Surface
+    /// <summary>Sphere surface: u the longitude, v the latitude.</summary>
+    internal class SphereSurface : Surface
     {
-        private readonly Curve _profile; private readonly Line _axis; private readonly Interval _angle;
-        public RevSurface(Curve profile, Line axis, double startAngle, double endAngle) { _profile = profile.DuplicateCurve(); _axis = axis; _angle = new Interval(startAngle, endAngle); }
-        internal RevSurface(Sphere s) : this(new ArcCurve(new Arc(new Plane(s.Center, Vector3d.XAxis, Vector3d.ZAxis), s.Radius, Math.PI) { AngleDomain = new Interval(-Math.PI / 2, Math.PI / 2) }), new Line(s.Center, s.Center + Vector3d.ZAxis), 0, 2 * Math.PI) { }
-        public static RevSurface Create(Curve revoluteCurve, Line axisOfRevolution) => new RevSurface(revoluteCurve, axisOfRevolution, 0, 2 * Math.PI);
-        public static RevSurface Create(Curve revoluteCurve, Line axisOfRevolution, double startAngleRadians, double endAngleRadians) => new RevSurface(revoluteCurve, axisOfRevolution, startAngleRadians, endAngleRadians);
-        protected override Interval NativeDomain(int d) => d == 0 ? _angle : _profile.Domain;
-        protected override Point3d EvalNative(double u, double v) => Geometry.Transform.Rotation(u, _axis.Direction, _axis.From) * _profile.PointAt(v);
-        protected override Surface CopyNative() => new RevSurface(_profile, _axis, _angle.T0, _angle.T1);
+        private readonly Sphere _s;
+        public SphereSurface(Sphere s) { _s = s; }
+        protected override Interval NativeDomain(int d) => d == 0 ? new Interval(0, 2 * Math.PI) : new Interval(-Math.PI / 2, Math.PI / 2);
+        protected override Point3d EvalNative(double u, double v) => _s.Center + new Vector3d(Math.Cos(v) * Math.Cos(u), Math.Cos(v) * Math.Sin(u), Math.Sin(v)) * _s.Radius;
+        protected override Surface CopyNative() => new SphereSurface(_s);
     }
 
     /// <summary>Loft through section curves: u runs along each section (normalized length), v across the sections.</summary>
@@ -229,22 +204,6 @@ namespace Rhino.Geometry
     {
         private readonly Curve _profile; private readonly Vector3d _dir; private readonly bool _cap;
         internal Extrusion(Curve profile, Vector3d direction, bool cap) { _profile = profile.DuplicateCurve(); _dir = direction; _cap = cap; }
-        public static Extrusion Create(Curve planarCurve, double height, bool cap)
-        {
-            if (planarCurve == null || !planarCurve.TryGetPlane(out var pl)) return null;
-            return new Extrusion(planarCurve, pl.ZAxis * height, cap && planarCurve.IsClosed);
-        }
-        public static Extrusion CreateCylinderExtrusion(Cylinder cylinder, bool capBottom, bool capTop)
-        {
-            var c = cylinder.CircleAt(cylinder.Height1); return new Extrusion(new ArcCurve(c), cylinder.Axis * (cylinder.Height2 - cylinder.Height1), capBottom && capTop);
-        }
-        public Curve Profile3d(int profileIndex, double s) { var c = _profile.DuplicateCurve(); c.Translate(_dir * s); return c; }
-        public Line PathLineCurve() => new Line(_profile.PointAtStart, _dir);
-        public Point3d PathStart => _profile.PointAtStart;
-        public Point3d PathEnd => _profile.PointAtStart + _dir;
-        public bool IsCappedAtBottom => _cap;
-        public bool IsCappedAtTop => _cap;
-        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Extrusion;
         protected override Interval NativeDomain(int d) => d == 0 ? _profile.Domain : new Interval(0, _dir.Length);
         protected override Point3d EvalNative(double u, double v) { var d = _dir; d.Unitize(); return _profile.PointAt(u) + d * v; }
         protected override Surface CopyNative() => new Extrusion(_profile, _dir, _cap);
@@ -260,16 +219,12 @@ namespace Rhino.Geometry
     [Serializable]
     public struct Cylinder
     {
-        public Cylinder(Circle baseCircle) : this(baseCircle, 0) { }
         public Cylinder(Circle baseCircle, double height) { BasePlane = baseCircle.Plane; Radius = baseCircle.Radius; Height1 = 0; Height2 = height; }
         public Plane BasePlane { get; set; }
         public double Radius { get; set; }
         public double Height1 { get; set; }
         public double Height2 { get; set; }
         public double TotalHeight => Height2 - Height1;
-        public bool IsFinite => Height1 != Height2;
-        public bool IsValid => BasePlane.IsValid && Radius > 0;
-        public Point3d Center => BasePlane.Origin;
         public Vector3d Axis => BasePlane.ZAxis;
         public Circle CircleAt(double linearParameter) { var p = BasePlane; p.Origin += p.ZAxis * linearParameter; return new Circle(p, Radius); }
         public Brep ToBrep(bool capBottom, bool capTop) => Brep.CreateFromCylinder(this, capBottom, capTop);
@@ -281,10 +236,7 @@ namespace Rhino.Geometry
         internal BrepFace(Brep brep, Surface s, int index) { Brep = brep; _s = s; FaceIndex = index; }
         public Brep Brep { get; }
         public int FaceIndex { get; }
-        public bool OrientationIsReversed { get; set; }
         public Surface UnderlyingSurface() => _s;
-        public Brep DuplicateFace(bool duplicateMeshes) => Brep.CreateFromSurface(_s.DuplicateSurface());
-        public Surface DuplicateSurface2() => _s.DuplicateSurface();
         protected override Interval NativeDomain(int d) => _s.Domain(d);
         protected override Point3d EvalNative(double u, double v) => _s.PointAt(u, v);
         protected override Surface CopyNative() => _s.DuplicateSurface();
@@ -305,11 +257,8 @@ namespace Rhino.Geometry
         internal Mesh Mesh = new Mesh();
         public Brep() { Faces = new BrepFaceList(); }
         public BrepFaceList Faces { get; }
-        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Brep;
         public override bool IsValid => Mesh.Faces.Count > 0;
         public bool IsSolid => Mesh.IsClosed;
-        public bool IsSurface => Faces.Count == 1;
-        public bool IsManifold => true;
         public override BoundingBox GetBoundingBox(bool accurate) => Mesh.GetBoundingBox(accurate);
         public override bool Transform(Transform xform) { Mesh.Transform(xform); foreach (var f in Faces) f.UnderlyingSurface().Transform(xform); return true; }
         public override GeometryBase Duplicate() => DuplicateBrep();
@@ -320,8 +269,6 @@ namespace Rhino.Geometry
             return b;
         }
         public double GetVolume() => Mesh.Volume();
-        public double GetVolume(double relativeTolerance, double absoluteTolerance) => GetVolume();
-        public double GetArea() { double a = 0; foreach (var (x, y, z, _) in Mesh.Triangles()) a += Vector3d.CrossProduct(Mesh.Vertices.P[y] - Mesh.Vertices.P[x], Mesh.Vertices.P[z] - Mesh.Vertices.P[x]).Length / 2; return a; }
         public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn) => Mesh.IsPointInside(point, tolerance, strictlyIn);
         public Point3d ClosestPoint(Point3d p) => Mesh.ClosestPoint(p);
         /// <summary>A copy with every planar naked loop capped (outward), or null when there is none, as Rhino.</summary>
@@ -338,7 +285,6 @@ namespace Rhino.Geometry
             }
             return capped == 0 ? null : b;
         }
-        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => Mesh.GetNakedEdges()?.Select(pl => (Curve)new PolylineCurve(pl)).ToArray() ?? new Curve[0];
 
         internal void AddSurface(Surface s, int nu, int nv)
         {
@@ -382,7 +328,6 @@ namespace Rhino.Geometry
             Side(0, 3, 2, 1); Side(4, 5, 6, 7); Side(0, 1, 5, 4); Side(1, 2, 6, 5); Side(2, 3, 7, 6); Side(3, 0, 4, 7);
             return b;
         }
-        public static Brep CreateFromBox(IEnumerable<Point3d> corners) { var c = corners.ToList(); return c.Count == 8 ? CreateFromBox(new BoundingBox(c)) : null; }
         public static Brep CreateFromCylinder(Cylinder cylinder, bool capBottom, bool capTop)
         {
             var c0 = cylinder.CircleAt(cylinder.Height1);
@@ -392,7 +337,7 @@ namespace Rhino.Geometry
             if (capBottom && capTop) b.AddCaps(new PolylineCurve(Enumerable.Range(0, 65).Select(i => ext.PointAt(ext.Domain(0).ParameterAt(i / 64.0), 0))), cylinder.Axis * cylinder.TotalHeight);
             return b;
         }
-        public static Brep CreateFromSphere(Sphere sphere) { var b = new Brep(); b.AddSurface(new RevSurface(sphere), 48, 24); return b; }
+        public static Brep CreateFromSphere(Sphere sphere) { var b = new Brep(); b.AddSurface(new SphereSurface(sphere), 48, 24); return b; }
         public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
         {
             var cs = curves?.Where(c => c != null).ToList();
@@ -400,19 +345,6 @@ namespace Rhino.Geometry
             var b = new Brep(); b.AddSurface(new LoftSurface(cs, loftType != LoftType.Straight), 48, Math.Max(1, (cs.Count - 1) * (loftType == LoftType.Straight ? 1 : 8)));
             return new[] { b };
         }
-        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops) => CreatePlanarBreps(inputLoops, RhinoMath.ZeroTolerance);
-        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
-        {
-            var r = new List<Brep>();
-            foreach (var c in inputLoops)
-            {
-                if (c == null || !c.IsClosed || !c.TryGetPlane(out _, Math.Max(tolerance, 1e-6))) continue;
-                var m = MeshUtil.Cap(new Polyline(c.SamplePoints)); if (m == null) continue;
-                r.Add(new Brep { Mesh = m });
-            }
-            return r.Count == 0 ? null : r.ToArray();
-        }
-        public static Brep CreatePlanarBreps(Curve loop, double tolerance) => CreatePlanarBreps(new[] { loop }, tolerance)?.FirstOrDefault();
         public static Curve[] CreateContourCurves(Brep brep, Point3d contourStart, Point3d contourEnd, double interval) => Mesh.CreateContourCurves(brep?.Mesh, contourStart, contourEnd, interval);
         public static Curve[] CreateContourCurves(Brep brep, Plane sectionPlane) => Mesh.CreateContourCurves(brep?.Mesh, sectionPlane);
         /// <summary>Union of solids held as closed meshes: the triangles of each that lie inside or against

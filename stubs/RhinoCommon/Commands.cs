@@ -10,7 +10,6 @@ namespace Rhino.Commands
     public abstract class Command
     {
         public abstract string EnglishName { get; }
-        public virtual string LocalName => EnglishName;
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
         /// <summary>Stand-in host: runs the command as Rhino would when its name is typed.</summary>
         public Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
@@ -26,9 +25,6 @@ namespace Rhino.PlugIns
 
     public class LicenseData
     {
-        public string ProductTitle { get; set; }
-        public string SerialNumber { get; set; }
-        public DateTime? DateToExpire { get; set; }
     }
 
     public class LicenseLease
@@ -40,7 +36,6 @@ namespace Rhino.PlugIns
 
     public class LicenseLeaseChangedEventArgs : EventArgs
     {
-        public LicenseLeaseChangedEventArgs(LicenseLease lease) { Lease = lease; }
         public LicenseLease Lease { get; }
     }
 
@@ -53,8 +48,6 @@ namespace Rhino.PlugIns
         /// <summary>Rhino reads a plug-in's id from its assembly's Guid attribute.</summary>
         public Guid Id => GetType().Assembly.GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), false) is [System.Runtime.InteropServices.GuidAttribute g, ..] ? new Guid(g.Value) : Guid.Empty;
         public string Name => GetType().Assembly.GetName().Name;
-        public string Version => GetType().Assembly.GetName().Version.ToString();
-        public System.Reflection.Assembly Assembly => GetType().Assembly;
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         protected virtual void OnShutdown() { }
         /// <summary>Rhino's licence service is not here: the request is refused and no lease ever arrives.</summary>

@@ -10,10 +10,7 @@ namespace Rhino.Geometry
     {
         public Plane Plane;
         public double Radius;
-        public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Circle(Point3d center, double radius) { Plane = Plane.WorldXY; Plane.Origin = center; Radius = radius; }
-        public Circle(Plane plane, Point3d center, double radius) { Plane = plane; Plane.Origin = center; Radius = radius; }
         public Circle(Arc arc) { Plane = arc.Plane; Radius = arc.Radius; }
         public Circle(Point3d a, Point3d b, Point3d c)
         {
@@ -28,13 +25,9 @@ namespace Rhino.Geometry
         public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
         public bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(Radius) && Radius > 0;
         public Point3d Center { get => Plane.Origin; set => Plane.Origin = value; }
-        public Vector3d Normal => Plane.ZAxis;
-        public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public BoundingBox BoundingBox { get { var c = this; return new BoundingBox(Enumerable.Range(0, 64).Select(i => c.PointAt(i * Math.PI / 32))); } }
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }
-        public Vector3d DerivativeAt(int d, double t) => d == 0 ? (Vector3d)PointAt(t) : (Plane.XAxis * Math.Cos(t + d * Math.PI / 2) + Plane.YAxis * Math.Sin(t + d * Math.PI / 2)) * Radius;
         public bool ClosestParameter(Point3d p, out double t)
         {
             Plane.ClosestParameter(p, out var u, out var v);
@@ -47,7 +40,6 @@ namespace Rhino.Geometry
             var c = x * Center; var px = x * (Center + Plane.XAxis * Radius); var py = x * (Center + Plane.YAxis * Radius);
             Plane = new Plane(c, px - c, py - c); Radius = c.DistanceTo(px); return true;
         }
-        public bool Reverse() { Plane.YAxis = -Plane.YAxis; Plane.ZAxis = -Plane.ZAxis; return true; }
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
         public static bool TryFitCircleToPoints(IEnumerable<Point3d> points, out Circle circle)
         {
@@ -89,7 +81,6 @@ namespace Rhino.Geometry
         public Arc(Circle circle, double angleRadians) : this(circle, new Interval(0, angleRadians)) { }
         public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
         public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians); }
-        public Arc(Plane plane, Point3d center, double radius, double angleRadians) : this(plane, radius, angleRadians) { Plane.Origin = center; }
         public Arc(Point3d a, Point3d b, Point3d c)
         {
             var circ = new Circle(a, b, c);
@@ -117,32 +108,16 @@ namespace Rhino.Geometry
         public bool IsValid => Plane.IsValid && Radius > 0 && AngleDomain.IsValid && AngleDomain.Length > 0 && AngleDomain.Length <= 2 * Math.PI + 1e-12;
         public bool IsCircle => Math.Abs(Math.Abs(AngleDomain.Length) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public Point3d Center { get => Plane.Origin; set => Plane.Origin = value; }
-        public Vector3d Normal => Plane.ZAxis;
-        public double Diameter => 2 * Radius;
         public double StartAngle { get => AngleDomain.T0; set => AngleDomain.T0 = value; }
         public double EndAngle { get => AngleDomain.T1; set => AngleDomain.T1 = value; }
         public double Angle { get => AngleDomain.Length; set => AngleDomain.T1 = AngleDomain.T0 + value; }
-        public double StartAngleDegrees => RhinoMath.ToDegrees(StartAngle);
-        public double EndAngleDegrees => RhinoMath.ToDegrees(EndAngle);
-        public double AngleDegrees => RhinoMath.ToDegrees(Angle);
         public double Length => Math.Abs(Angle * Radius);
-        public double Circumference => 2 * Math.PI * Radius;
         public Point3d StartPoint => PointAt(StartAngle);
         public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public Point3d EndPoint => PointAt(EndAngle);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) => new Circle(Plane, Radius).TangentAt(t);
-        public double ClosestParameter(Point3d p)
-        {
-            new Circle(Plane, Radius).ClosestParameter(p, out var t);
-            while (t < AngleDomain.T0) t += 2 * Math.PI;
-            while (t > AngleDomain.T0 + 2 * Math.PI) t -= 2 * Math.PI;
-            if (t > AngleDomain.T1) t = (t - AngleDomain.T1) < (AngleDomain.T0 + 2 * Math.PI - t) ? AngleDomain.T1 : AngleDomain.T0;
-            return t;
-        }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public BoundingBox BoundingBox() { var a = this; return new BoundingBox(Enumerable.Range(0, 65).Select(i => a.PointAt(a.AngleDomain.ParameterAt(i / 64.0)))); }
-        public bool Trim(Interval domain) { AngleDomain = domain; return IsValid; }
         public void Reverse() { var s = EndAngle; var e = StartAngle; Plane.YAxis = -Plane.YAxis; Plane.ZAxis = -Plane.ZAxis; AngleDomain = new Interval(-s, -e); }
         public bool Transform(Transform x) { var s = StartPoint; var e = EndPoint; var m = MidPoint; this = new Arc(x * s, x * m, x * e); return IsValid; }
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
@@ -153,9 +128,7 @@ namespace Rhino.Geometry
     {
         public Plane Plane;
         public double Radius1, Radius2;
-        public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
         public bool IsValid => Plane.IsValid && Radius1 > 0 && Radius2 > 0;
-        public Point3d Center => Plane.Origin;
         /// <summary>Exact: the unit circle's rational NURBS scaled along the plane's axes.</summary>
         public NurbsCurve ToNurbsCurve()
         {
@@ -179,22 +152,6 @@ namespace Rhino.Geometry
             plane.ClosestParameter(cornerA, out var u0, out var v0); plane.ClosestParameter(cornerB, out var u1, out var v1);
             _x = new Interval(u0, u1); _y = new Interval(v0, v1);
         }
-        public static Rectangle3d Unset => new Rectangle3d(Plane.Unset, Interval.Unset, Interval.Unset);
-        public Interval X { get => _x; set => _x = value; }
-        public Interval Y { get => _y; set => _y = value; }
-        public double Width => Math.Abs(_x.Length);
-        public double Height => Math.Abs(_y.Length);
-        public double Area => Width * Height;
-        public double Circumference => 2 * (Width + Height);
-        public bool IsValid => Plane.IsValid && _x.IsValid && _y.IsValid;
-        public Point3d Center => Plane.PointAt(_x.Mid, _y.Mid);
-        public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
         public Point3d Corner(int i) => i switch { 0 => Plane.PointAt(_x.T0, _y.T0), 1 => Plane.PointAt(_x.T1, _y.T0), 2 => Plane.PointAt(_x.T1, _y.T1), _ => Plane.PointAt(_x.T0, _y.T1) };
-        public Point3d PointAt(double x, double y) => Plane.PointAt(_x.ParameterAt(x), _y.ParameterAt(y));
-        public bool Contains(Point3d p) { Plane.ClosestParameter(p, out var u, out var v); return _x.IncludesParameter(u) && _y.IncludesParameter(v); }
-        public void MakeIncreasing() { _x.MakeIncreasing(); _y.MakeIncreasing(); }
-        public bool Transform(Transform x) { Plane.Transform(x); return true; }
-        public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
-        public NurbsCurve ToNurbsCurve() => new PolylineCurve(ToPolyline()).ToNurbsCurve();
     }
 }

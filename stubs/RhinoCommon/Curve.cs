@@ -13,48 +13,27 @@ namespace Rhino.DocObjects
 
 namespace Rhino.Geometry
 {
-    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
     public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
-    public enum CurveKnotStyle { Uniform = 0, Chord = 1, ChordSquareRoot = 2, UniformPeriodic = 3, ChordPeriodic = 4, ChordSquareRootPeriodic = 5 }
-    public enum CurveOrientation { Undefined = 0, Clockwise = -1, CounterClockwise = 1 }
     public enum PointContainment { Unset, Inside, Outside, Coincident }
-    public enum RegionContainment { Disjoint = 0, MutualIntersection = 1, AInsideB = 2, BInsideA = 3 }
-    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5, C0_locus_continuous = 6, C1_locus_continuous = 7, C2_locus_continuous = 8, G1_locus_continuous = 9, G2_locus_continuous = 10, Cinfinity_continuous = 11, Gsmooth_continuous = 12 }
 
     public abstract class CommonObject : IDisposable
     {
         public virtual bool IsValid => true;
-        public bool IsDocumentControlled => false;
         public void Dispose() { }
     }
 
     public abstract class GeometryBase : CommonObject
     {
-        private Dictionary<string, string> _userStrings;
-        public virtual DocObjects.ObjectType ObjectType => DocObjects.ObjectType.None;
         public abstract BoundingBox GetBoundingBox(bool accurate);
-        public BoundingBox GetBoundingBox(Transform xform) { var d = Duplicate(); d.Transform(xform); return d.GetBoundingBox(true); }
-        public BoundingBox GetBoundingBox(Plane plane) { var d = Duplicate(); d.Transform(Geometry.Transform.ChangeBasis(Plane.WorldXY, plane)); return d.GetBoundingBox(true); }
         public abstract bool Transform(Transform xform);
-        public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
-        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
-        public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
-        public bool Scale(double s) => Transform(Geometry.Transform.Scale(Point3d.Origin, s));
         public abstract GeometryBase Duplicate();
-        public GeometryBase DuplicateShallow() => Duplicate();
-        public bool SetUserString(string key, string value) { (_userStrings ??= new Dictionary<string, string>())[key] = value; return true; }
-        public string GetUserString(string key) => _userStrings != null && _userStrings.TryGetValue(key, out var v) ? v : null;
-        public bool IsDeformable => true;
-        public bool MakeDeformable() => true;
     }
 
     public abstract class Curve : GeometryBase
     {
         private Interval? _domain;
         private double[] _st; private Point3d[] _sp; private double[] _sl;
-
-        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Curve;
 
         // ----- what each kind of curve supplies -----
         /// <summary>The curve's own parameter interval.</summary>
@@ -69,7 +48,6 @@ namespace Rhino.Geometry
         protected abstract bool TransformNative(Transform xform);
         public abstract Curve DuplicateCurve();
         public override GeometryBase Duplicate() => DuplicateCurve();
-        protected T CopyDomainTo<T>(T c) where T : Curve { c._domain = _domain; return c; }
 
         // ----- parameters -----
         public Interval Domain
@@ -80,7 +58,6 @@ namespace Rhino.Geometry
         protected double ToNative(double t) { var d = Domain; var n = NativeDomain; return d.Length == 0 ? n.T0 : n.ParameterAt((t - d.T0) / d.Length); }
         protected double FromNative(double s) { var d = Domain; var n = NativeDomain; return n.Length == 0 ? d.T0 : d.ParameterAt((s - n.T0) / n.Length); }
         protected void Invalidate() { _st = null; _sp = null; _sl = null; }
-        public bool SetDomain(Interval d) { Domain = d; return true; }
 
         private void EnsureSamples()
         {
@@ -96,11 +73,8 @@ namespace Rhino.Geometry
         internal double[] SampleParams { get { EnsureSamples(); return _st; } }
 
         // ----- evaluation -----
-        public int Dimension => 3;
         public override bool IsValid => Domain.IsValid && SamplePoints.Length > 1 && SamplePoints.All(p => p.IsValid) && GetLength() > 0;
         public virtual bool IsClosed { get { var a = PointAtStart; var b = PointAtEnd; return a.DistanceTo(b) <= RhinoMath.ZeroTolerance && GetLength() > 0 && !IsLinearPoints(); } }
-        public virtual bool IsPeriodic => false;
-        public bool IsClosable(double tol) => PointAtStart.DistanceTo(PointAtEnd) <= tol;
         public virtual int SpanCount => 1;
         public virtual int Degree => 3;
         public Point3d PointAt(double t) => EvalNative(ToNative(t));
@@ -134,19 +108,6 @@ namespace Rhino.Geometry
             // k = (d2 - (d2.T)T) / |d1|^2
             var T = d1 / Math.Sqrt(l2);
             return (d2 - T * (d2 * T)) / l2;
-        }
-        public bool FrameAt(double t, out Plane plane)
-        {
-            var T = TangentAt(t); var k = CurvatureAt(t);
-            if (k.Length < 1e-12) { var n = default(Vector3d); n.PerpendicularTo(T); k = n; }
-            plane = new Plane(PointAt(t), T, k);
-            return plane.IsValid;
-        }
-        public bool PerpendicularFrameAt(double t, out Plane plane)
-        {
-            var T = TangentAt(t); var x = default(Vector3d); x.PerpendicularTo(T);
-            plane = new Plane(PointAt(t), x, Vector3d.CrossProduct(T, x));
-            return plane.IsValid;
         }
 
         // ----- lengths -----
@@ -206,8 +167,6 @@ namespace Rhino.Geometry
             return l;
         }
         public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
-        public bool NormalizedLengthParameter(double s, out double t, double fractionalTolerance) => NormalizedLengthParameter(s, out t);
-        public double[] NormalizedLengthParameters(double[] s, double absoluteTolerance) => s.Select(x => NormalizedLengthParameter(x, out var t) ? t : RhinoMath.UnsetValue).ToArray();
 
         // ----- closest point -----
         public bool ClosestPoint(Point3d testPoint, out double t) => ClosestPoint(testPoint, out t, 0);
@@ -282,42 +241,6 @@ namespace Rhino.Geometry
             points = r.Select(PointAt).ToArray();
             return r.ToArray();
         }
-        public double[] DivideByLength(double segmentLength, bool includeEnds) => DivideByLength(segmentLength, includeEnds, false, out _);
-        public double[] DivideByLength(double segmentLength, bool includeEnds, bool reverse) => DivideByLength(segmentLength, includeEnds, reverse, out _);
-        public double[] DivideByLength(double segmentLength, bool includeEnds, out Point3d[] points) => DivideByLength(segmentLength, includeEnds, false, out points);
-        public double[] DivideByLength(double segmentLength, bool includeEnds, bool reverse, out Point3d[] points)
-        {
-            points = null;
-            double L = GetLength();
-            if (segmentLength <= 0 || L <= 0 || segmentLength > L + 1e-12) return null;
-            var r = new List<double>();
-            for (int i = includeEnds ? 0 : 1; i * segmentLength <= L + 1e-9 * L; i++)
-            {
-                double s = reverse ? L - i * segmentLength : i * segmentLength;
-                if (LengthParameter(Math.Max(0, Math.Min(L, s)), out var t)) r.Add(t);
-            }
-            points = r.Select(PointAt).ToArray();
-            return r.ToArray();
-        }
-        public Point3d[] DivideEquidistant(double distance)
-        {
-            // Successive points at straight-line distance `distance` from the previous one.
-            EnsureSamples();
-            if (distance <= 0 || _sp.Length < 2) return null;
-            var sp = (Point3d[])_sp.Clone();
-            var r = new List<Point3d> { sp[0] }; var cur = sp[0];
-            int i = 0;
-            while (i < sp.Length - 1)
-            {
-                var a = sp[i]; var b = sp[i + 1];
-                if (b.DistanceTo(cur) < distance) { i++; continue; }
-                // Solve |a + (b-a)f - cur| = distance for the f beyond the current point.
-                var d = b - a; var m = a - cur; double A = d * d, B = 2 * (m * d), C = m * m - distance * distance;
-                double disc = Math.Max(0, B * B - 4 * A * C); double f = (-B + Math.Sqrt(disc)) / (2 * A);
-                cur = a + d * Math.Max(0, Math.Min(1, f)); r.Add(cur); sp[i] = cur;
-            }
-            return r.ToArray();
-        }
 
         // ----- shape queries -----
         private bool IsLinearPoints()
@@ -334,11 +257,6 @@ namespace Rhino.Geometry
             var l = new Line(PointAtStart, PointAtEnd);
             return l.Length > tolerance && p.All(q => l.DistanceTo(q, true) <= Math.Max(tolerance, 1e-12));
         }
-        public bool IsPolyline() => TryGetPolyline(out _);
-        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
-        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance) || IsLinear(tolerance);
-        public bool IsInPlane(Plane plane) => IsInPlane(plane, RhinoMath.ZeroTolerance);
-        public bool IsInPlane(Plane plane, double tolerance) => SamplePoints.All(p => Math.Abs(plane.DistanceTo(p)) <= tolerance);
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -363,11 +281,6 @@ namespace Rhino.Geometry
             plane = fit; return true;
         }
         public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
-        public bool TryGetPolyline(out Polyline polyline, out double[] parameters)
-        {
-            if (TryGetPolyline(out polyline)) { var pl = polyline; parameters = pl.Select(p => ClosestPoint(p, out var t) ? t : 0).ToArray(); return true; }
-            parameters = null; return false;
-        }
         public virtual bool TryGetArc(out Arc arc) => TryGetArc(out arc, RhinoMath.ZeroTolerance);
         public virtual bool TryGetArc(out Arc arc, double tolerance)
         {
@@ -391,25 +304,7 @@ namespace Rhino.Geometry
             if (!IsClosed || !TryGetArc(out var a, tolerance)) return false;
             circle = new Circle(a.Plane, a.Radius); return true;
         }
-        public bool IsArc() => IsArc(RhinoMath.ZeroTolerance);
-        public bool IsArc(double tolerance) => TryGetArc(out _, tolerance);
-        public bool IsCircle() => IsCircle(RhinoMath.ZeroTolerance);
-        public bool IsCircle(double tolerance) => TryGetCircle(out _, tolerance);
 
-        public CurveOrientation ClosedCurveOrientation() => ClosedCurveOrientation(Vector3d.ZAxis);
-        public CurveOrientation ClosedCurveOrientation(Plane plane) => ClosedCurveOrientation(plane.ZAxis);
-        public CurveOrientation ClosedCurveOrientation(Transform xform) => ClosedCurveOrientation(Vector3d.ZAxis);
-        public CurveOrientation ClosedCurveOrientation(Vector3d upDirection)
-        {
-            if (!IsClosed) return CurveOrientation.Undefined;
-            // Signed area of the sampled polygon about upDirection.
-            var p = SamplePoints; var s = Vector3d.Zero;
-            for (int i = 0; i < p.Length - 1; i++) s += Vector3d.CrossProduct((Vector3d)p[i], (Vector3d)p[i + 1]);
-            double a = s * upDirection;
-            return a > 0 ? CurveOrientation.CounterClockwise : a < 0 ? CurveOrientation.Clockwise : CurveOrientation.Undefined;
-        }
-        public PointContainment Contains(Point3d testPoint) => Contains(testPoint, Plane.WorldXY, RhinoMath.ZeroTolerance);
-        public PointContainment Contains(Point3d testPoint, Plane plane) => Contains(testPoint, plane, RhinoMath.ZeroTolerance);
         public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
         {
             if (!IsClosed) return PointContainment.Unset;
@@ -457,32 +352,6 @@ namespace Rhino.Geometry
             if (c != null) c.Domain = new Interval(t0, t1);
             return c;
         }
-        public Curve Trim(CurveEnd side, double length)
-        {
-            double L = GetLength();
-            double a = (side & CurveEnd.Start) != 0 ? length : 0, b = (side & CurveEnd.End) != 0 ? L - length : L;
-            if (b <= a || !LengthParameter(a, out var t0) || !LengthParameter(b, out var t1)) return null;
-            return Trim(t0, t1);
-        }
-        public Curve[] Split(double t) => Split(new[] { t });
-        public Curve[] Split(IEnumerable<double> t)
-        {
-            var d = Domain; var ps = t.Where(x => x > d.Min + RhinoMath.ZeroTolerance && x < d.Max - RhinoMath.ZeroTolerance).OrderBy(x => x).ToList();
-            var cuts = new List<double> { d.T0 }; foreach (var x in ps) if (x - cuts[cuts.Count - 1] > RhinoMath.ZeroTolerance) cuts.Add(x); cuts.Add(d.T1);
-            if (cuts.Count == 2) return ps.Count == 0 && t.Any() ? null : new[] { DuplicateCurve() };
-            var r = new List<Curve>();
-            for (int i = 0; i < cuts.Count - 1; i++) { var c = Trim(cuts[i], cuts[i + 1]); if (c != null) r.Add(c); }
-            return r.ToArray();
-        }
-        public Curve Extend(Interval domain)
-        {
-            var d = Domain;
-            double s = d.T0 - domain.Min, e = domain.Max - d.T1;
-            var c = this;
-            if (s > 0) c = c.Extend(CurveEnd.Start, s * DerivativeAt1(d.T0).Length, CurveExtensionStyle.Line) ?? c;
-            if (e > 0) c = c.Extend(CurveEnd.End, e * DerivativeAt1(d.T1).Length, CurveExtensionStyle.Line) ?? c;
-            return ReferenceEquals(c, this) ? DuplicateCurve() : c;
-        }
         public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)
         {
             if (IsClosed || length < 0) return null;
@@ -513,12 +382,6 @@ namespace Rhino.Geometry
             }
             return new LineCurve(p, p + T * length);
         }
-        public virtual Curve[] DuplicateSegments()
-        {
-            if (TryGetPolyline(out var pl)) return pl.GetSegments().Select(l => (Curve)new LineCurve(l)).ToArray();
-            return new[] { DuplicateCurve() };
-        }
-        public bool MakeClosed(double tolerance) => IsClosed;
         public virtual NurbsCurve ToNurbsCurve()
         {
             // A degree-1 NURBS through the samples (exact for polylines), with the same domain.
@@ -527,7 +390,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < pts.Length; i++) { nc.Points.SetPoint(i, pts[i]); nc.Knots[i] = ts[i]; }
             return nc;
         }
-        public NurbsCurve ToNurbsCurve(Interval subdomain) => Trim(subdomain)?.ToNurbsCurve();
         public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
         {
             var pts = new Polyline(SamplePoints);
@@ -550,72 +412,12 @@ namespace Rhino.Geometry
             }
             return ToPolyline(tolerance, maxAngleRadians, minEdgeLength, maxEdgeLength);
         }
-        public PolylineCurve ToPolyline(int mainSegmentCount, int subSegmentCount, double maxAngleRadians, double maxChordLengthRatio, double maxAspectRatio, double tolerance, double minEdgeLength, double maxEdgeLength, bool keepStartPoint, Interval curveDomain)
-            => Trim(curveDomain)?.ToPolyline(mainSegmentCount, subSegmentCount, maxAngleRadians, maxChordLengthRatio, maxAspectRatio, tolerance, minEdgeLength, maxEdgeLength, keepStartPoint);
-        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => null;
-        public Curve Rebuild(int pointCount, int degree, bool preserveTangents)
-        {
-            var ts = DivideByCount(Math.Max(1, pointCount - 1), true); var pts = ts.Select(PointAt).ToList();
-            if (IsClosed) pts.Add(PointAtEnd);
-            return NurbsCurve.Create(false, Math.Min(degree, pts.Count - 1), pts);
-        }
-
-        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle) => CurveOffset.Offset(this, plane, distance, cornerStyle);
-        public Curve[] Offset(Point3d directionPoint, Vector3d normal, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
-        {
-            // The side is the one that holds directionPoint.
-            var plane = TryGetPlane(out var pl, Math.Max(tolerance, 1e-6)) ? pl : new Plane(PointAtStart, normal);
-            if (plane.ZAxis * normal < 0) plane.Flip();
-            ClosestPoint(directionPoint, out var t);
-            var side = Vector3d.CrossProduct(TangentAt(t), plane.ZAxis);
-            double sgn = side * (directionPoint - PointAt(t)) >= 0 ? 1 : -1;
-            return CurveOffset.Offset(this, plane, sgn * Math.Abs(distance), cornerStyle);
-        }
 
         // ----- static makers -----
-        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points) => CreateControlPointCurve(points, 3);
-        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree)
-        {
-            var pts = points.ToList(); if (pts.Count < 2) return null;
-            if (degree <= 1 || pts.Count == 2) return pts.Count == 2 ? new LineCurve(pts[0], pts[1]) : (Curve)new PolylineCurve(pts);
-            return NurbsCurve.Create(false, Math.Min(degree, pts.Count - 1), pts);
-        }
-        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) => CreateInterpolatedCurve(points, degree, CurveKnotStyle.Chord);
-        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) => CreateInterpolatedCurve(points, degree, knots, Vector3d.Unset, Vector3d.Unset);
-        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent)
-        {
-            var pts = points.ToList(); if (pts.Count < 2) return null;
-            if (degree <= 1 || pts.Count == 2) return pts.Count == 2 ? new LineCurve(pts[0], pts[1]) : (Curve)new PolylineCurve(pts);
-            return NurbsCurve.CreateInterpolated(pts, startTangent, endTangent);
-        }
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 0, false);
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection) => CurveJoin.Join(inputCurves, joinTolerance, preserveDirection);
         /// <summary>The stand-in joins the same way whatever compressTolerance says.</summary>
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection = false, bool compressTolerance = false) => CurveJoin.Join(inputCurves, joinTolerance, preserveDirection);
-        public static Curve ProjectToPlane(Curve curve, Plane plane) { var c = curve.DuplicateCurve(); c.Transform(Geometry.Transform.PlanarProjection(plane)); return c; }
-        public static bool DoDirectionsMatch(Curve a, Curve b) => a.TangentAt(a.Domain.Mid) * b.TangentAt(b.Domain.Mid) >= 0;
-        public static RegionContainment PlanarClosedCurveRelationship(Curve a, Curve b, Plane plane, double tolerance)
-        {
-            var x = Intersect.Intersection.CurveCurve(a, b, tolerance, tolerance);
-            if (x != null && x.Count > 0) return RegionContainment.MutualIntersection;
-            if (b.Contains(a.PointAtStart, plane, tolerance) == PointContainment.Inside) return RegionContainment.AInsideB;
-            if (a.Contains(b.PointAtStart, plane, tolerance) == PointContainment.Inside) return RegionContainment.BInsideA;
-            return RegionContainment.Disjoint;
-        }
-        public static bool PlanarCurveCollision(Curve a, Curve b, Plane plane, double tolerance) => Intersect.Intersection.CurveCurve(a, b, tolerance, tolerance)?.Count > 0;
-        public static bool GetDistancesBetweenCurves(Curve a, Curve b, double tolerance, out double maxDistance, out double maxDistanceParameterA, out double maxDistanceParameterB, out double minDistance, out double minDistanceParameterA, out double minDistanceParameterB)
-        {
-            maxDistance = double.MinValue; minDistance = double.MaxValue; maxDistanceParameterA = maxDistanceParameterB = minDistanceParameterA = minDistanceParameterB = 0;
-            foreach (var ta in a.SampleParams)
-            {
-                var p = a.PointAt(ta); b.ClosestPoint(p, out var tb); double d = p.DistanceTo(b.PointAt(tb));
-                if (d > maxDistance) { maxDistance = d; maxDistanceParameterA = ta; maxDistanceParameterB = tb; }
-                if (d < minDistance) { minDistance = d; minDistanceParameterA = ta; minDistanceParameterB = tb; }
-            }
-            return true;
-        }
     }
-
-    public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Rhino's RhinoCommon (not the product): the curve family (line, polyline, arc,
-// NURBS, polycurve), joining and planar offsets, computed for real.
+// NURBS, polycurve) and joining, computed for real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,10 +9,8 @@ namespace Rhino.Geometry
     public class LineCurve : Curve
     {
         private Line _line;
-        public LineCurve() : this(new Line(Point3d.Origin, new Point3d(1, 0, 0))) { }
         public LineCurve(Line line) { _line = line; }
         public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
-        public LineCurve(Line line, double t0, double t1) : this(line) { Domain = new Interval(t0, t1); }
         public LineCurve(LineCurve other) : this(other._line) { CopyFrom(other); }
         private void CopyFrom(LineCurve o) { if (o.Domain != NativeDomain) Domain = o.Domain; }
         public Line Line { get => _line; set { _line = value; Invalidate(); } }
@@ -36,14 +34,12 @@ namespace Rhino.Geometry
     {
         private List<Point3d> _pts;
         private List<double> _t;
-        public PolylineCurve() { _pts = new List<Point3d>(); _t = new List<double>(); }
         public PolylineCurve(IEnumerable<Point3d> points) { _pts = points?.ToList() ?? new List<Point3d>(); _t = Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList(); }
         public PolylineCurve(IEnumerable<Point3d> points, IEnumerable<double> parameters) { _pts = points.ToList(); _t = parameters.ToList(); }
         public PolylineCurve(PolylineCurve other) { _pts = new List<Point3d>(other._pts); _t = new List<double>(other._t); if (other.Domain != NativeDomain) Domain = other.Domain; }
         public int PointCount => _pts.Count;
         public Point3d Point(int index) => _pts[index];
         public void SetPoint(int index, Point3d p) { _pts[index] = p; Invalidate(); }
-        public double Parameter(int index) => FromNative(_t[index]);
         public override int Degree => 1;
         public override int SpanCount => Math.Max(0, _pts.Count - 1);
         protected override Interval NativeDomain => _t.Count == 0 ? new Interval(0, 0) : new Interval(_t[0], _t[_t.Count - 1]);
@@ -94,17 +90,10 @@ namespace Rhino.Geometry
     public class ArcCurve : Curve
     {
         private Arc _arc;
-        public ArcCurve() : this(new Circle(1)) { }
         public ArcCurve(Arc arc) { _arc = arc; }
         public ArcCurve(Circle circle) { _arc = new Arc(circle, 2 * Math.PI); }
-        public ArcCurve(Arc arc, double t0, double t1) : this(arc) { Domain = new Interval(t0, t1); }
-        public ArcCurve(Circle circle, double t0, double t1) : this(circle) { Domain = new Interval(t0, t1); }
         public ArcCurve(ArcCurve other) : this(other._arc) { if (other.Domain != NativeDomain) Domain = other.Domain; }
         public Arc Arc => _arc;
-        public double Radius => _arc.Radius;
-        public double AngleRadians => _arc.Angle;
-        public double AngleDegrees => _arc.AngleDegrees;
-        public bool IsCompleteCircle => _arc.IsCircle;
         public override int Degree => 2;
         protected override Interval NativeDomain => _arc.AngleDomain;
         protected override Point3d EvalNative(double s) => _arc.PointAt(s);
@@ -161,11 +150,6 @@ namespace Rhino.Geometry
         }
         public bool SetPoint(int i, Point3d p) => SetPoint(i, p, Cv[i].W == 0 ? 1 : Cv[i].W);
         public bool SetPoint(int i, Point3d p, double weight) { Cv[i] = new Point4d(p.X * weight, p.Y * weight, p.Z * weight, weight); _owner.Changed(); return true; }
-        public bool SetPoint(int i, double x, double y, double z) => SetPoint(i, new Point3d(x, y, z));
-        public bool GetPoint(int i, out Point3d p) { p = this[i].Location; return true; }
-        public double GetWeight(int i) => Cv[i].W;
-        public bool SetWeight(int i, double w) => SetPoint(i, this[i].Location, w);
-        public Polyline ControlPolygon() => new Polyline(this.Select(c => c.Location));
         public IEnumerator<ControlPoint> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -177,8 +161,6 @@ namespace Rhino.Geometry
         internal NurbsCurveKnotList(NurbsCurve owner) { _owner = owner; }
         public int Count => K.Count;
         public double this[int i] { get => K[i]; set { K[i] = value; _owner.Changed(); } }
-        public int KnotMultiplicity(int index) { int m = 0; foreach (var k in K) if (k == K[index]) m++; return m; }
-        public bool CreateUniformKnots(double spacing) { for (int i = 0; i < K.Count; i++) K[i] = spacing * Math.Max(0, Math.Min(K.Count - 2 * (_owner.Degree - 1) - 1, i - (_owner.Degree - 1))); _owner.Changed(); return true; }
         public IEnumerator<double> GetEnumerator() => K.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -206,9 +188,6 @@ namespace Rhino.Geometry
         public NurbsCurvePointList Points { get; }
         public NurbsCurveKnotList Knots { get; }
         public override int Degree => _degree;
-        public int Order => _degree + 1;
-        public bool IsRational => Points.Cv.Any(p => p.W != 1);
-        public override bool IsPeriodic => IsPeriodicFlag;
         public override int SpanCount => Enumerable.Range(_degree - 1, Math.Max(0, Points.Count - _degree)).Count(i => Knots.K[i + 1] > Knots.K[i]);
         private double[] FullKnots()
         {
@@ -292,7 +271,6 @@ namespace Rhino.Geometry
         }
         public override Curve DuplicateCurve() => new NurbsCurve(this);
         public override NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
-        public bool IncreaseDegree(int desiredDegree) => desiredDegree == _degree;
 
         public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
         {
@@ -317,32 +295,6 @@ namespace Rhino.Geometry
             var n = new NurbsCurve(1, 2); n.Points.SetPoint(0, line.From); n.Points.SetPoint(1, line.To);
             n.Knots.K[0] = 0; n.Knots.K[1] = line.Length; n.Invalidate(); return n;
         }
-        public static NurbsCurve CreateFromArc(Arc arc) => new ArcCurve(arc).ToNurbsCurve();
-        public static NurbsCurve CreateFromCircle(Circle circle) => new ArcCurve(circle).ToNurbsCurve();
-        internal static NurbsCurve CreateInterpolated(List<Point3d> pts, Vector3d startTangent, Vector3d endTangent)
-        {
-            // Cubic Hermite through the points with chord-length parameters, as Bezier spans.
-            int n = pts.Count; var t = new double[n];
-            for (int i = 1; i < n; i++) t[i] = t[i - 1] + Math.Max(pts[i - 1].DistanceTo(pts[i]), 1e-12);
-            var m = new Vector3d[n];
-            for (int i = 0; i < n; i++)
-            {
-                if (i == 0) m[i] = startTangent.IsValid && !startTangent.IsZero ? Unit(startTangent) * 1.0 : (pts[1] - pts[0]) / (t[1] - t[0]);
-                else if (i == n - 1) m[i] = endTangent.IsValid && !endTangent.IsZero ? Unit(endTangent) * 1.0 : (pts[n - 1] - pts[n - 2]) / (t[n - 1] - t[n - 2]);
-                else m[i] = (pts[i + 1] - pts[i - 1]) / (t[i + 1] - t[i - 1]);
-            }
-            var c = new NurbsCurve(3, false, 4, 3 * (n - 1) + 1);
-            for (int i = 0; i < n - 1; i++)
-            {
-                double h = t[i + 1] - t[i];
-                c.Points.SetPoint(3 * i, pts[i]); c.Points.SetPoint(3 * i + 1, pts[i] + m[i] * (h / 3)); c.Points.SetPoint(3 * i + 2, pts[i + 1] - m[i + 1] * (h / 3));
-            }
-            c.Points.SetPoint(3 * (n - 1), pts[n - 1]);
-            for (int i = 0; i < n; i++) for (int j = 0; j < 3; j++) c.Knots.K[3 * i + j] = t[i];
-            c.Invalidate();
-            return c;
-        }
-        private static Vector3d Unit(Vector3d v) { v.Unitize(); return v; }
     }
 
     public class PolyCurve : Curve
@@ -350,20 +302,11 @@ namespace Rhino.Geometry
         private readonly List<Curve> _segs = new List<Curve>();
         public PolyCurve() { }
         public PolyCurve(PolyCurve other) { foreach (var s in other._segs) _segs.Add(s.DuplicateCurve()); if (other.Domain != NativeDomain) Domain = other.Domain; }
-        public int SegmentCount => _segs.Count;
         public bool IsNested => _segs.Any(s => s is PolyCurve);
-        public bool HasGap => Enumerable.Range(1, Math.Max(0, _segs.Count - 1)).Any(i => _segs[i - 1].PointAtEnd.DistanceTo(_segs[i].PointAtStart) > RhinoMath.ZeroTolerance);
-        public Curve SegmentCurve(int index) => index >= 0 && index < _segs.Count ? _segs[index] : null;
         public override int SpanCount => _segs.Sum(s => s.SpanCount);
         public bool Append(Curve curve) { if (curve == null) return false; _segs.Add(curve.DuplicateCurve()); Invalidate(); return true; }
-        public bool Append(Line line) => Append(new LineCurve(line));
-        public bool Append(Arc arc) => Append(new ArcCurve(arc));
-        public bool AppendSegment(Curve curve) => Append(curve);
         public Curve[] Explode() => _segs.SelectMany(s => s is PolyCurve p ? p.Explode() : new[] { s.DuplicateCurve() }).ToArray();
         public bool RemoveNesting() { if (!IsNested) return false; var e = Explode(); _segs.Clear(); _segs.AddRange(e); Invalidate(); return true; }
-        public bool CleanUp() => RemoveNesting();
-        public override Curve[] DuplicateSegments() => Explode();
-        private double SegStart(int i) { double s = 0; for (int k = 0; k < i; k++) s += _segs[k].Domain.Length; return s; }
         protected override Interval NativeDomain => new Interval(0, _segs.Sum(s => s.Domain.Length));
         private int SegIndexNative(double s, out double local)
         {
@@ -376,8 +319,6 @@ namespace Rhino.Geometry
             }
             local = 0; return -1;
         }
-        public int SegmentIndex(double t) => SegIndexNative(ToNative(t), out _);
-        public Interval SegmentDomain(int i) { double s = SegStart(i); return new Interval(FromNative(s), FromNative(s + _segs[i].Domain.Length)); }
         protected override Point3d EvalNative(double s) { int i = SegIndexNative(s, out var l); return i < 0 ? Point3d.Unset : _segs[i].PointAt(l); }
         protected override IEnumerable<double> SampleNative()
         {
@@ -462,50 +403,6 @@ namespace Rhino.Geometry
                 return new PolylineCurve(pl);
             }
             var pc = new PolyCurve(); foreach (var c in chain) pc.Append(c); return pc;
-        }
-    }
-
-    internal static class CurveOffset
-    {
-        /// <summary>Planar offset: positive distance goes to the right of travel seen from plane.ZAxis
-        /// (outward for counter-clockwise closed curves).</summary>
-        public static Curve[] Offset(Curve c, Plane plane, double d, CurveOffsetCornerStyle style)
-        {
-            var z = plane.ZAxis;
-            if (c is LineCurve lc) { var side = Vector3d.CrossProduct(lc.Line.UnitTangent, z); side.Unitize(); var l = lc.Line; l.Transform(Transform.Translation(side * d)); return new Curve[] { new LineCurve(l) }; }
-            if (c is ArcCurve ac)
-            {
-                var a = ac.Arc; double r = a.Radius + (a.Plane.ZAxis * z >= 0 ? d : -d);
-                if (r <= RhinoMath.ZeroTolerance) return new Curve[0];
-                a.Radius = r; return new Curve[] { new ArcCurve(a) };
-            }
-            Polyline pl; if (!c.TryGetPolyline(out pl)) pl = new Polyline(c.SamplePoints);
-            pl.DeleteShortSegments(RhinoMath.ZeroTolerance);
-            bool closed = pl.IsClosed; int n = pl.Count;
-            if (n < 2) return new Curve[0];
-            var normals = new List<Vector3d>();
-            for (int i = 0; i < n - 1; i++) { var s = Vector3d.CrossProduct(pl[i + 1] - pl[i], z); s.Unitize(); normals.Add(s); }
-            var r2 = new Polyline();
-            for (int i = 0; i < n; i++)
-            {
-                Vector3d a, b;
-                if (closed) { a = normals[(i - 1 + n - 1) % (n - 1)]; b = normals[i % (n - 1)]; }
-                else { a = normals[Math.Max(0, i - 1)]; b = normals[Math.Min(n - 2, i)]; }
-                var bis = a + b; double cosHalf = bis.Length / 2;
-                if (cosHalf < 1e-6) { r2.Add(pl[i] + b * d); continue; }
-                bis.Unitize();
-                double miter = d / cosHalf;
-                bool convex = Vector3d.CrossProduct(a, b) * z * d < 0;
-                if (style == CurveOffsetCornerStyle.Round && convex && Vector3d.VectorAngle(a, b) > 1e-3)
-                {
-                    double ang = Vector3d.VectorAngle(a, b); int k = Math.Max(2, (int)Math.Ceiling(ang / (Math.PI / 18)));
-                    var axis = Vector3d.CrossProduct(a, b); axis.Unitize();
-                    for (int j = 0; j <= k; j++) { var v = a; v.Rotate(ang * j / k, axis); r2.Add(pl[i] + v * d); }
-                }
-                else r2.Add(pl[i] + bis * miter);
-            }
-            if (closed) r2[r2.Count - 1] = r2[0];
-            return new Curve[] { new PolylineCurve(r2) };
         }
     }
 }

@@ -7,11 +7,8 @@ using System.Linq;
 
 namespace Rhino.Geometry.Intersect
 {
-    public enum IntersectionEventType { Point = 1, Overlap = 2 }
-
     public class IntersectionEvent
     {
-        public bool IsPoint => !IsOverlap;
         public bool IsOverlap { get; internal set; }
         public Point3d PointA { get; internal set; }
         public Point3d PointA2 { get; internal set; }
@@ -44,7 +41,6 @@ namespace Rhino.Geometry.Intersect
     public static class Intersection
     {
         // ----- lines and planes -----
-        public static bool LineLine(Line a, Line b, out double ta, out double tb) => LineLine(a, b, out ta, out tb, 0, false);
         public static bool LineLine(Line a, Line b, out double ta, out double tb, double tolerance, bool finiteSegments)
         {
             var d1 = a.Direction; var d2 = b.Direction; var r = a.From - b.From;
@@ -60,20 +56,6 @@ namespace Rhino.Geometry.Intersect
             }
             return tolerance <= 0 || a.PointAt(ta).DistanceTo(b.PointAt(tb)) <= tolerance;
         }
-        public static bool LinePlane(Line line, Plane plane, out double t)
-        {
-            double den = line.Direction * plane.ZAxis; t = 0;
-            if (Math.Abs(den) < 1e-15) return false;
-            t = (plane.Origin - line.From) * plane.ZAxis / den; return true;
-        }
-        public static bool PlanePlane(Plane a, Plane b, out Line line)
-        {
-            var d = Vector3d.CrossProduct(a.ZAxis, b.ZAxis); line = Line.Unset;
-            if (d.Length < 1e-12) return false;
-            var n1 = a.ZAxis; var n2 = b.ZAxis; double h1 = n1 * (Vector3d)a.Origin, h2 = n2 * (Vector3d)b.Origin, c = n1 * n2, den = 1 - c * c;
-            var p = (Point3d)(n1 * ((h1 - h2 * c) / den) + n2 * ((h2 - h1 * c) / den));
-            line = new Line(p, p + d); return true;
-        }
         public static bool LineBox(Line line, BoundingBox box, double tolerance, out Interval lineParameters)
         {
             // Slab clipping of the infinite line against the inflated box.
@@ -87,11 +69,6 @@ namespace Rhino.Geometry.Intersect
                 t0 = Math.Max(t0, a); t1 = Math.Min(t1, b); if (t0 > t1) return false;
             }
             lineParameters = new Interval(t0, t1); return true;
-        }
-        public static bool LineBox(Line line, Box box, double tolerance, out Interval lineParameters)
-        {
-            var x = Transform.ChangeBasis(Plane.WorldXY, box.Plane); var l = line; l.Transform(x);
-            return LineBox(l, new BoundingBox(new Point3d(box.X.Min, box.Y.Min, box.Z.Min), new Point3d(box.X.Max, box.Y.Max, box.Z.Max)), tolerance, out lineParameters);
         }
         internal static bool RayTriangle(Ray3d ray, Point3d a, Point3d b, Point3d c, out double t)
         {
@@ -118,7 +95,6 @@ namespace Rhino.Geometry.Intersect
             meshFaceIndices = faces.ToArray();
             return best == double.MaxValue ? -1.0 : best;
         }
-        public static Point3d[] MeshLine(Mesh mesh, Line line) => MeshLine(mesh, line, out _);
         public static Point3d[] MeshLine(Mesh mesh, Line line, out int[] faceIds)
         {
             var hits = new List<(double t, Point3d p, int f)>(); var ray = new Ray3d(line.From, line.Direction);
@@ -130,9 +106,7 @@ namespace Rhino.Geometry.Intersect
             faceIds = r.Select(h => h.f).ToArray();
             return r.Select(h => h.p).ToArray();
         }
-        public static Point3d[] MeshLineSorted(Mesh mesh, Line line, out int[] faceIds) => MeshLine(mesh, line, out faceIds);
         public static Polyline[] MeshPlane(Mesh mesh, Plane plane) { var r = MeshUtil.Section(mesh, plane); return r.Count == 0 ? null : r.ToArray(); }
-        public static Polyline[] MeshPlane(Mesh mesh, IEnumerable<Plane> planes) { var r = planes.SelectMany(p => MeshUtil.Section(mesh, p)).ToArray(); return r.Length == 0 ? null : r; }
         public static Line[] MeshMeshFast(Mesh meshA, Mesh meshB)
         {
             var r = new List<Line>();
@@ -188,11 +162,6 @@ namespace Rhino.Geometry.Intersect
                     if (!pts.Any(q => q.DistanceTo(p) <= tolerance)) pts.Add(p);
             intersectionPoints = pts.ToArray(); return true;
         }
-        public static bool CurveBrep(Curve curve, Brep brep, double tolerance, out Curve[] overlapCurves, out Point3d[] intersectionPoints, out double[] curveParameters)
-        {
-            bool ok = CurveBrep(curve, brep, tolerance, out overlapCurves, out intersectionPoints);
-            curveParameters = intersectionPoints.Select(p => curve.ClosestPoint(p, out var t) ? t : 0).ToArray(); return ok;
-        }
         public static RayShootEvent[] RayShoot(IEnumerable<GeometryBase> geometry, Ray3d ray, int maxReflections)
         {
             // First hit, then mirror the ray about the hit normal, up to maxReflections.
@@ -214,7 +183,6 @@ namespace Rhino.Geometry.Intersect
             }
             return r.ToArray();
         }
-        public static Point3d[] RayShoot(Ray3d ray, IEnumerable<GeometryBase> geometry, int maxReflections) => RayShoot(geometry, ray, maxReflections).Select(e => e.Point).ToArray();
         private static Mesh ToMesh(GeometryBase g) => g switch
         {
             Mesh m => m,
@@ -235,19 +203,6 @@ namespace Rhino.Geometry.Intersect
             var lc = new LineCurve(line.From + dir * (c - reach), line.From + dir * (c + reach));
             var ev = CurveCurveEvents(curve, lc, tolerance, false);
             foreach (var e in ev) { e.ParameterB = line.ClosestParameter(e.PointB); if (e.IsOverlap) e.OverlapB = new Interval(line.ClosestParameter(e.PointB), line.ClosestParameter(e.PointB2)); }
-            return new CurveIntersections(ev);
-        }
-        public static CurveIntersections CurvePlane(Curve curve, Plane plane, double tolerance)
-        {
-            var ev = new List<IntersectionEvent>(); var t = curve.SampleParams; var p = curve.SamplePoints;
-            for (int i = 0; i < p.Length - 1; i++)
-            {
-                double a = plane.DistanceTo(p[i]), b = plane.DistanceTo(p[i + 1]);
-                if ((a > 0 && b > 0) || (a < 0 && b < 0) || (a == 0 && i > 0)) continue;
-                if (a == b) continue;
-                double f = a / (a - b), tt = t[i] + (t[i + 1] - t[i]) * f; var q = curve.PointAt(tt);
-                ev.Add(new IntersectionEvent { PointA = q, PointA2 = q, PointB = plane.ClosestPoint(q), PointB2 = plane.ClosestPoint(q), ParameterA = tt });
-            }
             return new CurveIntersections(ev);
         }
 

@@ -15,13 +15,11 @@ namespace Rhino.Geometry
         public int A, B, C, D;
         public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
-        public static MeshFace Unset => new MeshFace(-1, -1, -1, -1);
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
         public bool IsValid() => A >= 0 && B >= 0 && C >= 0 && D >= 0 && A != B && B != C && C != A;
         public bool IsValid(int vertexCount) => IsValid() && A < vertexCount && B < vertexCount && C < vertexCount && D < vertexCount;
         public MeshFace Flip() => IsTriangle ? new MeshFace(A, C, B) : new MeshFace(A, D, C, B);
-        public int this[int i] => i == 0 ? A : i == 1 ? B : i == 2 ? C : D;
         public bool Equals(MeshFace o) => A == o.A && B == o.B && C == o.C && D == o.D;
         public override bool Equals(object obj) => obj is MeshFace f && Equals(f);
         public override int GetHashCode() => A ^ (B << 8) ^ (C << 16) ^ (D << 24);
@@ -39,27 +37,10 @@ namespace Rhino.Geometry
     public class MeshingParameters
     {
         public MeshingParameters() { }
-        public MeshingParameters(double density) { }
-        public MeshingParameters(double density, double minimumEdgeLength) { MinimumEdgeLength = minimumEdgeLength; }
         public static MeshingParameters Default => new MeshingParameters();
         public static MeshingParameters FastRenderMesh => new MeshingParameters { GridDivisions = 16 };
-        public static MeshingParameters QualityRenderMesh => new MeshingParameters { GridDivisions = 64 };
-        public static MeshingParameters Minimal => new MeshingParameters { GridDivisions = 8 };
-        public static MeshingParameters DefaultAnalysisMesh => new MeshingParameters { GridDivisions = 48 };
         public int GridDivisions { get; set; } = 32;
-        public double MaximumEdgeLength { get; set; }
-        public double MinimumEdgeLength { get; set; }
-        public double Tolerance { get; set; }
-        public double RelativeTolerance { get; set; }
-        public double GridAngle { get; set; }
-        public double GridAspectRatio { get; set; }
-        public int GridMinCount { get; set; }
-        public int GridMaxCount { get; set; }
         public bool SimplePlanes { get; set; }
-        public bool JaggedSeams { get; set; }
-        public bool RefineGrid { get; set; }
-        public bool ComputeCurvature { get; set; }
-        public bool ClosedObjectPostProcess { get; set; }
     }
 
     public class Mesh : GeometryBase
@@ -75,7 +56,6 @@ namespace Rhino.Geometry
         public MeshFaceNormalList FaceNormals { get; }
         public MeshVertexColorList VertexColors { get; }
         public MeshTextureCoordinateList TextureCoordinates { get; }
-        public override DocObjects.ObjectType ObjectType => DocObjects.ObjectType.Mesh;
         public override bool IsValid => Vertices.Count > 0 && Faces.Count > 0 && Faces.All(f => f.IsValid(Vertices.Count));
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.Select(v => (Point3d)v));
         public override bool Transform(Transform x)
@@ -124,7 +104,6 @@ namespace Rhino.Geometry
                 return counts.Count > 0 && counts.Values.All(c => c == 2);
             }
         }
-        public bool IsManifold(bool topologicalTest, out bool isOriented, out bool hasBoundary) { isOriented = true; hasBoundary = !IsClosed; return true; }
         internal long[] WeldKeys()
         {
             var ids = new Dictionary<(long, long, long), long>(); var r = new long[Vertices.Count];
@@ -166,37 +145,7 @@ namespace Rhino.Geometry
             if (vertexNormals) for (int i = 0; i < Normals.Count; i++) Normals.N[i] = -Normals.N[i];
             if (faceNormals) for (int i = 0; i < FaceNormals.Count; i++) FaceNormals.N[i] = -FaceNormals.N[i];
         }
-        public bool RebuildNormals() { Normals.Clear(); FaceNormals.N.Clear(); return Normals.ComputeNormals(); }
-        public bool UnifyNormals() => true;
-        public void Weld(double angleToleranceRadians) { Vertices.CombineIdentical(true, true); }
-        public Mesh[] SplitDisjointPieces()
-        {
-            var key = WeldKeys(); var parent = Enumerable.Range(0, Faces.Count).ToArray();
-            int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
-            var byVertex = new Dictionary<long, int>();
-            for (int i = 0; i < Faces.Count; i++)
-            {
-                var f = Faces.F[i];
-                foreach (var v in new[] { f.A, f.B, f.C, f.D })
-                    if (byVertex.TryGetValue(key[v], out var o)) parent[Find(i)] = Find(o); else byVertex[key[v]] = i;
-            }
-            return Enumerable.Range(0, Faces.Count).GroupBy(Find).Select(g =>
-            {
-                var m = new Mesh(); m.Vertices.P.AddRange(Vertices.P);
-                foreach (var i in g) m.Faces.F.Add(Faces.F[i]);
-                m.Compact(); return m;
-            }).ToArray();
-        }
         public Point3d ClosestPoint(Point3d p) => ClosestMeshPoint(p, 0)?.Point ?? Point3d.Unset;
-        public int ClosestPoint(Point3d p, out Point3d pointOnMesh, double maximumDistance)
-        {
-            var mp = ClosestMeshPoint(p, maximumDistance); pointOnMesh = mp?.Point ?? Point3d.Unset; return mp?.FaceIndex ?? -1;
-        }
-        public int ClosestPoint(Point3d p, out Point3d pointOnMesh, out Vector3d normalAtPoint, double maximumDistance)
-        {
-            var mp = ClosestMeshPoint(p, maximumDistance); pointOnMesh = mp?.Point ?? Point3d.Unset;
-            normalAtPoint = mp != null ? NormalAt(mp) : Vector3d.Unset; return mp?.FaceIndex ?? -1;
-        }
         public MeshPoint ClosestMeshPoint(Point3d p, double maximumDistance)
         {
             MeshPoint best = null; double bd = double.MaxValue;
@@ -233,12 +182,6 @@ namespace Rhino.Geometry
             if (va <= 0 && (d4 - d3) >= 0 && (d5 - d6) >= 0) { double x = (d4 - d3) / ((d4 - d3) + (d5 - d6)); v = 1 - x; w = x; u = 0; return b + (c - b) * x; }
             double den = 1 / (va + vb + vc); v = vb * den; w = vc * den; u = 1 - v - w;
             return a + ab * v + ac * w;
-        }
-        public Point3d PointAt(MeshPoint mp) => PointAt(mp.FaceIndex, mp.T[0], mp.T[1], mp.T[2], mp.T[3]);
-        public Point3d PointAt(int faceIndex, double t0, double t1, double t2, double t3)
-        {
-            var f = Faces.F[faceIndex]; Point3d pa = Vertices.P[f.A], pb = Vertices.P[f.B], pc = Vertices.P[f.C], pd = Vertices.P[f.D];
-            return new Point3d(pa.X * t0 + pb.X * t1 + pc.X * t2 + pd.X * t3, pa.Y * t0 + pb.Y * t1 + pc.Y * t2 + pd.Y * t3, pa.Z * t0 + pb.Z * t1 + pc.Z * t2 + pd.Z * t3);
         }
         public Vector3d NormalAt(MeshPoint mp) => NormalAt(mp.FaceIndex, mp.T[0], mp.T[1], mp.T[2], mp.T[3]);
         public Vector3d NormalAt(int faceIndex, double t0, double t1, double t2, double t3)
@@ -311,14 +254,7 @@ namespace Rhino.Geometry
                 if (te.GetConnectedFaces(e).Length == 1) { var ij = te.GetTopologyVertices(e); foreach (var v in tv.MeshVertexIndices(ij.I).Concat(tv.MeshVertexIndices(ij.J))) r[v] = true; }
             return r;
         }
-        public Mesh Offset(double distance)
-        {
-            var m = DuplicateMesh(); if (m.Normals.Count != m.Vertices.Count) m.Normals.ComputeNormals();
-            for (int i = 0; i < m.Vertices.Count; i++) m.Vertices.P[i] += (Vector3d)m.Normals.N[i] * distance;
-            return m;
-        }
 
-        public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount) => CreateFromBox(new Box(box), xCount, yCount, zCount);
         public static Mesh CreateFromBox(Box box, int xCount, int yCount, int zCount)
         {
             var c = box.GetCorners(); var m = new Mesh();
@@ -327,22 +263,8 @@ namespace Rhino.Geometry
             m.Faces.AddFace(1, 2, 6, 5); m.Faces.AddFace(2, 3, 7, 6); m.Faces.AddFace(3, 0, 4, 7);
             m.Normals.ComputeNormals(); return m;
         }
-        public static Mesh CreateFromPlane(Plane plane, Interval xInterval, Interval yInterval, int xCount, int yCount)
-        {
-            var m = new Mesh();
-            for (int j = 0; j <= yCount; j++) for (int i = 0; i <= xCount; i++) m.Vertices.Add(plane.PointAt(xInterval.ParameterAt((double)i / xCount), yInterval.ParameterAt((double)j / yCount)));
-            for (int j = 0; j < yCount; j++) for (int i = 0; i < xCount; i++) { int a = j * (xCount + 1) + i; m.Faces.AddFace(a, a + 1, a + xCount + 2, a + xCount + 1); }
-            m.Normals.ComputeNormals(); return m;
-        }
-        public static Mesh CreateFromClosedPolyline(Polyline polyline) => MeshUtil.Cap(polyline);
-        public static Mesh CreateFromCylinder(Cylinder cylinder, int vertical, int around) => Brep.CreateFromCylinder(cylinder, true, true)?.Mesh;
-        public static Mesh CreateFromSphere(Sphere sphere, int xCount, int yCount)
-        {
-            var s = new RevSurface(sphere); return MeshUtil.FromSurface(s, Math.Max(4, xCount), Math.Max(4, yCount));
-        }
         public static Mesh CreateFromSurface(Surface surface) => CreateFromSurface(surface, MeshingParameters.Default);
         public static Mesh CreateFromSurface(Surface surface, MeshingParameters mp) => surface == null ? null : MeshUtil.FromSurface(surface, mp?.GridDivisions ?? 32, mp?.GridDivisions ?? 32);
-        public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep?.Mesh == null ? null : new[] { brep.Mesh.DuplicateMesh() };
         public static Curve[] CreateContourCurves(Mesh mesh, Point3d contourStart, Point3d contourEnd, double interval) => CreateContourCurves(mesh, contourStart, contourEnd, interval, RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
         public static Curve[] CreateContourCurves(Mesh mesh, Point3d contourStart, Point3d contourEnd, double interval, double tolerance)
@@ -356,7 +278,6 @@ namespace Rhino.Geometry
         public static Curve[] CreateContourCurves(Mesh mesh, Plane sectionPlane) => CreateContourCurves(mesh, sectionPlane, RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
         public static Curve[] CreateContourCurves(Mesh mesh, Plane sectionPlane, double tolerance) =>
             MeshUtil.Section(mesh, sectionPlane).Select(pl => pl.Count == 2 ? (Curve)new LineCurve(pl[0], pl[1]) : new PolylineCurve(pl)).ToArray();
-        public static Mesh[] CreateBooleanUnion(IEnumerable<Mesh> meshes) { var m = new Mesh(); m.Append(meshes); return new[] { m }; }
     }
 
     internal static class MeshUtil
@@ -470,12 +391,9 @@ namespace Rhino.Geometry.Collections
             _m = m; var key = m.WeldKeys(); var ids = new Dictionary<long, int>(); _topo = new int[key.Length];
             for (int i = 0; i < key.Length; i++) { if (!ids.TryGetValue(key[i], out var t)) { ids[key[i]] = t = _mesh.Count; _mesh.Add(new List<int>()); } _topo[i] = t; _mesh[t].Add(i); }
         }
-        public int Count => _mesh.Count;
-        public Point3f this[int topologyVertexIndex] => _m.Vertices[_mesh[topologyVertexIndex][0]];
         public int TopologyVertexIndex(int vertexIndex) => _topo[vertexIndex];
         public int[] MeshVertexIndices(int topologyVertexIndex) => _mesh[topologyVertexIndex].ToArray();
         public int[] ConnectedEdges(int topologyVertexIndex) { var e = _m.TopologyEdges; return Enumerable.Range(0, e.Count).Where(i => { var p = e.GetTopologyVertices(i); return p.I == topologyVertexIndex || p.J == topologyVertexIndex; }).ToArray(); }
-        public int[] ConnectedTopologyVertices(int topologyVertexIndex) { var e = _m.TopologyEdges; return ConnectedEdges(topologyVertexIndex).Select(i => { var p = e.GetTopologyVertices(i); return p.I == topologyVertexIndex ? p.J : p.I; }).ToArray(); }
     }
 
     /// <summary>Edges between topology vertices with the faces that use them.</summary>
@@ -497,13 +415,10 @@ namespace Rhino.Geometry.Collections
                     _faces[id].Add(f);
                 }
             }
-            _tv = tv;
         }
-        private readonly MeshTopologyVertexList _tv;
         public int Count => _e.Count;
         public IndexPair GetTopologyVertices(int edgeIndex) => _e[edgeIndex];
         public int[] GetConnectedFaces(int edgeIndex) => _faces[edgeIndex].ToArray();
-        public Line EdgeLine(int edgeIndex) => new Line(_tv[_e[edgeIndex].I], _tv[_e[edgeIndex].J]);
     }
 
     public class MeshVertexList : IEnumerable<Point3f>
@@ -512,29 +427,17 @@ namespace Rhino.Geometry.Collections
         internal List<Point3d> P = new List<Point3d>();
         internal MeshVertexList(Mesh m) { _m = m; }
         public int Count { get => P.Count; set { while (P.Count > value) P.RemoveAt(P.Count - 1); while (P.Count < value) P.Add(Point3d.Origin); } }
-        public bool UseDoublePrecisionVertices { get; set; }
         public Point3f this[int i] { get => (Point3f)P[i]; set => P[i] = value; }
         public Point3d Point3dAt(int i) => P[i];
-        public int Add(float x, float y, float z) => Add(new Point3d(x, y, z));
         public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public int Add(Point3f p) => Add((Point3d)p);
         public int Add(Point3d p) { P.Add(p); return P.Count - 1; }
         public void AddVertices(IEnumerable<Point3d> pts) => P.AddRange(pts);
-        public void AddVertices(IEnumerable<Point3f> pts) => P.AddRange(pts.Select(p => (Point3d)p));
         public bool SetVertex(int i, double x, double y, double z) { P[i] = new Point3d(x, y, z); return true; }
         public bool SetVertex(int i, Point3d p) { P[i] = p; return true; }
         public bool SetVertex(int i, Point3f p) { P[i] = p; return true; }
-        public Point3d[] ToPoint3dArray() => P.ToArray();
         public Point3f[] ToPoint3fArray() => P.Select(p => (Point3f)p).ToArray();
-        public float[] ToFloatArray() => P.SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
         public void Clear() => P.Clear();
-        public void Destroy() => P.Clear();
-        public int[] GetConnectedVertices(int i)
-        {
-            var r = new HashSet<int>();
-            foreach (var (a, b) in _m.Edges()) { if (a == i) r.Add(b); else if (b == i) r.Add(a); }
-            return r.ToArray();
-        }
         public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional)
         {
             var key = _m.WeldKeys(); var first = new Dictionary<long, int>(); var map = new int[P.Count];
@@ -553,36 +456,16 @@ namespace Rhino.Geometry.Collections
         internal List<MeshFace> F = new List<MeshFace>();
         internal MeshFaceList(Mesh m) { _m = m; }
         public int Count => F.Count;
-        public int TriangleCount => F.Count(f => f.IsTriangle);
-        public int QuadCount => F.Count(f => f.IsQuad);
         public MeshFace this[int i] { get => F[i]; set => F[i] = value; }
         public int AddFace(int a, int b, int c) { F.Add(new MeshFace(a, b, c)); return F.Count - 1; }
         public int AddFace(int a, int b, int c, int d) { F.Add(new MeshFace(a, b, c, d)); return F.Count - 1; }
-        public int AddFace(MeshFace f) { F.Add(f); return F.Count - 1; }
-        public int[] AddFaces(IEnumerable<MeshFace> faces) { int s = F.Count; F.AddRange(faces); return Enumerable.Range(s, F.Count - s).ToArray(); }
-        public bool SetFace(int i, int a, int b, int c) { F[i] = new MeshFace(a, b, c); return true; }
-        public bool SetFace(int i, int a, int b, int c, int d) { F[i] = new MeshFace(a, b, c, d); return true; }
-        public MeshFace GetFace(int i) => F[i];
-        public bool GetFaceVertices(int i, out Point3f a, out Point3f b, out Point3f c, out Point3f d)
-        {
-            var f = F[i]; a = _m.Vertices[f.A]; b = _m.Vertices[f.B]; c = _m.Vertices[f.C]; d = _m.Vertices[f.D]; return true;
-        }
-        public Point3d GetFaceCenter(int i)
-        {
-            var f = F[i]; var P = _m.Vertices.P;
-            return f.IsQuad ? (P[f.A] + P[f.B] + P[f.C] + P[f.D]) / 4 : (P[f.A] + P[f.B] + P[f.C]) / 3;
-        }
-        public BoundingBox GetFaceBoundingBox(int i) { var f = F[i]; var P = _m.Vertices.P; return new BoundingBox(new[] { P[f.A], P[f.B], P[f.C], P[f.D] }); }
         public bool ConvertQuadsToTriangles()
         {
             var r = new List<MeshFace>(); foreach (var f in F) { if (f.IsQuad) { r.Add(new MeshFace(f.A, f.B, f.C)); r.Add(new MeshFace(f.A, f.C, f.D)); } else r.Add(f); }
             bool changed = r.Count != F.Count; F = r; return changed;
         }
-        public int DeleteFaces(IEnumerable<int> indices) { var s = new HashSet<int>(indices); int n = F.Count; F = F.Where((f, i) => !s.Contains(i)).ToList(); return n - F.Count; }
-        public void RemoveAt(int i) => F.RemoveAt(i);
         public int CullDegenerateFaces() => F.RemoveAll(f => !f.IsValid());
         public void Clear() => F.Clear();
-        public void Destroy() => F.Clear();
         public IEnumerator<MeshFace> GetEnumerator() => F.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -594,11 +477,7 @@ namespace Rhino.Geometry.Collections
         internal MeshVertexNormalList(Mesh m) { _m = m; }
         public int Count { get => N.Count; set { while (N.Count > value) N.RemoveAt(N.Count - 1); while (N.Count < value) N.Add(Vector3f.Zero); } }
         public Vector3f this[int i] { get => N[i]; set => N[i] = value; }
-        public int Add(float x, float y, float z) { N.Add(new Vector3f(x, y, z)); return N.Count - 1; }
-        public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
         public int Add(Vector3f v) { N.Add(v); return N.Count - 1; }
-        public int Add(Vector3d v) { N.Add((Vector3f)v); return N.Count - 1; }
-        public bool SetNormal(int i, Vector3d v) { N[i] = (Vector3f)v; return true; }
         public bool SetNormal(int i, Vector3f v) { N[i] = v; return true; }
         public bool ComputeNormals()
         {
@@ -612,8 +491,6 @@ namespace Rhino.Geometry.Collections
             N = Enumerable.Range(0, _m.Vertices.Count).Select(i => { var n = acc.TryGetValue(key[i], out var s) ? s : Vector3d.ZAxis; if (!n.Unitize()) n = Vector3d.ZAxis; return (Vector3f)n; }).ToList();
             return true;
         }
-        public bool UnitizeNormals() { for (int i = 0; i < N.Count; i++) { var v = N[i]; v.Unitize(); N[i] = v; } return true; }
-        public bool Flip() { for (int i = 0; i < N.Count; i++) N[i] = -N[i]; return true; }
         public void Clear() => N.Clear();
         public IEnumerator<Vector3f> GetEnumerator() => N.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -625,9 +502,7 @@ namespace Rhino.Geometry.Collections
         internal List<Vector3f> N = new List<Vector3f>();
         internal MeshFaceNormalList(Mesh m) { _m = m; }
         public int Count => N.Count;
-        public Vector3f this[int i] { get => N[i]; set => N[i] = value; }
         public bool ComputeFaceNormals() { N = Enumerable.Range(0, _m.Faces.Count).Select(i => (Vector3f)_m.FaceNormal(i)).ToList(); return true; }
-        public int AddFaceNormal(Vector3d v) { N.Add((Vector3f)v); return N.Count - 1; }
         public void Clear() => N.Clear();
         public IEnumerator<Vector3f> GetEnumerator() => N.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -639,15 +514,7 @@ namespace Rhino.Geometry.Collections
         internal List<Color> C = new List<Color>();
         internal MeshVertexColorList(Mesh m) { _m = m; }
         public int Count { get => C.Count; set { while (C.Count > value) C.RemoveAt(C.Count - 1); while (C.Count < value) C.Add(Color.Empty); } }
-        public Color this[int i] { get => C[i]; set => C[i] = value; }
         public int Add(Color c) { C.Add(c); return C.Count - 1; }
-        public int Add(int r, int g, int b) => Add(Color.FromArgb(r, g, b));
-        public bool SetColor(int i, Color c) { C[i] = c; return true; }
-        public bool SetColor(int i, int r, int g, int b) => SetColor(i, Color.FromArgb(r, g, b));
-        public bool SetColors(Color[] colors) { C = colors.ToList(); return true; }
-        public void AppendColors(Color[] colors) => C.AddRange(colors);
-        public bool CreateMonotoneMesh(Color c) { C = Enumerable.Repeat(c, _m.Vertices.Count).ToList(); return true; }
-        public Color[] ToARGBArray() => C.ToArray();
         public void Clear() => C.Clear();
         public IEnumerator<Color> GetEnumerator() => C.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -656,8 +523,6 @@ namespace Rhino.Geometry.Collections
     public class MeshTextureCoordinateList
     {
         internal List<Point2f> T = new List<Point2f>();
-        public int Count => T.Count;
-        public Point2f this[int i] { get => T[i]; set => T[i] = value; }
         public int Add(float s, float t) { T.Add(new Point2f(s, t)); return T.Count - 1; }
         public int Add(double s, double t) => Add((float)s, (float)t);
         public void Clear() => T.Clear();

@@ -10,31 +10,18 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public Interval(Interval other) : this(other.T0, other.T1) { }
         public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public double this[int i] { get => i == 0 ? T0 : T1; set { if (i == 0) T0 = value; else T1 = value; } }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Mid => (T0 + T1) * 0.5;
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool IsIncreasing => IsValid && T0 < T1;
-        public bool IsDecreasing => IsValid && T0 > T1;
-        public bool IsSingleton => IsValid && T0 == T1;
         public double ParameterAt(double normalized) => T0 + (T1 - T0) * normalized;
-        public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
         public bool IncludesParameter(double t) => IncludesParameter(t, false);
         public bool IncludesParameter(double t, bool strict) => strict ? t > Min && t < Max : t >= Min && t <= Max;
-        public bool IncludesInterval(Interval i) => IncludesParameter(i.T0) && IncludesParameter(i.T1);
-        public void Swap() { var t = T0; T0 = T1; T1 = t; }
-        public void Reverse() { var t = T0; T0 = -T1; T1 = -t; }
-        public void MakeIncreasing() { if (T0 > T1) Swap(); }
         public void Grow(double t) { if (!IsValid) { T0 = T1 = t; return; } if (t < Min) { if (T0 <= T1) T0 = t; else T1 = t; } else if (t > Max) { if (T0 <= T1) T1 = t; else T0 = t; } }
         public static Interval FromUnion(Interval a, Interval b) => new Interval(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
-        public static Interval FromIntersection(Interval a, Interval b) { double lo = Math.Max(a.Min, b.Min), hi = Math.Min(a.Max, b.Max); return lo <= hi ? new Interval(lo, hi) : Unset; }
-        public static Interval operator +(Interval a, double d) => new Interval(a.T0 + d, a.T1 + d);
-        public static Interval operator -(Interval a, double d) => new Interval(a.T0 - d, a.T1 - d);
-        public static Interval operator *(Interval a, double d) => new Interval(a.T0 * d, a.T1 * d);
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
         public bool Equals(Interval o) => this == o;
@@ -63,11 +50,6 @@ namespace Rhino.Geometry
         public bool IsValid => _min.IsValid && _max.IsValid && _min.X <= _max.X && _min.Y <= _max.Y && _min.Z <= _max.Z;
         public Point3d Center => (_min + _max) * 0.5;
         public Vector3d Diagonal => _max - _min;
-        public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
-        public double Area { get { var d = Diagonal; return IsValid ? 2 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X) : 0; } }
-        public int IsDegenerate(double tol) { if (!IsValid) return 4; var d = Diagonal; return (d.X <= tol ? 1 : 0) + (d.Y <= tol ? 1 : 0) + (d.Z <= tol ? 1 : 0); }
-        public Point3d PointAt(double tx, double ty, double tz) => new Point3d(_min.X + (_max.X - _min.X) * tx, _min.Y + (_max.Y - _min.Y) * ty, _min.Z + (_max.Z - _min.Z) * tz);
-        public Point3d Corner(bool minX, bool minY, bool minZ) => new Point3d(minX ? _min.X : _max.X, minY ? _min.Y : _max.Y, minZ ? _min.Z : _max.Z);
         public Point3d[] GetCorners()
         {
             if (!IsValid) return null;
@@ -77,11 +59,6 @@ namespace Rhino.Geometry
                 new Point3d(_min.X, _min.Y, _max.Z), new Point3d(_max.X, _min.Y, _max.Z), new Point3d(_max.X, _max.Y, _max.Z), new Point3d(_min.X, _max.Y, _max.Z),
             };
         }
-        public Line[] GetEdges()
-        {
-            var c = GetCorners(); if (c == null) return null;
-            return new[] { new Line(c[0], c[1]), new Line(c[1], c[2]), new Line(c[2], c[3]), new Line(c[3], c[0]), new Line(c[4], c[5]), new Line(c[5], c[6]), new Line(c[6], c[7]), new Line(c[7], c[4]), new Line(c[0], c[4]), new Line(c[1], c[5]), new Line(c[2], c[6]), new Line(c[3], c[7]) };
-        }
         public void Union(Point3d p)
         {
             if (!p.IsValid) return;
@@ -90,24 +67,14 @@ namespace Rhino.Geometry
             _max = new Point3d(Math.Max(_max.X, p.X), Math.Max(_max.Y, p.Y), Math.Max(_max.Z, p.Z));
         }
         public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b._min); Union(b._max); }
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { var r = a; r.Union(b); return r; }
-        public static BoundingBox Union(BoundingBox a, Point3d p) { var r = a; r.Union(p); return r; }
-        public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
-        {
-            var r = new BoundingBox(new Point3d(Math.Max(a._min.X, b._min.X), Math.Max(a._min.Y, b._min.Y), Math.Max(a._min.Z, b._min.Z)), new Point3d(Math.Min(a._max.X, b._max.X), Math.Min(a._max.Y, b._max.Y), Math.Min(a._max.Z, b._max.Z)));
-            return r.IsValid ? r : Empty;
-        }
         public void Inflate(double d) => Inflate(d, d, d);
         public void Inflate(double dx, double dy, double dz) { if (!IsValid) return; _min -= new Vector3d(dx, dy, dz); _max += new Vector3d(dx, dy, dz); }
         public bool Contains(Point3d p) => Contains(p, false);
         public bool Contains(Point3d p, bool strict) => IsValid && (strict
             ? p.X > _min.X && p.X < _max.X && p.Y > _min.Y && p.Y < _max.Y && p.Z > _min.Z && p.Z < _max.Z
             : p.X >= _min.X && p.X <= _max.X && p.Y >= _min.Y && p.Y <= _max.Y && p.Z >= _min.Z && p.Z <= _max.Z);
-        public bool Contains(BoundingBox b) => Contains(b._min) && Contains(b._max);
-        public bool Contains(BoundingBox b, bool strict) => Contains(b._min, strict) && Contains(b._max, strict);
         public Point3d ClosestPoint(Point3d p) => new Point3d(Math.Max(_min.X, Math.Min(_max.X, p.X)), Math.Max(_min.Y, Math.Min(_max.Y, p.Y)), Math.Max(_min.Z, Math.Min(_max.Z, p.Z)));
         public bool Transform(Transform x) { if (!IsValid) return false; this = new BoundingBox(GetCorners(), x); return true; }
-        public bool MakeValid() { if (IsValid) return false; var a = _min; var b = _max; _min = new Point3d(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); _max = new Point3d(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); return true; }
         public Brep ToBrep() => IsValid ? Brep.CreateFromBox(this) : null;
         public override string ToString() => $"{_min} - {_max}";
     }
@@ -129,40 +96,23 @@ namespace Rhino.Geometry
             YAxis = yDirection - XAxis * (yDirection * XAxis); YAxis.Unitize();
             ZAxis = Vector3d.CrossProduct(XAxis, YAxis); ZAxis.Unitize();
         }
-        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
-        public Plane(Plane other) { this = other; }
-        public Plane(double a, double b, double c, double d) : this(Point3d.Origin + new Vector3d(a, b, c) * (-d / (a * a + b * b + c * c)), new Vector3d(a, b, c)) { }
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public Vector3d Normal => ZAxis;
         public bool IsValid => Origin.IsValid && ZAxis.IsValid && XAxis.IsValid && Math.Abs(ZAxis.Length - 1) < 1e-6 && Math.Abs(XAxis.Length - 1) < 1e-6;
-        public double[] GetPlaneEquation() => new[] { ZAxis.X, ZAxis.Y, ZAxis.Z, -(ZAxis * (Vector3d)Origin) };
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
         public Point3d ClosestPoint(Point3d p) => p - ZAxis * DistanceTo(p);
         public bool ClosestParameter(Point3d p, out double u, out double v) { var d = p - Origin; u = d * XAxis; v = d * YAxis; return true; }
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        public double ValueAt(Point3d p) => DistanceTo(p);
         public bool RemapToPlaneSpace(Point3d p, out Point3d mapped) { var d = p - Origin; mapped = new Point3d(d * XAxis, d * YAxis, d * ZAxis); return true; }
         public bool Flip() { var t = XAxis; XAxis = YAxis; YAxis = t; ZAxis = -ZAxis; return true; }
-        public bool Translate(Vector3d d) { Origin += d; return true; }
-        public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
-        public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
         public bool Transform(Transform x)
         {
             var o = x * Origin;
             var px = x * (Origin + XAxis); var py = x * (Origin + YAxis);
             this = new Plane(o, px - o, py - o);
             return IsValid;
-        }
-        public bool ExtendThroughBox(BoundingBox box, out Interval s, out Interval t)
-        {
-            s = t = Interval.Unset;
-            var c = box.GetCorners(); if (c == null) return false;
-            foreach (var p in c) { ClosestParameter(p, out var u, out var v); if (s.IsValid) { s.Grow(u); t.Grow(v); } else { s = new Interval(u, u); t = new Interval(v, v); } }
-            return true;
         }
         public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane) => FitPlaneToPoints(points, out plane, out _);
         public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane, out double maximumDeviation)
@@ -202,7 +152,6 @@ namespace Rhino.Geometry
         public Transform(double diagonal) { this = default; M00 = M11 = M22 = diagonal; M33 = 1; }
         public static Transform Identity => new Transform(1);
         public static Transform ZeroTransformation => new Transform { M33 = 1 };
-        public static Transform Unset { get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = RhinoMath.UnsetValue; return t; } }
         public double this[int r, int c]
         {
             get => r switch { 0 => c switch { 0 => M00, 1 => M01, 2 => M02, _ => M03 }, 1 => c switch { 0 => M10, 1 => M11, 2 => M12, _ => M13 }, 2 => c switch { 0 => M20, 1 => M21, 2 => M22, _ => M23 }, _ => c switch { 0 => M30, 1 => M31, 2 => M32, _ => M33 } };
@@ -218,17 +167,8 @@ namespace Rhino.Geometry
             }
         }
         public bool IsIdentity => this == Identity;
-        public bool IsValid { get { for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false; return true; } }
         public static Transform Translation(Vector3d d) { var t = Identity; t.M03 = d.X; t.M13 = d.Y; t.M23 = d.Z; return t; }
         public static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
-        public static Transform Scale(Point3d anchor, double s) => Scale(new Plane(anchor, Vector3d.ZAxis) { XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis }, s, s, s);
-        public static Transform Scale(Plane plane, double sx, double sy, double sz)
-        {
-            var s = Identity; s.M00 = sx; s.M11 = sy; s.M22 = sz;
-            return PlaneToPlane(Plane.WorldXY, plane) * s * PlaneToPlane(plane, Plane.WorldXY);
-        }
-        public static Transform Rotation(double angle, Point3d center) => Rotation(angle, Vector3d.ZAxis, center);
-        public static Transform Rotation(double angle, Vector3d axis, Point3d center) => Rotation(Math.Sin(angle), Math.Cos(angle), axis, center);
         public static Transform Rotation(double sin, double cos, Vector3d axis, Point3d center)
         {
             axis.Unitize();
@@ -258,41 +198,7 @@ namespace Rhino.Geometry
                     r[row, col] = bx[0][row] * ax[0][col] + bx[1][row] * ax[1][col] + bx[2][row] * ax[2][col];
             return Translation((Vector3d)b.Origin) * r * ta;
         }
-        public static Transform ChangeBasis(Plane a, Plane b) => PlaneToPlane(b, Plane.WorldXY) * PlaneToPlane(Plane.WorldXY, a);
-        public static Transform Mirror(Plane p)
-        {
-            var n = p.ZAxis; var m = Identity;
-            for (int r = 0; r < 3; r++) for (int c = 0; c < 3; c++) m[r, c] -= 2 * n[r] * n[c];
-            return Translation((Vector3d)p.Origin) * m * Translation(-(Vector3d)p.Origin);
-        }
-        public static Transform Mirror(Point3d origin, Vector3d normal) => Mirror(new Plane(origin, normal));
-        public static Transform PlanarProjection(Plane p)
-        {
-            var n = p.ZAxis; var m = Identity;
-            for (int r = 0; r < 3; r++) for (int c = 0; c < 3; c++) m[r, c] -= n[r] * n[c];
-            return Translation((Vector3d)p.Origin) * m * Translation(-(Vector3d)p.Origin);
-        }
-        public bool TryGetInverse(out Transform inverse)
-        {
-            // Gauss-Jordan elimination with partial pivoting.
-            var a = new double[4, 8];
-            for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = this[r, c]; a[r, r + 4] = 1; }
-            inverse = Identity;
-            for (int c = 0; c < 4; c++)
-            {
-                int p = c; for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                if (Math.Abs(a[p, c]) < 1e-15) return false;
-                if (p != c) for (int k = 0; k < 8; k++) { var t = a[p, k]; a[p, k] = a[c, k]; a[c, k] = t; }
-                double d = a[c, c]; for (int k = 0; k < 8; k++) a[c, k] /= d;
-                for (int r = 0; r < 4; r++) if (r != c) { double f = a[r, c]; if (f != 0) for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k]; }
-            }
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) inverse[r, c] = a[r, c + 4];
-            return true;
-        }
         public BoundingBox TransformBoundingBox(BoundingBox b) { var r = b; r.Transform(this); return r; }
-        public void TransformList(IList<Point3d> points) { for (int i = 0; i < points.Count; i++) points[i] = this * points[i]; }
-        public Transform Transpose() { var t = new Transform(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r]; return t; }
-        public static Transform Multiply(Transform a, Transform b) => a * b;
         public static Transform operator *(Transform a, Transform b)
         {
             var t = new Transform();
@@ -318,23 +224,13 @@ namespace Rhino.Geometry
     {
         public Point3d From, To;
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Line(Point3d from, Vector3d direction) : this(from, from + direction) { }
-        public Line(Point3d from, Vector3d direction, double length) { From = from; direction.Unitize(); To = from + direction * length; }
-        public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
         public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
-        public double FromX { get => From.X; set => From.X = value; }
-        public double FromY { get => From.Y; set => From.Y = value; }
-        public double FromZ { get => From.Z; set => From.Z = value; }
-        public double ToX { get => To.X; set => To.X = value; }
-        public double ToY { get => To.Y; set => To.Y = value; }
-        public double ToZ { get => To.Z; set => To.Z = value; }
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public double Length { get => From.DistanceTo(To); set { var d = UnitTangent; To = From + d * value; } }
         public Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
         public Point3d PointAt(double t) => From + (To - From) * t;
-        public Point3d PointAtLength(double d) => From + UnitTangent * d;
         public double ClosestParameter(Point3d p) { var d = Direction; double l = d.SquareLength; return l <= 0 ? 0 : ((p - From) * d) / l; }
         public Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment)
         {
@@ -343,13 +239,6 @@ namespace Rhino.Geometry
             return PointAt(t);
         }
         public double DistanceTo(Point3d p, bool limitToFiniteSegment) => ClosestPoint(p, limitToFiniteSegment).DistanceTo(p);
-        public double MinimumDistanceTo(Point3d p) => DistanceTo(p, true);
-        public double MinimumDistanceTo(Line other)
-        {
-            if (Intersect.Intersection.LineLine(this, other, out var a, out var b, 0, true)) return PointAt(a).DistanceTo(other.PointAt(b));
-            return Math.Min(Math.Min(DistanceTo(other.From, true), DistanceTo(other.To, true)), Math.Min(other.DistanceTo(From, true), other.DistanceTo(To, true)));
-        }
-        public bool Extend(double startLength, double endLength) { var d = UnitTangent; From -= d * startLength; To += d * endLength; return true; }
         public void Flip() { var t = From; From = To; To = t; }
         public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
         public NurbsCurve ToNurbsCurve() => NurbsCurve.CreateFromLine(this);
@@ -381,11 +270,7 @@ namespace Rhino.Geometry
             Plane = plane; X = Y = Z = Interval.Unset;
             foreach (var p in points) { plane.RemapToPlaneSpace(p, out var q); if (!X.IsValid) { X = new Interval(q.X, q.X); Y = new Interval(q.Y, q.Y); Z = new Interval(q.Z, q.Z); } else { X.Grow(q.X); Y.Grow(q.Y); Z.Grow(q.Z); } }
         }
-        public static Box Empty => new Box(Plane.WorldXY, new Interval(0, 0), new Interval(0, 0), new Interval(0, 0));
         public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && Z.IsValid;
-        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
-        public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
-        public Point3d PointAt(double x, double y, double z) => Plane.PointAt(X.ParameterAt(x), Y.ParameterAt(y), Z.ParameterAt(z));
         public Point3d[] GetCorners()
         {
             var r = new Point3d[8]; int i = 0;
@@ -393,7 +278,6 @@ namespace Rhino.Geometry
             return r;
         }
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
-        public bool Contains(Point3d p) { Plane.RemapToPlaneSpace(p, out var q); return X.IncludesParameter(q.X) && Y.IncludesParameter(q.Y) && Z.IncludesParameter(q.Z); }
         public bool Transform(Transform x) { var c = GetCorners(); for (int i = 0; i < 8; i++) c[i] = x * c[i]; var pl = new Plane(c[0], c[1] - c[0], c[3] - c[0]); this = new Box(pl, c); return true; }
         public Brep ToBrep() => Brep.CreateFromBox(this);
     }
@@ -404,8 +288,5 @@ namespace Rhino.Geometry
         public Sphere(Point3d center, double radius) { Center = center; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public bool IsValid => Center.IsValid && Radius > 0;
-        public BoundingBox BoundingBox => new BoundingBox(Center - new Vector3d(Radius, Radius, Radius), Center + new Vector3d(Radius, Radius, Radius));
-        public Point3d ClosestPoint(Point3d p) { var d = p - Center; if (!d.Unitize()) d = Vector3d.ZAxis; return Center + d * Radius; }
     }
 }

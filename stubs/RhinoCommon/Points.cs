@@ -7,19 +7,11 @@ namespace Rhino
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321E+308;
-        public const float UnsetSingle = -1.234321E+38f;
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public const double SqrtEpsilon = 1.490116119385000000e-8;
-        public const double DefaultAngleTolerance = Math.PI / 180.0;
-        public const double Epsilon = 2.2204460492503131e-16;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
-        public static bool IsValidSingle(float x) => x != UnsetSingle && !float.IsNaN(x) && !float.IsInfinity(x);
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static double Clamp(double v, double lo, double hi) => v < lo ? lo : v > hi ? hi : v;
-        public static int Clamp(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
-        public static bool EpsilonEquals(double a, double b, double eps) => Math.Abs(a - b) <= eps;
-        public static double Wrap(double v, double lo, double hi) { double r = hi - lo; if (r <= 0) return lo; v = (v - lo) % r; return (v < 0 ? v + r : v) + lo; }
     }
 }
 
@@ -31,55 +23,32 @@ namespace Rhino.Geometry
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3d p) : this(p.X, p.Y, p.Z) { }
-        public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
-        public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
-        public Point3d(Point4d p) : this(p.W != 0 ? p.X / p.W : p.X, p.W != 0 ? p.Y / p.W : p.Y, p.W != 0 ? p.Z / p.W : p.Z) { }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-        public double MaximumCoordinate => Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
         public double this[int i] { get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
         public double DistanceTo(Point3d o) => Math.Sqrt(DistanceToSquared(o));
         public double DistanceToSquared(Point3d o) { double dx = X - o.X, dy = Y - o.Y, dz = Z - o.Z; return dx * dx + dy * dy + dz * dz; }
         public void Transform(Transform x) => this = x * this;
         public bool EpsilonEquals(Point3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
-        public static Point3d Add(Point3d p, Vector3d v) => p + v;
-        public static Point3d Add(Point3d p, Point3d q) => p + q;
-        public static Vector3d Subtract(Point3d p, Point3d q) => p - q;
-        public static Point3d Multiply(Point3d p, double t) => p * t;
-        public static Point3d Divide(Point3d p, double t) => p / t;
         public static Point3d Interpolate(Point3d a, Point3d b, double t) => new Point3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
-        public static Point3d[] CullDuplicates(System.Collections.Generic.IEnumerable<Point3d> pts, double tol)
-        {
-            var r = new System.Collections.Generic.List<Point3d>();
-            foreach (var p in pts) if (!r.Exists(q => q.DistanceTo(p) <= tol)) r.Add(p);
-            return r.ToArray();
-        }
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator +(Point3d p, Point3d q) => new Point3d(p.X + q.X, p.Y + q.Y, p.Z + q.Z);
-        public static Point3d operator +(Vector3d v, Point3d p) => p + v;
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d p, Point3d q) => new Vector3d(p.X - q.X, p.Y - q.Y, p.Z - q.Z);
-        public static Point3d operator -(Point3d p) => new Point3d(-p.X, -p.Y, -p.Z);
         public static Point3d operator *(Point3d p, double t) => new Point3d(p.X * t, p.Y * t, p.Z * t);
         public static Point3d operator *(double t, Point3d p) => p * t;
         public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public static bool operator <(Point3d a, Point3d b) => a.CompareTo(b) < 0;
-        public static bool operator >(Point3d a, Point3d b) => a.CompareTo(b) > 0;
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
         public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
         public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
-        public static implicit operator Point3d(Point2d p) => new Point3d(p.X, p.Y, 0);
-        public static implicit operator Point4d(Point3d p) => new Point4d(p.X, p.Y, p.Z, 1);
-        public static implicit operator Point3d(ControlPoint p) => p.Location;
         public int CompareTo(Point3d o) => X != o.X ? X.CompareTo(o.X) : Y != o.Y ? Y.CompareTo(o.Y) : Z.CompareTo(o.Z);
         public bool Equals(Point3d o) => this == o;
         public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-        public string ToString(string format, IFormatProvider provider) => string.Format(provider, "{0},{1},{2}", X.ToString(format, provider), Y.ToString(format, provider), Z.ToString(format, provider));
         public static bool TryParse(string s, out Point3d p)
         {
             p = Unset; var a = s?.Split(',');
@@ -94,9 +63,7 @@ namespace Rhino.Geometry
     {
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
         public Vector3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
-        public Vector3d(Vector3f v) : this(v.X, v.Y, v.Z) { }
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
@@ -107,8 +74,6 @@ namespace Rhino.Geometry
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsUnitVector => Math.Abs(Length - 1) <= RhinoMath.SqrtEpsilon;
-        public double MaximumCoordinate => Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
         public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
         public bool IsTiny(double tol) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
         public bool Unitize()
@@ -119,13 +84,6 @@ namespace Rhino.Geometry
         }
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform x) => this = x * this;
-        public bool Rotate(double angle, Vector3d axis)
-        {
-            if (!axis.Unitize()) return false;
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            this = this * c + CrossProduct(axis, this) * s + axis * ((axis * this) * (1 - c));
-            return true;
-        }
         public bool PerpendicularTo(Vector3d v)
         {
             // A vector perpendicular to v, of v's length.
@@ -134,7 +92,6 @@ namespace Rhino.Geometry
             if (p.IsZero) return false;
             this = p; return true;
         }
-        public int IsParallelTo(Vector3d other) => IsParallelTo(other, RhinoMath.DefaultAngleTolerance);
         public int IsParallelTo(Vector3d other, double angleTolerance)
         {
             double l = Length * other.Length;
@@ -142,38 +99,14 @@ namespace Rhino.Geometry
             double c = (this * other) / l, ct = Math.Cos(angleTolerance);
             return c >= ct ? 1 : c <= -ct ? -1 : 0;
         }
-        public bool IsPerpendicularTo(Vector3d other) => IsPerpendicularTo(other, RhinoMath.DefaultAngleTolerance);
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance)
-        {
-            double l = Length * other.Length;
-            return l > 0 && Math.Abs((this * other) / l) <= Math.Sin(angleTolerance);
-        }
-        public bool EpsilonEquals(Vector3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a * b;
-        public static Vector3d Multiply(Vector3d a, double t) => a * t;
-        public static Vector3d Multiply(double t, Vector3d a) => a * t;
-        public static Vector3d Add(Vector3d a, Vector3d b) => a + b;
-        public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
-        public static Vector3d Divide(Vector3d a, double t) => a / t;
-        public static Vector3d Negate(Vector3d a) => -a;
         public static double VectorAngle(Vector3d a, Vector3d b)
         {
             if (!a.Unitize() || !b.Unitize()) return RhinoMath.UnsetValue;
             double d = Math.Max(-1, Math.Min(1, a * b));
             return Math.Acos(d);
         }
-        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
-        {
-            // Signed angle in [0, 2pi) measured counter-clockwise in the plane.
-            double ax = a * plane.XAxis, ay = a * plane.YAxis, bx = b * plane.XAxis, by = b * plane.YAxis;
-            if ((ax == 0 && ay == 0) || (bx == 0 && by == 0)) return RhinoMath.UnsetValue;
-            double ang = Math.Atan2(by, bx) - Math.Atan2(ay, ax);
-            while (ang < 0) ang += 2 * Math.PI;
-            while (ang >= 2 * Math.PI) ang -= 2 * Math.PI;
-            return ang;
-        }
-        public static double VectorAngle(Vector3d a, Vector3d b, Vector3d normal) => VectorAngle(a, b, new Plane(Point3d.Origin, normal));
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
@@ -197,14 +130,7 @@ namespace Rhino.Geometry
     {
         public float X, Y, Z;
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public static Point3f Origin => new Point3f(0, 0, 0);
-        public static Point3f Unset => new Point3f(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
-        public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
-        public double DistanceTo(Point3f o) => ((Point3d)this).DistanceTo(o);
-        public void Transform(Transform x) { var p = x * (Point3d)this; X = (float)p.X; Y = (float)p.Y; Z = (float)p.Z; }
         public static explicit operator Point3f(Point3d p) => new Point3f((float)p.X, (float)p.Y, (float)p.Z);
-        public static Vector3f operator -(Point3f a, Point3f b) => new Vector3f(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3f operator +(Point3f a, Vector3f v) => new Point3f(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
         public static bool operator ==(Point3f a, Point3f b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3f a, Point3f b) => !(a == b);
         public bool Equals(Point3f o) => this == o;
@@ -220,15 +146,8 @@ namespace Rhino.Geometry
         public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
         public static Vector3f Zero => new Vector3f(0, 0, 0);
         public static Vector3f ZAxis => new Vector3f(0, 0, 1);
-        public static Vector3f Unset => new Vector3f(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool Unitize() { var l = (float)Length; if (l <= 0) return false; X /= l; Y /= l; Z /= l; return true; }
-        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
-        public void Transform(Transform x) { var v = x * (Vector3d)this; X = (float)v.X; Y = (float)v.Y; Z = (float)v.Z; }
-        public static Vector3f operator *(Vector3f a, float t) => new Vector3f(a.X * t, a.Y * t, a.Z * t);
-        public static Vector3f operator +(Vector3f a, Vector3f b) => new Vector3f(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3f operator -(Vector3f a) => new Vector3f(-a.X, -a.Y, -a.Z);
         public static bool operator ==(Vector3f a, Vector3f b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3f a, Vector3f b) => !(a == b);
@@ -243,17 +162,9 @@ namespace Rhino.Geometry
     {
         public double X, Y;
         public Point2d(double x, double y) { X = x; Y = y; }
-        public Point2d(Point3d p) : this(p.X, p.Y) { }
-        public static Point2d Origin => new Point2d(0, 0);
-        public static Point2d Unset => new Point2d(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y);
         public double DistanceTo(Point2d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y));
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d a, Vector2d v) => new Point2d(a.X + v.X, a.Y + v.Y);
-        public static Point2d operator +(Point2d a, Point2d b) => new Point2d(a.X + b.X, a.Y + b.Y);
-        public static Point2d operator -(Point2d a, Vector2d v) => new Point2d(a.X - v.X, a.Y - v.Y);
-        public static Point2d operator *(Point2d a, double t) => new Point2d(a.X * t, a.Y * t);
-        public static Point2d operator /(Point2d a, double t) => new Point2d(a.X / t, a.Y / t);
         public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Point2d a, Point2d b) => !(a == b);
         public bool Equals(Point2d o) => this == o;
@@ -267,14 +178,9 @@ namespace Rhino.Geometry
     {
         public double X, Y;
         public Vector2d(double x, double y) { X = x; Y = y; }
-        public static Vector2d Zero => new Vector2d(0, 0);
         public double Length => Math.Sqrt(X * X + Y * Y);
         public bool Unitize() { double l = Length; if (l <= 0) return false; X /= l; Y /= l; return true; }
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
         public static Vector2d operator *(Vector2d a, double t) => new Vector2d(a.X * t, a.Y * t);
-        public static Vector2d operator *(double t, Vector2d a) => new Vector2d(a.X * t, a.Y * t);
         public static double operator *(Vector2d a, Vector2d b) => a.X * b.X + a.Y * b.Y;
         public static bool operator ==(Vector2d a, Vector2d b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
@@ -288,7 +194,6 @@ namespace Rhino.Geometry
     {
         public float X, Y;
         public Point2f(float x, float y) { X = x; Y = y; }
-        public Point2f(double x, double y) { X = (float)x; Y = (float)y; }
     }
 
     [Serializable]
@@ -306,8 +211,6 @@ namespace Rhino.Geometry
     {
         public Point3d Location;
         public double Weight;
-        public ControlPoint(Point3d p) { Location = p; Weight = 1; }
         public ControlPoint(Point3d p, double w) { Location = p; Weight = w; }
-        public ControlPoint(double x, double y, double z) : this(new Point3d(x, y, z)) { }
     }
 }

@@ -11,7 +11,6 @@ namespace Rhino.Collections
         public RhinoList() { }
         public RhinoList(int capacity) : base(capacity) { }
         public RhinoList(IEnumerable<T> items) : base(items ?? Enumerable.Empty<T>()) { }
-        public RhinoList<T> Duplicate() => new RhinoList<T>(this);
     }
 
     public class Point3dList : RhinoList<Point3d>
@@ -19,21 +18,8 @@ namespace Rhino.Collections
         public Point3dList() { }
         public Point3dList(int capacity) : base(capacity) { }
         public Point3dList(IEnumerable<Point3d> points) : base(points) { }
-        public Point3dList(params Point3d[] points) : base(points) { }
         public BoundingBox BoundingBox => new BoundingBox(this);
         public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
-        public int ClosestIndex(Point3d p) => ClosestIndexInList(this, p);
-        public void Transform(Transform x) { for (int i = 0; i < Count; i++) this[i] = x * this[i]; }
-        public void SetAllX(double v) { for (int i = 0; i < Count; i++) this[i] = new Point3d(v, this[i].Y, this[i].Z); }
-        public void SetAllY(double v) { for (int i = 0; i < Count; i++) this[i] = new Point3d(this[i].X, v, this[i].Z); }
-        public void SetAllZ(double v) { for (int i = 0; i < Count; i++) this[i] = new Point3d(this[i].X, this[i].Y, v); }
-        public static int ClosestIndexInList(IList<Point3d> list, Point3d p)
-        {
-            int best = -1; double bd = double.MaxValue;
-            for (int i = 0; i < list.Count; i++) { double d = list[i].DistanceToSquared(p); if (d < bd) { bd = d; best = i; } }
-            return best;
-        }
-        public static Point3d ClosestPointInList(IEnumerable<Point3d> list, Point3d p) { var l = list.ToList(); int i = ClosestIndexInList(l, p); return i < 0 ? Point3d.Unset : l[i]; }
     }
 }
 
@@ -46,26 +32,9 @@ namespace Rhino.Geometry
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
         public bool IsValid => Count >= 2 && this.All(p => p.IsValid) && Length > 0;
         public bool IsClosed => Count > 3 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
-        public bool IsClosedWithinTolerance(double tol) => Count > 3 && this[0].DistanceTo(this[Count - 1]) <= tol;
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
         public Line SegmentAt(int i) => i < 0 || i >= SegmentCount ? Line.Unset : new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Count < 2 ? null : Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
-        public new Polyline Duplicate() => new Polyline(this);
-        public Point3d PointAt(double t)
-        {
-            if (Count == 0) return Point3d.Unset;
-            if (t <= 0) return this[0];
-            if (t >= Count - 1) return this[Count - 1];
-            int i = (int)Math.Floor(t);
-            return Point3d.Interpolate(this[i], this[i + 1], t - i);
-        }
-        public Vector3d TangentAt(double t)
-        {
-            if (Count < 2) return Vector3d.Unset;
-            int i = Math.Max(0, Math.Min(SegmentCount - 1, (int)Math.Floor(t)));
-            var d = this[i + 1] - this[i]; d.Unitize(); return d;
-        }
         public double ClosestParameter(Point3d p)
         {
             if (Count == 1) return 0;
@@ -79,7 +48,6 @@ namespace Rhino.Geometry
             }
             return bt;
         }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public Point3d CenterPoint()
         {
             if (Count == 0) return Point3d.Unset;
@@ -90,16 +58,8 @@ namespace Rhino.Geometry
             for (int i = 0; i < SegmentCount; i++) { double l = this[i].DistanceTo(this[i + 1]); s += (Vector3d)(Point3d.Interpolate(this[i], this[i + 1], 0.5)) * l; w += l; }
             return (Point3d)(s / w);
         }
-        public new void Reverse() => base.Reverse();
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
-        public Polyline Trim(Interval domain)
-        {
-            var r = new Polyline { PointAt(domain.Min) };
-            for (int i = (int)Math.Floor(domain.Min) + 1; i < domain.Max; i++) r.Add(this[i]);
-            r.Add(PointAt(domain.Max));
-            return r;
-        }
         public int DeleteShortSegments(double tolerance)
         {
             int removed = 0;
@@ -107,7 +67,6 @@ namespace Rhino.Geometry
                 if (this[i].DistanceTo(this[i + 1]) <= tolerance) { RemoveAt(i == Count - 2 ? i : i + 1); removed++; }
             return removed;
         }
-        public int CollapseShortSegments(double tolerance) => DeleteShortSegments(tolerance);
         public int MergeColinearSegments(double angleTolerance, bool includeSeam)
         {
             int removed = 0;
@@ -138,63 +97,26 @@ namespace Rhino.Geometry
             var pts = this.Where((p, i) => keep[i]).ToList(); int removed = Count - pts.Count;
             Clear(); AddRange(pts); return removed;
         }
-        public bool Smooth(double amount)
-        {
-            if (Count < 3) return false;
-            var src = ToArray(); bool closed = IsClosed;
-            for (int i = 0; i < src.Length; i++)
-            {
-                if (!closed && (i == 0 || i == src.Length - 1)) continue;
-                int ip = i == 0 ? src.Length - 2 : i - 1, inx = i == src.Length - 1 ? 1 : i + 1;
-                var avg = (src[ip] + src[inx]) * 0.5;
-                this[i] = src[i] + (avg - src[i]) * amount;
-            }
-            if (closed) this[Count - 1] = this[0];
-            return true;
-        }
-        public Polyline[] BreakAtAngles(double angle)
-        {
-            var result = new List<Polyline>(); var cur = new Polyline();
-            for (int i = 0; i < Count; i++)
-            {
-                cur.Add(this[i]);
-                if (i > 0 && i < Count - 1 && Vector3d.VectorAngle(this[i] - this[i - 1], this[i + 1] - this[i]) > angle) { result.Add(cur); cur = new Polyline { this[i] }; }
-            }
-            if (cur.Count > 1) result.Add(cur);
-            return result.ToArray();
-        }
-        public static Polyline CreateInscribedPolygon(Circle circle, int sides)
-        {
-            var p = new Polyline(); for (int i = 0; i <= sides; i++) p.Add(circle.PointAt(2 * Math.PI * (i % sides) / sides)); return p;
-        }
-        public static Polyline CreateCircumscribedPolygon(Circle circle, int sides)
-        {
-            var c = new Circle(circle.Plane, circle.Radius / Math.Cos(Math.PI / sides)); return CreateInscribedPolygon(c, sides);
-        }
     }
 
     public class RTreeEventArgs : EventArgs
     {
         internal RTreeEventArgs(int id) { Id = id; }
         public int Id { get; }
-        public int IdB { get; internal set; }
         public bool Cancel { get; set; }
         public Sphere SearchSphere { get; set; }
-        public BoundingBox SearchBoundingBox { get; set; }
     }
 
     /// <summary>Spatial index of points/boxes by id; searches scan the stored boxes.</summary>
     public class RTree : IDisposable
     {
         private readonly Dictionary<int, List<BoundingBox>> _items = new Dictionary<int, List<BoundingBox>>();
-        private int _count;
-        public int Count => _count;
         public bool Insert(Point3d p, int id) => Insert(new BoundingBox(p, p), id);
         public bool Insert(BoundingBox b, int id)
         {
             if (!b.IsValid) return false;
             if (!_items.TryGetValue(id, out var l)) _items[id] = l = new List<BoundingBox>();
-            l.Add(b); _count++; return true;
+            l.Add(b); return true;
         }
         public bool Remove(Point3d p, int id) => Remove(new BoundingBox(p, p), id);
         public bool Remove(BoundingBox b, int id)
@@ -202,9 +124,8 @@ namespace Rhino.Geometry
             if (!_items.TryGetValue(id, out var l)) return false;
             int i = l.FindIndex(x => x.Min == b.Min && x.Max == b.Max);
             if (i < 0) return false;
-            l.RemoveAt(i); if (l.Count == 0) _items.Remove(id); _count--; return true;
+            l.RemoveAt(i); if (l.Count == 0) _items.Remove(id); return true;
         }
-        public void Clear() { _items.Clear(); _count = 0; }
         public bool Search(Sphere s, EventHandler<RTreeEventArgs> callback)
         {
             bool any = false;
@@ -218,20 +139,6 @@ namespace Rhino.Geometry
                     }
             return any;
         }
-        public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback)
-        {
-            bool any = false;
-            foreach (var kv in _items.ToList())
-                foreach (var b in kv.Value)
-                    if (b.Min.X <= box.Max.X && b.Max.X >= box.Min.X && b.Min.Y <= box.Max.Y && b.Max.Y >= box.Min.Y && b.Min.Z <= box.Max.Z && b.Max.Z >= box.Min.Z)
-                    {
-                        any = true; var e = new RTreeEventArgs(kv.Key) { SearchBoundingBox = box }; callback(this, e);
-                        if (e.Cancel) return true;
-                        break;
-                    }
-            return any;
-        }
-        public static RTree CreateFromPointArray(IEnumerable<Point3d> points) { var t = new RTree(); int i = 0; foreach (var p in points) t.Insert(p, i++); return t; }
         public void Dispose() { }
     }
 }
