@@ -24,6 +24,17 @@ public class OperationData
 
     public OperationData() { }
 
+    /// <summary>
+    /// The toolpaths as a processor takes them: each a copy with this operation's overrides (tool
+    /// number, spindle speed, ...) merged over its own parameters.
+    /// </summary>
+    public IEnumerable<ToolpathGoo> MergedToolpaths() => Toolpaths.Where(t => t?.Value != null).Select(t =>
+    {
+        var merged = t.Value.Duplicate();
+        merged.Parameters = BuilderUtils.MergeParameters(merged.Parameters, OverrideParameters);
+        return new ToolpathGoo(merged);
+    });
+
     public OperationData(List<ToolpathGoo> toolpaths, Dictionary<string, object> overrides = null)
     {
         // Each toolpath is duplicated, so later transforms on this operation never touch the

@@ -121,15 +121,8 @@ namespace Toolpaths.Fdm.Components
                 foreach (var i in iterator)
                 {
                     if (i is ToolpathGoo tg) _toolpaths.Add(tg);
-                    // An operation's toolpaths go in with its overrides merged over their own
-                    // parameters, as the builder merges them.
                     else if (i is OperationGoo og && og.Value?.Toolpaths != null)
-                        _toolpaths.AddRange(og.Value.Toolpaths.Where(t => t?.Value != null).Select(t =>
-                        {
-                            var merged = t.Value.Duplicate();
-                            merged.Parameters = BuilderUtils.MergeParameters(merged.Parameters, og.Value.OverrideParameters);
-                            return new ToolpathGoo(merged);
-                        }));
+                        _toolpaths.AddRange(og.Value.MergedToolpaths());
                 }
             }
             sw.Stop(); toolpathsMs = sw.ElapsedMilliseconds;

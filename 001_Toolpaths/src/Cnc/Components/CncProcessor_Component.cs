@@ -101,16 +101,7 @@ namespace Toolpaths.Cnc.Components
                     if (toolpath != null && toolpath.Value != null)
                         toolpaths.Add(toolpath);
                     else if (item is OperationGoo operation && operation.Value != null)
-                    {
-                        // An operation's toolpaths go in with its overrides (tool number, spindle
-                        // speed, ...) merged over their own parameters.
-                        foreach (var member in operation.Value.Toolpaths.Where(t => t?.Value != null))
-                        {
-                            var merged = member.Value.Duplicate();
-                            merged.Parameters = BuilderUtils.MergeParameters(merged.Parameters, operation.Value.OverrideParameters);
-                            toolpaths.Add(new ToolpathGoo(merged));
-                        }
-                    }
+                        toolpaths.AddRange(operation.Value.MergedToolpaths());
                     else if (item != null)
                         warnings.Add("Ignored non-toolpath input of type " + item.TypeName + ".");
                 }
