@@ -6,6 +6,7 @@ using Rhino.Geometry;
 using Toolpaths.Cnc.Components;
 using Toolpaths.Cnc.Goo;
 using Toolpaths.Core;
+using Toolpaths.Core.Goo;
 using Toolpaths.Core.Parameters;
 using Xunit;
 using static Toolpaths.Tests.RootTests;
@@ -225,6 +226,28 @@ public class CncTests
     }
 
     [Fact]
+    public void Two_components_of_one_kind_keep_their_own_menu_inputs()
+    {
+        GH_Component Shown(GH_Component component, string input, object value)
+        {
+            Menu(component, input);
+            Wire(component.Params.Input.First(p => p.Name == input), value);
+            return component;
+        }
+        var toolpaths = new[] { "first", "second" }.Select(name => Single(Solve(Shown(new CncToolpath_Component(), "Name", name), Rectangle()))).ToArray();
+        Assert.Equal(new object[] { "first", "second" }, toolpaths.Select(t => ((ToolpathGoo)t).Value.Parameters["Name"]));
+        var operations = new[] { 12000.0, 18000 }.Select(rpm => Single(Solve(Shown(new CncOperation_Component(), "SpindleSpeed", rpm), toolpaths, 1))).ToArray();
+        Assert.Equal(new object[] { 12000.0, 18000.0 }, operations.Select(o => ((OperationGoo)o).Value.OverrideParameters["SpindleSpeed"]));
+        var defaults = new[] { 300.0, 500 }.Select(feed =>
+        {
+            var component = Shown(new CncDefaults_Component(), "Entry Feedrate", feed);
+            foreach (var input in new[] { "Start G-code", "End G-code" }) Set(component, input, "M9");
+            return Single(Solve(component, 9000.0, 30.0));
+        }).ToArray();
+        Assert.Equal(new[] { 300.0, 500 }, defaults.Select(d => ((CncSettingsData)((SettingsGoo)d).Value).EntryFeedrate));
+    }
+
+    [Fact]
     public void FeedrateModulator_sets_a_feedrate_per_segment()
     {
         var operation = Operation(1, 12000, new[] { Toolpath(Rectangle()) });
@@ -310,16 +333,17 @@ public class CncTests
         }).ToList();
     }
 
-    [Fact]
-    public void Simulator_cuts_the_stock_under_the_path_up_to_the_given_time_and_exports_stl()
+    /// <summary>Simulates the data up to the time and gives the stock's top at (x, y), read from the STL the
+    /// simulator exports beside its document.</summary>
+    private static Func<double, double, double> SimulatedTop(IGH_Goo simulation, double time, double snapshotDistance = 0)
     {
         var dir = TestEnvironment.TempDir();
         var doc = new GH_Document { FilePath = Path.Combine(dir, "cnc.gh") };
         var simulator = With(new CncSimulator_Component(), new Param_Boolean { Name = "Save Current State as STL" }, true);
-        Set(simulator, "Simulation Data", Simulation(Stock()));
+        Set(simulator, "Simulation Data", simulation);
         Set(simulator, "Point Spacing", 0.5);
-        // Half way: the first side of the rectangle (y = 10) is cut, the third (y = 30) not yet.
-        Set(simulator, "Time", 0.5);
+        Set(simulator, "Time", time);
+        Set(simulator, "Snapshot Distance", snapshotDistance);
         doc.AddObject(simulator, false);
         // The UI queue is process-wide: another test's loop may run this document's solve, so wait for it to end too.
         Assert.True(doc.SolveUntilIdle(() => Directory.GetFiles(dir, "*.stl").Length == 0 || doc.IsSolving));
@@ -330,10 +354,29 @@ public class CncTests
         simulator.ExpireSolution(true);
 
         var stl = Stl(Directory.GetFiles(dir, "*.stl").OrderBy(File.GetLastWriteTimeUtc).Last());
-        double Top(double x, double y) => stl.Where(v => Math.Abs(v.X - x) < 0.3 && Math.Abs(v.Y - y) < 0.3).Min(v => v.Z);
-        Assert.Equal(-2, Top(25, 10), 3);
-        Assert.Equal(0, Top(25, 20), 3);
-        Assert.Equal(0, Top(25, 30), 3);
+        return (x, y) => stl.Where(v => Math.Abs(v.X - x) < 0.3 && Math.Abs(v.Y - y) < 0.3).Min(v => v.Z);
+    }
+
+    [Fact]
+    public void Simulator_cuts_the_stock_under_the_path_up_to_the_given_time_and_exports_stl()
+    {
+        // Half way: the first side of the rectangle (y = 10) is cut, the third (y = 30) not yet.
+        var top = SimulatedTop(Simulation(Stock()), 0.5);
+        Assert.Equal(-2, top(25, 10), 3);
+        Assert.Equal(0, top(25, 20), 3);
+        Assert.Equal(0, top(25, 30), 3);
+    }
+
+    [Fact]
+    public void Simulator_plunges_a_new_tool_with_its_own_diameter()
+    {
+        var first = Operation(1, 12000, new[] { Toolpath(Rectangle(10, 5, 40, 15, -2)) });
+        var second = Operation(2, 12000, new[] { Toolpath(new LineCurve(new Point3d(10, 30, -3), new Point3d(40, 30, -3))) });
+        var top = SimulatedTop(Single(Process(new[] { first, second }, Library(Tool(1, 6), Tool(2, 3)), null, Stock())), 1.0, 0.5);
+        Assert.Equal(-3, top(25, 30), 3);
+        // 2.5 beside the plunge at (10, 30): out of reach of the 3 mm cutter, in reach of the 6 mm one before it.
+        Assert.Equal(0, top(10, 32.5), 3);
+        Assert.Equal(0, top(7.5, 30), 3);
     }
 
     /// <summary>Width, height and the value of pixel (x, y) of a one-channel scanline EXR file.</summary>

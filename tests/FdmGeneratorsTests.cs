@@ -107,6 +107,25 @@ public class FdmGeneratorsTests
         Assert.InRange(paths.Sum(p => p.GetLength()), 700, 900); // about area / line width
     }
 
+    [Fact]
+    public void Infill_reads_its_inputs_by_name_and_fills_each_region_branch_once()
+    {
+        var c = new FdmInfillGenerator_Component();
+        new GH_Document().AddObject(c, false);
+        Assert.True(SpinWait.SpinUntil(() => Rhino.RhinoApp.ProcessUiQueue(10) >= 0 && c.Params.Input.Count == 6 && c.Params.Input[4].SourceCount == 1, 10000));
+        Menu(c, "Min Length");
+        var list = (Grasshopper.Kernel.Special.GH_ValueList)Assert.Single(c.Params.Input.First(p => p.Name == "Infill Type").Sources);
+        list.SelectItem(list.ListItems.FindIndex(i => i.Expression == ((int)FdmInfillMode.Gyroid).ToString()));
+        c.Params.Input[0].AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(0), 0, Square(0, 0, 20));
+        c.Params.Input[0].AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(1), 0, Square(30, 0, 20));
+        Solve(c, null, new Vector3d(1, 0, 0), 0.5);
+
+        var paths = Out(c).Cast<Curve>().ToList();
+        Assert.Equal(2, c.Params.Output[0].VolatileData.PathCount);
+        Assert.Contains(paths, p => !p.IsLinear(0.01)); // Gyroid waves, not Monotonic's lines
+        Assert.InRange(paths.Sum(p => p.GetLength()), 1400, 1800); // about area / line width, once each
+    }
+
     [Theory]
     [InlineData(0, 0.0, 0.1, 1.0, 0.3)]    // explicit heights at the bottom and the top
     [InlineData(1, 0.05, 0.4, 0.98, 0.1)]  // curve slope: vertical lower half thick, flat upper half thin

@@ -155,6 +155,7 @@ public class FdmPipelineTests
     {
         var doc = new GH_Document();
         var processor = Processor(doc, mode, SquareToolpath(doc).Params.Output[0]);
+        processor.Params.Input[0].AddSource(SquareToolpath(doc, 30).Params.Output[0]);
         var simulator = new FdmSimulator_Component();
         simulator.Params.Input[0].AddSource(processor.Params.Output[0]);
         var output = new FdmGcodeOutput_Component();
@@ -173,12 +174,15 @@ public class FdmPipelineTests
             Assert.Equal(FdmSimulationPayloadKind.LightweightSimulationPreview, data.PayloadKind);
             Assert.Null(data.Program);
             Assert.NotEmpty(data.LightweightPreviewPlayback.Segments);
+            // Its bounds hold both squares, (0, 0)-(20, 20) and (30, 0)-(50, 20).
+            Assert.InRange(data.LightweightPreviewPlayback.Bounds.Min.X, -0.5, 0);
+            Assert.InRange(data.LightweightPreviewPlayback.Bounds.Max.X, 50, 50.5);
             Assert.DoesNotContain("FullSimulation", kinds);
             Assert.Contains("Invalid program provided.", output.RuntimeMessages(GH_RuntimeMessageLevel.Error));
             return;
         }
         Assert.Equal(FdmSimulationPayloadKind.FullSimulation, data.PayloadKind);
-        Assert.Equal(4, Extrusions(Text(output, 0)).Count);
+        Assert.Equal(8, Extrusions(Text(output, 0)).Count);
         // Hybrid publishes the lightweight preview first, then the full simulation.
         if (mode == 2) Assert.True(kinds.IndexOf("LightweightSimulationPreview") >= 0 && kinds.IndexOf("LightweightSimulationPreview") < kinds.IndexOf("FullSimulation"), string.Join(",", kinds));
         else Assert.DoesNotContain("LightweightSimulationPreview", kinds);

@@ -226,6 +226,7 @@ namespace Toolpaths.Core
                     var plungeParameters = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
                     {
                         ["Feedrate"] = entryFeedrate,
+                        ["ToolDiameter"] = parameters["ToolDiameter"],
                     };
                     program.AddCommand(new ToolpathCommand(new LineCurve(travelPoint, entryPoint), plungeParameters, currentHolder, "Plunge"));
                 }

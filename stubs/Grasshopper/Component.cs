@@ -64,6 +64,7 @@ namespace Grasshopper.Kernel
         bool GetDataList<T>(int index, List<T> list);
         bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
+        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int index, object data);
         bool SetData(string name, object data);
         bool SetDataList(int index, IEnumerable data);
@@ -239,9 +240,10 @@ namespace Grasshopper.Kernel
         {
             _c = c;
             var inputs = c.Params.Input;
-            int branches = Math.Max(1, inputs.Select(p => p.VolatileData.PathCount).DefaultIfEmpty(0).Max());
+            // Tree inputs are handed whole to every iteration, so only item and list inputs plan them.
+            int branches = Math.Max(1, inputs.Where(p => p.Access != GH_ParamAccess.tree).Select(p => p.VolatileData.PathCount).DefaultIfEmpty(0).Max());
             int leadInput = -1, most = 0;
-            for (int i = 0; i < inputs.Count; i++) if (inputs[i].VolatileData.PathCount > most) { most = inputs[i].VolatileData.PathCount; leadInput = i; }
+            for (int i = 0; i < inputs.Count; i++) if (inputs[i].Access != GH_ParamAccess.tree && inputs[i].VolatileData.PathCount > most) { most = inputs[i].VolatileData.PathCount; leadInput = i; }
             for (int b = 0; b < branches; b++)
             {
                 var sel = new int[inputs.Count]; int items = 0; bool anyItemInput = false;

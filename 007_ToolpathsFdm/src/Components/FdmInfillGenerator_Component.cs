@@ -42,8 +42,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
     private static readonly IGH_Param[] _allParameters;
     protected override IGH_Param[] AllParameters => _allParameters;
     /// <summary>
-    /// Line Width is the first switchable input, so indices 2 to 5 in SolveInstance assume all four
-    /// optional inputs are present in their declared order.
+    /// Line Width is the first switchable input; SolveInstance reads the optional inputs by name.
     /// </summary>
     protected override int FirstMutableInputParamIndex => 2;
 
@@ -102,11 +101,11 @@ public class FdmInfillGenerator_Component : AutoValueListInput
             return;
         }
         GH_Structure<GH_Number> lineTree = new GH_Structure<GH_Number>();
-        DA.GetDataTree(2, out lineTree);
+        DA.GetDataTree("Line Width", out lineTree);
         double minLength = 0.0;
 
         IGH_Goo gooMin = null;
-        if (DA.GetData(3, ref gooMin) && gooMin != null)
+        if (TryGetOptionalInput("Min Length", DA, ref gooMin) && gooMin != null)
         {
             if (gooMin is GH_Number gn)
             {
@@ -118,7 +117,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
 
         int modeSelection = (int)FdmInfillMode.Monotonic;
         IGH_Goo gooMode = null;
-        if (DA.GetData(4, ref gooMode) && gooMode != null)
+        if (TryGetOptionalInput("Infill Type", DA, ref gooMode) && gooMode != null)
         {
             if (gooMode is GH_Integer gi) modeSelection = gi.Value;
         }
@@ -131,7 +130,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
 
         // Read Optional Start Point
         GH_Structure<GH_Point> anchorTree = new GH_Structure<GH_Point>();
-        DA.GetDataTree(5, out anchorTree);
+        DA.GetDataTree("Start Point", out anchorTree);
 
         // Without an active document a fixed tolerance of 0.001 is used.
         double tolerance = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;

@@ -1365,14 +1365,14 @@ public static class FdmPreviewMeshBuilder {
     private static void IncludeBounds(FdmPreviewPlaybackData playback, BoundingBox bounds)
     {
         if (playback == null || !bounds.IsValid) return;
-        if (playback.Bounds.IsValid) playback.Bounds.Union(bounds);
+        if (playback.Bounds.IsValid) { var union = playback.Bounds; union.Union(bounds); playback.Bounds = union; }
         else playback.Bounds = bounds;
     }
 
     private static void IncludeBounds(LocalToolpathPreview preview, BoundingBox bounds)
     {
         if (preview == null || !bounds.IsValid) return;
-        if (preview.Bounds.IsValid) preview.Bounds.Union(bounds);
+        if (preview.Bounds.IsValid) { var union = preview.Bounds; union.Union(bounds); preview.Bounds = union; }
         else preview.Bounds = bounds;
     }
 

@@ -23,7 +23,7 @@ namespace Toolpaths.Cnc.Components
         /// Optional inputs the user can add or remove; their Name values are the keys SolveInstance
         /// looks up, so renaming one here means renaming it there too.
         /// </summary>
-        private static readonly IGH_Param[] _allParameters = new IGH_Param[]
+        private readonly IGH_Param[] _allParameters = new IGH_Param[]
         {
             new Param_Number { Name = "Entry Feedrate", NickName = "EntryFeedrate", Description = "The default feedrate for entry moves (plunge, ramp, etc.) (mm/min).", Optional = true },
             new Param_String { Name = "Entry Strategy", NickName = "Entry", Description = "Default entry strategy for all operations.", Optional = true },

@@ -23,7 +23,7 @@ namespace Toolpaths.Cnc.Components
         /// FirstMutableInputParamIndex onward can be added or removed. Names double as keys in the
         /// settings dictionary, so renaming one changes what the builder receives.
         /// </summary>
-        private static readonly IGH_Param[] _allParameters = new IGH_Param[]
+        private readonly IGH_Param[] _allParameters = new IGH_Param[]
         {
             new Param_Integer { Name = "Tool Number", NickName = "ToolNum", Description = "The number of the tool to use for this operation.", Optional = false },
             new Param_String { Name = "Entry", NickName = "Entry", Description = "Default entry strategy for all toolpaths in this operation.", Optional = true },

@@ -23,7 +23,7 @@ namespace Toolpaths.Cnc.Components
 		/// Pool of optional inputs the user can add or remove; each parameter's Name is the key
 		/// used both to look it up and to store its value.
 		/// </summary>
-		private static readonly IGH_Param[] _allParameters =
+		private readonly IGH_Param[] _allParameters =
 		{
 			new Grasshopper.Kernel.Parameters.Param_String { Name = "Entry", NickName = "Entry", Description = "Entry strategy type ('Plunge' or 'Ramp').", Optional = true },
 			new Grasshopper.Kernel.Parameters.Param_String { Name = "Exit", NickName = "Exit", Description = "Exit strategy type ('None' or 'Ramp').", Optional = true },
