@@ -79,6 +79,16 @@ public class FdmGeneratorsTests
         Assert.Equal(new[] { 18.0, 16.0 }, Out(explicitValues).Cast<Curve>().Select(w => Math.Round(w.GetLength() / 4, 3)).OrderByDescending(x => x));
     }
 
+    /// <summary>An Infill Generator on a document, once its optional inputs and the mode's value list are
+    /// added on the UI thread (any test's queue pump may run them).</summary>
+    private static FdmInfillGenerator_Component Infill()
+    {
+        var c = new FdmInfillGenerator_Component();
+        new GH_Document().AddObject(c, false);
+        Assert.True(SpinWait.SpinUntil(() => Rhino.RhinoApp.ProcessUiQueue(10) >= 0 && c.Params.Input.Count == 6 && c.Params.Input[4].SourceCount == 1, 10000));
+        return c;
+    }
+
     [Theory]
     [InlineData(FdmInfillMode.Monotonic, false)]
     [InlineData(FdmInfillMode.MonotonicConnected, true)]
@@ -88,10 +98,7 @@ public class FdmGeneratorsTests
     [InlineData(FdmInfillMode.Spiral_Obsolete, true)] // not offered by the list; a saved 5 still reads as Spiral
     public void Infill_fills_a_lifted_square_in_every_mode(FdmInfillMode mode, bool onePath)
     {
-        var c = new FdmInfillGenerator_Component();
-        new GH_Document().AddObject(c, false);
-        // The optional inputs and the mode's value list are added on the UI thread (any test's queue pump may run them).
-        Assert.True(SpinWait.SpinUntil(() => Rhino.RhinoApp.ProcessUiQueue(10) >= 0 && c.Params.Input.Count == 6 && c.Params.Input[4].SourceCount == 1, 10000));
+        var c = Infill();
         Assert.Equal(new[] { "Region", "Direction", "Line Width", "Min Length", "Infill Type", "Start Point" }, c.Params.Input.Select(p => p.Name));
         var list = (Grasshopper.Kernel.Special.GH_ValueList)Assert.Single(c.Params.Input[4].Sources);
         int item = list.ListItems.FindIndex(i => i.Expression == ((int)mode).ToString());
@@ -110,9 +117,7 @@ public class FdmGeneratorsTests
     [Fact]
     public void Infill_reads_its_inputs_by_name_and_fills_each_region_branch_once()
     {
-        var c = new FdmInfillGenerator_Component();
-        new GH_Document().AddObject(c, false);
-        Assert.True(SpinWait.SpinUntil(() => Rhino.RhinoApp.ProcessUiQueue(10) >= 0 && c.Params.Input.Count == 6 && c.Params.Input[4].SourceCount == 1, 10000));
+        var c = Infill();
         Menu(c, "Min Length");
         var list = (Grasshopper.Kernel.Special.GH_ValueList)Assert.Single(c.Params.Input.First(p => p.Name == "Infill Type").Sources);
         list.SelectItem(list.ListItems.FindIndex(i => i.Expression == ((int)FdmInfillMode.Gyroid).ToString()));

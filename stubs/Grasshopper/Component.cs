@@ -241,9 +241,9 @@ namespace Grasshopper.Kernel
             _c = c;
             var inputs = c.Params.Input;
             // Tree inputs are handed whole to every iteration, so only item and list inputs plan them.
-            int branches = Math.Max(1, inputs.Where(p => p.Access != GH_ParamAccess.tree).Select(p => p.VolatileData.PathCount).DefaultIfEmpty(0).Max());
             int leadInput = -1, most = 0;
             for (int i = 0; i < inputs.Count; i++) if (inputs[i].Access != GH_ParamAccess.tree && inputs[i].VolatileData.PathCount > most) { most = inputs[i].VolatileData.PathCount; leadInput = i; }
+            int branches = Math.Max(1, most);
             for (int b = 0; b < branches; b++)
             {
                 var sel = new int[inputs.Count]; int items = 0; bool anyItemInput = false;
