@@ -26,6 +26,7 @@ namespace Toolpaths.Cnc.Compilers
         /// </summary>
         public string Compile(Program program, object toolLibrary, bool verbose)
         {
+            _currentWorkOffset = Point3d.Origin;
             ToolLibrary? toolLib = null;
             CncSettingsData? settings = null;
             if (toolLibrary is CncCompileContext ctx)
