@@ -36,8 +36,8 @@ namespace Toolpaths.Cnc.Components
 
         protected override IGH_Param[] AllParameters => _allParameters;
 
-        // Override to specify where mutable parameters start (after Rapid Speed and Safe Z Height)
-        protected override int FirstMutableInputParamIndex => 2;
+        // Override to specify where mutable parameters start (after Rapid Speed, Safe Z Height, Start G-code and End G-code)
+        protected override int FirstMutableInputParamIndex => 4;
 
         public CncDefaults_Component()
             : base("CNC Defaults", "CNC Defaults", "Defines global settings for a CNC machine.", "Toolpaths", "CNC")
@@ -51,6 +51,10 @@ namespace Toolpaths.Cnc.Components
             pManager.AddNumberParameter("Safe Z Height", "SafeZ", "Default safe Z height for travel moves (mm).", GH_ParamAccess.item);
             pManager.AddTextParameter("Start G-code", "StartG", "G-code to prepend at the very start (default preamble).", GH_ParamAccess.list);
             pManager.AddTextParameter("End G-code", "EndG", "G-code to append at the end of the program.", GH_ParamAccess.list);
+            pManager[0].Optional = true;
+            pManager[1].Optional = true;
+            pManager[2].Optional = true;
+            pManager[3].Optional = true;
 
             // Note: Additional parameters like Entry Feedrate, Entry Strategy, etc. are mutable/variable parameters
             // They are not registered here as they're managed by VariableParameterComponent
