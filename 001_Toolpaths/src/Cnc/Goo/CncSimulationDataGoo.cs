@@ -18,8 +18,8 @@ namespace Toolpaths.Cnc.Goo
         /// </summary>
         public override IGH_Goo Duplicate() => new CncSimulationDataGoo(Value);
         /// <summary>
-        /// Assumes a valid value; a null Value, Program or ToolLibrary makes this throw.
+        /// Returns placeholder text when Value, Program or ToolLibrary is null.
         /// </summary>
-        public override string ToString() => $"Simulation Data ({Value.Program.Commands.Count} commands, {Value.ToolLibrary.Tools.Count} tools)";
+        public override string ToString() => IsValid ? $"Simulation Data ({Value.Program.Commands?.Count} commands, {Value.ToolLibrary.Tools?.Count} tools)" : "Invalid Simulation Data";
     }
 }
