@@ -33,8 +33,12 @@ namespace Grasshopper.Kernel
     public interface IGH_PreviewArgs
     {
         DisplayPipeline Display { get; }
+        RhinoViewport Viewport { get; }
         Color WireColour { get; }
         Color WireColour_Selected { get; }
+        DisplayMaterial ShadeMaterial { get; }
+        MeshingParameters MeshingParameters { get; }
+        int DefaultCurveThickness { get; }
     }
 
     /// <summary>Preview arguments for a host that draws: the stand-in pipeline draws nothing.</summary>
@@ -44,16 +48,34 @@ namespace Grasshopper.Kernel
         public DisplayPipeline Display { get; }
         public Color WireColour => Color.FromArgb(150, 0, 0);
         public Color WireColour_Selected => Color.FromArgb(0, 150, 0);
+        public RhinoViewport Viewport { get; } = new RhinoViewport();
+        public DisplayMaterial ShadeMaterial { get; } = new DisplayMaterial(Color.FromArgb(150, 0, 0));
+        public MeshingParameters MeshingParameters => MeshingParameters.Default;
+        public int DefaultCurveThickness => 2;
     }
 
     public class GH_PreviewWireArgs
     {
+        public GH_PreviewWireArgs(RhinoViewport viewport, DisplayPipeline pipeline, Color color, int thickness)
+        {
+            Viewport = viewport; Pipeline = pipeline; Color = color; Thickness = thickness;
+        }
+        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public Color Color { get; }
+        public int Thickness { get; }
     }
 
     public class GH_PreviewMeshArgs
     {
+        public GH_PreviewMeshArgs(RhinoViewport viewport, DisplayPipeline pipeline, DisplayMaterial material, MeshingParameters meshing)
+        {
+            Viewport = viewport; Pipeline = pipeline; Material = material; MeshingParameters = meshing;
+        }
+        public RhinoViewport Viewport { get; }
+        public DisplayPipeline Pipeline { get; }
+        public DisplayMaterial Material { get; }
+        public MeshingParameters MeshingParameters { get; }
     }
 
     public interface IGH_DataAccess

@@ -23,6 +23,11 @@ namespace Rhino.Display
         public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Count();
     }
 
+    /// <summary>A view's viewport; there is no view here, so it holds nothing.</summary>
+    public class RhinoViewport
+    {
+    }
+
     public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3, X = 4, Circle = 6, Square = 7, RoundSimple = 8 }
 
     public class DisplayMaterial

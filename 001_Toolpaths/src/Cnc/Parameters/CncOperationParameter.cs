@@ -68,8 +68,8 @@ namespace Toolpaths.Cnc.Parameters
             // Hidden suppresses wire drawing only.
             if (Hidden) return;
             
-            // Only wire-preview arguments are drawn; any other argument type draws nothing.
-            var wireArgs = args as GH_PreviewWireArgs;
+            // Wire-preview arguments are built from the viewport, display and wire settings.
+            var wireArgs = new GH_PreviewWireArgs(args.Viewport, args.Display, args.WireColour, args.DefaultCurveThickness);
             if (wireArgs != null)
             {
                 foreach (OperationGoo goo in VolatileData.AllData(true))
@@ -81,7 +81,7 @@ namespace Toolpaths.Cnc.Parameters
 
         public void DrawViewportMeshes(IGH_PreviewArgs args)
         {
-            var meshArgs = args as GH_PreviewMeshArgs;
+            var meshArgs = new GH_PreviewMeshArgs(args.Viewport, args.Display, args.ShadeMaterial, args.MeshingParameters);
             if (meshArgs != null)
             {
                 foreach (OperationGoo goo in VolatileData.AllData(true))
