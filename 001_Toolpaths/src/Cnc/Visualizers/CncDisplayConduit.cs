@@ -200,6 +200,8 @@ namespace Toolpaths.Cnc.Visualizers
         /// </summary>
         protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
         {
+            lock (_drawLock)
+            {
             if (_clippingBox.IsValid) e.IncludeBoundingBox(_clippingBox);
 
             if (_toolMeshes != null)
@@ -238,6 +240,7 @@ namespace Toolpaths.Cnc.Visualizers
                 // With no lines the box stays empty and invalid, so it is not added.
                 if (toolpathBBox.IsValid)
                     e.IncludeBoundingBox(toolpathBBox);
+            }
             }
         }
 
