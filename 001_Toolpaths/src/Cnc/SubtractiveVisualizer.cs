@@ -541,9 +541,9 @@ namespace Toolpaths.Cnc
                             int v2 = offset + (i + 1) * pointsY + j;
                             int v3 = offset + (i + 1) * pointsY + (j + 1);
                             int v4 = offset + i * pointsY + (j + 1);
-                            // Quads joining neighbouring grid points, wound v1, v4, v3, v2 so
+                            // Quads joining neighbouring grid points, wound v1, v2, v3, v4 so
                             // faces point the same way as the upward normals.
-                            chunk.Mesh.Faces.AddFace(v1, v4, v3, v2);
+                            chunk.Mesh.Faces.AddFace(v1, v2, v3, v4);
                         }
                     }
                 }

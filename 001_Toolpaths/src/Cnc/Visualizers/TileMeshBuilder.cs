@@ -63,9 +63,9 @@ namespace Toolpaths.Cnc.Visualizers
                     int b_idx = (i + 1) * ny + j;
                     int c_idx = (i + 1) * ny + (j + 1);
                     int d_idx = i * ny + (j + 1);
-                    // Quad winding a, d, c, b (counter-clockwise seen from +Z down the grid) sets
+                    // Quad winding a, b, c, d (counter-clockwise seen from +Z down the grid) sets
                     // the top-face orientation; reversing it would flip the surface normals.
-                    mesh.Faces.AddFace(a_idx, d_idx, c_idx, b_idx);
+                    mesh.Faces.AddFace(a_idx, b_idx, c_idx, d_idx);
                 }
             }
 
