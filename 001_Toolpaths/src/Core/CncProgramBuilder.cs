@@ -195,6 +195,8 @@ namespace Toolpaths.Core
 
                 var adjustedToolpaths = ToolpathExtensionUtils.ApplyToolpathExtensions(rawToolpaths, op.OverrideParameters, _settings.ExtendAtStart, _settings.ExtendAtEnd);
 
+                ToolpathGoo previousToolpathGoo = null;
+                double lastEmittedSpindle = spindleSpeed;
                 for (int i = 0; i < adjustedToolpaths.Count; i++)
                 {
                     var toolpathGoo = adjustedToolpaths[i];
@@ -270,16 +272,19 @@ namespace Toolpaths.Core
                     var departurePoint = exitStrategy.GetDeparturePoint(endPoint, endTangent, parameters);
 
                     // The first path of an operation starts from lastEndPoint, which is the safe
-                    // point or the previous operation's departure, and keeps that Z for the rapid.
-                    if (i == 0)
+                    // point or the previous operation's departure, lifted to at least the safe Z.
+                    if (previousToolpathGoo == null)
                     {
                         if (initialSafeMoveAdded)
                         {
-                            // The rapid keeps the current height and only moves in XY; the drop to
+                            // The rapid keeps the lifted height and only moves in XY; the drop to
                             // the entry point is a fed move at the entry feedrate.
-                            var safeEntry = new Point3d(entryPoint.X, entryPoint.Y, lastEndPoint.Z);
-                            if (lastEndPoint.DistanceTo(safeEntry) > 1e-9)
-                                program.AddCommand(new RapidMoveCommand(lastEndPoint, safeEntry, 0.0, this._settings.RapidSpeed, holderIndex, "Travel to first point"));
+                            var liftedStart = new Point3d(lastEndPoint.X, lastEndPoint.Y, Math.Max(lastEndPoint.Z, initialSafePoint.Z));
+                            if (lastEndPoint.DistanceTo(liftedStart) > 1e-9)
+                                program.AddCommand(new RapidMoveCommand(lastEndPoint, liftedStart, 0.0, this._settings.RapidSpeed, holderIndex, "Retract"));
+                            var safeEntry = new Point3d(entryPoint.X, entryPoint.Y, liftedStart.Z);
+                            if (liftedStart.DistanceTo(safeEntry) > 1e-9)
+                                program.AddCommand(new RapidMoveCommand(liftedStart, safeEntry, 0.0, this._settings.RapidSpeed, holderIndex, "Travel to first point"));
                             var plungeLine = new LineCurve(safeEntry, entryPoint);
                             var firstPlungeParams = parameters;
                             // EntryFeedrate is preferred, falling back to Feedrate and then 6000.
@@ -292,7 +297,7 @@ namespace Toolpaths.Core
                     {
                         // The previous path's parameters are merged again because only its
                         // geometry is carried, not its resolved departure point.
-                        var previousToolpath = adjustedToolpaths[i - 1].Value;
+                        var previousToolpath = previousToolpathGoo.Value;
                         var prevOpParams = BuilderUtils.MergeParameters(defaults, previousToolpath.Parameters, op.OverrideParameters);
                         var prevExitName = BuilderUtils.GetValue(prevOpParams, "Exit", "None");
                         var prevExitStrategy = _exitStrategies.ContainsKey(prevExitName) ? _exitStrategies[prevExitName] : _exitStrategies["None"];
@@ -348,9 +353,13 @@ namespace Toolpaths.Core
                     }
 
                     int curveCount = deconstructedCurves.Count;
-                    // Per-segment spindle changes are compared against the operation speed, so a
+                    // Per-segment spindle changes are compared against the last emitted speed, so a
                     // sample equal to it emits nothing.
-                    double lastEmittedSpindle = spindleSpeed;
+                    if (spindleSpeed > 0 && Math.Abs(lastEmittedSpindle - spindleSpeed) > 1e-6)
+                    {
+                        program.AddCommand(new SetSpindleCommand(true, spindleSpeed, "Spindle Speed Change"));
+                        lastEmittedSpindle = spindleSpeed;
+                    }
 
                     for (int curveIdx = 0; curveIdx < curveCount; curveIdx++)
                     {
@@ -387,6 +396,7 @@ namespace Toolpaths.Core
                     // The departure point, not the path end, is where the next travel or final
                     // retract starts.
                     lastEndPoint = departurePoint;
+                    previousToolpathGoo = toolpathGoo;
                     program.AddCommand(new ToolpathEndCommand(""));
 
                     // CommandsPost Merge Logging
