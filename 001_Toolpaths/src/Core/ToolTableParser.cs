@@ -28,7 +28,7 @@ namespace Toolpaths.Core
             
             // Matches lines such as "T3 P3 Z0.0 D6.35 ;flat end mill". Lines that don't match are
             // skipped silently. Decimals must use a dot.
-            var regex = new Regex(@"^T(\d+)\s+P\d+\s+Z[\d\.]+\s+D([\d\.]+)\s*;\s*(.*)$", RegexOptions.IgnoreCase);
+            var regex = new Regex(@"^T(\d+)\s+P\d+\s+Z-?[\d\.]+\s+D([\d\.]+)\s*;\s*(.*)$", RegexOptions.IgnoreCase);
 
             foreach (var line in lines)
             {
