@@ -307,10 +307,9 @@ namespace Toolpaths.Components
                 stepTimer.Restart();
             }
 
-            // Auto resolves to AND when inverting and OR otherwise. Because inversion runs after
-            // combining, AND over the regions then comes out as 1 wherever any region is 0, like
-            // OR of the inverted masks.
-            var resolvedMode = combinationMode == CombinationMode.Auto ? (invert ? CombinationMode.And : CombinationMode.Or) : combinationMode;
+            // Auto resolves to OR, also when inverting. Because inversion runs after combining,
+            // the inverted OR comes out as 0 inside any region, like AND of the inverted masks.
+            var resolvedMode = combinationMode == CombinationMode.Auto ? CombinationMode.Or : combinationMode;
             // With one region no combining step ever runs, so the mode only matters for the
             // warning and the logged mode name.
             if (resolvedMode == CombinationMode.Subtract && regions.Count == 1)
@@ -598,8 +597,8 @@ namespace Toolpaths.Components
         {
             writer.SetBoolean("FalloffModeEnabled", _falloffModeEnabled);
             writer.SetBoolean("CombinationModeEnabled", _combinationModeEnabled);
-            // The flags are written next to the base data so Read can restore them before
-            // AddedToDocument rebuilds the dynamic inputs.
+            // The flags are written next to the base data so Read can restore them and rebuild
+            // the dynamic inputs before the base data is read.
             return base.Write(writer);
         }
 
@@ -619,6 +618,16 @@ namespace Toolpaths.Components
                 _combinationModeEnabled = combinationModeEnabled;
             }
             
+            if (_falloffModeEnabled && FindInputIndex(FalloffModeParamName) == -1)
+            {
+                ToggleFalloffModeParameter();
+            }
+
+            if (_combinationModeEnabled && FindInputIndex(CombinationModeParamName) == -1)
+            {
+                ToggleCombinationModeParameter();
+            }
+
             return base.Read(reader);
         }
 
