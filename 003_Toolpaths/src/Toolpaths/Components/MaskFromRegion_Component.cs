@@ -408,10 +408,10 @@ namespace Toolpaths.Components
                 subStopwatch.Restart();
             }
 
-            // Auto uses OR for normal masks and AND when inverting, so that after inversion the
-            // result is zero inside any region rather than only inside all of them.
+            // Auto always uses OR before inversion, so that after inversion the result is zero
+            // inside any region rather than only inside all of them.
             var effectiveMode = combinationMode == CombinationMode.Auto
-                ? (invert ? CombinationMode.And : CombinationMode.Or)
+                ? CombinationMode.Or
                 : combinationMode;
 
             // Subtract needs at least two terms. With one region and no explicit mode it falls
