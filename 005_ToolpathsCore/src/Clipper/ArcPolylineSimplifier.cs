@@ -290,6 +290,7 @@ internal static class ArcPolylineSimplifier
         startAngle = parameters[0];
         var orientation = 0;
         var unbounded = 0d;
+        var maxStep = 0d;
         for (var index = 1; index < parameters.Length; index++)
         {
             var positiveDelta = NormalizePositive(parameters[index] - parameters[index - 1]);
@@ -304,10 +305,21 @@ internal static class ArcPolylineSimplifier
             if (orientation != sign)
                 return false;
             unbounded += delta;
+            maxStep = Math.Max(maxStep, Math.Abs(delta));
         }
 
         if (orientation == 0)
             return false;
+
+        if (closed)
+        {
+            // The closing step from the last point back to the first must continue the turn and
+            // be no wider than the other steps, else the loop is closed by a chord.
+            var closingPositive = NormalizePositive(parameters[0] - parameters[parameters.Length - 1]);
+            var closing = orientation > 0 || closingPositive == 0d ? closingPositive : closingPositive - FullCircle;
+            if (Math.Abs(closing) > maxStep + 1e-9)
+                return false;
+        }
 
         // Closed loops take a full turn in the detected direction; open arcs use the summed steps.
         sweep = closed ? orientation * FullCircle : unbounded;
