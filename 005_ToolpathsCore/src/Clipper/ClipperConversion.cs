@@ -106,8 +106,8 @@ internal static RectD ConvertRectangle(Rectangle3d rectangle)
         // Min and max make the rectangle valid regardless of corner order or orientation.
         var left = Math.Min(corner0.X, corner2.X);
         var right = Math.Max(corner0.X, corner2.X);
-        var bottom = Math.Min(corner0.Y, corner2.Y);
-        var top = Math.Max(corner0.Y, corner2.Y);
+        var bottom = Math.Max(corner0.Y, corner2.Y);
+        var top = Math.Min(corner0.Y, corner2.Y);
 
         return new RectD
         {
