@@ -239,8 +239,8 @@ namespace Toolpaths.Core.Clipper
             // The rectangle is always placed on world XY regardless of the input curves' plane;
             // for example bounds 0..10 by 0..5 give corners (0,0,0) and (10,5,0).
             Plane plane = Plane.WorldXY;
-            Point3d min = new Point3d(rectD.left, rectD.bottom, 0.0);
-            Point3d max = new Point3d(rectD.right, rectD.top, 0.0);
+            Point3d min = new Point3d(rectD.left, rectD.top, 0.0);
+            Point3d max = new Point3d(rectD.right, rectD.bottom, 0.0);
 
             return new Rectangle3d(plane, min, max);
         }
@@ -270,8 +270,8 @@ namespace Toolpaths.Core.Clipper
             }
 
             ClipperMinkowskiOptions settings = options ?? ClipperMinkowskiOptions.Default;
-            // Options.Precision is not passed on; only PatternIsClosed affects the call.
-            PathsD result = Clipper2Lib.Clipper.MinkowskiDiff(patternPath, pathPath, settings.PatternIsClosed);
+            // Options.Precision is passed on as the decimal places, along with PatternIsClosed.
+            PathsD result = Clipper2Lib.Minkowski.Diff(patternPath, pathPath, settings.PatternIsClosed, settings.Precision);
             return new ClipperPolygonResult(PathsToClosedPolylines(result), result);
         }
 
@@ -299,8 +299,8 @@ namespace Toolpaths.Core.Clipper
             }
 
             ClipperMinkowskiOptions settings = options ?? ClipperMinkowskiOptions.Default;
-            // As in MinkowskiDiff, the options' Precision is unused here.
-            PathsD result = Clipper2Lib.Clipper.MinkowskiSum(patternPath, pathPath, settings.PatternIsClosed);
+            // As in MinkowskiDiff, the options' Precision sets the decimal places here.
+            PathsD result = Clipper2Lib.Minkowski.Sum(patternPath, pathPath, settings.PatternIsClosed, settings.Precision);
             return new ClipperPolygonResult(PathsToClosedPolylines(result), result);
         }
 

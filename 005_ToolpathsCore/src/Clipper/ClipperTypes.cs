@@ -92,7 +92,7 @@ namespace Toolpaths.Core.Clipper
         }
 
         /// <summary>
-        /// Stored but not read by either Minkowski operation.
+        /// Decimal places passed to Clipper's Minkowski operations.
         /// </summary>
         public int Precision { get; }
         public bool PatternIsClosed { get; }
