@@ -142,8 +142,9 @@ public static class CurveDivider
 
                     for (int j = startIndex; j < subResult.Count; j++)
                     {
+                        if (points.Count > 0)
+                            segmentIndices.Add(i);
                         points.Add(subResult[j]);
-                        segmentIndices.Add(i);
                     }
                 }
 
