@@ -5220,7 +5220,7 @@ namespace Toolpaths.Core
         /// A small linear congruential generator, so kicks come out the same on every run. A zero
         /// seed is replaced by 1.
         /// </summary>
-        private struct DeterministicRandom
+        private sealed class DeterministicRandom
         {
             private uint _state;
 
