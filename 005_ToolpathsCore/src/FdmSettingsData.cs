@@ -364,6 +364,8 @@ namespace Toolpaths.Core
                 && MeshingResolutionMm.Equals(other.MeshingResolutionMm)
                 && MinLayerHeightMm.Equals(other.MinLayerHeightMm)
                 && WidthClampNozzleFactor.Equals(other.WidthClampNozzleFactor)
+                && DegenerateAspectRatioLimit.Equals(other.DegenerateAspectRatioLimit)
+                && DegenerateBehaviorMode == other.DegenerateBehaviorMode
                 && MaxLayerHeightMm.Equals(other.MaxLayerHeightMm)
                 && ExtendAtStart.Equals(other.ExtendAtStart)
                 && ExtendAtEnd.Equals(other.ExtendAtEnd)
@@ -437,6 +439,8 @@ namespace Toolpaths.Core
                 hashCode = (hashCode * 397) ^ MeshingResolutionMm.GetHashCode();
                 hashCode = (hashCode * 397) ^ MinLayerHeightMm.GetHashCode();
                 hashCode = (hashCode * 397) ^ WidthClampNozzleFactor.GetHashCode();
+                hashCode = (hashCode * 397) ^ DegenerateAspectRatioLimit.GetHashCode();
+                hashCode = (hashCode * 397) ^ DegenerateBehaviorMode;
                 hashCode = (hashCode * 397) ^ MaxLayerHeightMm.GetHashCode();
                 hashCode = (hashCode * 397) ^ ExtendAtStart.GetHashCode();
                 hashCode = (hashCode * 397) ^ ExtendAtEnd.GetHashCode();
