@@ -304,8 +304,9 @@ public class ToolpathGoo : GH_GeometricGoo<ToolpathData>, IGH_PreviewData
     public override IGH_GeometricGoo Morph(SpaceMorph xmorph)
     {
         var newToolpath = this.Value.Duplicate();
-        // Morphs the duplicate's curve in place; the data's cached polyline is not cleared.
+        // Morphs the duplicate's curve in place; the data's cached polyline is then cleared.
         xmorph.Morph(newToolpath.PathGeometry);
+        newToolpath.InvalidateCachedPolyline();
         return new ToolpathGoo(newToolpath);
     }
 
@@ -313,8 +314,9 @@ public class ToolpathGoo : GH_GeometricGoo<ToolpathData>, IGH_PreviewData
     {
         var newToolpath = this.Value.Duplicate();
         // Transforms in place through the existing curve reference, so the setter does not run and
-        // the copied polyline cache keeps the old, untransformed points.
+        // the copied polyline cache is cleared afterwards.
         newToolpath.PathGeometry.Transform(xform);
+        newToolpath.InvalidateCachedPolyline();
         return new ToolpathGoo(newToolpath);
     }
 
