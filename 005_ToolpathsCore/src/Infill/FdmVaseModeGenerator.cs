@@ -716,7 +716,8 @@ namespace Toolpaths.Core.Infill
                 if (plane.IsValid)
                 {
                     IEnumerable<Curve> outline = null;
-                    if (geometry is Brep brep)
+                    Brep brep = geometry as Brep ?? (geometry as Extrusion)?.ToBrep();
+                    if (brep != null)
                     {
                         if (Intersection.BrepPlane(brep, plane, tolerance, out var curves, out _) && curves != null)
                         {
