@@ -1081,8 +1081,8 @@ namespace Toolpaths.Core.Infill
             }
             else
             {
-                var res1 = region.Trim(t1, region.Domain.Max);
-                var res2 = region.Trim(region.Domain.Min, t2);
+                var res1 = region.Trim(maxT, region.Domain.Max);
+                var res2 = region.Trim(region.Domain.Min, minT);
                 if (res1 == null || res2 == null) return null;
 
                 var joined = Curve.JoinCurves(new[] { res1, res2 }, tol, false);

@@ -1318,23 +1318,22 @@ namespace Toolpaths.Core.Infill
             }
             else
             {
-                // The wrap-around route runs from t1 to the end of the domain, then from the
-                // domain start to t2. This assumes t1 lies after t2 in the curve's
-                // parameterisation, and a zero-length piece is dropped so a single span can still
-                // describe the route.
-                double len1 = Math.Abs(region.Domain.Max - t1) > 1e-12
-                    ? region.GetLength(new Interval(Math.Min(t1, region.Domain.Max), Math.Max(t1, region.Domain.Max)))
+                // The wrap-around route covers the piece from the larger parameter to the end of
+                // the domain and the piece from the domain start to the smaller parameter, and a
+                // zero-length piece is dropped so a single span can still describe the route.
+                double len1 = Math.Abs(region.Domain.Max - tMax) > 1e-12
+                    ? region.GetLength(new Interval(Math.Min(tMax, region.Domain.Max), Math.Max(tMax, region.Domain.Max)))
                     : 0.0;
-                double len2 = Math.Abs(t2 - region.Domain.Min) > 1e-12
-                    ? region.GetLength(new Interval(Math.Min(region.Domain.Min, t2), Math.Max(region.Domain.Min, t2)))
+                double len2 = Math.Abs(tMin - region.Domain.Min) > 1e-12
+                    ? region.GetLength(new Interval(Math.Min(region.Domain.Min, tMin), Math.Max(region.Domain.Min, tMin)))
                     : 0.0;
                 len = len1 + len2;
                 span1 = len1 > 0.0
-                    ? new Interval(Math.Min(t1, region.Domain.Max), Math.Max(t1, region.Domain.Max))
-                    : new Interval(Math.Min(region.Domain.Min, t2), Math.Max(region.Domain.Min, t2));
+                    ? new Interval(Math.Min(tMax, region.Domain.Max), Math.Max(tMax, region.Domain.Max))
+                    : new Interval(Math.Min(region.Domain.Min, tMin), Math.Max(region.Domain.Min, tMin));
                 if (len1 > 0.0 && len2 > 0.0)
                 {
-                    span2 = new Interval(Math.Min(region.Domain.Min, t2), Math.Max(region.Domain.Min, t2));
+                    span2 = new Interval(Math.Min(region.Domain.Min, tMin), Math.Max(region.Domain.Min, tMin));
                     spanCount = 2;
                 }
                 else if (len1 > 0.0 || len2 > 0.0)
@@ -1385,8 +1384,8 @@ namespace Toolpaths.Core.Infill
             Curve part2 = null;
             try
             {
-                part1 = plan.BoundaryCurve.Trim(plan.FromT, plan.BoundaryCurve.Domain.Max);
-                part2 = plan.BoundaryCurve.Trim(plan.BoundaryCurve.Domain.Min, plan.ToT);
+                part1 = plan.BoundaryCurve.Trim(Math.Max(plan.FromT, plan.ToT), plan.BoundaryCurve.Domain.Max);
+                part2 = plan.BoundaryCurve.Trim(plan.BoundaryCurve.Domain.Min, Math.Min(plan.FromT, plan.ToT));
                 if (part1 == null || part2 == null)
                     return null;
 
