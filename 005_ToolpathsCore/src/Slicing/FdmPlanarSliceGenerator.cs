@@ -149,6 +149,7 @@ namespace Toolpaths.Core.Slicing
                     // cutting plane, and sorted bottom up so the group index can serve as the
                     // layer index.
                     var grouped = rawCurves.GroupBy(c => Math.Round(c.PointAtStart.Z, 3))
+                                           .Where(g => levels.Any(l => Math.Abs(l.Z - g.Key) < (lh * 0.1)))
                                            .OrderBy(g => g.Key)
                                            .ToList();
 
