@@ -120,8 +120,9 @@ internal static class VasePitchDiagnostics
         // The accumulated turns are flipped so a clockwise chain also rises from 0. For example,
         // turns of 0, -1 and -2 become 0, 1 and 2.
         double direction = turns[count - 1] >= turns[0] ? 1.0 : -1.0;
+        double startTurn = turns[0];
         for (int i = 0; i < count; i++)
-            turns[i] = direction * (turns[i] - turns[0]);
+            turns[i] = direction * (turns[i] - startTurn);
         // Backward steps are flattened and counted so the array is non-decreasing, which the
         // binary search in TryInterpolatePoint requires.
         for (int i = 1; i < count; i++)
