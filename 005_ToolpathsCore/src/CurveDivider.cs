@@ -177,6 +177,12 @@ public static class CurveDivider
                 points.Add(curve.PointAt(parameters[i]));
                 segmentIndices.Add(0);  // Single curve segment has index 0
             }
+            // A closed curve gives no parameter at its end, so the closing point is added here.
+            if (curve.IsClosed)
+            {
+                points.Add(curve.PointAtEnd);
+                segmentIndices.Add(0);
+            }
         }
         else
         {

@@ -30,9 +30,15 @@ public static class ToolpathProcessor
         int segmentCount = (int)System.Math.Ceiling(curveLength / segmentLength);
         if (segmentCount <= 0) segmentCount = 1;
 
-        // Including the ends gives segmentCount + 1 parameters, so consecutive pairs bound each
-        // segment.
+        // Including the ends gives segmentCount + 1 parameters on an open curve, so consecutive
+        // pairs bound each segment; a closed curve gives segmentCount and its last segment runs to
+        // the domain end.
         double[] parameters = curve.DivideByCount(segmentCount, true);
+        if (parameters == null)
+        {
+            segments.Add(curve);
+            return segments;
+        }
 
         for (int i = 0; i < parameters.Length - 1; i++)
         {
@@ -41,6 +47,14 @@ public static class ToolpathProcessor
             if (segment != null)
             {
                 segments.Add(segment);
+            }
+        }
+        if (curve.IsClosed && parameters.Length > 0)
+        {
+            var lastSegment = curve.Trim(parameters[parameters.Length - 1], curve.Domain.Max);
+            if (lastSegment != null)
+            {
+                segments.Add(lastSegment);
             }
         }
         return segments;
