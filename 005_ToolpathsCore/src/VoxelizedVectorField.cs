@@ -33,6 +33,10 @@ namespace Toolpaths.Core
 
             _grid = new Vector3d[_countX, _countY, _countZ];
 
+            // Sample the first voxel on this thread so any lazy setup in the source completes
+            // before the parallel workers read it.
+            _grid[0, 0, 0] = source.ConvertToDisplacement(GetVoxelCenter(0, 0, 0), strength);
+
             // Sample the voxelized version of the provided field
             System.Threading.Tasks.Parallel.For(0, _countX, i =>
             {
