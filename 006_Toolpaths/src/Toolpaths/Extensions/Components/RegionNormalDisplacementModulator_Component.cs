@@ -124,7 +124,7 @@ namespace Toolpaths.Extensions.Components
                 "Combination Mode",
                 "CMode",
                 "How multiple regions are combined "
-                    + "(0=Auto, 1=OR, 2=AND, 3=SUBTRACT). Auto uses OR, or AND "
+                    + "(0=Auto, 1=OR, 2=AND, 3=SUBTRACT). Auto uses OR, also "
                     + "when inverted.",
                 GH_ParamAccess.item,
                 0
@@ -733,11 +733,11 @@ namespace Toolpaths.Extensions.Components
                 );
             }
 
-            // With invert on, the default is AND: after inversion, AND of the inside masks gives a
-            // union of the outsides, which keeps the area outside every region.
+            // With invert on, the default stays OR: after inversion, OR of the inside masks gives
+            // an intersection of the outsides, which keeps the area outside every region.
             CombinationMode effectiveCombinationMode =
                 combinationMode == CombinationMode.Auto
-                    ? (invert ? CombinationMode.And : CombinationMode.Or)
+                    ? CombinationMode.Or
                     : combinationMode;
 
             // The first mask seeds the result. Subtract then removes each later region from the
