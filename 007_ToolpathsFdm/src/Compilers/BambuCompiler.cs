@@ -46,15 +46,14 @@ namespace Toolpaths.Fdm.Compilers
             {
                 if (cmd is ToolpathCommand toolPath)
                 {
-                    if (toolPath.Parameters.TryGetValue("SegmentVolumes", out var volsObj) && volsObj is double[] segVols)
+                    if (toolPath.Geometry is PolylineCurve pc && pc.TryGetPolyline(out Polyline pl))
                     {
-                        // Per-segment volumes take precedence over a single ExtrusionVolume,
-                        // matching the order the second pass uses.
-                        totalPrintVolume += segVols.Sum();
-                    }
-                    else if (toolPath.Parameters.TryGetValue("ExtrusionVolume", out var volObj) && volObj is double vol)
-                    {
-                        totalPrintVolume += vol;
+                        // Volumes are resolved per segment in the same order the second pass
+                        // uses.
+                        toolPath.Parameters.TryGetValue("SegmentVolumes", out var volsObj);
+                        var segVols = volsObj as double[];
+                        for (int i = 0; i < pl.SegmentCount; i++)
+                            totalPrintVolume += SegmentVolume(toolPath, pl, segVols, i);
                     }
                 }
                 else if (cmd is ExtruderMoveCommand emc)
@@ -225,6 +224,19 @@ namespace Toolpaths.Fdm.Compilers
             }
 
             return sb.ToString();
+        }
+
+        private static double SegmentVolume(ToolpathCommand tp, Polyline polyline, double[] segVols, int i)
+        {
+            if (segVols != null && i < segVols.Length)
+                return segVols[i];
+            double segLength = polyline.SegmentAt(i).Length;
+            if (tp.Parameters.TryGetValue("E cross-section", out var crossObj) && crossObj is double cross)
+                return segLength * cross;
+            if (tp.Parameters.TryGetValue("E width", out var wObj) && wObj is double width
+                && tp.Parameters.TryGetValue("E height", out var hObj) && hObj is double height)
+                return segLength * width * height;
+            return 0.0;
         }
     }
 }
