@@ -178,15 +178,19 @@ namespace Toolpaths.Fdm.Components
             {
                 if (input is ToolpathGoo passThroughToolpath && passThroughToolpath.Value != null)
                 {
-                    passThroughToolpath.Value.Metadata["bedmesh.tcpOffset"] = tcpOffset;
-                    passThroughToolpath.Value.Metadata["bedmesh.sensorOffset"] = sensorOffset;
-                    DA.SetData(0, passThroughToolpath);
+                    var passTp = passThroughToolpath.Value.Duplicate();
+                    EnsureMetadata(passTp);
+                    passTp.Metadata["bedmesh.tcpOffset"] = tcpOffset;
+                    passTp.Metadata["bedmesh.sensorOffset"] = sensorOffset;
+                    DA.SetData(0, new ToolpathGoo(passTp));
                 }
                 else if (input is OperationGoo passThroughOperation && passThroughOperation.Value != null)
                 {
-                    passThroughOperation.Value.Metadata["bedmesh.tcpOffset"] = tcpOffset;
-                    passThroughOperation.Value.Metadata["bedmesh.sensorOffset"] = sensorOffset;
-                    DA.SetData(0, passThroughOperation);
+                    var passOp = passThroughOperation.Value.Duplicate();
+                    EnsureMetadata(passOp);
+                    passOp.Metadata["bedmesh.tcpOffset"] = tcpOffset;
+                    passOp.Metadata["bedmesh.sensorOffset"] = sensorOffset;
+                    DA.SetData(0, new OperationGoo(passOp));
                 }
                 else
                 {
