@@ -82,7 +82,7 @@ namespace Toolpaths.Fdm.Components
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
             pManager.AddTextParameter("G-code", "G", "The compiled G-code.", GH_ParamAccess.item);
-            pManager.AddCurveParameter("Toolpath", "T", "The resulting toolpath geometry.", GH_ParamAccess.item);
+            pManager.AddCurveParameter("Toolpath", "T", "The resulting toolpath geometry.", GH_ParamAccess.list);
             pManager.AddTextParameter("Info", "Info", "Status of the save/upload operation.", GH_ParamAccess.item);
             pManager.AddTextParameter("Verbose Debug", "D", "Detailed debug output of individual machine movements.", GH_ParamAccess.item);
             pManager.AddTextParameter("Toolpath Debug", "TD", "Concise debug output of the toolpath structure and properties.", GH_ParamAccess.item);
@@ -308,8 +308,8 @@ namespace Toolpaths.Fdm.Components
                         consoleDebug.AppendLine($"Toolpath {i}: {toolCmd.Geometry.GetType().Name}");
                         // Feedrate is formatted straight from the raw parameter object. A value
                         // that is not IFormattable ignores the F0 format.
-                        if (toolCmd.Parameters.TryGetValue("Feedrate", out var fr)) consoleDebug.AppendLine($"  Speed: {fr:F0}");
-                        if (toolCmd.Parameters.TryGetValue("SegmentFlowScales", out var flows) && flows is double[] arr && arr.Length > 0)
+                        if (toolCmd.Parameters != null && toolCmd.Parameters.TryGetValue("Feedrate", out var fr)) consoleDebug.AppendLine($"  Speed: {fr:F0}");
+                        if (toolCmd.Parameters != null && toolCmd.Parameters.TryGetValue("SegmentFlowScales", out var flows) && flows is double[] arr && arr.Length > 0)
                         {
                             // The array is non-empty here because of the Length check above, so
                             // Min, Max and Average cannot throw.
@@ -342,7 +342,7 @@ namespace Toolpaths.Fdm.Components
 
             DA.SetData(0, finalGcode ?? string.Empty);
             if (geometries.Count > 0)
-                DA.SetData(1, Curve.JoinCurves(geometries).FirstOrDefault());
+                DA.SetDataList(1, Curve.JoinCurves(geometries));
             else
                 DA.SetData(1, null);
 

@@ -79,7 +79,7 @@ namespace Toolpaths.Cnc.Components
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
             pManager.AddTextParameter("G-code", "G", "The compiled G-code.", GH_ParamAccess.item);
-            pManager.AddCurveParameter("Toolpath", "T", "The resulting toolpath geometry.", GH_ParamAccess.item);
+            pManager.AddCurveParameter("Toolpath", "T", "The resulting toolpath geometry.", GH_ParamAccess.list);
             pManager.AddTextParameter("Verbose Debug", "D", "Detailed debug output of individual machine movements.", GH_ParamAccess.item);
             pManager.AddTextParameter("Toolpath Debug", "TD", "Concise debug output of the toolpath structure and properties.", GH_ParamAccess.item);
         }
@@ -362,10 +362,9 @@ namespace Toolpaths.Cnc.Components
             DA.SetData(0, gcode);
             if (pathCurves.Count > 0)
             {
-                // Only the first joined curve is output; when the moves do not join into one
-                // chain, the other pieces are dropped from the Toolpath output.
-                var joined = Curve.JoinCurves(pathCurves);
-                DA.SetData(1, joined.FirstOrDefault());
+                // Every joined curve is output; when the moves do not join into one chain, each
+                // piece stays in the Toolpath output.
+                DA.SetDataList(1, Curve.JoinCurves(pathCurves));
             }
             DA.SetData(2, verboseDebugInfo.ToString());
             DA.SetData(3, conciseDebugInfo.ToString());
