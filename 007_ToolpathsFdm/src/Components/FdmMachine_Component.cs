@@ -76,7 +76,7 @@ namespace Toolpaths.Fdm.Components
                 {
                     // Unrecognized items are skipped with a warning instead of stopping the solve,
                     // so one bad item does not block the rest.
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input is not a valid Toolpath or Operation: " + item.TypeName);
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input is not a valid Toolpath or Operation: " + (item?.TypeName ?? "null"));
                 }
             }
 
