@@ -734,7 +734,7 @@ namespace Toolpaths.Fdm.Components
                 maxY += 0.5;
             }
 
-            var plane = new Plane(new Point3d((minX + maxX) * 0.5, (minY + maxY) * 0.5, z), Vector3d.ZAxis);
+            var plane = new Plane(new Point3d(0.0, 0.0, z), Vector3d.ZAxis);
             return new PlaneSurface(plane, new Interval(minX, maxX), new Interval(minY, maxY));
         }
 
