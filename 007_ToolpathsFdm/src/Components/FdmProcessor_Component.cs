@@ -751,8 +751,7 @@ namespace Toolpaths.Fdm.Components
             var selectedItem = valueItems.FirstOrDefault(item => int.TryParse(item.Expression, out var mode) && mode == modeToSelect);
             if (selectedItem != null)
             {
-                valueList.SelectedItems.Clear();
-                valueList.SelectedItems.Add(selectedItem);
+                valueList.SelectItem(valueItems.IndexOf(selectedItem));
             }
 
             valueList.Attributes?.ExpireLayout();
