@@ -482,7 +482,7 @@ namespace Toolpaths.Fdm.Core
                     // Travel starts from the previous toolpath's exit departure point. It is
                     // recomputed from that toolpath's own merged parameters, since its exit
                     // strategy may differ from the current one.
-                    if (toolpathIdx > 0)
+                    if (toolpathIdx > 0 && toolpaths[toolpathIdx - 1]?.Value?.PathGeometry?.IsValid == true)
                     {
                         var prevToolpathData = toolpaths[toolpathIdx - 1].Value;
                         var prevMergedParams = BuilderUtils.MergeParameters(globalParams, prevToolpathData.Parameters, operation.OverrideParameters);
