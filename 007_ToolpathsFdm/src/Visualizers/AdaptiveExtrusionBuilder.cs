@@ -678,6 +678,9 @@ namespace Toolpaths.Fdm.Visualizers
             // Cull degenerate faces created at pole
             mesh.Faces.CullDegenerateFaces();
 
+            if (atStart)
+                mesh.Flip(false, false, true);
+
             mesh.Normals.ComputeNormals();
             mesh.Compact();
             return mesh;
