@@ -34,13 +34,14 @@ namespace Toolpaths.Fdm.Visualizers
         public void SetProgram(Program program)
         {
             // The path is cached per program instance. Any early return below leaves
-            // _currentProgram unchanged, so an empty program is rebuilt on every call.
+            // _currentProgram null, so an empty program is rebuilt on every call.
             if (program == _currentProgram)
             {
                 return;
             }
 
             _timedPath.Clear();
+            _currentProgram = null;
             TotalTime = 0;
             Point3d currentPos = Point3d.Unset;
 
