@@ -79,6 +79,7 @@ namespace Toolpaths.Fdm.Visualizers
             Polyline localPath = new Polyline(path);
 
             // 2. Handle closed loops. If closed, we must NOT duplicate the start point at the end.
+            bool wrap = false;
             if (settings.Closed)
             {
                 // When a closed path repeats its start point at the end, the duplicate is dropped.
@@ -87,6 +88,7 @@ namespace Toolpaths.Fdm.Visualizers
                 if (localPath[0].DistanceToSquared(localPath.Last()) < 1e-18)
                 {
                     localPath.RemoveAt(localPath.Count - 1);
+                    wrap = true;
                 }
             }
 
@@ -96,14 +98,14 @@ namespace Toolpaths.Fdm.Visualizers
                 return new Mesh();
             }
 
-            int numSegments = originalCount - 1;
+            int numSegments = wrap ? originalCount : originalCount - 1;
             Vector3d[] segmentTangents = new Vector3d[numSegments];
             double[] segmentLengths = new double[numSegments];
 
             // 3. Pre-calculate segment directions and lengths based on the polyline
             for (int i = 0; i < numSegments; i++)
             {
-                Vector3d tangent = localPath[i + 1] - localPath[i];
+                Vector3d tangent = localPath[(i + 1) % originalCount] - localPath[i];
                 double len = tangent.Length;
 
                 // A zero-length segment has no direction, so the whole sweep is abandoned and an
@@ -206,27 +208,28 @@ namespace Toolpaths.Fdm.Visualizers
                 return;
             };
 
-            // 6. MATERIALISE — the first and last waypoints get a single ring each. Every interior
+            // 6. MATERIALISE — the first and last waypoints get a single ring each (a wrapped loop
+            // starts and ends with one ring at the middle of its first segment). Every interior
             // waypoint W gets a pre-arrival ring QS set back along the incoming segment, one or
             // two bridge rings around the corner, and a post-deposit ring QE set forward along
             // the outgoing segment, with layer heights interpolated along the segments.
 
             // First waypoint — single ring.
             createProfileRing(
-                localPath[0],
+                wrap ? localPath[0] + 0.5 * segmentLengths[0] * segmentTangents[0] : localPath[0],
                 segmentTangents[0],
                 frameX[0],
                 frameY[0],
-                layerHeights[0]);
+                wrap ? Interpolate(layerHeights[0], layerHeights[1], 0.5) : layerHeights[0]);
 
-            // Runs once for each interior waypoint. The corner at W = localPath[y + 1] joins
-            // segment y and segment y + 1.
-            for (int y = 0; y < numSegments - 1; y++)
+            // Runs once for each interior waypoint, or for every waypoint of a wrapped loop. The
+            // corner at W = localPath[y + 1] joins segment y and segment y + 1 (both cyclic).
+            for (int y = 0; y < (wrap ? numSegments : numSegments - 1); y++)
             {
                 int segPrev = y;
-                int segNext = y + 1;
+                int segNext = (y + 1) % numSegments;
 
-                Point3d W = localPath[y + 1];
+                Point3d W = localPath[(y + 1) % originalCount];
                 Vector3d Tprev = segmentTangents[segPrev];
                 Vector3d Tnext = segmentTangents[segNext];
 
@@ -257,7 +260,7 @@ namespace Toolpaths.Fdm.Visualizers
                 // Layer height at QS, linearly interpolated at its fractional position along the
                 // incoming segment.
                 double QS_lh = Interpolate(layerHeights[y], layerHeights[y + 1], (segmentLengths[segPrev] - copyOffset) / segmentLengths[segPrev]);
-                double QE_lh = Interpolate(layerHeights[y + 1], layerHeights[y + 2], copyOffset / segmentLengths[segNext]);
+                double QE_lh = Interpolate(layerHeights[y + 1], layerHeights[y + 2 > numSegments ? y + 2 - numSegments : y + 2], copyOffset / segmentLengths[segNext]);
                 createProfileRing(QS, Tprev, frameX[segPrev], frameY[segPrev], QS_lh);
 
                 // Corner type detection via atan2 of the cross magnitude and the clamped dot.
@@ -360,11 +363,11 @@ namespace Toolpaths.Fdm.Visualizers
             }
 
             createProfileRing(
-                localPath[originalCount - 1],
-                segmentTangents[numSegments - 1],
-                frameX[numSegments - 1],
-                frameY[numSegments - 1],
-                layerHeights[originalCount - 1]);
+                wrap ? localPath[0] + 0.5 * segmentLengths[0] * segmentTangents[0] : localPath[originalCount - 1],
+                segmentTangents[wrap ? 0 : numSegments - 1],
+                frameX[wrap ? 0 : numSegments - 1],
+                frameY[wrap ? 0 : numSegments - 1],
+                wrap ? Interpolate(layerHeights[0], layerHeights[1], 0.5) : layerHeights[originalCount - 1]);
 
             // Normals are computed only after every ring is in place, so the shared vertices get
             // their smoothed normals.
