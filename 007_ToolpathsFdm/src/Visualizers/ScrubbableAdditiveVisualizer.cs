@@ -1717,7 +1717,7 @@ namespace Toolpaths.Fdm.Visualizers
                         if (!chunkFullyComplete && lastCompletedExtrusionIdx >= 0 &&
                             _chunkMaxSegmentIndex.Length > targetCompletedChunkIndex)
                         {
-                            chunkFullyComplete = lastCompletedExtrusionIdx >= _chunkMaxSegmentIndex[targetCompletedChunkIndex];
+                            chunkFullyComplete = FindLastSegmentIndexByEnd(time) >= _chunkMaxSegmentIndex[targetCompletedChunkIndex];
                         }
 
                         // The chunk holding the last completed mesh counts as drawn only when its
