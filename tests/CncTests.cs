@@ -119,7 +119,7 @@ public class CncTests
     {
         var dir = TestEnvironment.TempDir();
         var tbl = Path.Combine(dir, "tools.tbl");
-        File.WriteAllText(tbl, "; tool table\nT1 P1 Z0.0 D6.35 ;flat end mill\nT2 P2 Z0 D3.0 ; ball mill\n");
+        File.WriteAllText(tbl, "; tool table\nT1 P1 Z0.0 D6.35 ;flat end mill\nT2 P2 Z-12.5 D3.0 ; ball mill\n");
         var linuxcnc = Solve(new ToolTable_Component(), tbl, (int)ToolLibraryType.LinuxCNC);
         Assert.Equal(new object[] { "T0: Ø0.000 - No Tool", "T1: Ø6.350 - flat end mill", "T2: Ø3.000 - ball mill" }, Out(linuxcnc, 1));
         Assert.Equal(3, ((ToolLibraryGoo)Single(linuxcnc)).Value.Tools[2].Diameter);
@@ -199,6 +199,16 @@ public class CncTests
     }
 
     [Fact]
+    public void Other_closed_curves_compile_to_segments_round_to_their_start()
+    {
+        var circle = new Circle(new Plane(new Point3d(25, 20, -2), Vector3d.ZAxis), 10).ToNurbsCurve();
+        var lines = Gcode(new[] { Operation(1, 12000, new[] { Toolpath(circle) }) });
+        var cuts = lines.Where(l => l.StartsWith("G1") && l.Contains("Z-2.0000")).ToList();
+        // The plunge lands on the start; the last segment comes back to it.
+        Assert.Equal(cuts.First(), cuts.Last());
+    }
+
+    [Fact]
     public void Command_bundle_runs_before_the_toolpath()
     {
         var command = new CncCommand_Component();
@@ -223,6 +233,10 @@ public class CncTests
         Assert.Contains("G0 Z30.0000", lines);
         Assert.Contains("G0 X5.0069 Y10.0000", lines); // above the start of a 5 long, 3 degree ramp
         Assert.Equal(new[] { "( -- START -- )", "M9", "( -- END -- )", "M5", "M2" }, lines.Skip(lines.Count - 7).Take(5));
+
+        // Nothing wired: the stated defaults.
+        var plain = (CncSettingsData)((SettingsGoo)Single(Solve(new CncDefaults_Component()))).Value;
+        Assert.Equal((12000.0, 20.0), (plain.RapidSpeed, plain.SafeZHeight));
     }
 
     [Fact]
@@ -322,15 +336,12 @@ public class CncTests
         Assert.Equal(gcode, File.ReadAllText(Path.Combine(folder, files[0])));
     }
 
-    /// <summary>The vertices of a binary STL file.</summary>
-    private static List<Point3d> Stl(string path)
+    /// <summary>The facets of a binary STL file: the normal written for each, then its three corners.</summary>
+    private static List<Point3d[]> Stl(string path)
     {
         var bytes = File.ReadAllBytes(path);
-        return Enumerable.Range(0, BitConverter.ToInt32(bytes, 80) * 3).Select(i =>
-        {
-            int o = 84 + i / 3 * 50 + 12 + i % 3 * 12;
-            return new Point3d(BitConverter.ToSingle(bytes, o), BitConverter.ToSingle(bytes, o + 4), BitConverter.ToSingle(bytes, o + 8));
-        }).ToList();
+        Point3d At(int o) => new(BitConverter.ToSingle(bytes, o), BitConverter.ToSingle(bytes, o + 4), BitConverter.ToSingle(bytes, o + 8));
+        return Enumerable.Range(0, BitConverter.ToInt32(bytes, 80)).Select(f => Enumerable.Range(0, 4).Select(i => At(84 + f * 50 + i * 12)).ToArray()).ToList();
     }
 
     /// <summary>Simulates the data up to the time and gives the stock's top at (x, y), read from the STL the
@@ -353,7 +364,10 @@ public class CncTests
         Set(simulator, "Save Current State as STL", true);
         simulator.ExpireSolution(true);
 
-        var stl = Stl(Directory.GetFiles(dir, "*.stl").OrderBy(File.GetLastWriteTimeUtc).Last());
+        var facets = Stl(Directory.GetFiles(dir, "*.stl").OrderBy(File.GetLastWriteTimeUtc).Last());
+        // The stock's top faces up, also where it is cut.
+        Assert.All(facets.Where(f => f[0].Z != 0 && f.Skip(1).All(c => Math.Abs(c.Z - f[1].Z) < 1e-4)), f => Assert.Equal(1, f[0].Z, 3));
+        var stl = facets.SelectMany(f => f.Skip(1)).ToList();
         return (x, y) => stl.Where(v => Math.Abs(v.X - x) < 0.3 && Math.Abs(v.Y - y) < 0.3).Min(v => v.Z);
     }
 

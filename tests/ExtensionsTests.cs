@@ -29,5 +29,10 @@ public class ExtensionsTests
         // Left of travel along +X, seen from the plane normal: +Y.
         Assert.Equal(new[] { 0.0, 0, 1.5, 1.5, 1.5 }, moved.Select(v => Math.Round(v.Y, 9)));
         Assert.Equal(path.ToPolyline().Select(v => v.X), moved.Select(v => v.X));
+
+        // Two regions apart, inverted: only the vertices outside both move.
+        var regions = new[] { new BoundingBox(1, -1, -1, 3, 1, 1), new BoundingBox(5, -1, -1, 7, 1, 1) }.Select(b => Mesh.CreateFromBox(new Box(b), 1, 1, 1)).ToList();
+        var inverted = Solve(new RegionNormalDisplacementModulator_Component(), new ToolpathGoo(new ToolpathData(path, null, ToolpathType.FDM)), 1.5, regions, null, 0, null, true);
+        Assert.Equal(new object[] { 1.0, 0.0, 1.0, 0.0, 1.0 }, Out(inverted, 1));
     }
 }

@@ -121,6 +121,12 @@ public class FdmModulatorsTests
         var offset = (ToolpathData)Out(Solve(new BedMeshModulator_Component(), new ToolpathGoo(new ToolpathData(path)), bed, true, false, null, new Vector3d(10, 0, 0)))[0];
         Assert.All(((PolylineCurve)offset.PathGeometry).ToPolyline(), p => Assert.Equal(0.2 + Bed(p.X + 10, p.Y), p.Z, 6));
         Assert.False(offset.TryGetHeightfieldInitializer(out _));
+
+        // Neither warp nor heightfield: the offsets go on a copy and the given toolpath stays as it was.
+        var given = new ToolpathData(path);
+        var passed = (ToolpathData)Out(Solve(new BedMeshModulator_Component(), new ToolpathGoo(given), bed, false, false, null, new Vector3d(10, 0, 0)))[0];
+        Assert.Equal(new Vector3d(10, 0, 0), passed.Metadata["bedmesh.sensorOffset"]);
+        Assert.False(given.Metadata.ContainsKey("bedmesh.sensorOffset"));
     }
 
     /// <summary>A 40 x 40 block whose top rises from z 10 at x 0 to z 14 at x 40; without its top face when open.</summary>
@@ -214,6 +220,10 @@ public class FdmModulatorsTests
         Assert.Contains("height: [0.1, 0.2, 0.3, 0.4, 0.5]", Out(c, 9));
         Assert.Contains("Feedrate: 40", Out(c, 10));
         Assert.Equal(new object[] { "too fast" }, Out(c, 12));
+
+        // Moved after its vertices were listed: the moved vertices.
+        var moved = Solve(new FdmToolpathDeconstruct_Component(), new ToolpathGoo(data).Transform(Transform.Translation(0, 0, 5)));
+        Assert.All(Out(moved, 1).Cast<Point3d>(), p => Assert.Equal(5, p.Z, 9));
     }
 
     [Fact]

@@ -209,6 +209,11 @@ public class RootTests
         var component = Solve(new MaskFromRegion_Component(), Toolpath(0, 1, 2, 3, 4, 5), new[] { Brep.CreateFromBox(new BoundingBox(2, -5, -5, 10, 5, 5)) }, true, 2.0);
         // Centered falloff: 0.5 + 0.5 * signed distance / 2, then inverted.
         Assert.Equal(new[] { 1.0, 0.75, 0.5, 0.25, 0 }, Out(component).Cast<double>().Select(v => Math.Round(v, 6)));
+
+        // Two regions apart, inverted: 0 inside either one.
+        var regions = new[] { new BoundingBox(2.5, -1, -1, 4.5, 1, 1), new BoundingBox(6.5, -1, -1, 8.5, 1, 1) }.Select(Brep.CreateFromBox).ToList();
+        var two = Solve(new MaskFromRegion_Component(), Toolpath(0.5, 1.5, 2.5, 3.5, 4.5, 5.5, 6.5, 7.5, 8.5, 9.5), regions, true);
+        Assert.Equal("1,1,0,0,1,1,0,0,1", string.Join(",", Out(two)));
     }
 
     [Fact]
