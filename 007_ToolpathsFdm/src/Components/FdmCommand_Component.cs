@@ -54,16 +54,16 @@ namespace Toolpaths.Fdm.Components
             var commands = new List<Toolpaths.Core.ICommand>();
 
             // Extruder Temperature
-            object temperature = null;
+            object inputValue = null;
             // Reading by name without the existence check would fail when the user has not added
             // that input.
-            if (Params.Input.Any(p => p.Name == "Extruder Temperature") && DA.GetData("Extruder Temperature", ref temperature))
+            if (Params.Input.Any(p => p.Name == "Extruder Temperature") && DA.GetData("Extruder Temperature", ref inputValue))
             {
                 // GetData into an object gives the goo itself; its plain value is what is tested below.
-                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
+                if (inputValue is IGH_Goo goo) inputValue = goo.ScriptVariable();
                 // Zero or negative values emit nothing, so 0 cannot be used to switch a heater off
                 // from here.
-                if (temperature is double temp && temp > 0)
+                if (inputValue is double temp && temp > 0)
                 {
                     commands.Add(new Toolpaths.Core.SetTemperatureCommand(temp, "Extruder Temp", true));
                 }
@@ -71,44 +71,44 @@ namespace Toolpaths.Fdm.Components
 
             // The same object variable is reset before each read so a value left from a previous
             // input cannot be picked up.
-            temperature = null;
-            if (Params.Input.Any(p => p.Name == "Bed Temperature") && DA.GetData("Bed Temperature", ref temperature))
+            inputValue = null;
+            if (Params.Input.Any(p => p.Name == "Bed Temperature") && DA.GetData("Bed Temperature", ref inputValue))
             {
-                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
-                if (temperature is double bedTemp && bedTemp > 0)
+                if (inputValue is IGH_Goo goo) inputValue = goo.ScriptVariable();
+                if (inputValue is double bedTemp && bedTemp > 0)
                 {
                     commands.Add(new Toolpaths.Core.SetBedTemperatureCommand(bedTemp, "Bed Temp", true));
                 }
             }
 
             // Pause
-            temperature = null;
-            if (Params.Input.Any(p => p.Name == "Pause Seconds") && DA.GetData("Pause Seconds", ref temperature))
+            inputValue = null;
+            if (Params.Input.Any(p => p.Name == "Pause Seconds") && DA.GetData("Pause Seconds", ref inputValue))
             {
-                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
-                if (temperature is double pauseSeconds && pauseSeconds > 0)
+                if (inputValue is IGH_Goo goo) inputValue = goo.ScriptVariable();
+                if (inputValue is double pauseSeconds && pauseSeconds > 0)
                 {
                     commands.Add(new Toolpaths.Core.PauseCommand(pauseSeconds, "Pause"));
                 }
             }
 
             // Comment
-            temperature = null;
-            if (Params.Input.Any(p => p.Name == "Comment") && DA.GetData("Comment", ref temperature))
+            inputValue = null;
+            if (Params.Input.Any(p => p.Name == "Comment") && DA.GetData("Comment", ref inputValue))
             {
-                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
-                if (temperature is string comment && !string.IsNullOrWhiteSpace(comment))
+                if (inputValue is IGH_Goo goo) inputValue = goo.ScriptVariable();
+                if (inputValue is string comment && !string.IsNullOrWhiteSpace(comment))
                 {
                     commands.Add(new Toolpaths.Core.CommentCommand(comment, ""));
                 }
             }
 
             // Custom G-code
-            temperature = null;
-            if (Params.Input.Any(p => p.Name == "Custom G-code") && DA.GetData("Custom G-code", ref temperature))
+            inputValue = null;
+            if (Params.Input.Any(p => p.Name == "Custom G-code") && DA.GetData("Custom G-code", ref inputValue))
             {
-                if (temperature is IGH_Goo goo) temperature = goo.ScriptVariable();
-                if (temperature is string gcode && !string.IsNullOrWhiteSpace(gcode))
+                if (inputValue is IGH_Goo goo) inputValue = goo.ScriptVariable();
+                if (inputValue is string gcode && !string.IsNullOrWhiteSpace(gcode))
                 {
                     commands.Add(new Toolpaths.Core.CustomCodeCommand(gcode, "FDM", ""));
                 }
