@@ -15,13 +15,13 @@ namespace Toolpaths.Core
         /// changes to the caller's sequences are not seen.
         /// </summary>
         public CncMachineData(
-            double rapidSpeed = 12000,
+            double rapidSpeed = ToolpathDefaults.CncRapidSpeed,
             BoundingBox? machineBounds = null,
             ToolLibrary toolLibrary = null,
             IEnumerable<string> startGcode = null,
             IEnumerable<string> endGcode = null)
         {
-            RapidSpeed = rapidSpeed > 0 ? rapidSpeed : 12000;
+            RapidSpeed = rapidSpeed > 0 ? rapidSpeed : ToolpathDefaults.CncRapidSpeed;
             MachineBounds = machineBounds ?? BoundingBox.Empty;
             ToolLibrary = toolLibrary ?? new ToolLibrary(new List<ToolData>(), null);
             StartGcode = startGcode != null ? new List<string>(startGcode) : new List<string>();

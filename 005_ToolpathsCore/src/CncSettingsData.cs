@@ -31,8 +31,8 @@ namespace Toolpaths.Core
         /// heights pass through unchanged.
         /// </summary>
         public CncSettingsData(
-            double rapidSpeed = 12000,
-            double safeZHeight = 20,
+            double rapidSpeed = ToolpathDefaults.CncRapidSpeed,
+            double safeZHeight = ToolpathDefaults.ZSafeHeight,
             double entryFeedrate = 6000,
             string entryStrategy = "Plunge",
             string exitStrategy = "None",

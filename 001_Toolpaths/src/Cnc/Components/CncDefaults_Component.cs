@@ -68,8 +68,8 @@ namespace Toolpaths.Cnc.Components
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             // Defaults apply when the input holds no data: 12000 mm/min rapid and 20 mm safe Z.
-            double rapidSpeed = 12000; DA.GetData("Rapid Speed", ref rapidSpeed);
-            double safeZ = 20.0; DA.GetData("Safe Z Height", ref safeZ);
+            double rapidSpeed = ToolpathDefaults.CncRapidSpeed; DA.GetData("Rapid Speed", ref rapidSpeed);
+            double safeZ = ToolpathDefaults.ZSafeHeight; DA.GetData("Safe Z Height", ref safeZ);
 
             // Default feedrate (from variable parameters, or default)
             double defaultFeedrate = 6000.0;

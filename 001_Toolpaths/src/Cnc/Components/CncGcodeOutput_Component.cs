@@ -126,7 +126,7 @@ namespace Toolpaths.Cnc.Components
             var program = simData.Program;
             // Used when the package has no settings; values match the CncDefaults defaults, except
             // Start and End G-code are passed as null here.
-            var settingsData = simData.Settings ?? new CncSettingsData(12000.0, 20.0, 6000.0, "Plunge", "None", 0.0, 0.0, null, null, true, false);
+            var settingsData = simData.Settings ?? new CncSettingsData(ToolpathDefaults.CncRapidSpeed, ToolpathDefaults.ZSafeHeight, 6000.0, "Plunge", "None", 0.0, 0.0, null, null, true, false);
             var toolLibrary = simData.ToolLibrary;
 
             if (program == null)

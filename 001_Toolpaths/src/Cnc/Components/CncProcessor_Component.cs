@@ -120,11 +120,11 @@ namespace Toolpaths.Cnc.Components
 
             // Without machine input, a default machine is used; its bounds decide whether the
             // bounds check runs at all.
-            CncMachineData machine = ExtractMachine(machineInput) ?? new CncMachineData(settings?.RapidSpeed ?? 12000.0, null, library, settings?.StartGcode, settings?.EndGcode);
+            CncMachineData machine = ExtractMachine(machineInput) ?? new CncMachineData(settings?.RapidSpeed ?? ToolpathDefaults.CncRapidSpeed, null, library, settings?.StartGcode, settings?.EndGcode);
             // Fallback process defaults are used when the input is missing or is not process data.
             CncProcessData process = ExtractProcess(processInput) ?? new CncProcessData(
                 6000.0,
-                settings?.SafeZHeight ?? 20.0,
+                settings?.SafeZHeight ?? ToolpathDefaults.ZSafeHeight,
                 settings?.EntryFeedrate ?? 6000.0,
                 settings?.EntryStrategy ?? "Plunge",
                 settings?.ExitStrategy ?? "None",
