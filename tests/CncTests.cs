@@ -119,9 +119,9 @@ public class CncTests
     {
         var dir = TestEnvironment.TempDir();
         var tbl = Path.Combine(dir, "tools.tbl");
-        File.WriteAllText(tbl, "; tool table\nT1 P1 Z0.0 D6.35 ;flat end mill\nT2 P2 Z-12.5 D3.0 ; ball mill\n");
+        File.WriteAllText(tbl, "; tool table\nT1 P1 Z0.0 D6.35 ;flat end mill\nT2 P2 Z0 D3.0 ; ball mill\nT3 P3 Z-12.5 D2.0 ;drill\n");
         var linuxcnc = Solve(new ToolTable_Component(), tbl, (int)ToolLibraryType.LinuxCNC);
-        Assert.Equal(new object[] { "T0: Ø0.000 - No Tool", "T1: Ø6.350 - flat end mill", "T2: Ø3.000 - ball mill" }, Out(linuxcnc, 1));
+        Assert.Equal(new object[] { "T0: Ø0.000 - No Tool", "T1: Ø6.350 - flat end mill", "T2: Ø3.000 - ball mill", "T3: Ø2.000 - drill" }, Out(linuxcnc, 1));
         Assert.Equal(3, ((ToolLibraryGoo)Single(linuxcnc)).Value.Tools[2].Diameter);
 
         var json = Path.Combine(dir, "tools.json");
