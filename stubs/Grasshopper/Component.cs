@@ -58,24 +58,16 @@ namespace Grasshopper.Kernel
     {
         public GH_PreviewWireArgs(RhinoViewport viewport, DisplayPipeline pipeline, Color color, int thickness)
         {
-            Viewport = viewport; Pipeline = pipeline; Color = color; Thickness = thickness;
+            Pipeline = pipeline; Color = color;
         }
-        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public Color Color { get; }
-        public int Thickness { get; }
     }
 
+    /// <summary>Nothing the project calls reads these arguments, so the stand-in keeps none of them.</summary>
     public class GH_PreviewMeshArgs
     {
-        public GH_PreviewMeshArgs(RhinoViewport viewport, DisplayPipeline pipeline, DisplayMaterial material, MeshingParameters meshing)
-        {
-            Viewport = viewport; Pipeline = pipeline; Material = material; MeshingParameters = meshing;
-        }
-        public RhinoViewport Viewport { get; }
-        public DisplayPipeline Pipeline { get; }
-        public DisplayMaterial Material { get; }
-        public MeshingParameters MeshingParameters { get; }
+        public GH_PreviewMeshArgs(RhinoViewport viewport, DisplayPipeline pipeline, DisplayMaterial material, MeshingParameters meshing) { }
     }
 
     public interface IGH_DataAccess

@@ -70,24 +70,18 @@ namespace Toolpaths.Cnc.Parameters
             
             // Wire-preview arguments are built from the viewport, display and wire settings.
             var wireArgs = new GH_PreviewWireArgs(args.Viewport, args.Display, args.WireColour, args.DefaultCurveThickness);
-            if (wireArgs != null)
+            foreach (OperationGoo goo in VolatileData.AllData(true))
             {
-                foreach (OperationGoo goo in VolatileData.AllData(true))
-                {
-                    goo?.DrawViewportWires(wireArgs);
-                }
+                goo?.DrawViewportWires(wireArgs);
             }
         }
 
         public void DrawViewportMeshes(IGH_PreviewArgs args)
         {
             var meshArgs = new GH_PreviewMeshArgs(args.Viewport, args.Display, args.ShadeMaterial, args.MeshingParameters);
-            if (meshArgs != null)
+            foreach (OperationGoo goo in VolatileData.AllData(true))
             {
-                foreach (OperationGoo goo in VolatileData.AllData(true))
-                {
-                    goo?.DrawViewportMeshes(meshArgs);
-                }
+                goo?.DrawViewportMeshes(meshArgs);
             }
         }
     }
