@@ -135,28 +135,10 @@ namespace Toolpaths.Fdm.Compilers
                                     lastTemp = currentTemp;
                                 }
 
-                                double segVol = 0.0;
-
                                 // Volume is resolved in this order: the per-segment volume, then
                                 // length × cross-section, then length × width × height; when none
                                 // is available, the segment is a move with no E value.
-                                if (segVols != null && i < segVols.Length)
-                                {
-                                    segVol = segVols[i];
-                                }
-                                else
-                                {
-                                    double segLength = pPolyline.SegmentAt(i).Length;
-                                    if (tp.Parameters.TryGetValue("E cross-section", out var crossObj) && crossObj is double cross)
-                                    {
-                                        segVol = segLength * cross;
-                                    }
-                                    else if (tp.Parameters.TryGetValue("E width", out var wObj) && wObj is double width
-                                          && tp.Parameters.TryGetValue("E height", out var hObj) && hObj is double height)
-                                    {
-                                        segVol = segLength * width * height;
-                                    }
-                                }
+                                double segVol = SegmentVolume(tp, pPolyline, segVols, i);
 
                                 deltaVolume += segVol;
 
