@@ -348,6 +348,13 @@ public class CncTests
     /// simulator exports beside its document.</summary>
     private static Func<double, double, double> SimulatedTop(IGH_Goo simulation, double time, double snapshotDistance = 0)
     {
+        var stl = SimulatedStl(simulation, time, snapshotDistance);
+        return (x, y) => stl.Where(v => Math.Abs(v.X - x) < 0.3 && Math.Abs(v.Y - y) < 0.3).Min(v => v.Z);
+    }
+
+    /// <summary>The corners of the STL's facets, the stock's top, cut where the tool went, and its walls.</summary>
+    private static List<Point3d> SimulatedStl(IGH_Goo simulation, double time, double snapshotDistance)
+    {
         var dir = TestEnvironment.TempDir();
         var doc = new GH_Document { FilePath = Path.Combine(dir, "cnc.gh") };
         var simulator = With(new CncSimulator_Component(), new Param_Boolean { Name = "Save Current State as STL" }, true);
@@ -367,8 +374,7 @@ public class CncTests
         var facets = Stl(Directory.GetFiles(dir, "*.stl").OrderBy(File.GetLastWriteTimeUtc).Last());
         // The stock's top faces up, also where it is cut.
         Assert.All(facets.Where(f => f[0].Z != 0 && f.Skip(1).All(c => Math.Abs(c.Z - f[1].Z) < 1e-4)), f => Assert.Equal(1, f[0].Z, 3));
-        var stl = facets.SelectMany(f => f.Skip(1)).ToList();
-        return (x, y) => stl.Where(v => Math.Abs(v.X - x) < 0.3 && Math.Abs(v.Y - y) < 0.3).Min(v => v.Z);
+        return facets.SelectMany(f => f.Skip(1)).ToList();
     }
 
     [Fact]
@@ -391,6 +397,18 @@ public class CncTests
         // 2.5 beside the plunge at (10, 30): out of reach of the 3 mm cutter, in reach of the 6 mm one before it.
         Assert.Equal(0, top(10, 32.5), 3);
         Assert.Equal(0, top(7.5, 30), 3);
+    }
+
+    [Fact]
+    public void Simulator_walls_follow_a_cut_through_a_stock_corner()
+    {
+        // A cut along the north edge into the north-east corner: the tile there lies on two sides.
+        var cut = Operation(1, 12000, new[] { Toolpath(new LineCurve(new Point3d(40, 40, -2), new Point3d(50, 40, -2))) });
+        var stl = SimulatedStl(Single(Process(new[] { cut }, Library(Tool(1, 6)), null, Stock())), 1.0, 0);
+        double Highest(double x, double y) => stl.Where(v => Math.Abs(v.X - x) < 0.01 && Math.Abs(v.Y - y) < 0.01).Max(v => v.Z);
+        Assert.Equal(-2, Highest(49.52, 40), 3);
+        Assert.Equal(-2, Highest(50, 39.52), 3);
+        Assert.Equal(0, Highest(50, 30), 3);
     }
 
     /// <summary>Width, height and the value of pixel (x, y) of a one-channel scanline EXR file.</summary>

@@ -31,7 +31,7 @@ namespace Toolpaths.Cnc
         private readonly List<Mesh> _southWallChunks = new List<Mesh>();
         private readonly List<Mesh> _westWallChunks = new List<Mesh>();
 
-        private Dictionary<Point2i, (List<Mesh> chunkList, int chunkIndex, int vertexOffset)> _boundaryTileToChunkMap;
+        private Dictionary<(Point2i tile, Boundary side), (List<Mesh> chunkList, int chunkIndex, int vertexOffset)> _boundaryTileToChunkMap;
         internal Dictionary<int, Dictionary<Point2i, TileState>> _historyCache;
         internal Dictionary<Point2i, List<int>> _tileTimelines;
         internal int[,] _displayStateCache;
@@ -766,21 +766,23 @@ namespace Toolpaths.Cnc
                                 }
                             }
 
-                            if (_boundaryTileToChunkMap.TryGetValue(tileKey, out var wallChunkInfo))
+                            // A corner tile shows one wall segment on each of its boundary sides.
+                            foreach (var side in new[] { Boundary.North, Boundary.East, Boundary.South, Boundary.West })
+                            if (_boundaryTileToChunkMap.TryGetValue((tileKey, side), out var wallChunkInfo))
                             {
                                 var wallChunkMesh = wallChunkInfo.chunkList[wallChunkInfo.chunkIndex];
                                 var tile = _stockGrid.GetTile(tileKey.X, tileKey.Y);
-                                // The count is taken from the tile's current boundary so it equals
-                                // the number of top-edge vertices written when the wall segment
-                                // was built, one per grid point along that side.
-                                int wallVertCount = GetBoundaryVertices(tile, tile.BoundarySides).Count;
+                                // The count is taken from this side so it equals the number of
+                                // top-edge vertices written when the wall segment was built, one
+                                // per grid point along that side.
+                                int wallVertCount = GetBoundaryVertices(tile, side).Count;
 
                                 // Check if the just-updated state has reached the bottom of the stock block
                                 float stockBottomZ = (float)_lastStock.GetBoundingBox(true).Min.Z;
                                 float minZInState = float.MaxValue;
                                 for (int i = 0; i < wallVertCount; i++)
                                 {
-                                    float h = GetHeightForBoundaryVertex(state, i, tile, tile.BoundarySides);
+                                    float h = GetHeightForBoundaryVertex(state, i, tile, side);
                                     if (h < minZInState)
                                         minZInState = h;
                                     
@@ -1040,10 +1042,9 @@ namespace Toolpaths.Cnc
             _eastWallChunks.Clear();
             _southWallChunks.Clear();
             _westWallChunks.Clear();
-            // Maps each boundary tile to the wall mesh and vertex block that shows its edge; a
-            // tile on two sides keeps only the last side written (processed north, east, south,
-            // west).
-            _boundaryTileToChunkMap = new Dictionary<Point2i, (List<Mesh> chunkList, int chunkIndex, int vertexOffset)>();
+            // Maps each boundary tile and side to the wall mesh and vertex block that shows that
+            // edge; a corner tile has an entry for each of its two sides.
+            _boundaryTileToChunkMap = new Dictionary<(Point2i tile, Boundary side), (List<Mesh> chunkList, int chunkIndex, int vertexOffset)>();
             if (!_stockGrid.IsInitialized) return;
 
             var stockBottomZ = (float)_lastStock.GetBoundingBox(true).Min.Z;
@@ -1065,7 +1066,7 @@ namespace Toolpaths.Cnc
                         // The index recorded is the position the mesh will have once added; a mesh
                         // with no vertices is never added, but then no tile has been recorded for
                         // it either.
-                        _boundaryTileToChunkMap[tileKey] = (chunkList, chunkList.Count, vertexOffset);
+                        _boundaryTileToChunkMap[(tileKey, side)] = (chunkList, chunkList.Count, vertexOffset);
                         BuildWallSegmentForTile(wallChunkMesh, tile, side, stockBottomZ);
                     }
 
