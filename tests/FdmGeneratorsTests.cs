@@ -129,6 +129,14 @@ public class FdmGeneratorsTests
         Assert.Equal(2, c.Params.Output[0].VolatileData.PathCount);
         Assert.Contains(paths, p => !p.IsLinear(0.01)); // Gyroid waves, not Monotonic's lines
         Assert.InRange(paths.Sum(p => p.GetLength()), 1400, 1800); // about area / line width, once each
+
+        // A null width is taken as missing: both branches are filled at the default width of 1.
+        var width = c.Params.Input.First(p => p.Name == "Line Width");
+        width.ClearData();
+        width.AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(0), 0, null);
+        c.ComputeData();
+        Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        Assert.InRange(Out(c).Cast<Curve>().Sum(p => p.GetLength()), 700, 900);
     }
 
     [Theory]

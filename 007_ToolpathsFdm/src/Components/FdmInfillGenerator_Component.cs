@@ -280,7 +280,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
 
         if (tree.PathExists(path))
         {
-            if (tree.get_Branch(path) is IList<GH_Vector> branch && branch.Count > 0)
+            if (tree.get_Branch(path) is IList<GH_Vector> branch && branch.Count > 0 && branch[0] != null)
             {
                 return branch[0].Value;
             }
@@ -288,7 +288,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
         else if (!tree.IsEmpty)
         {
             if (tree.Branches.FirstOrDefault() is IList<GH_Vector> fallback &&
-                fallback.Count > 0)
+                fallback.Count > 0 && fallback[0] != null)
             {
                 return fallback[0].Value;
             }
@@ -314,7 +314,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
 
         if (tree.PathExists(path))
         {
-            if (tree.get_Branch(path) is IList<GH_Number> branch && branch.Count > 0)
+            if (tree.get_Branch(path) is IList<GH_Number> branch && branch.Count > 0 && branch[0] != null)
             {
                 return branch[0].Value;
             }
@@ -322,7 +322,7 @@ public class FdmInfillGenerator_Component : AutoValueListInput
         else if (!tree.IsEmpty)
         {
             if (tree.Branches.FirstOrDefault() is IList<GH_Number> fallback &&
-                fallback.Count > 0)
+                fallback.Count > 0 && fallback[0] != null)
             {
                 return fallback[0].Value;
             }
