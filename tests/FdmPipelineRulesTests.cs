@@ -53,7 +53,7 @@ public class FdmPipelineRulesTests
         program.AddCommand(new PauseCommand(2));
         program.AddCommand(new CustomCodeCommand("M106 S255"));
         program.AddCommand(new RapidMoveCommand(Point3d.Unset, new Point3d(0, 0, 5), 0, 100, 0));
-        program.AddCommand(new ToolpathCommand(new PolylineCurve(new[] { new Point3d(0, 0, 0.2), new Point3d(10, 0, 0.2) }),
+        program.AddCommand(new ToolpathCommand(new LineCurve(new Point3d(0, 0, 0.2), new Point3d(10, 0, 0.2)),
             new Dictionary<string, object> { ["Feedrate"] = 50.0, ["SegmentVolumes"] = new[] { 2 * FilamentArea } }, 0));
         program.AddCommand(new ExtruderMoveCommand(-1, 30));
         program.AddCommand(new CustomCodeCommand("M107"));

@@ -46,7 +46,7 @@ namespace Toolpaths.Fdm.Compilers
             {
                 if (cmd is ToolpathCommand toolPath)
                 {
-                    if (toolPath.Geometry is PolylineCurve pc && pc.TryGetPolyline(out Polyline pl))
+                    if (toolPath.Geometry != null && toolPath.Geometry.TryGetPolyline(out Polyline pl))
                     {
                         // Volumes are resolved per segment in the same order the second pass
                         // uses.
@@ -110,7 +110,7 @@ namespace Toolpaths.Fdm.Compilers
                         double feedrate = tp.Parameters.TryGetValue("Feedrate", out var fObj) && fObj is double fd ? fd : 100.0;
 
                         // Handle Polyline geometry
-                        if (tp.Geometry is PolylineCurve polyline && polyline.TryGetPolyline(out Polyline pPolyline))
+                        if (tp.Geometry != null && tp.Geometry.TryGetPolyline(out Polyline pPolyline))
                         {
                             tp.Parameters.TryGetValue("SegmentVolumes", out var segVolsObj);
                             var segVols = segVolsObj as double[];
