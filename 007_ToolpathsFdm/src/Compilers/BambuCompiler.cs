@@ -129,7 +129,7 @@ namespace Toolpaths.Fdm.Compilers
                                 // current setting unchanged; an M104 is emitted only when the
                                 // temperature changes by more than 0.001.
                                 double currentTemp = (segTemps != null && i < segTemps.Length && segTemps[i] > 0.0) ? segTemps[i] : double.NaN;
-                                if (!double.IsNaN(currentTemp) && Math.Abs(currentTemp - lastTemp) > 0.001)
+                                if (!double.IsNaN(currentTemp) && (double.IsNaN(lastTemp) || Math.Abs(currentTemp - lastTemp) > 0.001))
                                 {
                                     sb.AppendLine($"M104 S{currentTemp.ToString("F1", culture)}");
                                     lastTemp = currentTemp;

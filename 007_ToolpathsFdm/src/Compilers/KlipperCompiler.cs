@@ -111,7 +111,7 @@ namespace Toolpaths.Fdm.Compilers
                         {
                             // A per-segment temperature is written only when it changes.
                             double segTemp = segTemps != null && i < segTemps.Length && segTemps[i] > 0.0 ? segTemps[i] : double.NaN;
-                            if (!double.IsNaN(segTemp) && Math.Abs(segTemp - lastTemp) > 0.001)
+                            if (!double.IsNaN(segTemp) && (double.IsNaN(lastTemp) || Math.Abs(segTemp - lastTemp) > 0.001))
                             {
                                 AppendTemperature(sb, segTemp, false, false);
                                 lastTemp = segTemp;
